@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace SeltaVik {
+public static partial class LegacyItemFixture002 {
+    public static string ExpectedPerk(string hero, string kind) {
+        // An unknown kind falls through to each hero's last perk. Only an unknown hero throws.
+        switch(hero) {
+            case "paladin": return kind=="energy_hammer" || kind=="oath_gauntlets" || kind=="oath_signet" ? "thunder_oath" : kind=="reactor_belt" || kind=="faith_amulet" ? "protocol_core" : "aegis_oath";
+            case "codebreaker": return kind=="baton" || kind=="gloves" || kind=="ring" ? "codec_finisher" : "counter_sync";
+            case "lyra": return kind=="mech_reactor" || kind=="neural_link" ? "mech_link" : kind=="blaster" || kind=="battery" || kind=="control_gloves" || kind=="circuit_ring" ? "pulse_repeater" : kind=="jet_boots" || kind=="utility_belt" ? "kinetic_guard" : "drone_network";
+            case "seltavik": return kind=="bow" || kind=="quiver" || kind=="gloves" ? "ember_barrage" : kind=="boots" || kind=="belt" ? "shadow_guard" : "cinder_hunter";
+            case "angela": return kind=="staff" || kind=="wand" || kind=="focus" || kind=="gloves" ? "arcane_echo" : kind=="boots" || kind=="belt" ? "blink_well" : "mana_spring";
+            default: throw new InvalidOperationException("Unknown declared legacy owner");
+        }
+    }
+
+    /// <summary>
+    /// Rarity 4 or 6 and above gives rank 2, so rarity 5 gets rank 1, as do 0 to 3.
+    /// </summary>
+    public static int ExpectedRank(int rarity) { return rarity == 4 || rarity >= 6 ? 2 : 1; }
+
+    public static string ExpectedName(Dictionary<string,object> row) {
+        string n = J.S(row, "name", "");
+        string kind = J.S(row, "kind", "");
+        if (kind == "staff") n = n.Replace("Arcane Staff", "Lightning Staff");
+        if (kind == "wand") n = n.Replace("Cinder Wand", "Frost Wand");
+        // Amulets are renamed only for angela's items.
+        if (kind == "amulet" && J.S(row, "perk_class", "") == "angela") n = n.Replace("Ember Amulet", "Storm Amulet");
+        return n;
+    }
+
+    /// <summary>
+    /// Besides the expected renames, the expected row gets "unique" cleared and "signature_version"
+    /// set to 0 before both sides are written out and compared as strings. Any other field
+    /// difference fails, and a null item fails.
+    /// </summary>
+    public static bool Preserved(Item item, string json) {
+        if (item == null) return false;
+        Dictionary<string,object> expected = J.Obj(Json.Parse(json));
+        expected["name"] = ExpectedName(expected);
+        expected["unique"] = "";
+        expected["signature_version"] = 0;
+        return Json.Write(expected) == Json.Write(item.ToData());
+    }
+
+    public static Dictionary<string,object> Loadout(Case c) {
+        // The case item is the only item, placed in the backpack.
+        return new Dictionary<string,object>{
+            {"backpack", new List<object>{Json.Parse(c.json)}}, {"stash", new List<object>()},
+            {"equipped", new Dictionary<string,object>()}, {"potions", 2}, {"gold", 321},
+            {"backpack_upgrade", 0}, {"stash_upgrade", 0}, {"storage_recovery_rows", 0},
+            {"level", 30}, {"xp", 0}, {"tree", new Dictionary<string,object>()}
+        };
+    }
+}
+}
