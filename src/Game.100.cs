@@ -26,7 +26,7 @@ public partial class Game : MonoBehaviour {
         // Only Texture2D reports a mip count; other textures record null for mips. A null texture
         // yields null, not a record.
         Texture2D tex = value as Texture2D;
-        return new Dictionary<string, object> { { "entity64", xy(value) }, { "name",
+        return new Dictionary<string, object> { { "entity64", EntityHex(value) }, { "name",
             value.name }, { "type", value.GetType().FullName }, { "width", value.width },
             { "height", value.height }, { "filter", value.filterMode.ToString() },
             { "wrap", value.wrapMode.ToString() }, { "mips", tex != null ? (object)tex.mipmapCount

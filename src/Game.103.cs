@@ -92,23 +92,23 @@ public partial class Game : MonoBehaviour {
             ["last_sample"]=observed.lastSample,["current_sample"]=vfxSampleIndex1496,["observed_key"]=observed.id,
             ["key_matches"]=r!=null?(object)(observed.id==r.GetEntityId().ToString()):null,["baseline_contains_key"]=baseline.Contains(observed.id)});
         ProofPublish.Log("proof_visual_4167","parent_binding",new Dictionary<string,object>{
-            ["spark_exists"]=spark!=null,["spark_entity64"]=Entity64(spark),["spark_enabled"]=spark!=null?(object)spark.enabled:null,["spark_active"]=spark!=null?(object)spark.gameObject.activeInHierarchy:null,
+            ["spark_exists"]=spark!=null,["spark_entity64"]=EntityHex(spark),["spark_enabled"]=spark!=null?(object)spark.enabled:null,["spark_active"]=spark!=null?(object)spark.gameObject.activeInHierarchy:null,
             ["in_sparks"]=sparks.Contains(spark),["spark_parent_is_combatRoot"]=spark!=null?(object)(spark.transform.parent==combatRoot):null,
             ["renderer_parent_is_spark"]=spark!=null?(object)(r.transform.parent==spark.transform):null,
             ["private_art_equals_renderer"]=spark!=null?(object)(((SpriteRenderer)artField.GetValue(spark))==r):null,
-            ["renderer_parent_entity64"]=Entity64(r.transform.parent),["combat_root_entity64"]=Entity64(combatRoot)});
+            ["renderer_parent_entity64"]=EntityHex(r.transform.parent),["combat_root_entity64"]=EntityHex(combatRoot)});
         // The sprite and protection checks repeat the full condition chain. When any term fails
         // they log null, so Art.Tile and IsProtected are never called.
         ProofPublish.Log("proof_visual_4167","sprite_operands",new Dictionary<string,object>{
-            ["spark_entity64"]=Entity64(spark),["private_flag"]=selected,["tile"]=tile,["radius"]=FloatRecord(radius),["life"]=FloatRecord(life),["age"]=FloatRecord(age),
+            ["spark_entity64"]=EntityHex(spark),["private_flag"]=selected,["tile"]=tile,["radius"]=FloatRecord(radius),["life"]=FloatRecord(life),["age"]=FloatRecord(age),
             ["charging"]=charging,["compact"]=compact,["directional"]=directional,
             ["sprite_comparison_reached"]=selected&&tile==4&&radius==170f&&life==GlideWideCluster3311R2&&age>0f&&age<life&&!charging&&!compact&&!directional,
             ["sprite_is_ArtTile4"]=(selected&&tile==4&&radius==170f&&life==GlideWideCluster3311R2&&age>0f&&age<life&&!charging&&!compact&&!directional)?(object)(r.sprite==Art.Tile(4)):null,
-            ["sprite_entity64"]=Entity64(r.sprite),
+            ["sprite_entity64"]=EntityHex(r.sprite),
             ["protected"]=(selected&&tile==4&&radius==170f&&life==GlideWideCluster3311R2&&age>0f&&age<life&&!charging&&!compact&&!directional&&r.sprite==Art.Tile(4))?(object)FxGuidance3310R4.IsProtected(r):null,
             ["operand_qualification"]="Tile/protection getters only re-read if their original short-circuit was reached; otherwise null, no resource warm"});
         ProofPublish.Log("proof_visual_4167","proof_local_observations",new Dictionary<string,object>{
-            ["source_sprite_entity64"]=Entity64(source),["source_texture"]=TextureRecord(sourceTexture),["material_exists"]=material!=null,["material_entity64"]=Entity64(material),
+            ["source_sprite_entity64"]=EntityHex(source),["source_texture"]=TextureRecord(sourceTexture),["material_exists"]=material!=null,["material_entity64"]=EntityHex(material),
             ["shader"]=material!=null&&material.shader!=null?material.shader.name:null,["phase_on"]=material!=null?FloatRecord(material.GetFloat("_VfxPhaseOn2400")):null,
             ["bound_texture"]=material!=null?TextureRecord(material.GetTexture("_VfxPhaseTex2400")):null,
             ["cached_phase0"]=TextureRecord(phases),
@@ -126,7 +126,7 @@ public partial class Game : MonoBehaviour {
             ["scale"]=new List<object>{FloatRecord(scale.x),FloatRecord(scale.y),FloatRecord(scale.z)},
             ["expected_scale"]=new List<object>{FloatRecord(expectedScale.x),FloatRecord(expectedScale.y),FloatRecord(1f)},
             ["local_position"]=new List<object>{FloatRecord(localPosition.x),FloatRecord(localPosition.y),FloatRecord(localPosition.z)},
-            ["flip_x"]=r.flipX,["flip_y"]=r.flipY,["source_sprite_entity64"]=Entity64(source),["source_texture_entity64"]=Entity64(sourceTexture)});
+            ["flip_x"]=r.flipX,["flip_y"]=r.flipY,["source_sprite_entity64"]=EntityHex(source),["source_texture_entity64"]=EntityHex(sourceTexture)});
     }
 
     // Existing-scene preset order is dialogue events, dialogue scenes, postgame_scenes,

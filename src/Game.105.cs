@@ -7,7 +7,28 @@ using UnityEngine.SceneManagement;
 
 namespace SeltaVik {
     public partial class Game : MonoBehaviour {
+        IEnumerator DiagDariusBoundaries(int rate){return new ie(0){cin=this,rate=rate};}
         sealed partial class ie:IEnumerator<object>,IEnumerator,System.IDisposable {
+            int cil;
+            object cim;
+            public int rate;
+            public Game cin;
+            DariusReversalCapture cio;
+            List<object> cip;
+            int[] ciq,cir,cis,cit,ciu;
+            bool[] civ,ciw;
+            float[] cix;
+            int[] ciy,ciz,cja;
+            Vector2 cjb;
+            int cjc,cjd;
+            DariusBoundaryPlan.Segment cje;
+            [System.Diagnostics.DebuggerHidden]
+            public ie(int a){cil=a;}
+            [System.Diagnostics.DebuggerHidden]
+            void System.IDisposable.Dispose() {
+                // Cleanup runs only in states -3, 2 and 3, the states inside the sampling loop.
+                switch (cil) { case -3: case 2: case 3:try{}finally{cjf();}break; }
+            }
             /// <summary>
             /// States: 0 runs setup, 1 prepares counters, 2 checks a sample one frame after inputs
             /// were set, 3 tallies the photographed state. -3 marks the sampling loop and -1 marks
@@ -35,7 +56,7 @@ namespace SeltaVik {
                     case 2:{cil=-3;
                         // The snapshot only counts if the diagnostic bot is the active Controls
                         // source, so inputs come through the normal update path.
-                        bool snapshot=cin.enabled&&!cin.hero.dead&&cin.mode==Game.GameMode.Play&&cin.CombatReady&&Controls.Bot==cin.diagBot;
+                        bool snapshot=cin.enabled&&!cin.hero.dead&&cin.mode==GameMode.Play&&cin.CombatReady&&Controls.Bot==cin.diagBot;
                         cin.Check(snapshot,"Darius boundary live ready Game.Update/input owner");
                         cin.Check(!Controls.Held(Act.Core)&&!cin.hero.WhirlwindChanneling,"Darius Basic boundary never requests Core");
                         cin.Check(Controls.Held(Act.Attack)==cje.Basic&&Vector2.Distance(Controls.Move(),cin.diagBot.move)<.00001f,"Darius boundary actual controls preserve the scheduled held Basic and movement");
@@ -53,7 +74,7 @@ namespace SeltaVik {
                     case 3:{cil=-3;Dictionary<string,object> atom=cin.diagDariusCapturedState;cin.Check(atom!=null,"Darius boundary actual photographed state recorded");
                         if(atom!=null){int sg=cin.diagDariusSegment;ciy[sg]++;bool visible=System.Convert.ToBoolean(atom["candidate_visible"]);bool released=System.Convert.ToBoolean(atom["actual_basic_release"]);
                             if(visible)cir[sg]++;if(System.Convert.ToBoolean(atom["actual_physical_sign_change"]))ciz[sg]++;if(visible&&(atom["lifecycle_mode"] as string)=="reversal_land")cja[sg]++;
-                            cin.wn(sg,"near",atom["near_sole_source"],ref cio);cin.wn(sg,"far",atom["far_sole_source"],ref cio);if(released)ciq[sg]++;if(released&&visible)ciu[sg]++;
+                            cin.RecordSoleBounds(sg,"near",atom["near_sole_source"],ref cio);cin.RecordSoleBounds(sg,"far",atom["far_sole_source"],ref cio);if(released)ciq[sg]++;if(released&&visible)ciu[sg]++;
                             if(System.Convert.ToBoolean(atom[AnimationDariusPreview004.ModernRequested?"actual_neutral_animation":"actual_source_idle"]))cis[sg]++;cit[sg]+=System.Convert.ToInt32(atom["charging_fx_count"]);
                             string clip=(string)atom["actual_clip"];civ[sg]|=clip=="attack_W";ciw[sg]|=clip=="attack_E";
                             // The tail is the last rate/5 samples (0.2 s) of a segment without
@@ -121,29 +142,6 @@ namespace SeltaVik {
                     return cim;
                 }
             }
-        }
-        sealed partial class ig:IEnumerator<object>,IEnumerator,System.IDisposable {
-            int cjg;
-            object cjh;
-            public int rate;
-            public bool incoming;
-            public Game cji;
-            string cjj;
-            Vector2 cjk;
-            int cjl,cjm,cjn,cjo,cjp,cjq,cjr,cjs,cjt,cju,cjv,cjw,cjx;
-            int[] cjy,cjz,cka,ckb;
-            bool ckc;
-            float ckd;
-            int cke;
-            int ckf;
-            DariusDisruptionPlan009.Input ckg;
-            [System.Diagnostics.DebuggerHidden]
-            public ig(int a){cjg=a;}
-            [System.Diagnostics.DebuggerHidden]
-            void System.IDisposable.Dispose() {
-				// Cleanup runs only in states -3, 3 and 4, the states inside the protected region.
-				switch (cjg) { case -3: case 3: case 4:try{}finally{ckh();}break; }
-			}
         }
     }
 }

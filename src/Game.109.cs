@@ -163,9 +163,9 @@ namespace SeltaVik
                 Vector2 open = Hud.RenderedBounds((RectTransform)mobileEntry.transform).center;
                 // A Began and an Ended event with the same touchId at the same point make one tap.
                 // Each gesture uses a new id, from 851 upward, so taps are not merged.
-                InputSystem.QueueStateEvent(touch, new TouchState { touchId = 851, phase = UnityEngine.InputSystem.TouchPhase.Began, position = open, pressure = 1 });
+                InputSystem.QueueStateEvent(touch, new UnityEngine.InputSystem.LowLevel.TouchState { touchId = 851, phase = UnityEngine.InputSystem.TouchPhase.Began, position = open, pressure = 1 });
                 yield return Frames(2);
-                InputSystem.QueueStateEvent(touch, new TouchState { touchId = 851, phase = UnityEngine.InputSystem.TouchPhase.Ended, position = open, pressure = 0 });
+                InputSystem.QueueStateEvent(touch, new UnityEngine.InputSystem.LowLevel.TouchState { touchId = 851, phase = UnityEngine.InputSystem.TouchPhase.Ended, position = open, pressure = 0 });
                 yield return Frames(3);
                 modal = EquipmentAppearanceScreen001.Active;
                 Check(modal != null, "Actual touchscreen UI event opens LOOKS route");
@@ -175,9 +175,9 @@ namespace SeltaVik
                 bool mobileDefault = hero.EquipmentAppearanceDefault001;
                 Button mobileDefaultControl = StorageButton(modal.transform, "DefaultAppearanceToggle001");
                 open = Hud.RenderedBounds((RectTransform)mobileDefaultControl.transform).center;
-                InputSystem.QueueStateEvent(touch, new TouchState { touchId = 852, phase = UnityEngine.InputSystem.TouchPhase.Began, position = open, pressure = 1 });
+                InputSystem.QueueStateEvent(touch, new UnityEngine.InputSystem.LowLevel.TouchState { touchId = 852, phase = UnityEngine.InputSystem.TouchPhase.Began, position = open, pressure = 1 });
                 yield return Frames(2);
-                InputSystem.QueueStateEvent(touch, new TouchState { touchId = 852, phase = UnityEngine.InputSystem.TouchPhase.Ended, position = open, pressure = 0 });
+                InputSystem.QueueStateEvent(touch, new UnityEngine.InputSystem.LowLevel.TouchState { touchId = 852, phase = UnityEngine.InputSystem.TouchPhase.Ended, position = open, pressure = 0 });
                 yield return Frames(3);
                 Check(hero.EquipmentAppearanceDefault001 != mobileDefault, "Actual touch toggle changes default once");
                 Dictionary<string, object> mobileSelected = J.Obj(J.Obj(J.Obj(Prefs.gearAppearance, "heroes"), hero.kind), "selected");

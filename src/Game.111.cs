@@ -35,7 +35,7 @@ namespace SeltaVik
                     SideOpStrike(foe, 3000f, i % 4 - 1);
                 }
 
-                Pickup pickup = pickups.Find(ar.ant.axx);
+                Pickup pickup = pickups.Find(p => p != null && (p.kind == "mission" || p.kind == "node") && !p.opened);
                 // Pickups are used only after every foe is down.
                 if (pickup != null && Enemies().Count == 0)
                 {
@@ -178,7 +178,7 @@ namespace SeltaVik
             hud.Refresh();
             yield return Frames(2);
 
-            zv("boss_potions_upcoming", ref touch);
+            CheckPotionMarkers("boss_potions_upcoming", ref touch);
             yield return Shot("touch_boss_potions_upcoming_" + touch.context, true, false);
 
             // Each slot starts from the default order. The attack action is then stepped one place
@@ -200,7 +200,7 @@ namespace SeltaVik
                 TouchHud.Instance.RefreshLayout();
                 hud.Refresh();
                 yield return Frames(2);
-                zv("boss_potions_basic_slot" + slot, ref touch);
+                CheckPotionMarkers("boss_potions_basic_slot" + slot, ref touch);
             }
 
             hero.tree.ResetHudOrder();
@@ -217,7 +217,7 @@ namespace SeltaVik
                 touch.target.phase = mark == 3 ? 3 : mark == 2 ? 2 : 1;
                 hud.Refresh();
                 yield return Frames(2);
-                zv("boss_potions_crossed" + mark, ref touch);
+                CheckPotionMarkers("boss_potions_crossed" + mark, ref touch);
                 yield return Shot("touch_boss_potions_crossed" + mark + "_" + touch.context, true, false);
             }
 
@@ -227,7 +227,7 @@ namespace SeltaVik
             hud.Refresh();
             yield return Frames(2);
 
-            zv("boss_potions_healed_spent", ref touch);
+            CheckPotionMarkers("boss_potions_healed_spent", ref touch);
             // Measured while still a boss, so the elite frame below can be compared against it.
             // The 1-pixel margins in these checks absorb rounding.
             float bossHeight = Hud.RenderedBounds(touch.panel).height;
@@ -273,7 +273,7 @@ namespace SeltaVik
             hud.Refresh();
             yield return Frames(2);
 
-            zv("boss_new_form_potions_reset", ref touch);
+            CheckPotionMarkers("boss_new_form_potions_reset", ref touch);
             if (touch.context == "844x390")
             {
                 // On an 844x390 screen this gives a 796x356 area inset 24 on both sides, 18 at the

@@ -10,56 +10,95 @@ using UnityEngine.UI;
 
 namespace SeltaVik {
     public partial class Game : MonoBehaviour {
-        private sealed partial class mv : IEnumerator<object>, IEnumerator, IDisposable {
-            private int ehl;
+        IEnumerator PreviewTest() {
+            return new ms(0) {
+                egm = this
+            };
+        }
 
-            private object ehm;
+        private sealed class ba {
+            public Game bcg;
 
-            public Game ehn;
+            public int exceptions033;
 
-            private bool eho;
-
-            private bool ehp;
-
-            private float ehq;
-
-            private UnityEngine.Random.State ehr;
-
-            private string[] ehs;
-
-            private string eht;
-
-            private string ehu;
-
-            private int ehv;
-
-            private int ehw;
-
-            private int ehx;
-
-            [DebuggerHidden]
-            public mv(int a) {
-                this.ehl = a;
+            internal void bch(string condition, string stackTrace, LogType type) {
+                if (type == LogType.Exception) {
+                    exceptions033++;
+                }
             }
 
-            [DebuggerHidden]
-            void IDisposable.Dispose() {
-                int a = this.ehl;
-                // Cleanup runs only in state -3 or states 1 to 4. The unsigned cast folds both
-                // range bounds into one test: state 0 gives (uint)(-1) = 4294967295 > 3, so it
-                // returns without cleanup.
-                if (a != -3 && (uint)(a - 1) > 3u) {
-                    return;
-                }
-                try {
-                }
-                finally {
-                    this.ehy();
-                }
+            internal void bci(Exception error) {
+                bcg.Check(false, $"033 fixture exception: {error.Message}");
+                bcg.Log($"PREVIEW_EXCEPTION033 {error}");
             }
         }
 
         private sealed partial class ms : IEnumerator<object>, IEnumerator, IDisposable {
+            private int egk;
+
+            private object egl;
+
+            public Game egm;
+
+            private ba egn;
+
+            private Dictionary<string, object> ego;
+
+            private string egp;
+
+            private string egq;
+
+            private bool egr;
+
+            private PrefsTestScope001 egs;
+
+            private UnityEngine.Random.State egt;
+
+            private bool egu;
+
+            private bool egv;
+
+            private float egw;
+
+            private string egx;
+
+            private int egy;
+
+            private int egz;
+
+            private Dictionary<System.Reflection.FieldInfo, object> eha;
+
+            private Application.LogCallback ehb;
+
+            private IEnumerator ehc;
+
+            [DebuggerHidden]
+            public ms(int a) {
+                this.egk = a;
+            }
+
+            [DebuggerHidden]
+            void IDisposable.Dispose() {
+                int a = this.egk;
+                // State -3 owes the restore in ehd; -4 and 1 are inside the pump and also owe ehe
+                // first.
+                if (a != -4 && a != -3 && a != 1) {
+                    return;
+                }
+                try {
+                    if (a == -4 || a == 1) {
+                        try {
+                        }
+                        finally {
+                            this.ehe();
+                        }
+                    }
+                }
+                finally {
+                    this.ehd();
+                }
+            }
+
             bool IEnumerator.MoveNext() {
                 bool finished = false;
                 try {

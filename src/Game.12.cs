@@ -347,7 +347,7 @@ namespace SeltaVik
         }
         void FingerState(Touchscreen screen, int id, UnityEngine.InputSystem.TouchPhase phase, Vector2 position, Vector2 delta = default)
         {
-            var state = new TouchState { touchId = id, phase = phase, position = position, delta = delta, pressure = 1 };
+            var state = new UnityEngine.InputSystem.LowLevel.TouchState { touchId = id, phase = phase, position = position, delta = delta, pressure = 1 };
             InputSystem.QueueStateEvent(screen, state, -1); InputSystem.Update(); Controls.Tick();
         }
 

@@ -8,7 +8,37 @@ using UnityEngine.UI;
 
 namespace SeltaVik {
 	public partial class Game : MonoBehaviour {
+		IEnumerator TouchLayoutTests() {
+			return new oz(0) {
+				fay = this
+			};
+		}
+
 		private sealed partial class oz : IEnumerator<object>, IEnumerator, IDisposable {
+			private int faw;
+			private object fax;
+			public Game fay;
+			private da faz;
+			private TouchHud fba;
+			private Vector2Int[] fbb;
+			private int fbc;
+			private Vector2Int fbd;
+			private Foe fbe;
+			private Foe fbf;
+			private float fbg;
+			private float fbh;
+			private int fbi;
+			private Rect fbj;
+
+			[DebuggerHidden]
+			public oz(int state) {
+				faw = state;
+			}
+
+			[DebuggerHidden]
+			void IDisposable.Dispose() {
+			}
+
 			/// <summary>
 			/// Each step records the next step in faw and puts its wait in fax. faw is set to -1
 			/// first, so an exception leaves the run finished instead of repeating the step. An
@@ -174,7 +204,7 @@ namespace SeltaVik {
 					}
 					case 15: {
 						faw = -1;
-						fax = game.MobileBossPotionMarkerChecks018(fbe, faz.context);
+						fax = game.TouchBossPotionChecks(faz.context, fbe);
 						faw = 16;
 						return true;
 					}
@@ -202,7 +232,7 @@ namespace SeltaVik {
 					case 17: {
 						faw = -1;
 						game.hud.Refresh();
-						game.Check(Mathf.Approximately(game.zw(), FinaleHudGap786), faz.context + " tracked combat preserves the complete queued story request");
+						game.Check(Mathf.Approximately(game.QueuedCommsDelay(), FinaleHudGap786), faz.context + " tracked combat preserves the complete queued story request");
 						game.Check(game.TargetFrame() == fbf && !game.hud.TargetPanel.gameObject.activeInHierarchy, faz.context + " normal last-struck enemy uses its slim world cue without a duplicate target card");
 						game.Check(!game.hud.root.Find("TouchTarget/PotionMark0").gameObject.activeInHierarchy, faz.context + " normal enemy has no boss potion markers");
 						game.Check(!game.hud.CommsPanel.gameObject.activeInHierarchy, faz.context + " local normal combat still defers story chatter");
@@ -226,7 +256,7 @@ namespace SeltaVik {
 						faw = -1;
 						game.hud.Refresh();
 						game.Check(game.TargetFrame() == null && !fbf.dead && !game.hud.CommsPanel.gameObject.activeInHierarchy, faz.context + " untracked visible normal enemy still defers queued story after target tracking expires");
-						game.Check(Mathf.Approximately(game.zw(), FinaleHudGap786), faz.context + " queued story keeps its complete requested duration during untracked combat");
+						game.Check(Mathf.Approximately(game.QueuedCommsDelay(), FinaleHudGap786), faz.context + " queued story keeps its complete requested duration during untracked combat");
 						fax = game.Shot("touch_untracked_combat_" + faz.context, true, false);
 						faw = 20;
 						return true;
@@ -244,10 +274,10 @@ namespace SeltaVik {
 						faw = -1;
 						int frameCount = Time.frameCount;
 						float unscaledDeltaTime = Time.unscaledDeltaTime;
-						// If zx reports the current frame, this frame's delta counts as already
+						// If ReadCommsChargeFrame reports the current frame, this frame's delta counts as already
 						// spent and no charge is expected. Otherwise one unscaled delta should
 						// come off the full FinaleHudGap786 duration.
-						float num2 = ((game.zx(ref faz) != frameCount) ? unscaledDeltaTime : 0f);
+						float num2 = ((game.ReadCommsChargeFrame(ref faz) != frameCount) ? unscaledDeltaTime : 0f);
 						game.hud.Refresh();
 						game.Check(game.hud.CommsPanel.gameObject.activeInHierarchy, faz.context + " queued story returns after the normal enemy is gone");
 						game.Check(unscaledDeltaTime >= 0f && unscaledDeltaTime < FinaleHudGap786 && Mathf.Approximately(game.hud.CommsRemaining, FinaleHudGap786 - num2), faz.context + " first visible story refresh charges only its unclaimed frame delta");
@@ -264,8 +294,8 @@ namespace SeltaVik {
 						faw = -1;
 						float commsRemaining2 = game.hud.CommsRemaining;
 						// The same rule one frame later: the charge is this frame's delta, or zero
-						// if zx already claimed the frame.
-						float num3 = ((game.zx(ref faz) != Time.frameCount) ? Time.unscaledDeltaTime : 0f);
+						// if ReadCommsChargeFrame already claimed the frame.
+						float num3 = ((game.ReadCommsChargeFrame(ref faz) != Time.frameCount) ? Time.unscaledDeltaTime : 0f);
 						game.hud.Refresh();
 						game.Check(Mathf.Approximately(game.hud.CommsRemaining, commsRemaining2 - num3), faz.context + " next story frame charges exactly its unclaimed visible delta");
 						// Snapshot taken before the foe is revived. Step 23 requires the hidden
@@ -495,84 +525,6 @@ namespace SeltaVik {
 				[DebuggerHidden]
 				get {
 					return fax;
-				}
-			}
-		}
-
-		private sealed partial class pe : IEnumerator<object>, IEnumerator, IDisposable {
-			private int fev;
-			private object few;
-			public Game fex;
-
-			public Dictionary<string, object> result;
-
-			public Texture2D texture;
-
-			public string directory;
-
-			private GameMode fey;
-
-			private BotInput fez;
-
-			private UnityEngine.Random.State ffa;
-
-			private bool ffb;
-
-			private Dictionary<string, object> ffc;
-
-			private List<object> ffd;
-
-			private GameObject ffe;
-
-			private Dictionary<string, object> fff;
-
-			private bool ffg;
-
-			private HashSet<Spark> ffh;
-
-			private Spark ffi;
-
-			private float ffj;
-
-			private List<SpriteRenderer> ffk;
-
-			private List<Vector2> ffl;
-
-			private string[] ffm;
-
-			private int[] ffn;
-
-			private Dictionary<string, object>[] ffo;
-
-			private Dictionary<string, object>[] ffp;
-
-			private string ffq;
-
-			private bool ffr;
-
-			private bool ffs;
-
-			private bool fft;
-
-			private float ffu;
-
-			private float ffv;
-
-			private bool ffw;
-
-			private string[] ffx;
-
-			[DebuggerHidden]
-			public pe(int state) {
-				fev = state;
-			}
-
-			[DebuggerHidden]
-			void IDisposable.Dispose() {
-				int num = fev;
-				// ffy runs only when the object is disposed in state -3 or in steps 1 to 6.
-				if (num == -3 || (num >= 1 && num <= 6)) {
-					ffy();
 				}
 			}
 		}

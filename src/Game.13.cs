@@ -396,13 +396,13 @@ namespace SeltaVik
                 Track(QueueKeyPress(keyboard, Key.E)); StepFrame();
                 float firstStart = hero.attackTimer;
                 float windup = CoreGet<float>("releaseWait", hero);
-                Pump(wt(firstStart) * 3 + 2);
+                Pump(FrameCount(firstStart) * 3 + 2);
                 Track(QueueKeyRelease(keyboard, Key.E)); Pump(2);
                 // Four starts means the first press plus one on each of the three timer lengths
                 // that follow while E stays held.
                 Check(starts == 4, "held E starts on each of four expiries (starts=" + starts + ")");
                 for (int i = 1; i < startFrames.Count; i++)
-                    Check(startFrames[i] - startFrames[i - 1] == wt(firstStart),
+                    Check(startFrames[i] - startFrames[i - 1] == FrameCount(firstStart),
                         "held E interval " + i + " is exactly the shared-timer frames");
                 for (int i = 0; i < startFrames.Count && i < releaseFrames.Count; i++)
                     Check(releaseFrames[i] - startFrames[i] == ReleaseFrames3467(windup),
@@ -425,7 +425,7 @@ namespace SeltaVik
                 // inputGuard is zeroed so a leftover guard cannot be what holds starts at one;
                 // only the cleared buffer should explain it.
                 inputGuard = 0;
-                Pump(wt(keepStart) + 4);
+                Pump(FrameCount(keepStart) + 4);
                 Check(starts == 1, "no stale Core starts after resume (starts=" + starts + ")");
 
                 // Defeat/revive clears a nonempty buffer. A held Core no
@@ -444,7 +444,7 @@ namespace SeltaVik
                 // buffer is empty.
                 hero.ClearQueue();
                 Check(BufferRemaining() == 0f, "revive with ClearQueue clears the buffered press");
-                Pump(wt(reviveStart) + 4);
+                Pump(FrameCount(reviveStart) + 4);
                 Check(starts == 1, "no stale Core starts after revive (starts=" + starts + ")");
 
                 // A press the resource cannot pay is never buffered.
@@ -457,7 +457,7 @@ namespace SeltaVik
                 while (frame * 0.016666668f < unaffordableStart - 0.1f) StepFrame();
                 Track(QueueKeyPress(keyboard, Key.E)); StepFrame(); Track(QueueKeyRelease(keyboard, Key.E));
                 Check(BufferRemaining() == 0f, "a press the resource cannot pay is never buffered");
-                Pump(wt(unaffordableStart) + 4);
+                Pump(FrameCount(unaffordableStart) + 4);
                 Check(starts == 1, "an unaffordable press never starts later (starts=" + starts + ")");
 
                 // Exactly one Skill1 start is buffered before the same update.
@@ -472,7 +472,7 @@ namespace SeltaVik
                 // frame; -1 marks that it did not.
                 int skillFrame = hero.cooldowns[0] > 0f ? frame : -1;
                 Check(skillFrame > 0, "the queued Skill1 starts before the buffered Core");
-                Pump(wt(corePriorityStart) + 30);
+                Pump(FrameCount(corePriorityStart) + 30);
                 Check(starts == 2 && startFrames.Count == 2 && startFrames[1] > skillFrame,
                     "the buffered Core yields to the skill, then starts exactly once (starts="
                     + starts + ")");

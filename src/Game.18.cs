@@ -40,6 +40,7 @@ namespace SeltaVik
             var keyboard = InputSystem.AddDevice<Keyboard>(); var mouse = InputSystem.AddDevice<Mouse>();
             var pad = InputSystem.AddDevice<Gamepad>(); var screen = InputSystem.AddDevice<Touchscreen>();
             var fingers = new Dictionary<int, Vector2>();
+            var whirlwind = new WhirlwindInputFixture { keyboard = keyboard, mouse = mouse, pad = pad, screen = screen, fingers = fingers, origin = origin };
             try
             {
                 Log("WHIRLWIND_INPUT_BEGIN actual keyboard/mouse/gamepad/touch state events; synchronous production Hero.Tick");
@@ -179,7 +180,7 @@ namespace SeltaVik
                 // G: touch-held Core stays independent of controller movement;
                 // release restores the label and a saved assignment changes it.
                 key = Hostile(3); SetTouchCoreButton(); var core = CoreTouchCenter();
-                Touch(740, UnityEngine.InputSystem.TouchPhase.Began, core); AssertHeld(key, "neutral mobile AUTO touch Core");
+                QueueFinger(740, UnityEngine.InputSystem.TouchPhase.Began, core, value: ref whirlwind); AssertHeld(key, "neutral mobile AUTO touch Core");
                 Assert(Controls.ActivePad == pad && Controls.UsingPhysicalPad && Label("SPIN"),
                     "touch-held Core keeps neutral controller ownership and displays SPIN");
                 var auto = hero.Position;
@@ -190,23 +191,23 @@ namespace SeltaVik
                 PadState(pad, new GamepadState());
                 Assert(Controls.ActivePad == pad && Controls.Held(Act.Core) && !Controls.Pressed(Act.Core),
                     "releasing controller movement does not release the separately owned Core finger");
-                Touch(740, UnityEngine.InputSystem.TouchPhase.Ended, core); AssertReleased(key, "neutral mobile AUTO touch Ended");
+                QueueFinger(740, UnityEngine.InputSystem.TouchPhase.Ended, core, value: ref whirlwind); AssertReleased(key, "neutral mobile AUTO touch Ended");
                 // HOLD together with X shows that ending the touch restored the idle label and did
                 // not change the controller binding.
                 Assert(Label("HOLD") && LabelText("X"), "mobile touch release restores HOLD without changing the controller binding");
 
                 key = Hostile(3); SetGamepadCoreButton(); SetTouchCoreButton();
                 core = CoreTouchCenter(); Assert(LabelText("LT"), "saved mobile Core remap labels the retained circle LT");
-                Touch(741, UnityEngine.InputSystem.TouchPhase.Began, core); AssertHeld(key, "assigned neutral AUTO touch Core");
+                QueueFinger(741, UnityEngine.InputSystem.TouchPhase.Began, core, value: ref whirlwind); AssertHeld(key, "assigned neutral AUTO touch Core");
                 auto = hero.Position; PadState(pad, new GamepadState { leftStick = new Vector2(.6f, 0f) }); CoreRapidTick(.1f);
                 Assert(hero.WhirlwindChanneling && hero.Position.x > auto.x + 1f && Controls.ActivePad == pad,
                     "remapped semantic touch Core coexists with physical movement without pressing LT");
                 PadState(pad, new GamepadState());
                 // Canceled is used here instead of Ended so both touch release phases are covered.
-                Touch(741, UnityEngine.InputSystem.TouchPhase.Canceled, core);
+                QueueFinger(741, UnityEngine.InputSystem.TouchPhase.Canceled, core, value: ref whirlwind);
                 AssertReleased(key, "assigned neutral mobile AUTO touch Canceled");
                 key = Hostile(3); SetTouchCoreButton();
-                core = CoreTouchCenter(); Touch(742, UnityEngine.InputSystem.TouchPhase.Began, core);
+                core = CoreTouchCenter(); QueueFinger(742, UnityEngine.InputSystem.TouchPhase.Began, core, value: ref whirlwind);
                 CoreRapidTick(0f);
                 float pauseHp = key.hp, pauseResource = hero.resource;
                 // Controls.Tick runs after ShowPause so the held touch set is refreshed before the
@@ -269,12 +270,12 @@ namespace SeltaVik
                 // The +x movement checked below comes from this drag, while finger 711 holds Core.
                 var core3 = new Vector2(Screen.width * .1f, Screen.height * .14f);
                 var core3End = core3 + Vector2.right * Screen.height * .18f;
-                Touch(710, UnityEngine.InputSystem.TouchPhase.Began, core3); Touch(710, UnityEngine.InputSystem.TouchPhase.Moved, core3End, core3End - core3);
+                QueueFinger(710, UnityEngine.InputSystem.TouchPhase.Began, core3, value: ref whirlwind); QueueFinger(710, UnityEngine.InputSystem.TouchPhase.Moved, core3End, core3End - core3, value: ref whirlwind);
                 Assert(Label("HOLD"), "inactive channel touch Core displays HOLD");
-                Touch(711, UnityEngine.InputSystem.TouchPhase.Began, stick);
+                QueueFinger(711, UnityEngine.InputSystem.TouchPhase.Began, stick, value: ref whirlwind);
                 AssertHeld(key, "touch Core finger");
                 var touchStart = hero.Position;
-                Touch(711, UnityEngine.InputSystem.TouchPhase.Stationary, stick);
+                QueueFinger(711, UnityEngine.InputSystem.TouchPhase.Stationary, stick, value: ref whirlwind);
                 CoreRapidTick(.1f);
                 Assert(hero.WhirlwindChanneling && hero.Position.x > touchStart.x + 1f,
                     "stationary held Core finger continues while the separate touch joystick moves");
@@ -283,23 +284,23 @@ namespace SeltaVik
                 Assert(Label("SPIN"), "active held touch Core displays SPIN");
                 // Dragging 90 px to the right takes the finger off the Core button, but it must
                 // keep holding.
-                Touch(711, UnityEngine.InputSystem.TouchPhase.Moved, stick + Vector2.right * 90f,
-                    Vector2.right * 90f);
+                QueueFinger(711, UnityEngine.InputSystem.TouchPhase.Moved, stick + Vector2.right * 90f,
+                    Vector2.right * 90f, value: ref whirlwind);
                 Assert(Controls.Held(Act.Core), "dragging outside the Core button preserves the finger's held ownership");
-                Touch(711, UnityEngine.InputSystem.TouchPhase.Ended, stick + Vector2.right * 90f);
+                QueueFinger(711, UnityEngine.InputSystem.TouchPhase.Ended, stick + Vector2.right * 90f, value: ref whirlwind);
                 AssertReleased(key, "touch Ended"); Assert(Label("HOLD"), "released channel touch Core restores HOLD");
                 // Finger 710 is lifted so no joystick finger carries over into the next scenario.
-                Touch(710, UnityEngine.InputSystem.TouchPhase.Ended, core3End);
+                QueueFinger(710, UnityEngine.InputSystem.TouchPhase.Ended, core3End, value: ref whirlwind);
 
                 // Touch Canceled releases the held Core.
                 key = Hostile(3); Prefs.touchControls = 1; stick = CoreTouchCenter();
-                Touch(712, UnityEngine.InputSystem.TouchPhase.Began, stick); AssertHeld(key, "touch cancel fixture finger");
-                Touch(712, UnityEngine.InputSystem.TouchPhase.Canceled, stick); AssertReleased(key, "touch Canceled");
+                QueueFinger(712, UnityEngine.InputSystem.TouchPhase.Began, stick, value: ref whirlwind); AssertHeld(key, "touch cancel fixture finger");
+                QueueFinger(712, UnityEngine.InputSystem.TouchPhase.Canceled, stick, value: ref whirlwind); AssertReleased(key, "touch Canceled");
 
                 // I2: pause clears the held Core finger and performs
                 // no contact or resource-spending tick.
                 key = Hostile(3); Prefs.touchControls = 1; stick = CoreTouchCenter();
-                Touch(713, UnityEngine.InputSystem.TouchPhase.Began, stick); CoreRapidTick(0f);
+                QueueFinger(713, UnityEngine.InputSystem.TouchPhase.Began, stick, value: ref whirlwind); CoreRapidTick(0f);
                 float touchPauseHp = key.hp, touchPauseResource = hero.resource;
                 ShowPause(); Controls.Tick(); CoreInvoke("ValidateWhirlwind", hero);
                 Assert(!Controls.Touch.held.Contains(Act.Core) && !Controls.Pressed(Act.Core) &&
@@ -313,10 +314,10 @@ namespace SeltaVik
                     // Core indexes 0–2 are the tap-only skills. Finger ids 720–722 stay apart from
                     // the ids used elsewhere.
                     Hostile(legacy); Prefs.touchControls = 1; stick = CoreTouchCenter();
-                    Touch(720 + legacy, UnityEngine.InputSystem.TouchPhase.Began, stick);
+                    QueueFinger(720 + legacy, UnityEngine.InputSystem.TouchPhase.Began, stick, value: ref whirlwind);
                     Assert(Controls.Pressed(Act.Core) && !Controls.Held(Act.Core), "existing Core " + legacy + " touch stays press-only");
                     Assert(Label("CORE"), "existing Core " + legacy + " retains its CORE touch label");
-                    Touch(720 + legacy, UnityEngine.InputSystem.TouchPhase.Stationary, stick, Vector2.zero);
+                    QueueFinger(720 + legacy, UnityEngine.InputSystem.TouchPhase.Stationary, stick, Vector2.zero, value: ref whirlwind);
                     Assert(!Controls.Pressed(Act.Core) && !Controls.Held(Act.Core), "existing Core " + legacy + " stationary touch does not gain held recasting");
                 }
 
@@ -337,7 +338,7 @@ namespace SeltaVik
                 // SetBrowserMobile(true) changes the mobile mode for the rest of the check.
                 // Finally restores the captured value.
                 Prefs.touchControls = 1; Controls.SetBrowserMobile(true); stick = CoreTouchCenter();
-                Touch(730, UnityEngine.InputSystem.TouchPhase.Began, stick);
+                QueueFinger(730, UnityEngine.InputSystem.TouchPhase.Began, stick, value: ref whirlwind);
                 Assert(Controls.ActivePad == pad && Controls.UsingPhysicalPad && Controls.Touch.held.Contains(Act.Core),
                     "explicit mobile touch ON retains pad ownership on the first Core finger press");
                 PadState(pad, new GamepadState());

@@ -10,7 +10,6 @@ namespace SeltaVik
 {
     public partial class Game : MonoBehaviour
     {
-        public Hud hud;
         public Pickup HoverPickup(){
             // Only pickups within 60 units of their anchor count. Portals anchor 80 units above
             // their position, everything else 25.

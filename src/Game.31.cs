@@ -322,7 +322,7 @@ namespace SeltaVik
                         ["minimum_changed_visible_pixels"]=minimum,["original_on"]=originalOn,["original_off"]=originalOff,["same_source_phase_cache"]=unchanged});
                     if(sample==0)t0=on; if(sample==8)t1=on; if(sample==9)near0=on; if(sample==10)nearOne=on;
                 }
-                var endpoint=VfxDelta2408(t0,t1),near=VfxDelta2408(near0,nearOne);
+                var endpoint=VfxDelta2408(t0,t1);var near=VfxDelta2408(near0,nearOne);
                 // The loop endpoints must keep alpha exact and differ by at most one RGB byte.
                 Check((int)endpoint["alpha_changed"]==0 && (int)endpoint["max_rgb_delta"]<=1,"3793 t0/t1 same-cell loop endpoint "+label);
                 Check((int)near["alpha_changed"]==0 && (int)near["max_rgb_delta"]<=1,"3793 near-loop quantization at +/-1/65536 "+label);

@@ -690,7 +690,7 @@ namespace SeltaVik {
             // Yielding an IEnumerator runs it as a nested coroutine. The camera and render targets
             // are already destroyed at this point, so only the result, texture and directory carry
             // over.
-            yield return VfxDariusMoteProduction4440(result, texture, directory);
+            yield return VfxTileDarius4440(result, texture, directory);
             yield return VfxDariusMoteCreationControls4440(result);
         }
     }

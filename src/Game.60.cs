@@ -297,9 +297,9 @@ namespace SeltaVik
                 hero.backpackUpgrade=hero.stashUpgrade=0;hero.storageRecoveryRows=999;
                 // The 2×3 bow at (8,1) fills a 10-wide, 4-row bag exactly to its right and bottom
                 // edges. The ring at (8,1) overlaps it.
-                var edge=RefactorStorageItem001("edge","bow",2,3,8,1),overlap=RefactorStorageItem001("overlap","ring",1,1,8,1);
-                var outside=RefactorStorageItem001("outside","ring",1,1,10,0),malformed=RefactorStorageItem001("malformed","ring",0,99,-1,-1);
-                var extremeX=RefactorStorageItem001("extreme-x","bow",2,3,int.MaxValue,0),extremeY=RefactorStorageItem001("extreme-y","staff",1,4,0,int.MaxValue);
+                Item edge=RefactorStorageItem001("edge","bow",2,3,8,1),overlap=RefactorStorageItem001("overlap","ring",1,1,8,1);
+                Item outside=RefactorStorageItem001("outside","ring",1,1,10,0),malformed=RefactorStorageItem001("malformed","ring",0,99,-1,-1);
+                Item extremeX=RefactorStorageItem001("extreme-x","bow",2,3,int.MaxValue,0),extremeY=RefactorStorageItem001("extreme-y","staff",1,4,0,int.MaxValue);
                 hero.backpack=new List<Item>{edge,overlap,outside,malformed,extremeX,extremeY};hero.stash=new List<Item>();hero.equipped=new Dictionary<string,Item>();
                 StorageUpgrades.Recover(hero,999);
                 Check(edge.at==new Vector2Int(8,1),"REFACTOR recovery retains an item exactly on the right and bottom bounds");

@@ -151,8 +151,8 @@ namespace SeltaVik
                     if(disruption009)
                     {
                         // Both variants of the disruption plan run, the true variant first.
-                        yield return DiagDariusDisruption009(disruptionRate009,true);
-                        yield return DiagDariusDisruption009(disruptionRate009,false);
+                        yield return DiagDarius009(disruptionRate009,true);
+                        yield return DiagDarius009(disruptionRate009,false);
                         continue;
                     }
                     if (bitsyClear) { yield return DiagBitsyClearCapture(); continue; }
@@ -323,13 +323,13 @@ namespace SeltaVik
             // the full keyboard state. The mouse stays centered on screen.
             var state=new Game.bo{bdg=this,keys=new List<Key>(),mouse=new MouseState{position=new Vector2(Screen.width*.5f,Screen.height*.5f)}};
             // Only left, right and up are mapped, so a negative y in the plan produces no key.
-            if(input.Move.x<0f)wo(Act.MoveLeft,ref state);
-            if(input.Move.x>0f)wo(Act.MoveRight,ref state);
-            if(input.Move.y>0f)wo(Act.MoveUp,ref state);
+            if(input.Move.x<0f)PressSavedBinding(Act.MoveLeft,ref state);
+            if(input.Move.x>0f)PressSavedBinding(Act.MoveRight,ref state);
+            if(input.Move.y>0f)PressSavedBinding(Act.MoveUp,ref state);
             // The action key is down only on pulse frames; on every other frame it is queued as
             // released.
             owner019QueuedAction=input.Pulse?(Act?)owner019Recipe.Action:null;
-            if(owner019QueuedAction.HasValue)wo(owner019QueuedAction.Value,ref state);
+            if(owner019QueuedAction.HasValue)PressSavedBinding(owner019QueuedAction.Value,ref state);
             // Pin present target; do not allow future foe/boss selection drift.
             autoAim=hero.Position+Vector2.left*500f;
             // Makes these devices current so the game reads them and the snapshot's is_current
@@ -358,7 +358,7 @@ namespace SeltaVik
             // atlas.
             Texture Bound(SpriteRenderer sr){if(sr==null)return null;if(owner019ReviewBlock==null)owner019ReviewBlock=new MaterialPropertyBlock();sr.GetPropertyBlock(owner019ReviewBlock);return owner019ReviewBlock.GetTexture("_MainTex");}
             var s=hero.Owner019SnapshotForReview();
-            var bodySR=DiagField(hero,"body") as SpriteRenderer, outSR=DiagField(hero,"readability") as SpriteRenderer,
+            SpriteRenderer bodySR=DiagField(hero,"body") as SpriteRenderer, outSR=DiagField(hero,"readability") as SpriteRenderer,
                 shSR=DiagField(hero,"castShadow") as SpriteRenderer;
             Texture body=Bound(bodySR),outline=Bound(outSR),shadow=Bound(shSR);
             // A null texture is not a RenderTexture, so each missing binding records false.

@@ -243,15 +243,15 @@ namespace SeltaVik
             // Each drag gets a fresh touch ID so its Began is not read as part of an earlier
             // touch.
             int id = ++premiumTouchId001;
-            InputSystem.QueueStateEvent(touch, new TouchState { touchId = id, phase = UnityEngine.InputSystem.TouchPhase.Began, position = start, pressure = 1f });
+            InputSystem.QueueStateEvent(touch, new UnityEngine.InputSystem.LowLevel.TouchState { touchId = id, phase = UnityEngine.InputSystem.TouchPhase.Began, position = start, pressure = 1f });
             yield return Frames(2);
             for (int i = 1; i <= 8; i++)
             {
-                InputSystem.QueueStateEvent(touch, new TouchState { touchId = id, phase = UnityEngine.InputSystem.TouchPhase.Moved,
+                InputSystem.QueueStateEvent(touch, new UnityEngine.InputSystem.LowLevel.TouchState { touchId = id, phase = UnityEngine.InputSystem.TouchPhase.Moved,
                     position = start + new Vector2(0f, bounds.height * 0.55f * (float)i / 8f), pressure = 1f });
                 yield return Frames(1);
             }
-            InputSystem.QueueStateEvent(touch, new TouchState { touchId = id, phase = UnityEngine.InputSystem.TouchPhase.Ended,
+            InputSystem.QueueStateEvent(touch, new UnityEngine.InputSystem.LowLevel.TouchState { touchId = id, phase = UnityEngine.InputSystem.TouchPhase.Ended,
                 position = start + new Vector2(0f, bounds.height * 0.55f), pressure = 0f });
             yield return Frames(3);
         }

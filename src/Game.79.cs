@@ -170,7 +170,7 @@ namespace SeltaVik
             /// Each tap gets a new touch id, so a tap is never read as a continuation of an earlier
             /// touch.
             /// </summary>
-            IEnumerator PremiumUiTap001(Touchscreen touch,RectTransform target){Check(target!=null,"Premium actual touch target exists");if(target==null)yield break;var p=Hud.RenderedBounds(target).center;var id=++premiumTouchId001;InputSystem.QueueStateEvent(touch,new TouchState{touchId=id,phase=UnityEngine.InputSystem.TouchPhase.Began,position=p,pressure=1f},-1.0);yield return Frames(2);InputSystem.QueueStateEvent(touch,new TouchState{touchId=id,phase=UnityEngine.InputSystem.TouchPhase.Ended,position=p,pressure=0f},-1.0);yield return Frames(3);}
+            IEnumerator PremiumUiTap001(Touchscreen touch,RectTransform target){Check(target!=null,"Premium actual touch target exists");if(target==null)yield break;var p=Hud.RenderedBounds(target).center;var id=++premiumTouchId001;InputSystem.QueueStateEvent(touch,new UnityEngine.InputSystem.LowLevel.TouchState{touchId=id,phase=UnityEngine.InputSystem.TouchPhase.Began,position=p,pressure=1f},-1.0);yield return Frames(2);InputSystem.QueueStateEvent(touch,new UnityEngine.InputSystem.LowLevel.TouchState{touchId=id,phase=UnityEngine.InputSystem.TouchPhase.Ended,position=p,pressure=0f},-1.0);yield return Frames(3);}
             /// <summary>
             /// Bounds may exceed the safe area by up to 1px. The minimum size check allows 0.5px
             /// below the requested minimum.

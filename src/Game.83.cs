@@ -260,7 +260,7 @@ public partial class Game
         }
     }
 
-    IEnumerator SideOpLookMatrix()
+    IEnumerator SideOpWonderwalkBlueChecks()
     {
         if (HavenSite != "lookout")
         {

@@ -148,7 +148,7 @@ namespace SeltaVik
                     menus.PendingContinue();
                     mode = GameMode.Pause; menus.Clear(); yield return Frames(3);
                     StoryInput016(input);
-                    if (!zj("stage2 declared input " + kind)) yield break;
+                    if (!CheckTouchCompact("stage2 declared input " + kind)) yield break;
                     hud.ClearComms(); hud.ClearToast();
                     Check(stage == 2 && hero != null && hero.kind == kind && !InHaven && !ReplayRemixActive && !CampaignProgression.IsInferno(kind),
                         "story322 scripted original stage2 context " + kind);
@@ -239,7 +239,7 @@ namespace SeltaVik
                     menus.PendingContinue();
                     mode = GameMode.Pause; menus.Clear(); yield return Frames(3); automated = false;
                     StoryInput016(input);
-                    if (!zj("stage4 declared input " + kind)) yield break;
+                    if (!CheckTouchCompact("stage4 declared input " + kind)) yield break;
                     hud.ClearComms(); hud.ClearToast();
                     Check(stage == 4 && J.I(chapter, "original_schema", 0) == 2 && hero != null && hero.kind == kind &&
                         !encounterActive && !InHaven && Enemies().Count == 0, "story322 scripted post-defeat original V2 world " + kind);
@@ -260,7 +260,7 @@ namespace SeltaVik
 
                     // Defer solely while an ordinary foe is visible and compact-combat focused.
                     mode = GameMode.Play;
-                    if (!zj("stage4 Play before arc " + kind)) yield break;
+                    if (!CheckTouchCompact("stage4 Play before arc " + kind)) yield break;
                     // On other layouts no foe is spawned and the hold phase is skipped, so the
                     // rows are expected straight away.
                     bool mobileArc = TouchHud.Instance != null && TouchHud.Instance.MobileLayout;

@@ -56,6 +56,7 @@ namespace SeltaVik {
                 var scale = Mathf.Max(.01f, hud.root.GetComponentInParent<Canvas>().scaleFactor);
                 var safe = Screen.safeArea; var oldBanner = new Vector2(0f, -196f);
                 var heroKnown = hud.DesktopHeroBounds3699(out var heroBody);
+                var scope3705 = new cu { safe = safe, heroBody = heroBody, scale = scale };
                 var bodyRenderer = hero.transform.Find("Body") is { } bodyTransform ? bodyTransform.GetComponent<SpriteRenderer>() : null;
                 // A camera drawing to a texture counts only if presentation claims it. Otherwise
                 // it must draw to display 0.
@@ -175,7 +176,7 @@ namespace SeltaVik {
                             Check(!row.Overlaps(Hud.DesktopBounds3162(panel)), "readability3640 banner clears " + panel.name);
                     }
                 }
-                Check(!heroKnown || !CanFitOffHero3705(dialogueOverlap) || !row.Overlaps(heroBody),
+                Check(!heroKnown || !FlowAvoidsHero(dialogueOverlap, ref scope3705) || !row.Overlaps(heroBody),
                     "readability3705 banner keeps off the hero body whenever it can fit off it");
                 Check(clocks.Select(f => f.GetValue(hud)).SequenceEqual(oldRuleStates), "readability3640 banner placement keeps banner/toast/comms timers");
                 Check(texts.Select(t => t.text).SequenceEqual(oldRuleTexts), "readability3640 banner placement keeps notice/dialogue/banner text");
@@ -202,7 +203,7 @@ namespace SeltaVik {
                     // to within .5 px.
                     Check(coversBody || (Mathf.Abs(placed.yMin - notice.yMin) < .5f && Mathf.Abs(placed.xMin - notice.xMin) < .5f),
                         "readability3699 the card rule is unchanged where it keeps off the hero");
-                    Check(!heroKnown || !CanFitOffHero3705(dialogueOverlap) || !placed.Overlaps(heroBody),
+                    Check(!heroKnown || !FlowAvoidsHero(dialogueOverlap, ref scope3705) || !placed.Overlaps(heroBody),
                         "readability3705 sweep banner keeps off the hero body whenever it can fit off it");
                     // The banner must keep exactly the reset position unless the card rule is
                     // obstructed, the slot leaves the inset, or the slot already sits on the body.
@@ -235,7 +236,7 @@ namespace SeltaVik {
                     var belowHero = Hud.DesktopBounds3162(banner);
                     layout.Invoke(hud, null);
                     var moved = Hud.DesktopBounds3162(banner);
-                    Check(!CanFitOffHero3705(belowHero) || !moved.Overlaps(heroBody) &&
+                    Check(!FlowAvoidsHero(belowHero, ref scope3705) || !moved.Overlaps(heroBody) &&
                         moved.xMin >= safe.xMin + 7.74f && moved.xMax <= safe.xMax - 7.74f &&
                         moved.yMin >= safe.yMin + 7.74f && moved.yMax <= safe.yMax - 7.74f,
                         "readability3705 a body-covering slot moves off the hero, inside the safe area");
@@ -261,7 +262,7 @@ namespace SeltaVik {
                         // (yMin-1-h < gapMinY) or above it (yMax+1+h > gapMaxY), and is still
                         // reported as able to fit off the body.
                         Check(stillConflicting.Overlaps(heroBody) && heroBody.yMin - 1f - stillConflicting.height < gapMinY &&
-                            heroBody.yMax + 1f + stillConflicting.height > gapMaxY && CanFitOffHero3705(stillConflicting),
+                            heroBody.yMax + 1f + stillConflicting.height > gapMaxY && FlowAvoidsHero(stillConflicting, ref scope3705),
                             "readability3705 control: the horizontal-only case defeats every vertical option yet fits beside the body");
                         layout.Invoke(hud, null);
                         var side = Hud.DesktopBounds3162(banner);
@@ -305,6 +306,7 @@ namespace SeltaVik {
                     "readability3640 overfull stack keeps the banner visible at the safe edge");
                 var fixtureRects4448 = new[] { comms, toast, banner };
                 var fixtureState4448 = fixtureRects4448.Select(stateRt4448 => (stateRt4448.anchoredPosition, stateRt4448.sizeDelta, stateRt4448.gameObject.activeSelf)).ToArray();
+                scope3705.fixtureRects4448 = fixtureRects4448; scope3705.fixtureState4448 = fixtureState4448;
                 // Control check: the later fixtures reuse heroBody, so the blocker must match the
                 // one found earlier.
                 var fixturesActive4448 = hud.DesktopHeroBounds3699(out var restoredBody4448) == heroKnown &&
@@ -323,7 +325,7 @@ namespace SeltaVik {
                     // passing vacuously.
                     Check(unobstructed4448 && banner.anchoredPosition == oldBanner,
                         "readability4448 fixture: an unobstructed Refresh slot keeps exactly the reset position");
-                } finally { RestoreRects4448(); }
+                } finally { RestoreFixtureRects(ref scope3705); }
                 try {
                     toast.gameObject.SetActive(false); comms.gameObject.SetActive(true);
                     banner.anchoredPosition = oldBanner;
@@ -334,8 +336,8 @@ namespace SeltaVik {
                     for (var side4448 = 0; side4448 < 2 && !horizontalFit4448; side4448++) {
                         var commsWidth = Hud.DesktopBounds3162(comms).width;
                         var commsBottom4448 = heroBody.yMax + 8f + far4448.height / 2f;
-                        PlaceAndProject4448(comms, side4448 == 0 ? far4448.xMin + 16f - commsWidth : far4448.xMax - 16f, commsBottom4448,
-                            commsWidth, Mathf.Max(1f, far4448.yMax - commsBottom4448));
+                        FitCard(comms, side4448 == 0 ? far4448.xMin + 16f - commsWidth : far4448.xMax - 16f, commsBottom4448,
+                            commsWidth, Mathf.Max(1f, far4448.yMax - commsBottom4448), ref scope3705);
                         var horizontalCard4448 = Hud.DesktopBounds3162(comms);
                         // The candidate slot has the reset slot's size and y, sits 8 px beyond the
                         // dialogue's outer edge, and lies on the side picked above.
@@ -349,7 +351,7 @@ namespace SeltaVik {
                     var moved4448 = Hud.DesktopBounds3162(banner);
                     if (horizontalFit4448) horizontalPlacements++;
                     Check(horizontalFit4448 && LandsClearOffBody4448(moved4448), "readability4448 fixture: with a free same-y slot beside the dialogue the banner lands card-clear and off the body inside the inset");
-                } finally { RestoreRects4448(); }
+                } finally { RestoreFixtureRects(ref scope3705); }
                 try {
                     comms.gameObject.SetActive(true); toast.gameObject.SetActive(true);
                     banner.anchoredPosition = oldBanner;
@@ -366,10 +368,10 @@ namespace SeltaVik {
                     var wideShortBanner4448 = Hud.DesktopBounds3162(banner);
                     // The dialogue overhangs the safe area by 50 px on both sides and above, and
                     // starts 4 px over the body top.
-                    PlaceAndProject4448(comms, safe.xMin - 50f, heroBody.yMax + 4f, safe.width + SurgeTarget, safe.yMax + 50f - (heroBody.yMax + 4f));
+                    FitCard(comms, safe.xMin - 50f, heroBody.yMax + 4f, safe.width + SurgeTarget, safe.yMax + 50f - (heroBody.yMax + 4f), ref scope3705);
                     var noticeRoomHeight4448 = (heroBody.yMin + heroBody.yMax - 4f) / 2f - wideShortBanner4448.height;
                     var noticeBottom4448 = Mathf.Min(safe.yMin - 50f, noticeRoomHeight4448 - 50f);
-                    PlaceAndProject4448(toast, safe.xMin - 50f, noticeBottom4448, safe.width + SurgeTarget, noticeRoomHeight4448 - noticeBottom4448);
+                    FitCard(toast, safe.xMin - 50f, noticeBottom4448, safe.width + SurgeTarget, noticeRoomHeight4448 - noticeBottom4448, ref scope3705);
                     var tallPanel4448 = Hud.DesktopBounds3162(comms);
                     var shortPanel4448 = Hud.DesktopBounds3162(toast);
                     // Both panels overhang the inset horizontally, the dialogue above and the
@@ -384,7 +386,7 @@ namespace SeltaVik {
                     Check(fittingTraceFalse4448, "readability4448 control: every card-clear placement inside the inset covers the body while Refresh's slot is clear of it");
                     banner.anchoredPosition = oldBanner; layout.Invoke(hud, null);
                     Check(fittingTraceFalse4448 && banner.anchoredPosition == oldBanner, "readability4448 fixture: with no card-clear placement off the body the banner keeps exactly Refresh's slot");
-                } finally { RestoreRects4448(); }
+                } finally { RestoreFixtureRects(ref scope3705); }
                 // Each fixture restores its rects in its own finally. This confirms positions,
                 // sizes and active states match the snapshot.
                 Check(fixtureRects4448.Select(checkRt4448 => (checkRt4448.anchoredPosition, checkRt4448.sizeDelta, checkRt4448.gameObject.activeSelf)).SequenceEqual(fixtureState4448),

@@ -24,7 +24,7 @@ namespace SeltaVik
             StoryBranchChecks();
             yield return StoryHubChecks();
             yield return StoryInterruptionChecks();
-            yield return ReleaseStoryRegression1681();
+            yield return StoryPriorityDefeatOrder1634();
             // Only the token right after "--story-hero" is taken as the hero id. If the flag is
             // missing or is the last argument, all four default heroes run.
             string[] heroes = Environment.GetCommandLineArgs();

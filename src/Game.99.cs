@@ -149,7 +149,7 @@ public partial class Game : MonoBehaviour {
     /// Only "Key:&lt;Key enum name&gt;" and the left and right mouse buttons are accepted; anything
     /// else throws so the fixture fails instead of pressing nothing.
     /// </summary>
-    void PressSavedBinding(Act action, ref SavedBindingPress value) {
+    void PressSavedBinding(Act action, ref bo value) {
         string saved = PcBindings.Get(hero.tree.ControlFor(action));
         Key key;
         if (saved.StartsWith("Key:") &&

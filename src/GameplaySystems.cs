@@ -32,8 +32,6 @@ internal static bool Staff012Parse(string[] args,out bool requested,out string e
  return error==null;
 }
 
-struct Staff012Recipe{public string Name;public Act Action;public bool Moving,Proc,Wall;public Staff012Recipe(string n,Act a,bool moving,bool proc,bool wall){Name=n;Action=a;Moving=moving;Proc=proc;Wall=wall;}}
-
 /// Queues the scripted keyboard and mouse state for the current dynamic input update, pressing the
 /// saved binding of the action due on this update.
 void Staff012BeforeInput(){

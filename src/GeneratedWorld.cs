@@ -63,7 +63,7 @@ namespace SeltaVik
                 // there.
                 foreach (var o in openings) if (!Has(id, "exit_sockets", o)) id = "four_way_hub";
                 // Each grid step is 20 units. Grid (1,2) gives centre (34,54).
-                rooms.Add(new DeadnetLayout.Room { id = id, grid = grid, center = new(14, 14) + grid * 20, main = true, variant = Range(0, 3) }); used.Add(grid);
+                rooms.Add(new DeadnetLayout.Room { id = id, grid = grid, center = new Vector2Int(14, 14) + grid * 20, main = true, variant = Range(0, 3) }); used.Add(grid);
                 if (i > 0) links.Add(new DeadnetLayout.Link { a = i - 1, b = i, dir = directions[i - 1] });
                 if (i < length - 1) grid += Dirs[directions[i]];
             }
@@ -80,7 +80,7 @@ namespace SeltaVik
                 {
                     rooms[i].id = "four_way_hub"; rooms[i + 1].id = "four_way_hub";
                     int start = rooms.Count;
-                    foreach (var g in new[] { a, b }) { rooms.Add(new DeadnetLayout.Room { id = "four_way_hub", grid = g, center = new(14, 14) + g * 20, risk = true, variant = Range(0, 3) }); used.Add(g); }
+                    foreach (var g in new[] { a, b }) { rooms.Add(new DeadnetLayout.Room { id = "four_way_hub", grid = g, center = new Vector2Int(14, 14) + g * 20, risk = true, variant = Range(0, 3) }); used.Add(g); }
                     links.Add(new DeadnetLayout.Link { a = i, b = start, dir = side });
                     links.Add(new DeadnetLayout.Link { a = start, b = start + 1, dir = along });
                     links.Add(new DeadnetLayout.Link { a = start + 1, b = i + 1, dir = Opposite[side] });
@@ -100,7 +100,7 @@ namespace SeltaVik
                 string optionalId = new[] { "treasure_room", "secret_room", "miniboss_room" }[Range(0, 2)];
                 // The link is added before the room, so rooms.Count is the new room's index.
                 links.Add(new DeadnetLayout.Link { a = p, b = rooms.Count, dir = side });
-                rooms.Add(new DeadnetLayout.Room { id = optionalId, grid = g, center = new(14, 14) + g * 20, variant = Range(0, 3) });
+                rooms.Add(new DeadnetLayout.Room { id = optionalId, grid = g, center = new Vector2Int(14, 14) + g * 20, variant = Range(0, 3) });
                 used.Add(g);
             }
             // Without a loop or side room, the bare spine can have only 8 rooms, one short of
@@ -112,7 +112,7 @@ namespace SeltaVik
                 foreach (var d in Dirs)
                 {
                     Vector2Int g = rooms[2].grid + d.Value;
-                    if (!used.Contains(g)) { links.Add(new DeadnetLayout.Link { a = 2, b = rooms.Count, dir = d.Key }); rooms.Add(new DeadnetLayout.Room { id = "treasure_room", grid = g, center = new(14, 14) + g * 20 }); break; }
+                    if (!used.Contains(g)) { links.Add(new DeadnetLayout.Link { a = 2, b = rooms.Count, dir = d.Key }); rooms.Add(new DeadnetLayout.Room { id = "treasure_room", grid = g, center = new Vector2Int(14, 14) + g * 20 }); break; }
                 }
             }
             for (int a = 1; a < rooms.Count; a++) for (int b = a + 1; b < rooms.Count; b++)

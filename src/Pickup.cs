@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
-using static V;
-using static J;
-using static FxGuidance3310R4;
-using static ViewportLayout3312R3;
+using static SeltaVik.V;
+using static SeltaVik.J;
+using static SeltaVik.FxGuidance3310R4;
 
 namespace SeltaVik
 {
