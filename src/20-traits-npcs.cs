@@ -68,7 +68,7 @@ namespace SeltaVik
             return fx;
         }
 
-        public void Place(Vector2 at, float angle)
+        public void Place(Vector2 at, float angle = 0)
         {
             transform.position = at;
             // Only floating icons (height above zero) turn with the shot; echoes keep their

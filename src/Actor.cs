@@ -1433,8 +1433,8 @@ namespace SeltaVik
             }
         }
 
-        string NativeAngelaPhysicalFrame005 { get { return fullFrame ? fullFrame.GetEntityId().ToString() : null; } }
-        RenderTexture NativeAngelaGearSurface005 { get { return complete029Surface?.Surface; } }
+        internal string NativeAngelaPhysicalFrame005 { get { return fullFrame ? fullFrame.GetEntityId().ToString() : null; } }
+        internal RenderTexture NativeAngelaGearSurface005 { get { return complete029Surface?.Surface; } }
         /// <summary>
         /// Renders one catalog pose straight to the surface. Views 0–7, banks 0–8 and rows 0–11 are
         /// accepted. Anything else, or a hidden staff, returns null.

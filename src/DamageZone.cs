@@ -477,7 +477,7 @@ namespace SeltaVik
                             if (flameFrames1343 != null)
                             {
                                 p.sprite = flameFrames1343[GroundBodies1343.Loop(age + i * 0.29f)];
-                                GroundBodies1343.Place(p, 7, new Vector2(w, h), new Vector3(off.x, off.y + h * 0.5f));
+                                GroundBodies1343.Place(p, 7, new Vector2(w, h), new Vector3(off.x, off.y + h * 0.5f), 0f);
                                 p.color = V.A(ProjectileBodies1336.Tint(c, 0.2f), life * 0.65f);
                             }
                             // Flames within 100 units of the hero are drawn at half alpha.

@@ -538,7 +538,7 @@ public class FinaleHazard : MonoBehaviour {
         bool warn = age < warning;
         float warmth = Mathf.Clamp01(age / Mathf.Max(warning, .01f));
         // While warning, alpha climbs from 0.34 to 0.72.
-        Color c = warn ? V.A(tint, .34f + warmth * .38f) : V.A(V.Lighten(tint), .78f);
+        Color c = warn ? V.A(tint, .34f + warmth * .38f) : V.A(V.Lighten(tint, 0.3f), .78f);
         // Fractures and portals loop their eight frames at 12 per second; other shapes play them
         // once across the lifetime.
         int index = warn ? 0 : shape == "fracture" || shape == "portal" ? (int)((age - warning) * 12) % 8

@@ -2326,7 +2326,7 @@ namespace SeltaVik
                     game.Burst(Position + new Vector2(0, 40), 100f, KitColor, 0.6f, 3);
                     break;
                 case "desync_blink":
-                    HostileVfx.Blink(Position, V.Hex("d85aff"));
+                    HostileVfx.Blink(Position, V.Hex("d85aff"), false);
                     game.Burst(Position + new Vector2(0, 40), 75, V.Hex("d85aff"), 0.35f, 3);
                     Position = game.world.NearestWalkable(destinations[0], this.radius);
                     HostileVfx.Blink(Position, V.Hex("d85aff"), true);

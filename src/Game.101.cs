@@ -100,10 +100,10 @@ public partial class Game : MonoBehaviour {
         internal Act Action;
         internal bool Moving, Projectile, ExcludedAction;
         /// <summary>
-        /// Cyclone maps to -1 and Core to -2. Skill1, Skill2 and Skill4 map to 0, 1 and 3, and any
+        /// Attack maps to -1 and Core to -2. Skill1, Skill2 and Skill4 map to 0, 1 and 3, and any
         /// other action maps to 4.
         /// </summary>
-        internal int Slot => Action == Act.Cyclone ? -1 : Action == Act.Core ? -2 : Action == Act.Skill1 ? 0 : Action == Act.Skill2 ? 1 : Action == Act.Skill4 ? 3 : 4;
+        internal int Slot => Action == Act.Attack ? -1 : Action == Act.Core ? -2 : Action == Act.Skill1 ? 0 : Action == Act.Skill2 ? 1 : Action == Act.Skill4 ? 3 : 4;
         internal int Branch = -1, Row = -1, Core = -1, Seconds = 4; }
 
     internal static class Staff017Selection {
@@ -129,10 +129,10 @@ public partial class Game : MonoBehaviour {
     }
     sealed class Staff017Step { internal string Name; internal Act Action; internal int Variant, Launches, FirstTicks, Retires; internal string Instance;
         /// <summary>
-        /// Unlike the recipes, any action other than Cyclone or Core maps to slot 0. Press, Release
+        /// Unlike the recipes, any action other than Attack or Core maps to slot 0. Press, Release
         /// and Neutral start at -1.
         /// </summary>
-        internal int Slot => Action == Act.Cyclone ? -1 : Action == Act.Core ? -2 : 0; internal int Press = -1, Release = -1, Neutral = -1; internal readonly List<object> Events = new List<object>();
+        internal int Slot => Action == Act.Attack ? -1 : Action == Act.Core ? -2 : 0; internal int Press = -1, Release = -1, Neutral = -1; internal readonly List<object> Events = new List<object>();
         /// <summary>
         /// Events goes in by reference, so events added later still appear in a receipt built
         /// earlier.
@@ -142,7 +142,7 @@ public partial class Game : MonoBehaviour {
     /// <summary>
     /// Slot uses the same mapping as LightstormRecipe019.Slot.
     /// </summary>
-    internal sealed class Staff012Recipe { internal string Name; internal Act Action; internal int CoreRanks; internal bool Wall, Miss, Moving, Remap, Proc; internal int Slot => Action == Act.Cyclone ? -1 : Action == Act.Core ? -2 : Action == Act.Skill1 ? 0 : Action == Act.Skill2 ? 1 : Action == Act.Skill4 ? 3 : 4; internal int Frames = 90, Branch = -1, Row = -1, Core = -1; }
+    internal sealed class Staff012Recipe { internal string Name; internal Act Action; internal int CoreRanks; internal bool Wall, Miss, Moving, Remap, Proc; internal int Slot => Action == Act.Attack ? -1 : Action == Act.Core ? -2 : Action == Act.Skill1 ? 0 : Action == Act.Skill2 ? 1 : Action == Act.Skill4 ? 3 : 4; internal int Frames = 90, Branch = -1, Row = -1, Core = -1; }
 
     sealed class PadIsolation2176 { internal Gamepad ActivePad; internal bool UsingPad, PadDisconnected, Recorded, DiscoveryPresent, DiscoveryEnabled; internal readonly List<InputDevice> Disabled = new List<InputDevice>(); internal readonly List<Gamepad> Prior = new List<Gamepad>(); internal readonly List<Action> Detached = new List<Action>(); }
     sealed class EnemySourcePose015 { internal readonly int[] Frames = new int[2]; internal readonly Vector2[] Feet = new Vector2[2]; }

@@ -24,7 +24,7 @@ public partial class Game : MonoBehaviour {
         var chargingField=typeof(Spark).GetField(kCharging,hidden);
         var compactField=typeof(Spark).GetField(kCompact,hidden);
         var directionalField=typeof(Spark).GetField(kDirectional,hidden);
-        var cacheField=typeof(VfxPhase2400).GetField(kCache,System.Reflection.BindingFlags.Static|System.Reflection.BindingFlags.NonPublic);
+        var cacheField=typeof(VfxMotion2400).GetField(kCache,System.Reflection.BindingFlags.Static|System.Reflection.BindingFlags.NonPublic);
         // The static cache is read directly, so nothing is loaded or warmed. A missing field or an
         // empty array leaves phases null.
         var cached=cacheField!=null?(Texture2D[])cacheField.GetValue(null):null;

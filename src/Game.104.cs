@@ -60,7 +60,7 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
         }
 
         var caption = "Cyclone " + (small ? "touch " : "PC ") + sizeLabel;
-        var label = small ? theTile("HOLD") : CoreUiText("coreLock"); AssertFixedLabels(label, "HOLD", caption);
+        var label = small ? CoreText("HOLD") : CoreUiText("coreLock"); AssertFixedLabels(label, "HOLD", caption);
         if (!small) Check(CoreUiText("coreKey").text == Controls.Label(Act.Core), caption + " saved physical Core label matches its control");
         var tile = AssertFixedTile("core_cyclone_" + (small ? "touch" : "pc") + "_hold_" + sizeLabel, "HOLD", caption);
         yield return tile;
@@ -71,7 +71,7 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
         // The tile switches from HOLD to SPIN only after the channel starts, so the layout is
         // rebuilt before checking.
         TouchHud.Instance.RefreshLayout(); hud.Refresh(); Canvas.ForceUpdateCanvases();
-        AssertFixedLabels(small ? theTile("SPIN") : CoreUiText("coreLock"), "SPIN", caption);
+        AssertFixedLabels(small ? CoreText("SPIN") : CoreUiText("coreLock"), "SPIN", caption);
         var spinTile = AssertFixedTile("core_cyclone_" + (small ? "touch" : "pc") + "_spin_" + sizeLabel, "SPIN", caption);
         yield return spinTile;
         // Release Core before the controller pass so no bot hold carries over.
@@ -88,7 +88,7 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
             Check(Controls.UsingPhysicalPad && coreTile != null && coreTile.gameObject.activeInHierarchy, "Cyclone controller " + sizeLabel + " Core tile is visible");
             if (coreTile != null)
             {
-                AssertFixedLabels(theTile("HOLD"), "HOLD", "Cyclone controller " + sizeLabel);
+                AssertFixedLabels(CoreText("HOLD"), "HOLD", "Cyclone controller " + sizeLabel);
                 Check(CoreUiText(coreTile, "ControllerBinding")?.text == "X", "Cyclone controller " + sizeLabel + " default Core key is X");
                 tile = AssertFixedTile("core_cyclone_pad_hold_" + sizeLabel, "HOLD", "Cyclone controller " + sizeLabel);
                 yield return tile;
@@ -98,7 +98,7 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
                 PadState(pad, default(GamepadState).WithButton(GamepadButton.X, true)); CoreRapidTick(0f, false);
                 TouchHud.Instance.RefreshLayout(); hud.Refresh(); Canvas.ForceUpdateCanvases();
                 Check(hero.WhirlwindChanneling, "Cyclone controller " + sizeLabel + " actual X press begins channel");
-                AssertFixedLabels(theTile("SPIN"), "SPIN", "Cyclone controller " + sizeLabel);
+                AssertFixedLabels(CoreText("SPIN"), "SPIN", "Cyclone controller " + sizeLabel);
                 var padSpinTile = AssertFixedTile("core_cyclone_pad_spin_" + sizeLabel, "SPIN", "Cyclone controller " + sizeLabel);
                 yield return padSpinTile;
                 tile = CoreUiPortraitCycloneCheck(pad, sizeLabel);

@@ -121,7 +121,7 @@ namespace SeltaVik {
                                 if (kind == "projectile_launch") {
                                     releaseExpected.Launches++;
                                     releaseExpected.Instance = id;
-                                    var projectile = projectiles.Find(p => p.id == id);
+                                    var projectile = projectiles.Find(p => p.GetEntityId().ToString() == id);
                                     // The first launch fixes the pooled object. Every later launch
                                     // and event must refer to that same instance while the pool
                                     // stays at one entry.
@@ -217,6 +217,87 @@ namespace SeltaVik {
                     // start are made current again if they still exist.
                     if (keyboard != null && keyboard.added) keyboard.MakeCurrent(); if (mouse != null && mouse.added) mouse.MakeCurrent();
                 } finally { settings.backgroundBehavior = background; policy["background_after"] = settings.backgroundBehavior.ToString(); policy["restored"] = settings.backgroundBehavior == background; Check(settings.backgroundBehavior == background, "Staff017 native focus policy restored even after failure"); }
+            }
+        }
+
+        /// <summary>
+        /// One staff012 recipe through the real keyboard/mouse path: Staff012BeforeInput queues the
+        /// saved binding of the recipe's action on update 12 (and the Proc follow-ups), and every
+        /// sample records the frame, the staff events and the physical state. The receipt joins
+        /// staff012Receipts.
+        /// </summary>
+        IEnumerator DiagStaff012Run(Staff012Recipe recipe) {
+            Time.captureFramerate = 30;
+            yield return DiagSetup("angela", "staff012_" + recipe.Name, false);
+            if (hero == null || world == null) { yield break; }
+            Controls.Bot = null; diagBot = null; PcBindings.ResetActive(); hero.tree.level = 30; hero.tree.RememberLevel(30);
+            if (recipe.Core >= 0) {
+                hero.tree.sustained = recipe.Core;
+                for (int rank = 0; rank < recipe.CoreRanks; rank++) Check(hero.tree.UpgradeCore(recipe.Core), "Staff012 ordinary Core rank purchase " + recipe.Name);
+            }
+            if (recipe.Branch >= 0) Check(hero.tree.Buy(recipe.Branch, recipe.Row) && hero.tree.EquippedBranch(recipe.Slot) == recipe.Branch, "Staff012 ordinary earned skill purchase and equip " + recipe.Name);
+            // The saved assignment moves the action onto the Skill1 control; the scripted press
+            // follows the saved binding of whatever control the action now sits on.
+            if (recipe.Remap) Check(hero.tree.AssignHudAction(recipe.Action, Act.Skill1) && hero.tree.ControlFor(recipe.Action) == Act.Skill1, "Staff012 saved HUD assignment moves " + recipe.Action + " " + recipe.Name);
+            Vector2 origin = diagOrigin;
+            if (recipe.Wall && !Staff012WallOrigin(out origin)) { Check(false, "Staff012 natural early-wall scene unavailable " + recipe.Name); yield break; }
+            hero.Position = origin; hero.facing = hero.attackFacing = Vector2.left; if (companion != null) companion.Teleport(origin); diagOrigin = origin; SnapCamera();
+            staff012Recipe = recipe;
+            staff012EarlyWallRetires = staff012EventOrdinal = staff012ArcOrdinal = staff012ShotOrdinal = staff012Releases = 0; staff012FirstTicks = 0;
+            staff012Shots.Clear(); staff012Origins.Clear(); staff012Arcs.Clear(); staff012Events.Clear(); staff012Targets.Clear();
+            // A training dummy stands 160 west, except at the wall; a missing recipe aims east,
+            // away from it.
+            if (!recipe.Wall) { Foe target = SpawnEnemy("bleed_trooper", origin + Vector2.left * 160f, false); target.practice = true; target.trainingDummy = true; target.maxHp = target.hp = 1000000; staff012Targets.Add(target); }
+            autoAim = origin + (recipe.Miss ? Vector2.right : Vector2.left) * 400f;
+            var keyboard = Keyboard.current; var mouse = Mouse.current; var settings = InputSystem.settings; var background = settings.backgroundBehavior;
+            var images = new List<object>(); var releaseSlots = new List<object>(); var rngBefore = Staff012Random();
+            int frames = 0; string stream = Path.Combine(OutDir(), "staff012_" + recipe.Name + ".jsonl");
+            try {
+                settings.backgroundBehavior = InputSettings.BackgroundBehavior.IgnoreFocus;
+                staff012Keyboard = InputSystem.AddDevice<Keyboard>(); staff012Mouse = InputSystem.AddDevice<Mouse>(); staff012Active = true;
+                InputSystem.onBeforeUpdate += Staff012BeforeInput; InputSystem.onAfterUpdate += Staff014AfterInput;
+                using (var writer = new StreamWriter(stream, false)) {
+                    yield return new WaitForEndOfFrame();
+                    int startFrame = Time.frameCount;
+                    for (int frameI = 0; frameI < recipe.Frames; frameI++) {
+                        diagFrame = frameI; staff012InputFrame = frameI; staff012InputUpdates = 0;
+                        staff012Events.Clear(); staff014InputBefore = staff014InputAfter = null; staff012ObservedAction = null;
+                        yield return null;
+                        bool releaseFrame = diagReleaseActor == hero && diagReleaseEngineFrame == Time.frameCount;
+                        if (releaseFrame) { staff012Releases++; releaseSlots.Add(diagReleaseSlot); }
+                        bool capture = frameI == 0 || staff012ObservedAction.HasValue || releaseFrame || staff012Events.Count > 0 || frameI % 30 == 0;
+                        if (capture) yield return DiagShot();
+                        else yield return new WaitForEndOfFrame();
+                        Check(Time.frameCount == startFrame + 1 && staff012InputUpdates == 1, "Staff012 sole genuine automatic Dynamic / Game.Update per sample " + recipe.Name);
+                        startFrame = Time.frameCount; frames = frameI + 1;
+                        if (staff012ObservedAction.HasValue) Check(Controls.Pressed(staff012ObservedAction.Value), "Staff012 actual semantic press reaches Controls " + recipe.Name);
+                        Dictionary<string, object> record = DiagObservation();
+                        record["staff012_recipe"] = recipe.Name;
+                        record["staff012_queued_action"] = staff012ObservedAction?.ToString();
+                        record["staff012_events"] = new List<object>(staff012Events);
+                        record["staff012_physical"] = Staff012PhysicalFrame();
+                        record["rng"] = Staff012Random(); record["input_updates"] = staff012InputUpdates;
+                        record["staff014_input"] = new Dictionary<string, object> { ["before_automatic_update"] = staff014InputBefore, ["after_automatic_update"] = staff014InputAfter };
+                        if (capture) {
+                            string rel = "angela/" + diagScenario + "/frame_" + frameI.ToString("0000") + ".jpg"; record["image"] = rel; record["image_sha256"] = DiagFileHash(Path.Combine(OutDir(), rel)); images.Add(new Dictionary<string, object> { ["path"] = rel, ["sha256"] = record["image_sha256"] });
+                        }
+                        writer.WriteLine(Json.Write(record));
+                    }
+                }
+                Check(staff012Releases > 0 && releaseSlots.Count > 0 && Convert.ToInt32(releaseSlots[0]) == recipe.Slot, "Staff012 actual committed release of the recipe's own slot " + recipe.Name);
+                if (recipe.Wall) Check(staff012EarlyWallRetires > 0, "Staff012 shot retires at the existing wall in its first positive update " + recipe.Name);
+                staff012Receipts.Add(new Dictionary<string, object> { ["recipe"] = recipe.Name, ["action"] = recipe.Action.ToString(), ["slot"] = recipe.Slot, ["control"] = hero.tree.ControlFor(recipe.Action).ToString(),
+                    ["frames"] = frames, ["rate"] = 30, ["releases"] = staff012Releases, ["release_slots"] = releaseSlots, ["first_ticks"] = staff012FirstTicks, ["early_wall_retires"] = staff012EarlyWallRetires,
+                    ["rng_before"] = rngBefore, ["rng_after"] = Staff012Random(), ["tree"] = hero.tree.Snapshot(), ["stream"] = Path.GetFileName(stream), ["stream_sha256"] = DiagFileHash(stream), ["images"] = images });
+            } finally {
+                InputSystem.onBeforeUpdate -= Staff012BeforeInput; InputSystem.onAfterUpdate -= Staff014AfterInput;
+                staff012Active = false;
+                try {
+                    if (staff012Keyboard != null && staff012Keyboard.added) InputSystem.RemoveDevice(staff012Keyboard);
+                    if (staff012Mouse != null && staff012Mouse.added) InputSystem.RemoveDevice(staff012Mouse);
+                    staff012Keyboard = null; staff012Mouse = null; staff012Arcs.Clear(); autoAim = null;
+                    if (keyboard != null && keyboard.added) keyboard.MakeCurrent(); if (mouse != null && mouse.added) mouse.MakeCurrent();
+                } finally { settings.backgroundBehavior = background; }
             }
         }
     }

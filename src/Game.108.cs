@@ -9,7 +9,7 @@ namespace SeltaVik
     public partial class Game : MonoBehaviour
     {
         /// test: v1 save migration and endgame reliability.
-        IEnumerator TestEndgameMigration(bool restartAfter)
+        IEnumerator EndgameTestBody001(string fixtures)
         {
             yield return Frames(5);
             Log("TEST: endgame progression and reliability suite");

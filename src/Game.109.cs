@@ -15,7 +15,7 @@ namespace SeltaVik
         /// Runs the mechanism and turns any exception it throws into a failed check, so a crash
         /// still ends in a logged verdict and an exit code.
         /// </summary>
-        private IEnumerator ForwardCarryTest024()
+        private IEnumerator ForwardCarryTests024()
         {
             IEnumerator mechanism = ForwardCarryMechanism027();
             try

@@ -349,7 +349,7 @@ namespace SeltaVik {
                 NgRestoreProtectedFiles001(prefsPath, prefsProtection);
                 // Controls.Bot is cleared earlier in this block, then set back to the player's
                 // original input here.
-                NgRestorePrefs001(originalPrefs, this); Controls.Bot = human; autoAim = savedAuto;
+                NgRestorePrefs001(originalPrefs); Controls.Bot = human; autoAim = savedAuto;
                 UnityEngine.Random.state = savedState; Time.captureFramerate = savedCapture;
                 Application.targetFrameRate = savedTarget; QualitySettings.vSyncCount = savedVSync; enabled = gameWasEnabled;
             }

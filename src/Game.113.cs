@@ -30,7 +30,7 @@ public partial class Game : MonoBehaviour {
             Check(hero.tree.UpgradeCore(0), clsName + " prepares a purchased Core rank");
             Check(hero.tree.Buy(0, 0), clsName + " prepares a purchased active skill");
             string[] kinds = ItemCatalog.LootKinds(clsName);
-            string weaponKind = Array.Find(kinds, kind => ItemCatalog.DefOf(kind).weapon);
+            string weaponKind = Array.Find(kinds, kind => J.B(ItemCatalog.DefOf(kind), "weapon"));
             Check(!string.IsNullOrEmpty(weaponKind), clsName + " compatible production weapon exists");
             if (!string.IsNullOrEmpty(weaponKind)) {
                 Item weapon = ItemCatalog.Make(weaponKind, 3, false, clsName, 30, 30);

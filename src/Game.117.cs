@@ -26,6 +26,13 @@ namespace SeltaVik
                 // stops here.
                 if (mirror == null || mirror.Echo == null) { Check(false, "Karen's Recorded Combat has its echo"); yield break; }
                 var echo = mirror.Echo;
+                cl scope = new cl { echo = echo, mirror = mirror };
+                // A move starts body-valid beside the echo, facing it, and is pressed until
+                // accepted; ZFinish gives it 1.5 s at 60 Hz to resolve.
+                bool ZStart(int slot, string how) { FaceEcho(ref scope); CheckFixture(how, ref scope); return PressUntilAccepted(slot); }
+                void ZFinish() { for (int i = 0; i < 90; i++) hero.Tick(1f / 60f); }
+                bool ZEvidenceLanded(int slot) { return ZStart(slot, slot < 0 ? "primary evidence" : "slot " + slot + " evidence"); }
+                void ZGuard(string how) { FaceEcho(ref scope); CheckFixture(how, ref scope); }
                 Check(hero != null && hero.kind == "codebreaker" && hero.IsCodebreaker, "FIXTURE the provenance hero is Karen (" + (hero != null ? hero.kind : "none") + ")");
                 if (hero == null || !hero.IsCodebreaker) { AbandonSideOp(); mode = GameMode.Pause; menus.Clear(); yield break; }
                 // A huge, unarmored, hittable echo survives every contact, so each release can

@@ -52,10 +52,10 @@ namespace SeltaVik
                     HavenSite = site;
                     gateway["stage"] = 5;
                     Prefs.campaignComplete = true;
-                    Check(SideOpMissions().TrueForAll(NotOfferedAfterCampaign), heroId + " no requests after the campaign is complete");
+                    Check(SideOpMissions().TrueForAll(RejectsSideOpA), heroId + " no requests after the campaign is complete");
                     Prefs.campaignComplete = false;
                     FarmingActive = true;
-                    Check(SideOpMissions().TrueForAll(NotOfferedInFarmingRun), heroId + " no requests in a farming run");
+                    Check(SideOpMissions().TrueForAll(RejectsSideOpB), heroId + " no requests in a farming run");
                     FarmingActive = false;
                     // Only the Inferno flag is set on the hero's record. It is put back exactly
                     // afterwards: a null read is treated as absent and the key is removed rather
@@ -63,7 +63,7 @@ namespace SeltaVik
                     Dictionary<string, object> record = CampaignProgression.Record(heroId);
                     object committed = J.Get(record, "inferno_committed");
                     record["inferno_committed"] = true;
-                    Check(SideOpMissions().TrueForAll(NotOfferedInInfernoCampaign), heroId + " no requests in an Inferno campaign");
+                    Check(SideOpMissions().TrueForAll(RejectsSideOpC), heroId + " no requests in an Inferno campaign");
                     if (committed == null)
                         record.Remove("inferno_committed");
                     else

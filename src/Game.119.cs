@@ -31,6 +31,12 @@ namespace SeltaVik {
             if (philMirror == null || philMirror.Echo == null) yield break;
 
             Foe echo = philMirror.Echo;
+            // A shot at the echo (or away from it, to miss), its resolved damage, and a direct
+            // status/physical tick, each inside the given release slot.
+            bs scope = new bs { echo = echo };
+            Projectile YgCast(int slot, bool toward) => ShootAtEcho(slot, toward, ref scope);
+            float YgResolveEchoHit(Projectile shot) => ProjectileDamage(shot, ref scope);
+            void YgStatusTick(int slot, string type) => DirectDamage(slot, type, ref scope);
             // Remove the armor so the hits below land at full damage.
             echo.armor = 0;
             // Ten million hp keeps the echo alive through every hit below. maxHp is raised too so

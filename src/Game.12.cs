@@ -208,7 +208,7 @@ namespace SeltaVik
                 Log("COLLISION_CAFE_CAPTURE005 seed=" + chapterSeed + " wall=24 valid_start=" + valid
                     + " requested_void_goal=" + overlay + " actual=" + blocked
                     + " hero_tick_steps=30 per_tick_trajectory=1 wall_normal_input=1 synthetic_input=1 human_clear=0");
-                yield return Shot("cafe005_former_wall_crossing_blocked", stillStart: true);
+                yield return Shot("cafe005_former_wall_crossing_blocked");
             }
             finally
             {
@@ -339,7 +339,7 @@ namespace SeltaVik
             Application.Quit(failures == 0 ? 0 : 1);
         }
 
-        void PadState(Gamepad pad, GamepadState state)
+        void PadState(Gamepad pad, GamepadState state = default)
         {
             // A time of -1 stamps the event with the current time. The immediate Update makes
             // Controls.Tick see the new state in the same call.

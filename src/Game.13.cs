@@ -336,11 +336,137 @@ namespace SeltaVik
                 CoreClearActors();
                 // releaseWait is private to Hero and is zeroed through reflection so no windup
                 // carries over from the previous scenario.
-                hero.Heal(hero.MaxHp); CoreSet("releaseWait", hero, 0f); hero.dashTimer = 0;
-                hero.meleeCharge = 0f;
+                hero.Heal(hero.maxHp); CoreSet("releaseWait", hero, 0f); hero.dashTime = 0;
+                hero.attackTimer = 0f;
                 for (int i = 0; i < hero.cooldowns.Length; i++)
                     hero.cooldowns[i] = 0f;
                 hero.level = 40;
+            }
+            // The keys held on the owned keyboard and the last pointer position queued to the
+            // owned mouse; every state event replaces the whole device state.
+            var keys3467 = new List<Key>();
+            Vector2 inputPos = Vector2.zero;
+            // A queued event reaches Controls with one input update and tick. The owned device must
+            // still be added and enabled, or the update drops the event.
+            void Track(InputDevice device)
+            {
+                Check(device.added && device.enabled, "owned " + device.name + " receives its state event");
+                InputSystem.Update(); Controls.Tick();
+            }
+            InputDevice QueueKeyPress(Keyboard device, Key key)
+            {
+                if (!keys3467.Contains(key)) keys3467.Add(key);
+                InputSystem.QueueStateEvent(device, new KeyboardState(keys3467.ToArray()));
+                return device;
+            }
+            InputDevice QueueKeyRelease(Keyboard device, Key key)
+            {
+                keys3467.Remove(key);
+                InputSystem.QueueStateEvent(device, new KeyboardState(keys3467.ToArray()));
+                return device;
+            }
+            InputDevice QueueDeltaStateEvent(Mouse device, MouseState state, Vector2 delta)
+            {
+                state.delta = delta; state.position = inputPos + delta;
+                inputPos = state.position;
+                InputSystem.QueueStateEvent(device, state);
+                return device;
+            }
+            InputDevice QueueMouseDeltaEvent(Mouse device, Vector2 delta)
+            {
+                // Buttons that are down stay down.
+                var state = new MouseState().WithButton(MouseButton.Left, device.leftButton.isPressed)
+                    .WithButton(MouseButton.Right, device.rightButton.isPressed);
+                return QueueDeltaStateEvent(device, state, delta);
+            }
+            // A click is the button's press and release, both applied by the same update.
+            InputDevice QueueClickState(Mouse device, int button)
+            {
+                var state = new MouseState { position = inputPos };
+                InputSystem.QueueStateEvent(device, state.WithButton((MouseButton)button, true));
+                InputSystem.QueueStateEvent(device, state);
+                return device;
+            }
+            InputDevice QueueTouch(Touchscreen device, int id, Vector2 position,
+                UnityEngine.InputSystem.TouchPhase phase = UnityEngine.InputSystem.TouchPhase.Began)
+            {
+                Vector2 last;
+                var delta = fingers.TryGetValue(id, out last) ? position - last : Vector2.zero;
+                InputSystem.QueueStateEvent(device, new UnityEngine.InputSystem.LowLevel.TouchState {
+                    touchId = id, phase = phase, position = position, delta = delta, pressure = 1 });
+                // Fingers still down are kept so ReleaseInput can cancel each at its last position.
+                if (phase == UnityEngine.InputSystem.TouchPhase.Ended ||
+                    phase == UnityEngine.InputSystem.TouchPhase.Canceled) fingers.Remove(id);
+                else fingers[id] = position;
+                return device;
+            }
+            void ReleaseInput()
+            {
+                // A copy is walked, because QueueTouch removes cancelled fingers.
+                foreach (var finger in new Dictionary<int, Vector2>(fingers))
+                    QueueTouch(screen, finger.Key, finger.Value, UnityEngine.InputSystem.TouchPhase.Canceled);
+                keys3467.Clear();
+                InputSystem.QueueStateEvent(keyboard, new KeyboardState());
+                InputSystem.QueueStateEvent(mouse, new MouseState { position = inputPos });
+                if (pad.added) InputSystem.QueueStateEvent(pad, new GamepadState());
+                InputSystem.Update();
+                // The last touch is backdated so the mouse is read again at once.
+                Controls.Touch.lastTouch = Time.unscaledTime - 10f;
+                Controls.Tick();
+            }
+            // Remaining seconds of a Core press buffered while the shared timer runs.
+            float BufferRemaining() { return CoreGet<float>("coreBuffer3459", hero); }
+            // Pending is Hero's private struct; slot -2 marks a Core waiting for its release frame.
+            bool CorePending()
+            {
+                object action = CoreHeroField("pending").GetValue(hero);
+                return (bool)action.GetType().GetField("active").GetValue(action) &&
+                    (int)action.GetType().GetField("slot").GetValue(action) == -2;
+            }
+            // Each scenario starts from neutral owned input, the Core prepared at origin, the
+            // counters empty and production play taking device input.
+            void JumpCore(int core)
+            {
+                ReleaseInput();
+                CorePrepare(origin, core, 0);
+                starts = 0; startFrames.Clear(); releaseFrames.Clear();
+                Controls.Bot = null; mode = GameMode.Play; inputGuard = 0;
+                PointerOverUI = false; autoAim = null; saveDirty = false;
+                Prefs.clickToMove = false; Prefs.touchControls = 2;
+                Prefs.pcBindings = new Dictionary<string, object>();
+                Controls.SetBrowserMobile(false);
+                menus.Clear(); SnapCamera(); Controls.Tick();
+            }
+            // Equipment, tree and overclock values are recalculated after the change.
+            void Rebuild(Action change) { change(); hero.RecalculateEquipment(); }
+            // Live shots advance by the same 1/60 s as the hero.
+            void StunFrame()
+            {
+                foreach (var shot in new List<Projectile>(projectiles))
+                    if (shot && shot.active) shot.Tick(0.016666668f);
+            }
+            // Each pumped frame runs one input update and Controls tick before the hero frame.
+            void Pump(int frames)
+            {
+                for (int i = 0; i < frames; i++) { InputSystem.Update(); Controls.Tick(); StepFrame(); }
+            }
+            // A first tap starts the Core and its shared timer. A second tap lands lead seconds
+            // before that timer runs out: inside Hero's 0.2 s buffer window it starts the Core on
+            // the expiry frame; outside it the buffer lapses first and nothing starts.
+            void Run(string label, Action press, Action release, float lead = .1f, bool inside = true)
+            {
+                press(); StepFrame(); release(); StepFrame();
+                Check(starts == 1, label + " first tap starts the Core once (starts=" + starts + ")");
+                while (hero.attackTimer > lead) StepFrame();
+                int expiry = frame + FrameCount(hero.attackTimer);
+                press(); StepFrame(); release(); StepFrame();
+                Pump(expiry - frame + 4);
+                if (inside)
+                    Check(starts == 2 && startFrames[1] == expiry,
+                        label + " buffered tap starts on the shared-timer expiry (starts=" + starts + ")");
+                else
+                    Check(starts == 1, label + " tap outside the window lapses without a start (starts=" + starts + ")");
+                Check(BufferRemaining() == 0f, label + " leaves no buffered press");
             }
             try
             {
@@ -439,7 +565,7 @@ namespace SeltaVik
                 // hero before Revive.
                 hero.dead = true; Pump(3);
                 Check(starts == 1, "a defeated hero starts no buffered Core");
-                hero.Revive(hero.Position);
+                hero.Revive(hero.Position, 0f);
                 // ClearQueue is called explicitly after Revive; the following check asserts the
                 // buffer is empty.
                 hero.ClearQueue();
@@ -575,9 +701,9 @@ namespace SeltaVik
                     if (oldScreen != null && oldScreen.added && oldScreen != screen)
                         InputSystem.SetDeviceUsage(oldScreen, CoreGet<InternedString>("primaryTouch", null));
                 });
-                Step3480("reset action", ResetPcActionState);
+                Step3480("reset action", CoreResetAction);
                 Step3480("skill tree", () => hero.tree.ResetHudOrder());
-                Step3480("loadout", () => hero.LoadLoadout(savedLoadout, savedPosition, savedHp, savedResource, null));
+                Step3480("loadout", () => hero.Restore(savedLoadout));
                 Step3480("overclock", () => {
                     hero.crit = savedCrit;
                     var restoredOverclock = CoreOverclock();
@@ -587,10 +713,10 @@ namespace SeltaVik
                     Rebuild(() => { });
                 });
                 Step3480("hero state", () => {
-                    hero.Revive(savedPosition); hero.tree = savedTree;
-                    // MaxHp is read after the loadout and overclock are restored, so savedHp is
+                    hero.Revive(savedPosition, 0f); hero.tree = savedTree;
+                    // maxHp is read after the loadout and overclock are restored, so savedHp is
                     // clamped to the restored maximum.
-                    hero.hp = Mathf.Min(savedHp, hero.MaxHp); hero.resource = savedResource;
+                    hero.hp = Mathf.Min(savedHp, hero.maxHp); hero.resource = savedResource;
                     hero.crit = savedCrit; CoreClearActors();
                 });
                 Step3480("preferences", () => {

@@ -2,8 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using SeltaVik.Narrative;
-using SeltaVik.Codex;
 
 namespace SeltaVik {
     public partial class Game : MonoBehaviour {

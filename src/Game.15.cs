@@ -588,6 +588,9 @@ namespace SeltaVik
             return null;
         }
 
+        // A HUD text by its private field name in Hud.
+        Text CoreUiText(string field) => (Text)typeof(Hud).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(hud);
+
         Button CoreUiCard(int index)
         {
             foreach (var button in skillScreen.GetComponentsInChildren<Button>(true))

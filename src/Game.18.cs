@@ -41,6 +41,19 @@ namespace SeltaVik
             var pad = InputSystem.AddDevice<Gamepad>(); var screen = InputSystem.AddDevice<Touchscreen>();
             var fingers = new Dictionary<int, Vector2>();
             var whirlwind = new WhirlwindInputFixture { keyboard = keyboard, mouse = mouse, pad = pad, screen = screen, fingers = fingers, origin = origin };
+            // The scenario steps below share the fixture through these local names.
+            void Assert(bool condition, string label) => CheckWhirlwind(condition, label, ref whirlwind);
+            void AssertHeld(Foe target, string label) => CheckHeld(target, label, ref whirlwind);
+            void AssertReleased(Foe target, string label) => CheckReleased(target, label, ref whirlwind);
+            void Keys(params Key[] keys) => QueueKeys(keys, ref whirlwind);
+            void MouseButtons(Vector2 point, params MouseButton[] buttons) => QueueMouse(point, buttons, ref whirlwind);
+            Foe Hostile(int index) => PrepareWhirlwind(index, ref whirlwind);
+            Vector2 CoreTouchCenter() => CoreButtonPoint(ref whirlwind);
+            void SetGamepadCoreButton() => MoveCoreToSkill1(ref whirlwind);
+            void SetTouchCoreButton() => PrepareMobilePad(ref whirlwind);
+            float Xp(float before, float dt) => RegenFrom(before, dt, ref whirlwind);
+            bool Label(string expected) => CoreShows(expected);
+            bool LabelText(string expected) => CoreShowsBinding(expected);
             try
             {
                 Log("WHIRLWIND_INPUT_BEGIN actual keyboard/mouse/gamepad/touch state events; synchronous production Hero.Tick");
@@ -260,7 +273,7 @@ namespace SeltaVik
                     "WHIRLWIND_INPUT LMB cancellation causes no extra spin cost", .001f);
                 // E is still held here. The basic action that is still running must keep Core from
                 // restarting.
-                CoreSettle(); CoreRapidTick(.025f);
+                SettleInput(); CoreRapidTick(.025f);
                 Assert(hero.Busy && !hero.WhirlwindChanneling, "ongoing basic action keeps the still-pressed E Core interrupted");
 
                 // I: a separate joystick finger moves while the Core finger holds.
@@ -370,7 +383,7 @@ namespace SeltaVik
                 {
                     // The channel is stopped and actors are cleared before the devices are
                     // removed.
-                    hero.StopWhirlwind(); ResetCoreState(); CoreClearActors();
+                    hero.StopWhirlwind(); CoreResetAction(); CoreClearActors();
                     if (screen.added) InputSystem.RemoveDevice(screen);
                     if (pad.added) InputSystem.RemoveDevice(pad);
                     if (mouse.added) InputSystem.RemoveDevice(mouse);

@@ -354,6 +354,16 @@ namespace SeltaVik
             internal int Streak => streak;
             internal int StreakSlot => streakSlot;
             internal int LandedReleases => landed.Count;
+            /// <summary>
+            /// Set by MatchVillain: the recorded streak moved after a release, but not to the
+            /// hero's own slot, so the echo drove it.
+            /// </summary>
+            internal bool HasEchoed { get; private set; }
+
+            internal void MatchVillain(int slot, int before)
+            {
+                HasEchoed = streakSlot != before && streakSlot != slot;
+            }
 
             internal bool IsAdapted(int slot)
             {

@@ -487,7 +487,7 @@ namespace SeltaVik
         }
 
         public string MusicScene { get { return cutscene == null ? "" : cutscene.SceneId; } }
-        public void ShowStory(string id, System.Action after)
+        public void ShowStory(string id, System.Action after = null)
         {
             // An endgame preview skips the story but still runs the continuation.
             if (EndgamePreview.Active) { after?.Invoke(); return; }

@@ -11,7 +11,7 @@ namespace SeltaVik
 {
     public partial class Game : MonoBehaviour
     {
-        void StartRun(string heroKind, int fromStage, int fromEncounter, bool keepLoadout)
+        void StartRun(string heroKind, int fromStage, int fromEncounter = 0, bool keepLoadout = false)
         {
             if (LegacyCampaignEntryBlocked003(heroKind, false)) return;
             if (BrowserCampaignBlocked002()) return;

@@ -120,7 +120,7 @@ namespace SeltaVik
             // On easy difficulties this runs from .82 at hero level 1 to 1 at level 10, then adds
             // 4% for every chapter after the first: stage 3 gives 1.08.
             return(Prefs.difficulty<=1?Mathf.Lerp(.82f,1f,Mathf.Clamp01((level-1)/9f)):1f)*(1+Mathf.Max(0,stage-1)*.04f);}
-        public Foe SpawnEnemy(string kind,Vector2 pos,bool isBoss){
+        public Foe SpawnEnemy(string kind,Vector2 pos,bool isBoss=false){
             if(EndgamePreview.Active)kind=EndgamePreview.SafeEnemyKind(kind,isBoss);
             if(kind=="boss")kind="patchwork_titan";if(kind=="warden")kind="bear";
             if(!GameData.Profiles.ContainsKey(kind))kind="wolf";

@@ -71,14 +71,14 @@ public partial class Game : MonoBehaviour {
     /// Release the owner and stop rumble before the final save. Nothing is saved from the title
     /// screen.
     /// </summary>
-    void OnApplicationQuit() { hero?.ReleaseLightstormOwner019(intentional: true); StopRumble(); if (hero != null && mode != GameMode.Title) SaveLoadout(true); }
+    void OnApplicationQuit() { hero?.ReleaseLightstormOwner019(resolveCurrentBaseline: true); StopRumble(); if (hero != null && mode != GameMode.Menu) SaveLoadout(true); }
     void OnApplicationFocus(bool focused) {
       if (focused) return;
       StopRumble();
       // Automated runs keep playing when focus is lost.
       if (!automated && mode == GameMode.Play) ShowPause();
     }
-    void OnDestroy() { hero?.ReleaseLightstormOwner019(intentional: false); }
+    void OnDestroy() { hero?.ReleaseLightstormOwner019(resolveCurrentBaseline: false); }
     void OnDisable() { StopRumble(); }
 
     string AngelaGearPhysical005(Hero h) => Json.Write(new Dictionary<string, object> {

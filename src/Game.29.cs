@@ -64,7 +64,7 @@ namespace SeltaVik
                 string[] labels = { "sprite", "additive", "surface_body_sprite", "surface_body_additive",
                     "surface_core_sprite", "surface_core_additive" };
                 // The array is indexed by family value, so its order must follow
-                // VfxMotion2400.Family from 0 to Swirl. Its 11 entries are the same count used by
+                // VfxMotion2400.Family from 0 to Energy. Its 11 entries are the same count used by
                 // the "% 11" wrap below.
                 Sprite[] sprites = { HostileVfx.Glow, HostileVfx.Rim, HostileVfx.Beam, HostileVfx.Slash,
                     HostileVfx.Pillar, HostileVfx.Smoke, HostileVfx.Chunk, HostileVfx.Runes, HostileVfx.Spark,
@@ -76,7 +76,7 @@ namespace SeltaVik
                     // The failed check is already recorded; skipping lets the remaining materials
                     // still run.
                     if (material == null || material.shader == null || !material.shader.isSupported) continue;
-                    for (int family = 0; family <= (int)VfxMotion2400.Family.Swirl; family++)
+                    for (int family = 0; family <= (int)VfxMotion2400.Family.Energy; family++)
                     {
                         // Pillar on the two base materials runs three times, one for each fixed
                         // start size below; every other combination runs once.
@@ -145,10 +145,10 @@ namespace SeltaVik
                                         "2408 installed eight-phase Pillar atlas " + label);
                                 string png = null;
                                 // Samples are saved only for Pillar with the two base materials
-                                // and for Slash with the sprite-blend surface materials (indices 2
+                                // and for Crescent with the sprite-blend surface materials (indices 2
                                 // and 4). The file suffix is phase*10 rounded: 1, 5 or 9.
                                 if ((family == (int)VfxMotion2400.Family.Pillar && materialIndex < 2) ||
-                                    (family == (int)VfxMotion2400.Family.Slash && (materialIndex == 2 || materialIndex == 4)))
+                                    (family == (int)VfxMotion2400.Family.Crescent && (materialIndex == 2 || materialIndex == 4)))
                                 { png = label + "_" + Mathf.RoundToInt(phase * 10) + ".png";
                                     // This must stay directly after this phase's readback, since
                                     // the same pixels texture is handed to every read.
@@ -172,7 +172,7 @@ namespace SeltaVik
                             // A Swirl sprite with phase role 2 and the material phase flag on uses
                             // atlas frames. Its endpoints are distinct frames, so only coverage is
                             // compared for it.
-                            bool swirlAtlas = family == (int)VfxMotion2400.Family.Swirl && HostileVfx.MaterialPhaseRole3056(r.sprite) == 2 && r.sharedMaterial.GetFloat("_VfxPhaseOn2400")==1;
+                            bool swirlAtlas = family == (int)VfxMotion2400.Family.Energy && HostileVfx.MaterialPhaseRole3056(r.sprite) == 2 && r.sharedMaterial.GetFloat("_VfxPhaseOn2400")==1;
                             VfxMotion2400.Apply(r, 0, (VfxMotion2400.Family)family); Color32[] endpoint0 = VfxRead2408(camera, target, pixels);
                             VfxMotion2400.Apply(r, 1, (VfxMotion2400.Family)family); Color32[] endpoint1 = VfxRead2408(camera, target, pixels);
                             Dictionary<string, object> endpoints = VfxDelta2408(endpoint0, endpoint1);

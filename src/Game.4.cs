@@ -199,7 +199,7 @@ namespace SeltaVik
                         // A local offset under 0.001 units (squared 1e-6) counts as the registered
                         // rest position.
                         bool companionAtRegisteredRest = companionArt != null && companionArt.transform.localPosition.sqrMagnitude < 0.000001f;
-                        string[] anomalies = diagCompanion005Gate.Observe(AnimationCompanionPreview005.Requested, AnimationCompanionPreview005.Applied, Time.frameCount, AnimationCompanionPreview005.Diagnostic(companion), companionPoseMatches, companionAtRegisteredRest, relative);
+                        var anomalies = diagCompanion005Gate.Observe(AnimationCompanionPreview005.Requested, AnimationCompanionPreview005.Applied, Time.frameCount, AnimationCompanionPreview005.Diagnostic(companion), companionPoseMatches, companionAtRegisteredRest, relative);
                         foreach (string anomaly in anomalies)
                         {
                             // Each anomaly the gate returns becomes its own failed check.

@@ -347,7 +347,7 @@ namespace SeltaVik
             if (!ReplayRouteReady003(heroKind, CampaignProgression.HasFarmingRun(heroKind))) return;
             // When switching heroes mid-play, the current hero is saved first. If that save fails,
             // nothing switches.
-            if (hero != null && chosen != heroKind && mode != GameMode.Title && mode != GameMode.Select)
+            if (hero != null && chosen != heroKind && mode != GameMode.Menu && mode != GameMode.Select)
             { SaveLoadout(true); if (!Prefs.LastSaveSucceeded) { Toast("Your current hero could not be saved; no character switch was made."); return; } }
             // The callback lets a true result re-enter this same entry later. For now, nothing is
             // activated.

@@ -419,8 +419,8 @@ public partial class Game : MonoBehaviour {
     }
 
     IEnumerator PaladinGearTrialCore005() {
-        Actor load = SpriteLibrary.Get("paladin");
-        Catalog catalog = PaladinGearCatalog005.Current;
+        SpriteSet load = SpriteLibrary.Get("paladin");
+        AppearanceCatalog001 catalog = EquipmentAppearanceCatalog001.Current;
         bool complete = Actor.PaladinMovingBank2725(load);
         var attestation = complete ? GearManifestAttestation005(PaladinGearManifest005, catalog) : null;
         var intentional = attestation != null ? GearAttestationProjection005(attestation,
@@ -442,16 +442,16 @@ public partial class Game : MonoBehaviour {
         hero.attackFacingFrozen = true;
         foreach (var case005 in PaladinGearFacingCases004()) {
             Vector2 placed = PlacePaladinGearHero004(center, case005.Value);
-            Check(hero.moving && hero.Aim == case005.Value && hero.attackFacing == case005.Value, "PaladinGear005 " + case005.Key + " facing");
+            Check(hero.PresentationMoving && hero.Aim == case005.Value && hero.attackFacing == case005.Value, "PaladinGear005 " + case005.Key + " facing");
             var snapshot = hero.NativePaladinGearSnapshot005();
             Check(J.B(snapshot, "idle") && J.B(snapshot, "walking") && !J.B(snapshot, "gilded"), "PaladinGear005 " + case005.Key + " is moving walk with latched idle");
             Sprite raw = hero.Animation.MainSprite, display = hero.Animation.DisplaySprite;
             Check(raw && display && raw != display, "PaladinGear005 " + case005.Key + " distinct raw and display");
             PaladinGearRowObserve005(load, sourceArray, case005.Key);
             PaladinGearDirection005(load, case005.Key, raw, case005.Value, mismatches);
-            hero.TeleportTo(center); hero.velocity = Vector2.zero; hero.Facing = Vector2.down;
-            hero.Update(); hero.Animation.SetIdle(); hero.Animation.DisplaySourceForState(false);
-            Check(hero.moving && hero.Aim == case005.Value && hero.NativePaladinAttackFacing004 == case005.Value
+            hero.Position = center; hero.velocity = Vector2.zero; hero.facing = Vector2.down;
+            hero.Tick(Time.deltaTime); hero.Animation.SetIdle(); hero.Animation.DisplaySourceForState(false);
+            Check(hero.PresentationMoving && hero.Aim == case005.Value && hero.attackFacing == case005.Value
                   && !hero.NativePaladinGearSnapshot005().ContainsKey("idle"), "PaladinGear005 latch absent after facing restored");
             PaladinGearCenter005(load, raw, display, sourceArray, case005.Key + " latched idle");
             PaladinGearAttestedPolicy005(attestation, intentional, minimalReliquary: true, hurt: false,
@@ -471,17 +471,17 @@ public partial class Game : MonoBehaviour {
             PlacePaladinGearHero004(center, case005.Value); Vector2 aim = hero.Aim;
             // The step timer is set from velocity over speed, so the hero counts as moving on this
             // update.
-            hero.velocity = case005.Value * 9f; hero.stepTimer = hero.velocity.magnitude / hero.speed;
-            hero.Update(); Check(hero.moving && hero.Aim == aim, "PaladinGear005 interleaved attack move " + case005.Key);
+            hero.velocity = case005.Value * 9f; hero.stepTimer = hero.velocity.magnitude / hero.stats.speed;
+            hero.Tick(Time.deltaTime); Check(hero.PresentationMoving && hero.Aim == aim, "PaladinGear005 interleaved attack move " + case005.Key);
             hero.Animation.FaceDirection(case005.Value, false);
             var attackSnapshot = hero.NativePaladinGearSnapshot005();
             Check(!J.B(attackSnapshot, "walking") && !J.B(attackSnapshot, "idle"), "PaladinGear005 interleaved attack removes walk");
             Sprite raw = hero.Animation.MainSprite, display = hero.Animation.DisplaySprite;
             PaladinGearRowObserve005(load, sourceArray, case005.Key);
             PaladinGearDirection005(load, case005.Key, raw, case005.Value, mismatches);
-            hero.TeleportTo(center); hero.velocity = Vector2.zero; hero.stepTimer = 0f;
-            hero.Update(); hero.Animation.SetIdle(); hero.Animation.DisplaySourceForState(false);
-            Check(hero.moving && hero.Aim == aim, "PaladinGear005 interleaved attack residual idles");
+            hero.Position = center; hero.velocity = Vector2.zero; hero.stepTimer = 0f;
+            hero.Tick(Time.deltaTime); hero.Animation.SetIdle(); hero.Animation.DisplaySourceForState(false);
+            Check(hero.PresentationMoving && hero.Aim == aim, "PaladinGear005 interleaved attack residual idles");
             PaladinGearCenter005(load, raw, display, sourceArray, case005.Key + " interleaved attack residual");
             PaladinGearAttestedPolicy005(attestation, intentional, minimalReliquary: true, hurt: false,
                 attackSnapshot, case005.Key + " attack residual");
@@ -500,8 +500,8 @@ public partial class Game : MonoBehaviour {
         // Four positions are tested, at everyNinetySix plus 0, 16, 32 and 48.
         for (int step = 0; step <= 48; step += 16) {
             int x = everyNinetySix + step;
-            hero.TeleportTo(new Vector2(x, center.y)); hero.velocity = Vector2.zero; hero.attackFacing = Vector2.down;
-            hero.Update(); hero.Animation.FaceDirection(Vector2.down); hero.Animation.DisplaySourceForState(false);
+            hero.Position = new Vector2(x, center.y); hero.velocity = Vector2.zero; hero.attackFacing = Vector2.down;
+            hero.Tick(Time.deltaTime); hero.Animation.FaceDirection(Vector2.down); hero.Animation.DisplaySourceForState(false);
             var observed = hero.NativePaladinGearSnapshot005(); string stage = "synchronized-x=" + x;
             bool present = J.B(observed, "present"), wholeBody = h004ExternalFootEditorial2739;
             // With the editorial flag set, 14 bits are expected and 2 old bits; without it, 15 and
@@ -545,8 +545,8 @@ public partial class Game : MonoBehaviour {
                 }
             }
         }
-        hero.TeleportTo(center); hero.velocity = Vector2.zero; hero.Facing = Vector2.down;
-        hero.Update(); hero.Animation.SetIdle(); hero.Animation.DisplaySourceForState(false);
+        hero.Position = center; hero.velocity = Vector2.zero; hero.facing = Vector2.down;
+        hero.Tick(Time.deltaTime); hero.Animation.SetIdle(); hero.Animation.DisplaySourceForState(false);
         Check(hero.NativePaladinGearSnapshot005().ContainsKey("idle")
               && J.B(hero.NativePaladinGearSnapshot005(), "hem_changed"),
               "PaladinGear005 bottom-clipped poncho restored for gilded idle");

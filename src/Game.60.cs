@@ -172,7 +172,7 @@ namespace SeltaVik
         {
             yield return PreviewMechanism033();
             PreviewDifficultyOwnership033();
-            yield return PreviewLegacyResume033(folder033);
+            yield return PreviewLegacy033(folder033);
         }
 
         static Dictionary<string,object> PreviewSourceFamilies033()

@@ -128,7 +128,7 @@ namespace SeltaVik
             yield return Shot("15_skill_tree");
             Resume();
 
-            Cutscene scene = Cutscene.Play(this, menuCanvas.transform, "aftermath");
+            Cutscene scene = Cutscene.Play(this, menuCanvas.transform, "aftermath", 0, null);
             yield return Seconds(2.5f);
             yield return Shot("16_cutscene");
             if (scene != null) Destroy(scene.gameObject);
@@ -140,7 +140,7 @@ namespace SeltaVik
                 DiscoverLore(kv.Key);
                 break;
             }
-            menus.ShowArchive();
+            menus.ShowArchive("");
             yield return Seconds(0.4f);
             yield return Shot("17_archive");
             Resume();

@@ -284,7 +284,7 @@ namespace SeltaVik
                 yield return Frames(2);
             }
             Check(Json.Write(Prefs.narrative) == savedNarrative, "All hub tours preserve story decisions");
-            yield return SideOpHubOffers();
+            yield return SideOpChecks();
             // The PASS/FAIL token and exit code are the outcome an outside runner reads. The log
             // is disposed before quitting.
             Log(failures == 0 ? "HUB_GUIDE_TEST_PASS" : "HUB_GUIDE_TEST_FAIL failures=" + failures);

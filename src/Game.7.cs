@@ -139,7 +139,7 @@ namespace SeltaVik
                     }
                     if(staffPool)
                     {
-                        yield return DiagStaff017Pool(poolHostile);
+                        yield return DiagStaff017Seq(poolHostile);
                         continue;
                     }
                     if (staffRoutes)

@@ -81,12 +81,12 @@ namespace SeltaVik
                     Check(EndgameLoot.TranscendentChance(1000) == 0f, "Pink random drops exclusive to Inferno " + lowerCurrent);
                     for (int i = 0; i < 100; i++)
                     {
-                        Check(EndgameLoot.Make(hero.kind, 100, r).rarity < (int)Rarity.Transcendent, "No pink outside Inferno");
+                        Check(EndgameLoot.Make(hero.kind, 100, r).rarity < ItemCatalog.Transcendent, "No pink outside Inferno");
                     }
                 }
                 LootOwnDifficulty029(hero.kind, 3);
                 int pinkCount = 0;
-                for (int i = 0; i < 1500; i++) if (EndgameLoot.Make(hero.kind, 100, r).rarity == (int)Rarity.Transcendent) pinkCount++;
+                for (int i = 0; i < 1500; i++) if (EndgameLoot.Make(hero.kind, 100, r).rarity == ItemCatalog.Transcendent) pinkCount++;
                 // If the depth-100 chance of .02 checked above applies, about 30 of 1500 are
                 // expected. The bounds 1..99 fail both when pink never appears and when it floods.
                 Check(pinkCount > 0 && pinkCount < 100, "Inferno pink loot appears without flooding endgame (seeded samples " + pinkCount + "/1500)");
@@ -94,7 +94,7 @@ namespace SeltaVik
                 string[] heroes = { "seltavik", "angela", "lyra", "paladin" };
                 foreach (string k in heroes)
                 {
-                    Item transcendent = EndgameLoot.Make(k, 100, new System.Random(61), "", (int)Rarity.Transcendent);
+                    Item transcendent = EndgameLoot.Make(k, 100, new System.Random(61), "", ItemCatalog.Transcendent);
                     // Reference item: same kind, tier 4, both level arguments 30, not a starter.
                     Item purePerfect = ItemCatalog.Make(transcendent.kind, 4, false, k, 30, 30);
                     // Index 1 of the loot data's perfected_roll array is the multiplier applied to
@@ -107,7 +107,7 @@ namespace SeltaVik
                     Check(transcendent.health > purePerfect.health * perfectedRoll || transcendent.armor > purePerfect.armor * perfectedRoll || transcendent.power > purePerfect.power * perfectedRoll || transcendent.haste > purePerfect.haste * perfectedRoll, k + " pink is measurably stronger");
                     Check(SignatureCatalog.IsUnique(transcendent) && transcendent.setId.Length == 0 && ItemCatalog.PerkOf(transcendent, k).id == transcendent.unique, k + " pink is a class Transcendent with its own perk");
                     Item restored = Item.FromData(transcendent.ToData());
-                    Check(restored.rarity == (int)Rarity.Transcendent && restored.name == transcendent.name && restored.unique == transcendent.unique && restored.power == transcendent.power, k + " pink round trips unchanged");
+                    Check(restored.rarity == ItemCatalog.Transcendent && restored.name == transcendent.name && restored.unique == transcendent.unique && restored.power == transcendent.power, k + " pink round trips unchanged");
                     Check(GearTiers.Eligible(transcendent) && GearTiers.SalvageBase(transcendent) == 45, k + " pink forge and salvage supported");
                     EndgameAccount.Discover(transcendent);
                     // The ledger is never cleared in this loop, so once the first hero's discovery
@@ -115,7 +115,7 @@ namespace SeltaVik
                     Check(J.Arr(EndgameAccount.Data(), "transcendent").Count > 0, "Pink discovery ledger supported");
                 }
 
-                Color transcendentColor = ItemCatalog.Colors[(int)Rarity.Transcendent];
+                Color transcendentColor = ItemCatalog.Colors[ItemCatalog.Transcendent];
                 Check(transcendentColor.r > .9f && transcendentColor.b > .7f && transcendentColor.g < .5f, "Transcendent rarity is visibly pink");
             }
             // These run after the scope is disposed and compare against values read before it
@@ -224,7 +224,7 @@ namespace SeltaVik
             }
             MapSymbolChecks(screen, context);
             // Fit restores one scale after zoom, pan and selection.
-            screen.SetZoom(4f); screen.Pan(new Vector2(95f, -30f)); screen.SelectMarker(0); screen.Fit();
+            screen.SetZoom(4f); screen.Pan(new Vector2(95f, -30f)); screen.SelectMarker(0, true); screen.Fit();
             Check(screen.Zoom == 1f, context + " fit resets zoom");
             Check(world.exploredRevision == revisionBefore, context + " map does not discover routes");
             for (int i = 0; i < exploredBefore.Length; i++) if (exploredBefore[i] != world.explored[i]) { Check(false, context + " map modifies exploration"); break; }
@@ -267,11 +267,11 @@ namespace SeltaVik
             Check(world.exploredRevision == revision, context + " keyboard map prevents movement/exploration reveal");
             for (int i = 0; i < before.Length; i++) if (before[i] != world.explored[i]) { Check(false, context + " keyboard map changes explored"); break; }
             if (!menusAndBindings) { InputSystem.RemoveDevice(keyboard); yield break; }
-            // Order matters: Escape goes to the title, Enter to Save, Backspace back to the title,
+            // Order matters: Escape goes to the title, Enter continues to play, Backspace back to the title,
             // and Tab from the title to play.
-            MapKeyboardState(keyboard, Key.Escape); Check(mode == GameMode.Title && MapScreen.Active == null, context + " keyboard Escape opens main title");
-            MapKeyboardState(keyboard, Key.Enter); Check(mode == GameMode.Save && MapScreen.Active == null, context + " keyboard Enter continues cleanly");
-            MapKeyboardState(keyboard, Key.Backspace); Check(mode == GameMode.Title && MapScreen.Active == null, context + " keyboard Backspace returns to main title");
+            MapKeyboardState(keyboard, Key.Escape); Check(mode == GameMode.Menu && MapScreen.Active == null, context + " keyboard Escape opens main title");
+            MapKeyboardState(keyboard, Key.Enter); Check(mode == GameMode.Play && MapScreen.Active == null, context + " keyboard Enter continues cleanly");
+            MapKeyboardState(keyboard, Key.Backspace); Check(mode == GameMode.Menu && MapScreen.Active == null, context + " keyboard Backspace returns to main title");
             yield return null;
             if (hero.mode != HeroMode.Sneak) Controls.HandleTap("sneak");
             Canvas.ForceUpdateCanvases();
@@ -285,7 +285,7 @@ namespace SeltaVik
         {
             yield return Frames(5);
             // QA-NDIM: Play simulates the character's own Normal progression.
-            Prefs.difficulty = (int)DifficultyTier.Normal;
+            Prefs.difficulty = Difficulty.Normal;
             // Measure the full play surface, not the Controls reference sheet.
             Prefs.touchControls = 0;
             NewGame("seltavik");

@@ -497,7 +497,7 @@ namespace SeltaVik
             try
             {
                 automated = true;
-                yield return MilitaryNetRouteChecks2400();
+                yield return MilitaryNetChaosApproachChecks();
                 yield return MilitaryNetBranchChecks2400();
             }
             finally

@@ -267,9 +267,9 @@ IEnumerator MissionRouteTest() {
     }
     yield return RouteKitedDepartureRegression();
     yield return RouteConventionDepartureRegression();
-    yield return SideOpProvenanceRegression();
-    yield return SideOpCbProvenanceRegression();
-    yield return SideOpWestExitRegression();
+    yield return RunSideOpProvenanceFixture();
+    yield return _SideOpRecordedCombatPrimaryProvenanceProof();
+    yield return RunSideOpEchoesFixture();
     yield return SideOpRewardSaveRegression();
     yield return SideOpAllNineEarned();
   } finally { Controls.Bot = savedBot; }

@@ -144,7 +144,7 @@ namespace SeltaVik {
                             bagFocus018 = null;
                         }
                         yield return Shot("premium_" + version + "_" + kind + "_desktop_head_details", true, false);
-                        PremiumUiMetric001(kind, version + "/desktop");
+                        PremiumUiMetric001(kind, version + "/desktop", 0d);
                         yield return PremiumUiFrameMetric001(kind, version + "/desktop");
                         Vector2 before = hero.Position;
                         yield return PremiumUiKey001(keyboard, Key.W);

@@ -164,7 +164,7 @@ namespace SeltaVik
                     // ticks the hero must be more than 30 units from the start point.
                     Vector2 click = hero.Position, target = world.NearestWalkable(click + Vector2.right * 180f);
                     hero.DebugClickMove(target);
-                    for (int i = 0; i < 120; i++) TickWorld(BotStep);
+                    for (int i = 0; i < 120; i++) TickWorld(BotStep, true);
                     Check(Vector2.Distance(hero.Position, click) > 30f, context + " supports real click movement");
                     hero.ClearQueue();
                     ShowMap();

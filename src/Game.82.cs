@@ -371,6 +371,24 @@ namespace SeltaVik
             }
             yield return SideOpDefeat(op.Owner, 2500f, "LIGHTS-OUT owner");
         }
+        IEnumerator SideOpEarnHunt()
+        {
+            var op = sideOp.mech as HuntOp;
+            var sniper = op.Sniper;
+            // shielded: the sniper refuses real damage until every relay is online
+            float hp = sniper.hp;
+            SideOpStrike(sniper, 500f);
+            Check(sniper.hp == hp, "the stream sniper ignores real damage while relays are offline");
+            int total = op.Relays.Count;
+            bool first = true;
+            foreach (var relay in new List<Pickup>(op.Relays))
+            {
+                yield return SideOpPlayerHold2626(relay, J.F(J.Obj(sideOp.mission, "params"), "channel", 3f), "relay", () => op.Online, first ? "the first relay sync calls a small party" : null);
+                first = false;
+            }
+            Check(total > 0 && op.Online == total && op.Relays.Count == 0, "every relay held online locks the sniper in");
+            yield return SideOpDefeat(op.Sniper, 2500f, "STREAM SNIPER");
+        }
         IEnumerator SideOpEarnEchoes()
         {
             var op = sideOp.mech as EchoesOp;

@@ -307,8 +307,8 @@ public partial class Game
             yield return null;
         }
         mode = GameMode.Pause;
-        yield return Shot("sideop_wonderwalk_" + hero.stance, true);
-        Check(guarded && SideOpSameColor(hero.WonderAuraColor2400, blue) &&
+        yield return Shot("sideop_wonderwalk_" + hero.kind, true);
+        Check(guarded && SideOpSameColor(hero.CbAccentView2400, blue) &&
             SideOpBurstColor2400(known, blue),
             "Blue shield guard burst renders 9AF0FF");
         mode = GameMode.Play;
@@ -326,7 +326,7 @@ public partial class Game
         }
         mode = GameMode.Pause;
         yield return Shot("sideop_wonderwalk_blue_charged", true);
-        Check(charging && charged && SideOpSameColor(hero.WonderAuraColor2400, blue) &&
+        Check(charging && charged && SideOpSameColor(hero.CbAccentView2400, blue) &&
             SideOpBurstColor2400(known, blue),
             "Blue charged burst renders 9AF0FF");
         Destroy(marker);

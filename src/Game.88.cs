@@ -183,6 +183,40 @@ namespace SeltaVik {
                 // The body grown by .75 px on every side. A reset slot touching this rect counts
                 // as already on the body.
                 var bodyKeepOff = Rect.MinMaxRect(heroBody.xMin - .75f, heroBody.yMin - .75f, heroBody.xMax + .75f, heroBody.yMax + .75f);
+                // The card rule on its own: the slot is pushed below each visible card it overlaps,
+                // for at most eight passes, then kept inside the safe area's 8 px inset vertically.
+                Rect CardRuleSlot2530(Rect ruleSlot2530) {
+                    var ruleCards2530 = new RectTransform[] { comms, hud.ObjectivePanel, hud.minimap == null ? null : hud.minimap.FrameBounds, toast };
+                    for (var pass2530 = 0; pass2530 < 8; pass2530++) {
+                        var pushed2530 = false;
+                        foreach (var card2530 in ruleCards2530) {
+                            if (card2530 == null || !card2530.gameObject.activeInHierarchy) continue;
+                            var cardRect2530 = Hud.DesktopBounds3162(card2530);
+                            if (!ruleSlot2530.Overlaps(cardRect2530)) continue;
+                            ruleSlot2530.y -= ruleSlot2530.yMax - cardRect2530.yMin + 8f; pushed2530 = true;
+                        }
+                        if (!pushed2530) break;
+                    }
+                    if (ruleSlot2530.yMin < safe.yMin + 8f) ruleSlot2530.y += safe.yMin + 8f - ruleSlot2530.yMin;
+                    else if (ruleSlot2530.yMax > safe.yMax - 8f) ruleSlot2530.y -= ruleSlot2530.yMax - (safe.yMax - 8f);
+                    return ruleSlot2530;
+                }
+                // True when any visible card (dialogue, notice, objective, minimap) overlaps the rect.
+                bool CardRuleObstructed4448(Rect cardSlot4448) {
+                    foreach (var card4448 in new RectTransform[] { comms, toast, hud.ObjectivePanel, hud.minimap == null ? null : hud.minimap.FrameBounds })
+                        if (card4448 != null && card4448.gameObject.activeInHierarchy && Hud.DesktopBounds3162(card4448).Overlaps(cardSlot4448)) return true;
+                    return false;
+                }
+                bool BannerBoundsFit4448(Rect fitSlot4448) => InsideSafeStrict(fitSlot4448, ref scope3705);
+                // A free slot fits the inset, keeps off the grown body and clears every visible card.
+                bool SideSlotFree4448(Rect freeSlot4448) => BannerBoundsFit4448(freeSlot4448) && !freeSlot4448.Overlaps(bodyKeepOff) && !CardRuleObstructed4448(freeSlot4448);
+                // The slot's size at its own y, 8 px beyond either outer edge of the card.
+                bool SameYSlotBeside4448(Rect besideSlot4448, Rect besideCard4448) =>
+                    SideSlotFree4448(new Rect(besideCard4448.xMax + 8f, besideSlot4448.y, besideSlot4448.width, besideSlot4448.height)) ||
+                    SideSlotFree4448(new Rect(besideCard4448.xMin - 8f - besideSlot4448.width, besideSlot4448.y, besideSlot4448.width, besideSlot4448.height));
+                // A placed banner lands clear of every card and of the body, inside the inset with
+                // the layout's .25 px tolerance.
+                bool LandsClearOffBody4448(Rect landed4448) => InsideSafeLoose(landed4448, ref scope3705) && !landed4448.Overlaps(heroBody) && !CardRuleObstructed4448(landed4448);
                 var bundleFits = dialogueOverlap.xMin >= safe.xMin + 8f && dialogueOverlap.xMax <= safe.xMax - 8f &&
                     dialogueOverlap.yMin >= safe.yMin + 8f && dialogueOverlap.yMax <= safe.yMax - 8f;
                 var horizontalPlacements = 0; int bodyPlacements = 0;

@@ -48,7 +48,7 @@ namespace SeltaVik {
                 yield return Frames(20);
                 // the following verbs run in the capital haven.
                 Prefs.gateway["capital_found"] = true;
-                EnterHaven(skipIntro: true, site: "capital");
+                EnterHaven(true, "capital");
                 yield return Frames(4);
                 Check(InHaven && HavenSite == "capital", kindName + " walk fixture entered the open refuge");
                 Vector2 origin = WalkUnobstructedOrigin005();

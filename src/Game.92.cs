@@ -19,7 +19,7 @@ namespace SeltaVik
                 // Hounds only spawn outside the Core and while fewer than 40 enemies are alive,
                 // 450 units to the hero's right.
                 if (!d.inCore && d.modifiers.Contains("hunter") && Enemies().Count < 40)
-                    SpawnDeadnet("purge_hound", world.NearestWalkable(hero.Position + new Vector2(450, 0), 0), true);
+                    SpawnDeadnet("purge_hound", world.NearestWalkable(hero.Position + new Vector2(450, 0), 0), true, false);
                 // Reinforcements need at least one living enemy and fewer than 35.
                 if (!d.inCore && d.modifiers.Contains("reinforce") && Enemies().Count > 0 && Enemies().Count < 35)
                     SpawnPack(hero.Position, 3, new[] { "operative", "courier" });

@@ -476,7 +476,7 @@ namespace SeltaVik
         // At capacity nothing spawns and null is returned; the callers shown ignore the result.
         if (Enemies().Count >= EndgameData.Capacity) return null;
         var foe = SpawnEnemy(kind, at, isBoss);
-        ConfigureEndgameFoe(foe, elite, SlamThreat, slam.modifiers);
+        ConfigureEndgameFoe(foe, elite, SlamThreat, slam.modifiers, false);
         if (isBoss)
         {
             foe.displayName = "RECOMPILED " + kind.Replace("_", " ").ToUpperInvariant();

@@ -260,7 +260,7 @@ public partial class Game : MonoBehaviour {
     /// </summary>
     Foe PrepareWhirlwind([Optional, DefaultParameterValue(3)] int index, ref WhirlwindInputFixture value) {
         ClearInput(ref value);
-        CorePrepare(value.origin, index);
+        CorePrepare(value.origin, index, 0);
         Controls.Bot = null;
         mode = GameMode.Play;
         inputGuard = 0;

@@ -419,7 +419,7 @@ public partial class Game:MonoBehaviour
             string id=ids[i];if(id==chosen)continue;
             if(id=="codebreaker"&&unlocked<4&&!campaignFinished)continue;
             pickups.Add(Pickup.CreateService(this,actorsRoot,world.NearestWalkable(Iso.World(spots[i])),
-                "hub_hero_"+id,SideOpServiceTitle("hub_hero_"+id,NarrativeCatalog.Names[id]+" / TALK"),"hero:"+id));
+                "hub_hero_"+id,SideOpServiceTitle("hub_hero_"+id,NarrativeCatalog.Names[id]+" / TALK"),"hero:"+id,null));
         }
     }
 }

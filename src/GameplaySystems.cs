@@ -103,7 +103,7 @@ internal void DiagnosticStaffProjectile012(string stage,Projectile p){Diagnostic
  if(stage=="visual_origin")staff012Origins[p]++;float age=Convert.ToSingle(DiagField(p,"age"),System.Globalization.CultureInfo.InvariantCulture);
  // Expected origin-setter calls are the Staff017 override if it is active, otherwise 2 for Shoot
  // and 1 for any other action.
- if(stage=="first_tick"){staff012FirstTicks++;Check(staff012Origins[p]==(staff017Active?staff017ExpectedOriginCalls:staff012Recipe.Action==Act.Shoot?2:1),"Staff012 no new local origin setter beyond central Shoot / historical Basic StaffShot");Check(age>0,"Staff012 first flight uses genuine positive same-update age");}
+ if(stage=="first_tick"){staff012FirstTicks++;Check(staff012Origins[p]==(staff017Active?staff017ExpectedOriginCalls:staff012Recipe.Action==Act.Attack?2:1),"Staff012 no new local origin setter beyond central Shoot / historical Basic StaffShot");Check(age>0,"Staff012 first flight uses genuine positive same-update age");}
  // This counts a retire after at most one 1/30 s step on wall recipes, with 1e-5 of float slack.
  // Age 0 is excluded, so a retire before any flight does not count.
  if(stage=="retire"&&age>0&&age<=1f/30f+.00001f&&staff012Recipe.Wall)staff012EarlyWallRetires++;

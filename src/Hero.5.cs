@@ -540,7 +540,7 @@ namespace SeltaVik
                         // within 150, even if no second foe is found.
                         if (Sig("refraction") && ProcReady("refraction", 0.1f))
                             for (int i = 0; i < staticFields.Count; i++)
-                                if (staticFields[i].expire > sigClock && Vector2.Distance(staticFields[i].at, foe.Position) < 150f)
+                                if (staticFields[i].expiry > sigClock && Vector2.Distance(staticFields[i].at, foe.Position) < 150f)
                                 {
                                     var other = SigNearest(foe.Position, 320f, foe);
                                     if (other != null)

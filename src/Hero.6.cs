@@ -365,7 +365,7 @@ namespace SeltaVik
                         foreach (var o in SigAround(foe.Position, 450))
                         {
                             if (o == foe) continue;
-                            var s = game.Shoot(foe.Position, (o.Position - foe.Position).normalized, ShotPower * 0.35f, isPlayer: false, enemyTag: kind);
+                            var s = game.Shoot(foe.Position, (o.Position - foe.Position).normalized, ShotPower * 0.35f, false, 0, false, kind);
                             s.skillTag = "ember";
                             if (++strikes == 3) break;
                         }
@@ -380,7 +380,7 @@ namespace SeltaVik
                         hp = Mathf.Min(maxHp, hp + maxHp * 0.02f);
                     if (cinderStorm > 0 && Vector2.Distance(foe.Position, cinderAt) < 170 && ProcReady("cinder_split", 0.1f))
                         for (int i = 0; i < 3; i++)
-                            game.Shoot(foe.Position, V.FromAngle(UnityEngine.Random.value * Mathf.PI * 2), ShotPower * 0.5f, false, enemyTag: kind)
+                            game.Shoot(foe.Position, V.FromAngle(UnityEngine.Random.value * Mathf.PI * 2), ShotPower * 0.5f, false, 0, false, kind)
                                 .skillTag = "cinder";
                     break;
                 case "paladin":
@@ -562,7 +562,7 @@ namespace SeltaVik
                     sh.Item4 = 0.45f;
                     var foe = SigNearest(sh.Item2, 600f);
                     if (foe != null)
-                    { Vector2 to = (foe.Position - sh.Item2).normalized; game.Shoot(game.world.Sweep(sh.Item2, sh.Item2 + to * 22, 0), to, ShotPower * 0.6f, false, enemyTag: kind).skillTag = "shade"; }
+                    { Vector2 to = (foe.Position - sh.Item2).normalized; game.Shoot(game.world.Sweep(sh.Item2, sh.Item2 + to * 22, 0), to, ShotPower * 0.6f, false, 0, false, kind).skillTag = "shade"; }
                 }
                 if (sh.Item3 <= 0) { var fx = sh.Item1; EndFx(ref fx); shades.RemoveAt(i); }
                 else shades[i] = sh;

@@ -42,6 +42,8 @@ namespace SeltaVik
                 return V.Rotated(whirlwindStartAim, whirlwindAge * Mathf.PI * 2f / WhirlwindTurnSeconds);
             }
         }
+        // The aim the body is drawn attacking along.
+        internal Vector2 Aim => PresentationAttackAim;
         protected override bool PlantedAttack { get { return WhirlwindChanneling; } }
         protected override bool BlendAttackFrames { get { return !WhirlwindChanneling; } }
 

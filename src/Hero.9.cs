@@ -14,7 +14,7 @@ namespace SeltaVik
             { "rush", Mv(new float[] { .18f }, .12f, .4f, 145, -.35f) }, { "snare", Mv(new float[] { 0 }, .24f, .72f, 170, -1) },
             { "kernel", Mv(new float[] { 0, .27f, .54f, .9f }, .15f, .4f, 175, -1) }, { "counter", Mv(new float[] { 0 }, .12f, .38f, 130, .05f) } };
         public static readonly string[] Slots = { "weapon", "offhand", "head", "body", "hands", "feet", "belt", "ring_left", "ring_right", "amulet" };
-        List<System.ValueTuple<int, float, int>> queued = new List<System.ValueTuple<int, float, int>>();
+        List<(int Slot, float Timer, int Priority)> queued = new List<(int Slot, float Timer, int Priority)>();
         enum ClickMode { None, Move, Attack, Interact }
         struct Pending { public bool active; public int slot, coreIndex; public CoreMove core; public Vector2 direction, target; public float power, spentCost; public bool critical, recast; }
         Vector2 cbAim = Vector2.right; string cbMove = ""; float cbSpeed = 1; public float resource = 100f;
@@ -38,17 +38,17 @@ namespace SeltaVik
         Dictionary<Foe, int> rimeBolts = new Dictionary<Foe, int>(); Dictionary<Foe, float> rimeRest = new Dictionary<Foe, float>();
         List<(SignatureFx fx, Vector2 at)> runes = new List<(SignatureFx, Vector2)>(); HashSet<Foe> curtainFrozen = new HashSet<Foe>(); List<(Vector2 at, float expiry)> staticFields = new List<(Vector2, float)>();
         List<int> recentSpells = new List<int>(); Dictionary<Foe, float> dazzled = new Dictionary<Foe, float>(), witnessed = new Dictionary<Foe, float>();
-        List<(Vector2 at, float expiry)> holyPath = new List<(Vector2, float)>();
+        List<(Vector2 spot, float expires)> holyPath = new List<(Vector2, float)>();
         int boostCharges = 3; float lastRaidShot = -10;
         HashSet<Drone> dronesBefore = new HashSet<Drone>(); Dictionary<Drone, Vector2> droneSeen = new Dictionary<Drone, Vector2>(); Dictionary<Drone, float> droneGun = new Dictionary<Drone, float>();
-        List<(SignatureFx fx, Vector2 at, float expiry)> scrap = new List<(SignatureFx, Vector2, float)>(), contrail = new List<(SignatureFx, Vector2, float)>();
+        List<(SignatureFx fx, Vector2 spot, float expires)> scrap = new List<(SignatureFx, Vector2, float)>(), contrail = new List<(SignatureFx, Vector2, float)>();
         float lastStrike = -10, privilegeBudget = 20;
-        HashSet<Foe> zeroDay = new HashSet<Foe>(); Dictionary<Foe, System.ValueTuple<float, int>> replay = new Dictionary<Foe, System.ValueTuple<float, int>>(); HashSet<Foe> lagged = new HashSet<Foe>();
+        HashSet<Foe> zeroDay = new HashSet<Foe>(); Dictionary<Foe, (float extra, int)> replay = new Dictionary<Foe, (float extra, int)>(); HashSet<Foe> lagged = new HashSet<Foe>();
         Dictionary<Foe, float> blueScreen = new Dictionary<Foe, float>(), breached = new Dictionary<Foe, float>();
         Dictionary<Foe, System.ValueTuple<string, int>> exploits = new Dictionary<Foe, System.ValueTuple<string, int>>();
         Dictionary<Foe, float> infected = new Dictionary<Foe, float>(), infectClock = new Dictionary<Foe, float>();
         List<float> counterTimes = new List<float>();
-        List<System.ValueTuple<float, float, float, Vector2, float[]>> snapshots = new List<System.ValueTuple<float, float, float, Vector2, float[]>>();
+        List<(float at, float, float, Vector2, float[])> snapshots = new List<(float at, float, float, Vector2, float[])>();
         /// <summary>
         /// An expiry equal to sigClock already counts as expired.
         /// </summary>

@@ -18,6 +18,7 @@ namespace SeltaVik
         bool cbHitDone, rushTurned;
         public int cbConnects;
         public HeroClass stats;
+        public HeroMode mode;
         public float crit;
         public float attackTimer;
         public int momentum;
@@ -256,7 +257,7 @@ namespace SeltaVik
             // The third basic (cbCombo 2) hits for 1.55×, but only while the expiry timer is still
             // running.
             if (cbComboExpire <= 0f) cbCombo = 0;
-            CbStart("basic", facing, Power() * stats.primaryScale * (cbCombo == 2 ? 1.55f : 1f) * TreeDamage());
+            CbStart("basic", facing, Power() * stats.primaryScale * (cbCombo == 2 ? 1.55f : 1f) * TreeDamage(-1));
             // This is set after CbStart so it uses the cbSpeed just refreshed there.
             attackTimer = CbMoves["basic"].period / cbSpeed;
             return true;
@@ -403,7 +404,7 @@ namespace SeltaVik
         {
             // A basic swing opens a fresh release each time, and a counter reuses the release
             // saved when its guard was cast. Every other move keeps the one recorded in CbCast.
-            if (cbMove == "basic") cbProvenance2400 = game.SideOpNewRelease();
+            if (cbMove == "basic") cbProvenance2400 = game.SideOpNewRelease(-1);
             else if (cbMove == "counter") cbProvenance2400 = cbGuardProvenance2400;
             int enclosing = game.SideOpProvenanceEnter(cbProvenance2400);
             // The exit sits in finally so the enclosing provenance comes back even if the contact
@@ -554,8 +555,8 @@ namespace SeltaVik
             string startWeapon = kind == "angela" ? "staff" : kind == "lyra" ? "blaster" : kind == "paladin" ? "energy_hammer" : kind == "codebreaker" ? "baton" : "bow";
             equipped["weapon"] = ItemCatalog.Make(startWeapon, 0, true, kind);
             equipped["body"] = ItemCatalog.Make(kind == "lyra" ? "tech_jacket" : kind == "paladin" ? "sanctum_plate" : "armor", 0, true, kind);
-            AddItem(ItemCatalog.Make(kind == "lyra" ? "headset" : kind == "paladin" ? "oath_visor" : "hood", 0, at: kind));
-            AddItem(ItemCatalog.Make(kind == "lyra" ? "circuit_ring" : kind == "paladin" ? "oath_signet" : "ring", 1, at: kind));
+            AddItem(ItemCatalog.Make(kind == "lyra" ? "headset" : kind == "paladin" ? "oath_visor" : "hood", 0, hero: kind));
+            AddItem(ItemCatalog.Make(kind == "lyra" ? "circuit_ring" : kind == "paladin" ? "oath_signet" : "ring", 1, hero: kind));
             SetupKit();
             SetupStaff();
             RecalculateEquipment();
@@ -568,7 +569,20 @@ namespace SeltaVik
             HeroInfernoMastery001.Attach(this);
         }
 
+        // Health never rises above maxHp.
+        public void Heal(float amount) { hp = Mathf.Min(maxHp, hp + amount); }
+
+        // Set while a review places facings, so attacks in a tick do not overwrite attackFacing.
+        public bool attackFacingFrozen;
+
         public void Tick(float dt)
+        {
+            Vector2 heldAttackFacing = attackFacing;
+            TickHero(dt);
+            if (attackFacingFrozen) attackFacing = heldAttackFacing;
+        }
+
+        void TickHero(float dt)
         {
             ValidateWhirlwind();
             TickActor(dt);
@@ -617,7 +631,7 @@ namespace SeltaVik
             if (Controls.UsingPhysicalPad && Controls.RawPressed(Act.Attack) && game.TryPadLoot()) padLootHeld = true;
             bool attacking = Controls.Held(Act.Attack) && !pointerInUI;
             bool attackPressed = Controls.Pressed(Act.Attack) && !pointerInUI;
-            if (!mouse && tree.ControlFor(Act.Attack) == AttackControl.ClickGround)
+            if (!mouse && tree.ControlFor(Act.Attack) == Act.Attack)
                 attacking |= Controls.Held(Act.ForceAttack) && !pointerInUI;
             bool skillHeld = Controls.Pressed(Act.Core) && !pointerInUI;
             bool skillDown = Controls.Held(Act.Core) && !pointerInUI;

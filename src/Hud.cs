@@ -2279,7 +2279,7 @@ namespace SeltaVik
 
             // The objective card names the focused requirement and the distance to it.
             objectiveTitle.text = MapData.RequirementName019(game.FocusRequirement019) + " / " + game.ObjectiveTitle();
-            objectiveTitle.color = game.FocusRequirement019 == MapData.RequirementCategory.Objective
+            objectiveTitle.color = game.FocusRequirement019 == MapData.Requirement.Required
                 ? MapData.ObjectiveStyle.color : MapData.OptionalStyle019.color;
             objectiveText.text = Controls.PromptText(game.objective);
             float meters = Vector2.Distance(hero.Position, game.ObjectivePosition()) / 48f;

@@ -51,6 +51,8 @@ public static bool TouchRecent=>Time.unscaledTime-Touch.lastTouch<0.6f;
 /// Call once per frame before reading Pressed. Touch.pressed is cleared first and refilled by
 /// TouchHud.Poll at the end, so reordering drops touch presses.
 /// </summary>
+// A tap on a named touch control: "sneak" switches the hero between Normal and Sneak.
+public static void HandleTap(string control){Hero hero=Game.I!=null?Game.I.hero:null;if(control=="sneak"&&hero!=null)hero.mode=hero.mode==HeroMode.Sneak?HeroMode.Normal:HeroMode.Sneak;}
 public static void Tick(){
  Touch.pressed.Clear();
  if(orientationReleaseRequired&&PhysicalInputNeutral())orientationReleaseRequired=false;

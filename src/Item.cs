@@ -40,6 +40,8 @@ namespace SeltaVik
         public float EffPower { get { return power * TierScale; } }
         public float EffHaste { get { return haste * TierScale; } }
         public string TierTag { get { return tier > 0 ? " [" + GearTiers.TierName(tier) + "]" : ""; } }
+        // A numeric field by its ToData key; 0 when absent.
+        public float Val(string key) { return J.F(ToData(), key); }
 
         /// <summary>
         /// Keys must match those read in FromData. Calibration is saved alongside tier, so an

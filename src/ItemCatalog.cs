@@ -143,13 +143,13 @@ namespace SeltaVik
             // Only rarities 0 to 4 are ever minted here, so Perfected and Transcendent never come
             // out of Make, and Prefixes and TechPrefixes (five entries each) stay in range.
             rarity = Mathf.Clamp(rarity, 0, 4);
-            if (!starter && Difficulty.Current == Difficulty.Tier.Eternity)
+            if (!starter && Difficulty.Current == Difficulty.Inferno)
                 rarity = Mathf.Max(1, rarity);
             // A negative playerLevel means "not given", so the item level decides the gate. This
             // uses itemLevel before the clamp below, so an itemLevel of 0 still counts as under
             // 16.
             var effectiveLevel = playerLevel >= 0 ? playerLevel : itemLevel;
-            // Below level 16 the cap to Great runs after the Eternity floor, so Legendary and
+            // Below level 16 the cap to Great runs after the Inferno floor, so Legendary and
             // above (and their perks) need level 16 or more.
             if (effectiveLevel < 16) rarity = Mathf.Min(2, rarity);
             // An unknown kind throws KeyNotFoundException.
@@ -234,12 +234,12 @@ namespace SeltaVik
                 { "hood", "armor", "gloves", "boots", "ring", "amulet", "belt" }.ToArray();
         }
         /// <summary>
-        /// The floor is 0 only under level 4 outside Eternity, otherwise 1. Example: stage 5 at
+        /// The floor is 0 only under level 4 outside Inferno, otherwise 1. Example: stage 5 at
         /// level 10 gives max(1, min(3, 2)) = 2. Stage is clamped to 0..5.
         /// </summary>
         public static int MinimumRarity(int stage, int playerLevel) =>
             Mathf.Max(playerLevel < 4 &&
-                Difficulty.Current != Difficulty.Tier.Eternity ? 0 : 1,
+                Difficulty.Current != Difficulty.Inferno ? 0 : 1,
                 Mathf.Min(RarityMin[Mathf.Clamp(stage, 0, RarityMin.Length - 1)],
                     playerLevel < 16 ? 2 : 3));
         /// <summary>
@@ -248,8 +248,27 @@ namespace SeltaVik
         /// </summary>
         public static int Eligible(int rarity, int playerLevel) =>
             Mathf.Max(playerLevel < 4 &&
-                Difficulty.Current != Difficulty.Tier.Eternity ? 0 : 1,
+                Difficulty.Current != Difficulty.Inferno ? 0 : 1,
                 playerLevel < 16 ? Mathf.Min(2, rarity) : rarity);
+        /// <summary>
+        /// Rolls the stage's CampaignLoot row for a boss, elite or normal source (boss wins when
+        /// both are set), then raises it to MinimumRarity and gates it through Eligible.
+        /// </summary>
+        public static int RollRarity(bool elite, bool boss, int stage, int playerLevel)
+        {
+            float[] weights = CampaignLoot[Mathf.Clamp(stage, 0, CampaignLoot.Length - 1)][boss ? 2 : elite ? 1 : 0];
+            float roll = Random.value * 100f; int rarity = weights.Length - 1;
+            for (int i = 0; i < weights.Length; i++) { roll -= weights[i]; if (roll < 0f) { rarity = i; break; } }
+            return Eligible(Mathf.Max(rarity, MinimumRarity(stage, playerLevel)), playerLevel);
+        }
+        /// <summary>
+        /// The catalog entry of a kind as data. Catalog kinds are untiered, so "tier" is absent.
+        /// </summary>
+        public static Dictionary<string, object> DefOf(string kind)
+        {
+            Type t = Types[kind];
+            return new Dictionary<string, object> { ["kind"] = kind, ["slot"] = t.slot, ["name"] = t.name, ["w"] = t.w, ["h"] = t.h, ["weapon"] = t.slot == "weapon" };
+        }
         /// <summary>
         /// From stage 3 on, equipment drops 20% of the time instead of 18%.
         /// </summary>

@@ -4,6 +4,38 @@ using UnityEngine;
 
 namespace SeltaVik {
 public static partial class LegacyItemFixture002 {
+    // The heroes ExpectedPerk knows.
+    public static readonly string[] Heroes = { "seltavik", "angela", "lyra", "paladin", "codebreaker" };
+
+    /// <summary>
+    /// Old-shaped rows built from the catalog, without "unique" and "signature_version": every
+    /// loot kind of each hero at rarities 1 to 4, plus, at rarity 4, each armour kind in the
+    /// hero's first endgame set. Labels read kind/r{rarity}/{hero}_{0 plain, 1 set}.
+    /// </summary>
+    public static IEnumerable<Case> Cases() {
+        foreach (string hero in Heroes) {
+            var sets = EndgameLoot.SetsFor(hero);
+            string setId = sets.Count > 0 ? J.S(sets[0], "id", "") : "";
+            foreach (string kind in ItemCatalog.LootKinds(hero)) {
+                for (int rarity = 1; rarity <= 4; rarity++) yield return Row(hero, kind, rarity, "");
+                if (setId.Length > 0 && EndgameLoot.SetSlot(ItemCatalog.Types[kind].slot)) yield return Row(hero, kind, 4, setId);
+            }
+        }
+    }
+
+    static Case Row(string hero, string kind, int rarity, string setId) {
+        ItemCatalog.Type type = ItemCatalog.Types[kind]; bool set = setId.Length > 0;
+        // Stats scale with 1 + rarity, so every case of a kind differs.
+        var row = new Item {
+            uid = "legacy002_" + hero + "_" + kind + "_r" + rarity + (set ? "_set" : ""), kind = kind, name = type.name, slot = type.slot,
+            perkClass = hero, w = type.w, h = type.h, rarity = rarity, itemLevel = 30, setId = setId,
+            health = Mathf.RoundToInt(type.values[0] * (1 + rarity)), armor = type.values[1] * (1 + rarity),
+            power = type.values[2] * (1 + rarity), haste = type.values[3] * (1 + rarity)
+        }.ToData();
+        row.Remove("unique"); row.Remove("signature_version");
+        return new Case { hero = hero, set = set, label = kind + "/r" + rarity + "/" + hero + "_" + (set ? 1 : 0), json = Json.Write(row) };
+    }
+
     public static string ExpectedPerk(string hero, string kind) {
         // An unknown kind falls through to each hero's last perk. Only an unknown hero throws.
         switch(hero) {

@@ -42,6 +42,8 @@ namespace SeltaVik {
         internal MapData.Raster Geometry { get { return raster; } }
         internal IReadOnlyList<MapData.Marker> Markers { get { return markers; } }
         internal float Zoom { get { return zoom; } }
+        // The BACK control, which closes the map.
+        internal Button CloseButton { get; private set; }
         internal int VendorMarkerCount {
             get {
                 var count = 0;
@@ -231,7 +233,7 @@ namespace SeltaVik {
                 var button = UI.Button(panel, controls[i], actions[i], Font(compact ? 14 : 17), "MapControl:" + controls[i]);
                 At((RectTransform)button.transform, S(14) + i * (controlWidth + gap), controlY, controlWidth, S(50));
                 // The BACK button receives the initial gamepad selection.
-                if (i == controls.Length - 1) last = button;
+                if (i == controls.Length - 1) last = CloseButton = button;
             }
             zoomText = Label(view, "", S(8), S(6), S(100), S(24), 13, UI.Muted, "ZoomLabel");
             zoomText.raycastTarget = false;

@@ -417,6 +417,23 @@ namespace SeltaVik
             PremiumUi001.MajorButton002(b, HeroUiTheme001.For(game.hero != null ? game.hero.kind : Prefs.chosenClass));
             return b;
         }
+        // Shows the menu page of a mode; modes without one clear the menus.
+        public void Show(GameMode mode)
+        {
+            switch (mode)
+            {
+                case GameMode.Menu: ShowTitle(); break;
+                case GameMode.Select: ShowSelect(); break;
+                case GameMode.Settings: ShowSettings(false); break;
+                case GameMode.Pause: ShowPause(); break;
+                case GameMode.Dead: ShowDeath(); break;
+                case GameMode.Complete: ShowComplete(); break;
+                default: Clear(); break;
+            }
+        }
+        // Rebuilds the page of the game's current mode.
+        public void Refresh() { Show(game.mode); }
+
         public void ShowTitle()
         {
             Clear(); Backdrop(.45f);
@@ -505,7 +522,7 @@ namespace SeltaVik
         public void ShowPause()
         {
             Clear(); UI.Fill(UI.Image(root, Art.Square, new Color(0, 0, 0, .45f), "Dim").rectTransform);
-            if (Controls.CompactMobile || Screen.width < 1000) { bool logistics = game.InDeadnet || game.InSlam || game.InSideOp; MobileMenuPanels.List(game, root, game.InDeadnet ? "THE DEADNET" : game.InSlam ? "SERVER SLAM" : game.InSideOp ? game.SideOpPauseTitle : game.InHaven ? game.HavenTitle.ToUpperInvariant() : "PAUSED", game.Resume, new[] { ("RESUME", game.Resume), ("INVENTORY", game.ShowInventory), ("SKILLS / HUD LAYOUT", game.ShowSkills), ("MAP", game.ShowMap), (game.InSideOp ? game.SideOpAbandonLabel : logistics ? "ABANDON RUN" : "ENDGAME / DEADNET", () => { if (game.InSideOp) game.AbandonSideOp(); else if (game.InDeadnet) game.LeaveDeadnet(); else if (game.InSlam) game.FinishSlam(false); else ShowEndgame(); }), ("SAFEHOUSE TRANSIT", game.HavenTransit), ("CAMPAIGN / NEW GAME PLUS", ShowCampaignProgression), ("STORY ARCHIVE", () => ShowArchive("")), ("SETTINGS", () => ShowSettings(true)), (logistics ? "RETURN TO CHECKPOINT" : "RESTART ENCOUNTER", game.RestartEncounter), ("MAIN MENU", game.ShowMenu) }); return; }
+            if (Controls.CompactMobile || Screen.width < 1000) { bool logistics = game.InDeadnet || game.InSlam || game.InSideOp; MobileMenuPanels.List(game, root, game.InDeadnet ? "THE DEADNET" : game.InSlam ? "SERVER SLAM" : game.InSideOp ? game.SideOpPauseTitle : game.InHaven ? game.HavenTitle.ToUpperInvariant() : "PAUSED", game.Resume, new (string, Action)[] { ("RESUME", game.Resume), ("INVENTORY", game.ShowInventory), ("SKILLS / HUD LAYOUT", game.ShowSkills), ("MAP", game.ShowMap), (game.InSideOp ? game.SideOpAbandonLabel : logistics ? "ABANDON RUN" : "ENDGAME / DEADNET", () => { if (game.InSideOp) game.AbandonSideOp(); else if (game.InDeadnet) game.LeaveDeadnet(); else if (game.InSlam) game.FinishSlam(false); else ShowEndgame(); }), ("SAFEHOUSE TRANSIT", game.HavenTransit), ("CAMPAIGN / NEW GAME PLUS", ShowCampaignProgression), ("STORY ARCHIVE", () => ShowArchive("")), ("SETTINGS", () => ShowSettings(true)), (logistics ? "RETURN TO CHECKPOINT" : "RESTART ENCOUNTER", game.RestartEncounter), ("MAIN MENU", game.ShowMenu) }); return; }
             var card = Card(new Vector2(520, 840), Vector2.zero);
             // Deadnet, Server Slam and side ops all count as a run here. The fourth button
             // abandons it or, outside a run, opens the endgame.
@@ -709,7 +726,7 @@ namespace SeltaVik
         public void ShowDeath()
         {
             Clear(); UI.Fill(UI.Image(root, Art.Square, new Color(.06f, .01f, .015f, .82f), "Dim").rectTransform);
-            if (Controls.CompactMobile || Screen.width < 1000) { string body = game.InDeadnet ? "Death penalty applied • " + Game.FormatClock(game.deadnet.remaining) + " remaining. Kill meter and guardian progress are kept; return to the nearest cleared room." : "Return to the current encounter with your flame restored."; MobileMenuPanels.Dialog(game, root, "EVEN EMBERS CAN RISE", body + "\n" + game.DeathExperienceNotice, game.ShowMenu, new[] { ("TRY AGAIN", game.RestartEncounter), ("MAIN MENU", game.ShowMenu) }); return; }
+            if (Controls.CompactMobile || Screen.width < 1000) { string body = game.InDeadnet ? "Death penalty applied • " + Game.FormatClock(game.deadnet.remaining) + " remaining. Kill meter and guardian progress are kept; return to the nearest cleared room." : "Return to the current encounter with your flame restored."; MobileMenuPanels.Dialog(game, root, "EVEN EMBERS CAN RISE", body + "\n" + game.DeathExperienceNotice, game.ShowMenu, new (string, Action)[] { ("TRY AGAIN", game.RestartEncounter), ("MAIN MENU", game.ShowMenu) }); return; }
             var title = UI.Text(root, "EVEN EMBERS CAN RISE", 48, UI.Gold, TextAnchor.MiddleCenter, true); UI.Place(title.rectTransform, new Vector2(.5f, .5f), new Vector2(0, 150), new Vector2(1000, 70)); UI.Shadowed(title, 3f);
             var copy = UI.Text(root, game.InDeadnet ? "Death penalty applied • " + Game.FormatClock(game.deadnet.remaining) + " remaining. Kill meter and guardian progress are kept; return to the nearest cleared room." : "Return to the current encounter with your flame restored.", 20, UI.Paper, TextAnchor.MiddleCenter); copy.text += "\n" + game.DeathExperienceNotice; UI.Place(copy.rectTransform, new Vector2(.5f, .5f), new Vector2(0, 55), new Vector2(900, 84));
             var retry = UI.Button(root, "TRY AGAIN", game.RestartEncounter, 24); UI.Place(retry.transform, new Vector2(.5f, .5f), new Vector2(0, -30), new Vector2(340, 56));

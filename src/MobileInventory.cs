@@ -267,6 +267,15 @@ namespace SeltaVik
    if(item.tier>0){var text=UI.Text(button.transform,new[]{"","I","II","III"}[Mathf.Clamp(item.tier,0,3)],12,V.Hex("ffcf6a"),TextAnchor.LowerLeft,true,"Tier");UI.Fill(text.rectTransform,2);UI.Outlined(text,new Color(0,0,0,.9f),1.5f);}
    frames[uid]=outline;
   }
+  // Hands the tile's drag and wheel events to the bag, so a swipe that starts on a tile scrolls it
+  // and is not released as a click.
+  static void ForwardBagScroll001(EventTrigger trigger,ScrollRect scroll)
+  {
+   var begin=new EventTrigger.Entry{eventID=EventTriggerType.BeginDrag};begin.callback.AddListener(e=>{var p=(PointerEventData)e;p.eligibleForClick=false;scroll.OnBeginDrag(p);});trigger.triggers.Add(begin);
+   var drag=new EventTrigger.Entry{eventID=EventTriggerType.Drag};drag.callback.AddListener(e=>scroll.OnDrag((PointerEventData)e));trigger.triggers.Add(drag);
+   var end=new EventTrigger.Entry{eventID=EventTriggerType.EndDrag};end.callback.AddListener(e=>scroll.OnEndDrag((PointerEventData)e));trigger.triggers.Add(end);
+   var wheel=new EventTrigger.Entry{eventID=EventTriggerType.Scroll};wheel.callback.AddListener(e=>scroll.OnScroll((PointerEventData)e));trigger.triggers.Add(wheel);
+  }
   void BuildInspector(float width,float height)
   {
    float w=Mathf.Min(width-24,860);var panel=UI.PanelBox(surface,new Color(.035f,.04f,.06f,.99f),"Inspector");inspector=At(panel.rectTransform,(width-w)*.5f,12,w,height-24);width=w+24;

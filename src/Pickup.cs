@@ -50,8 +50,10 @@ namespace SeltaVik
         public int Priority => kind == "mission" || kind == "lift" || kind == "node" || kind == "service" ? 3 : kind == "portal" ? 2 : 1;
         Game game; float age;
         SpriteRenderer visual, aura, ringA, ringB, lamp, beam, beamCore, pillar; Sprite[] ringAFrames1343, ringBFrames1343; int ringTileA1343, ringTileB1343; Color ringTint1343 = Color.white; SpriteRenderer serviceShadow, serviceCastShadow;
+        // The pickup's main renderer.
+        internal SpriteRenderer sr => visual;
         SpriteRenderer[] motes; Vector2 visualSize; float lift; float arcTime = 1f; Vector2 arcOffset; float arcHeight; Vector2 landingAnchor;
-        public static Pickup Create(Game g, Transform parent, Vector2 pos, string kind, int rarity, Item item = null, Vector2? from = null)
+        public static Pickup Create(Game g, Transform parent, Vector2 pos, string kind, int rarity = 0, Item item = null, Vector2? from = null)
         {
             var source = from ?? pos;
             // The out argument overwrites source, so the flight and landingAnchor start from the

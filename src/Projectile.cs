@@ -269,7 +269,7 @@ namespace SeltaVik
             // An authored body owns its adjacent-frame loop;
             // the generated motion applies to the fallback body only.
             if (bodyFrames1336 == null)
-                VfxMotion2400.Apply(art, phase, variant==3 ? VfxMotion2400.Family.PowerWarning : VfxMotion2400.Family.ProjectileTrail);
+                VfxMotion2400.Apply(art, phase, variant==3 ? VfxMotion2400.Family.Energy : VfxMotion2400.Family.Trail);
             if (core.enabled && coreFrames1336 == null) VfxMotion2400.Apply(core, phase, VfxMotion2400.Family.Flare);
         }
 

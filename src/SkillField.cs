@@ -76,7 +76,7 @@ namespace SeltaVik
                 decoy.transform.localScale = Vector3.one * SpriteLibrary.Get(owner.kind).scale;
                 decoy.color = new Color(1f, 0.45f, 0.12f, 0.6f);
             }
-            Lights.Attach(transform, Tint, radius * 1.6f);
+            Lights.Attach(transform, Tint, radius * 1.6f, 0.4f);
             Draw();
         }
 
@@ -236,7 +236,7 @@ namespace SeltaVik
                 }
                 if (best == null) break;
                 hit.Add(best);
-                if (holy) g.Burst(best.Position + new Vector2(0, 70), 46, V.Hex("f1c26d"), 0.36f, 7, pulse: false, dash: false);
+                if (holy) g.Burst(best.Position + new Vector2(0, 70), 46, V.Hex("f1c26d"), 0.36f, 7, 0, false, false);
                 else Arc(g, cursor, best.Position, j == 0 ? firstVisualOrigin : null);
                 // Each jump deals 80% of the previous one: 100, 80, 64.
                 float before = best.hp; best.TakeDamage(power * Mathf.Pow(0.8f, j), cursor, false, holy ? "holy" : "lightning"); hero.LightstormHitFeedback3458(best, cursor, "lightning", Mathf.Max(0f, before - best.hp), false);
@@ -292,7 +292,7 @@ namespace SeltaVik
                 // Shattering consumes chill; mastery 2 leaves 0.75 s of it.
                 if (shatter) f.chill = 0.75f; else f.chill = 0;
             }
-            g.Burst(at + new Vector2(0, 30), radius, V.Hex("8ddaff"), 0.65f, 3, pulse: false, dash: false);
+            g.Burst(at + new Vector2(0, 30), radius, V.Hex("8ddaff"), 0.65f, 3, 0, false, false);
         }
     }
 }

@@ -997,6 +997,25 @@ namespace SeltaVik
             trigger.triggers.Add(entry);
         }
 
+        /// <summary>
+        /// A node's EventTrigger takes drag and wheel events for itself, so they are handed on to
+        /// the tree's ScrollRect. A drag that starts on a node is not released as a click.
+        /// </summary>
+        private static void ForwardScrollDrag(EventTrigger trigger, ScrollRect scroll)
+        {
+            AddForward(trigger, EventTriggerType.BeginDrag, e => { e.eligibleForClick = false; scroll.OnBeginDrag(e); });
+            AddForward(trigger, EventTriggerType.Drag, scroll.OnDrag);
+            AddForward(trigger, EventTriggerType.EndDrag, scroll.OnEndDrag);
+            AddForward(trigger, EventTriggerType.Scroll, scroll.OnScroll);
+        }
+
+        private static void AddForward(EventTrigger trigger, EventTriggerType type, Action<PointerEventData> forward)
+        {
+            var entry = new EventTrigger.Entry { eventID = type };
+            entry.callback.AddListener(data => forward((PointerEventData)data));
+            trigger.triggers.Add(entry);
+        }
+
         private void Changed()
         {
             hero.RecalculateEquipment();

@@ -57,7 +57,7 @@ namespace SeltaVik
             var uplink = go.AddComponent<SlamUplink>();
             uplink.game = g;
             uplink.ring = Line(go.transform, 2, 65); uplink.arc = Line(go.transform, 4, 41);
-            uplink.core = Art.Renderer(go.transform, "Core", Art.Glow, Art.AdditiveMat, Sort.Floor - 40);
+            uplink.core = Art.Renderer(go.transform, "Core", Art.Glow, Art.AdditiveMat, Depth.Floor - 40);
             Art.Fit(uplink.core, new Vector2(30, 18));
             // A grounded cyan light makes the objective readable at a glance.
             Lights.Attach(go.transform, V.Hex("8ddcf0"), 220, .7f, new Vector2(0, 20));
@@ -68,7 +68,7 @@ namespace SeltaVik
             var go = new GameObject("Line");
             go.transform.SetParent(parent, false);
             var l = go.AddComponent<LineRenderer>(); l.sharedMaterial = Art.GlowMat; l.useWorldSpace = false; l.loop = false;
-            l.positionCount = points; l.startWidth = l.endWidth = width; l.sortingOrder = Sort.Floor - 39;
+            l.positionCount = points; l.startWidth = l.endWidth = width; l.sortingOrder = Depth.Floor - 39;
             Lights.SetLayerRecursive(go, 9);
             FxGuidance3310R4.Protect(l);
             return l;
@@ -104,7 +104,7 @@ namespace SeltaVik
                     reserveClock = ReserveWarning;
                     foreach (var r in reserves)
                     {
-                        var cue = Art.Renderer(transform, "Arrival", Art.Tile(4), Art.AdditiveMat, Sort.Floor - 38);
+                        var cue = Art.Renderer(transform, "Arrival", Art.Tile(4), Art.AdditiveMat, Depth.Floor - 38);
                         cue.transform.position = r.at; Art.Fit(cue, new Vector2(68, 34));
                         cue.color = V.A(V.Hex("ffbe74"), .8f); arrivals.Add(cue);
                     }
@@ -151,7 +151,7 @@ namespace SeltaVik
             // units. If the uplink is within 10 units of the centre, it points right.
             Vector2 c = Iso.World(32, 32); Vector2 direction = (c - Position).sqrMagnitude < 100 ? Vector2.right : ((c - Position).normalized);
             laneFrom = c + direction * 150; laneTo = c + direction * 850; laneWarning = 1.8f; laneLife = .35f;
-            lane = Art.Renderer(game.transform, "SurgeLane", Art.Square, Art.AdditiveMat, Sort.Floor - 60);
+            lane = Art.Renderer(game.transform, "SurgeLane", Art.Square, Art.AdditiveMat, Depth.Floor - 60);
             lane.transform.position = (laneFrom + laneTo) / 2; lane.transform.rotation = Quaternion.Euler(0, 0, V.Angle(laneTo - laneFrom) * Mathf.Rad2Deg);
             Art.Fit(lane, new Vector2(Vector2.Distance(laneFrom, laneTo), 104));
             game.Toast("SURGE • MOVE OUT OF THE MARKED LANE");

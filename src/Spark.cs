@@ -257,8 +257,8 @@ namespace SeltaVik
                 else if (paintedRing3934 && Prefs.motionEffects && !charging && !compact && !directionalStaff3458 && tile == 4 && art.sprite == Art.Tile(4) && !FxGuidance3310R4.IsProtected(art))
                     VfxMotion2400.ApplySparkRing3934(art, p);
                 else VfxMotion2400.Apply(art, p, directionalStaff3458 ? VfxMotion2400.Family.Beam
-                    : tile == 4 ? VfxMotion2400.Family.Ring : tile == 5 ? VfxMotion2400.Family.Shockwave
-                    : VfxMotion2400.Family.Scorch);
+                    : tile == 4 ? VfxMotion2400.Family.Ring : tile == 5 ? VfxMotion2400.Family.Ring
+                    : VfxMotion2400.Family.Debris);
                 if (accent != null)
                 {
                     accent.transform.localPosition = new Vector3(0, size * 0.2f);

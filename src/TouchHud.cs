@@ -90,6 +90,11 @@ namespace SeltaVik {
             }
         }
 
+        // Every control's rect by its action.
+        internal Dictionary<Act, RectTransform> Buttons {
+            get { var result = new Dictionary<Act, RectTransform>(); foreach (Control c in All()) result[c.act] = c.rect; return result; }
+        }
+
         // The combat subset: the five skills, FIRE and CORE.
         internal IEnumerable<RectTransform> CombatControlRects {
             get { foreach (Control c in CombatControls()) yield return c.rect; }

@@ -20,9 +20,11 @@ namespace SeltaVik
 
         /// <summary>
         /// A screen-space overlay canvas sorted by order. It scales from a 1920×1080 reference,
-        /// expanding so the whole reference area stays visible at any aspect ratio.
+        /// expanding so the whole reference area stays visible at any aspect ratio. Declared on
+        /// the name as an extension so that files with "using static SeltaVik.UI" still reach
+        /// UnityEngine.Canvas by its simple name (Canvas.ForceUpdateCanvases()).
         /// </summary>
-        public static Canvas Canvas(string name, int order)
+        public static Canvas Canvas(this string name, int order)
         {
             var go = new GameObject(name, typeof(RectTransform));
             var canvas = go.AddComponent<Canvas>();
@@ -78,8 +80,8 @@ namespace SeltaVik
             return image;
         }
 
-        /// <summary>A label in Art.Body that never takes raycasts.</summary>
-        public static Text Text(Transform parent, string text, int size, Color color, TextAnchor anchor, bool bold = false, string name = "Text")
+        /// <summary>A label in Art.Body that never takes raycasts; titles are bold.</summary>
+        public static Text Text(Transform parent, string text, int size, Color color, TextAnchor anchor = TextAnchor.UpperLeft, bool title = false, string name = "Text")
         {
             var label = Rect(parent, name).gameObject.AddComponent<Text>();
             label.font = Art.Body;
@@ -87,7 +89,7 @@ namespace SeltaVik
             label.fontSize = size;
             label.color = color;
             label.alignment = anchor;
-            label.fontStyle = bold ? FontStyle.Bold : FontStyle.Normal;
+            label.fontStyle = title ? FontStyle.Bold : FontStyle.Normal;
             label.raycastTarget = false;
             return label;
         }

@@ -166,6 +166,19 @@ namespace SeltaVik
             if (disposed || Pose == null || role < 0 || role >= 5) throw new InvalidOperationException("Role review requires a live complete pose");
             return roles.Resolve(role == 0 ? Pose.Body : catalog.LimbModules[view, role - 1]);
         }
+        /// <summary>
+        /// The five roles Render draws for this view and pose, in its order: the body, then the
+        /// four limb modules.
+        /// </summary>
+        internal List<object> SelectedRolesForReview(int view, StaffPose029 pose)
+        {
+            var result = new List<object>();
+            for (int i = 0; i < 5; i++) {
+                var role = roles.Resolve(i == 0 ? pose.Body : catalog.LimbModules[view, i - 1]);
+                result.Add(new Dictionary<string, object> { { "name", role.Name }, { "default_logical_rgba_sha256", role.DefaultLogicalRgbaSha }, { "selected_logical_rgba_sha256", role.LogicalRgbaSha } });
+            }
+            return result;
+        }
         internal void RenderRoleForReview016(int view, int role)
         {
             var selected = RoleForReview016(view, role);

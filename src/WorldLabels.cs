@@ -876,7 +876,7 @@ namespace SeltaVik
                 if (!healthChanges.TryGetValue(foe, out tracked)) { tracked = new HealthChange { hp = foe.hp, recent = foe.hp < foe.maxHp ? Time.unscaledTime : -10f }; healthChanges[foe] = tracked; }
                 if (foe.hp < tracked.hp - .001f) tracked.recent = Time.unscaledTime;
                 tracked.hp = foe.hp;
-                if (!foe.practice && (foe.Position - hero.Position).sqrMagnitude < 480f * 480f && (foe.state != Foe.State.Idle || foe.Charging || (foe == game.lastStruck && Time.unscaledTime - game.lastStruckTime < 2.5f)))
+                if (!foe.practice && (foe.Position - hero.Position).sqrMagnitude < 480f * 480f && (foe.state != FoeState.Idle || foe.Charging || (foe == game.lastStruck && Time.unscaledTime - game.lastStruckTime < 2.5f)))
                     mobileCombat = true;
             }
             if (Time.unscaledTime >= healthCleanup)

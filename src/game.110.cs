@@ -9,7 +9,7 @@ namespace SeltaVik
 {
     public partial class Game : MonoBehaviour
     {
-        IEnumerator NgRun001()
+        IEnumerator InfernoProgressionTests001()
         {
             yield return Frames(5);
             Dictionary<FieldInfo, object> prefs=NgCapturePrefs001();
@@ -48,7 +48,7 @@ namespace SeltaVik
                 Log("NGPLUS_SCOPE save_state_fixtures; simulated chapter exits; no manual or scripted combat clear");
                 Check(journal!=null && capture!=null && restore!=null,"Durable journal and scoped diagnostic restoration API are installed");
                 Log("NGPLUS_SAVE_PATH "+ngFile001+" protected="+protectedPath);
-                IEnumerator suite=NgSuite001();
+                IEnumerator suite=NgTests001();
                 // yield is not allowed inside a try that has a catch, so only MoveNext is guarded.
                 // A throwing fixture becomes one failure, and the report and exit code are still
                 // produced.

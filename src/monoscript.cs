@@ -23,6 +23,9 @@ namespace SeltaVik
             return data;
         }
         public static Dictionary<string, object> Obj(string file) => J.Obj(Data(file));
+        // The rows of the comic and objective files.
+        public static List<Dictionary<string, object>> Comic() => J.Arr(Data("comic")).ConvertAll(J.Obj);
+        public static List<Dictionary<string, object>> Objective() => J.Arr(Data("objective")).ConvertAll(J.Obj);
 
         public static Dictionary<string, object> Resolve(Dictionary<string, object> row, string hero)
         {

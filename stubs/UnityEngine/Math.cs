@@ -657,30 +657,6 @@ namespace UnityEngine
         public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
         public GradientMode mode;
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white; float a = 1;
-            if (colorKeys.Length > 0)
-            {
-                c = colorKeys[0].color;
-                for (int i = 0; i < colorKeys.Length; i++)
-                {
-                    if (time <= colorKeys[i].time) { if (i > 0 && mode != GradientMode.Fixed) { var p = colorKeys[i - 1]; c = Color.Lerp(p.color, colorKeys[i].color, Mathf.InverseLerp(p.time, colorKeys[i].time, time)); } else c = colorKeys[i].color; break; }
-                    c = colorKeys[i].color;
-                }
-            }
-            if (alphaKeys.Length > 0)
-            {
-                a = alphaKeys[0].alpha;
-                for (int i = 0; i < alphaKeys.Length; i++)
-                {
-                    if (time <= alphaKeys[i].time) { if (i > 0 && mode != GradientMode.Fixed) { var p = alphaKeys[i - 1]; a = Mathf.Lerp(p.alpha, alphaKeys[i].alpha, Mathf.InverseLerp(p.time, alphaKeys[i].time, time)); } else a = alphaKeys[i].alpha; break; }
-                    a = alphaKeys[i].alpha;
-                }
-            }
-            c.a = a;
-            return c;
-        }
     }
 
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
@@ -691,7 +667,6 @@ namespace UnityEngine
         public float time, value, inTangent, outTangent, inWeight, outWeight;
         public WeightedMode weightedMode;
         public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = inWeight = outWeight = 0; weightedMode = WeightedMode.None; }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; inWeight = outWeight = 0; weightedMode = WeightedMode.None; }
     }
 
     public class AnimationCurve
@@ -699,27 +674,5 @@ namespace UnityEngine
         public Keyframe[] keys;
         public WrapMode preWrapMode, postWrapMode;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
-        public int length { get { return keys.Length; } }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float t = timeEnd == timeStart ? 0 : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, t), new Keyframe(timeEnd, valueEnd, t, 0));
-        }
-        // Hermite between keys; clamped outside.
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0;
-            if (time <= keys[0].time) return keys[0].value;
-            if (time >= keys[keys.Length - 1].time) return keys[keys.Length - 1].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                var a = keys[i - 1]; var b = keys[i];
-                if (time > b.time) continue;
-                float dt = b.time - a.time; if (dt <= 0) return b.value;
-                float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-                return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * dt * a.outTangent + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * dt * b.inTangent;
-            }
-            return keys[keys.Length - 1].value;
-        }
     }
 }

@@ -399,7 +399,6 @@ namespace UnityEngine
             foreach (var c in m_Coroutines.ToArray()) if (c.m_Root == routine) StandInPlayer.Stop(c);
         }
         public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) StandInPlayer.Stop(c); }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public partial class GameObject : Object
@@ -482,7 +481,6 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (activeInHierarchy) c.OnActivated();
-            else if (c is MonoBehaviour mb && componentType.IsDefined(typeof(ExecuteAlwaysAttribute), true)) mb.CallAwake();
             return c;
         }
 
@@ -595,7 +593,7 @@ namespace UnityEngine
             var pairs = new List<(Component, Component)>();
             var root = CloneShell(original, map, pairs);
             foreach (var (src, dst) in pairs)
-                for (var t = src.GetType(); t != null && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
+                for (var t = src.GetType(); t != null && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour) && t != typeof(Transform); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (f.IsInitOnly && f.DeclaringType.Assembly == typeof(Object).Assembly) continue;
@@ -641,9 +639,6 @@ namespace UnityEngine
             if (t.gameObject.activeInHierarchy) t.NotifyActivated();
         }
     }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteAlwaysAttribute : Attribute { }
 
     public partial class Transform : Component, IEnumerable
     {

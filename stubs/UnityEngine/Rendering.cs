@@ -556,6 +556,8 @@ namespace UnityEngine
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { if (m_Block != null) m_Block.CopyTo(properties); else properties.Clear(); }
+        // Blocks are only set renderer-wide, so a material slot's own block is always empty.
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { properties.Clear(); }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block = properties == null ? null : properties.CopyTo(new MaterialPropertyBlock()); }
 
         // World-space box of a local rectangle under this transform.
@@ -578,7 +580,13 @@ namespace UnityEngine
 
     public partial class SpriteRenderer : Renderer
     {
-        public SpriteRenderer() { sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" }; }
+        static Material s_Default;
+        // New sprite renderers share the built-in Sprites-Default material.
+        public SpriteRenderer()
+        {
+            if (!s_Default) s_Default = new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" };
+            sharedMaterial = s_Default;
+        }
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
@@ -696,14 +704,15 @@ namespace UnityEngine
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12, Rectangle = 18 }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
 
+    // Adding a particle system adds its renderer, as in Unity.
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
         // Module values live here; the module structs are handles onto them, as in Unity.
         internal class Data
         {
-            public float duration = 5f, startLifetimeC = 5f, startSpeedC = 5f, startSizeC = 1f, rateOverTimeC = 10f, noiseStrength = 1f, noiseFrequency = 0.5f;
+            public float duration = 5f, noiseStrength = 1f, noiseFrequency = 0.5f;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, rateOverTime = 10f, velX, velY, velZ;
             public MinMaxGradient startColor = new MinMaxGradient(Color.white), colorOverLifetime = new MinMaxGradient(Color.white);
             public bool loop = true, playOnAwake = true, emissionEnabled = true, shapeEnabled = true, colEnabled, noiseEnabled, velEnabled;
@@ -716,11 +725,8 @@ namespace UnityEngine
         bool m_Playing;
         public bool isPlaying { get { return m_Playing; } }
         public void Play() { m_Playing = true; }
-        public void Play(bool withChildren) { m_Playing = true; }
         public void Stop() { m_Playing = false; }
-        public void Stop(bool withChildren) { m_Playing = false; }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { m_Playing = false; }
-        public void Clear() { }
         public MainModule main { get { return new MainModule(m_Data); } }
         public EmissionModule emission { get { return new EmissionModule(m_Data); } }
         public ShapeModule shape { get { return new ShapeModule(m_Data); } }
@@ -801,10 +807,8 @@ namespace UnityEngine
         }
     }
 
-    [RequireComponent(typeof(ParticleSystem))]
     public partial class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode { get; set; }
     }
 
     public static class Graphics
