@@ -399,6 +399,21 @@ namespace SeltaVik
         {
             return PaladinBank2743(set) && paladinBankIntent2743;
         }
+        /// <summary>The exact bank's frames: 8 views × 83 (see PaladinBank2743).</summary>
+        internal const int TiledPaladinBankCells2725 = 664;
+        /// <summary>
+        /// True when the cell, in the tiled source order of the last bank scanned, is a frame of a
+        /// moving_attack clip.
+        /// </summary>
+        internal static bool PaladinMovingBankCell2733(int cell)
+        {
+            Sprite[] cells = NativeAppearance.TiledPaladinSources2725(paladinBankChecked2725);
+            if (cells == null || cell < 0 || cell >= cells.Length) return false;
+            foreach (KeyValuePair<string, Clip> x in paladinBankChecked2725.clips)
+                if (x.Key.StartsWith("moving_attack", System.StringComparison.Ordinal) && x.Value != null && x.Value.frames != null
+                    && System.Array.IndexOf(x.Value.frames, cells[cell]) >= 0) return true;
+            return false;
+        }
         /// <summary>
         /// Always returns true for a non-null set; the real answer is left in the two static flags.
         /// Only the last set checked is remembered, so alternating between two sets scans again

@@ -389,10 +389,17 @@ namespace SeltaVik
         private readonly System.Collections.Generic.Dictionary<string,AppearanceDesign001> designs=new System.Collections.Generic.Dictionary<string,AppearanceDesign001>(System.StringComparer.Ordinal);
         public AppearanceCatalog001(){}
     }
-    public sealed class AppearanceReference001{public readonly string Key;public readonly string SourceUid;public AppearanceReference001(string key,string sourceUid){Key=key;SourceUid=sourceUid??"";}}
+    public sealed class AppearanceReference001{public readonly string Key;public readonly string SourceUid;public bool Valid{get{return Key.Length>0;}}public AppearanceReference001(string key,string sourceUid){Key=key??"";SourceUid=sourceUid??"";}}
+    public struct AppearanceLayer001{public readonly bool enabled;public AppearanceLayer001(bool enabled){this.enabled=enabled;}}
     /// <summary>
     /// Null keys become "". An empty renderable key means the factory look is used.
     /// </summary>
-    public sealed class AppearanceSlot001{public readonly string Slot,DesiredKey,RenderableKey,Status;public bool FactoryFallback{get{return RenderableKey.Length==0;}}public AppearanceSlot001(string slot,string desired,string renderable,string status){Slot=slot;DesiredKey=desired??"";RenderableKey=renderable??"";Status=status;}}
+    public sealed class AppearanceSlot001{public readonly string Slot,DesiredKey,RenderableKey,Status;public bool FactoryFallback{get{return RenderableKey.Length==0;}}
+        // Catalog designs carry no restrictions or props, and a slot owns no replacement rig of its
+        // own: its layers count as enabled only when a replacement renders.
+        public readonly System.Collections.Generic.Dictionary<string,object> Restircting=new System.Collections.Generic.Dictionary<string,object>(),Props=new System.Collections.Generic.Dictionary<string,object>();
+        public bool ApplyReady{get{return RenderableKey.Length>0;}}
+        public AppearanceLayer001 ReplacementSkeleton{get{return new AppearanceLayer001(ApplyReady);}}
+        public AppearanceLayer001 ReplacementOutline{get{return new AppearanceLayer001(ApplyReady);}}public AppearanceSlot001(string slot,string desired,string renderable,string status){Slot=slot;DesiredKey=desired??"";RenderableKey=renderable??"";Status=status;}}
     public sealed class AppearanceRow001{public readonly string Key,Label,Availability;public readonly bool Selected,CanSelect;public AppearanceRow001(string key,string label,string availability,bool selected,bool canSelect){Key=key;Label=label;Availability=availability;Selected=selected;CanSelect=canSelect;}}
 }

@@ -83,6 +83,21 @@ namespace SeltaVik {
             if (biteTrace005) AnimationCompanionPreview005.Forget(this);
         }
 
+        public Vector2 Position => transform.position;
+        CompanionCharacter001 characterModel;
+        public CompanionCharacter001 character => characterModel ??= new CompanionCharacter001();
+        public int tintType => character.ThreeStateModel001().TintType;
+        // The bite's lunge runs on biteTime.
+        public float dashT => biteTime;
+
+        /// <summary>Starts a bite at the current target, as Tick does once one is in reach.</summary>
+        public void BasicAttack() {
+            if (!Available(target) || cooldown > 0f) return;
+            Vector2 pos = transform.position;
+            facing = (target.Position - pos).normalized; windup = 0.22f; biteTime = 0.5f; cooldown = 1.25f; biteTarget = target; clock = 0f;
+            if (biteTrace005) AnimationCompanionPreview005.NotifyBegin(this, pos, facing);
+        }
+
         public void Teleport(Vector2 near) {
             Vector2 spot = game.world.NearestWalkable(near, 10f);
             transform.position = game.world.Sweep(spot, spot + new Vector2(42f, -22f), 10f);
@@ -211,5 +226,17 @@ namespace SeltaVik {
             if (biteTrace005)
                 AnimationCompanionPreview005.NotifyRendered(this, art, state, biteTime, preview, ledger);
         }
+    }
+
+    // What the companion's appearance model reports: Bitsy has one tint, no moonlit hue, no muzzle
+    // flash and wears no gear look.
+    public sealed class CompanionCharacter001 {
+        public sealed class Model001 { public int TintType; }
+        public float BasicFlash => 0f;
+        public bool CompanionUsesMoonlitHue001() => false;
+        public Model001 ThreeStateModel001() => new Model001 { TintType = 0 };
+        public string CompanionGearReplacementKey001() => "";
+        public bool CompanionGearReplacementReady001() => false;
+        public bool CompanionGearFactoryFallback001() => true;
     }
 }

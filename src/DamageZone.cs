@@ -516,13 +516,13 @@ namespace SeltaVik
                     var a = pieces[0];
                     a.enabled = true;
                     // The nova ring grows from 0.4 to the full radius in the first 1/7 second.
-                    float r = radius * (0.4f + 0.6f * Mathf.Min(activeAge * 7f, 1f));
-                    Art.Fit(a, Vector2.one * r * 2);
+                    float novaR = radius * (0.4f + 0.6f * Mathf.Min(activeAge * 7f, 1f));
+                    Art.Fit(a, Vector2.one * novaR * 2);
                     a.color = V.A(Arcane ? Color.white : V.Lighten(c, 0.3f), life * 0.8f);
                     if (novaFrames1358 != null)
                     {
                         a.sprite = novaFrames1358[ZoneBodies1358.NovaFrame(activeAge / Mathf.Max(activeAge + duration, 0.01f))];
-                        a.transform.localPosition = ZoneBodies1358.PlaceNova(a, Vector2.one * r * 2);
+                        a.transform.localPosition = ZoneBodies1358.PlaceNova(a, Vector2.one * novaR * 2);
                         a.color = V.A(ProjectileBodies1336.Tint(Arcane ? c : V.Lighten(c, 0.3f), 0.25f), life * 0.8f);
                     }
                 }

@@ -211,6 +211,98 @@ namespace SeltaVik
             }
             catch{UnityEngine.Object.Destroy(texture);throw;}
         }
+        private static float F(object value){return (float)Num(value);}
+        /// <summary>
+        /// Keys or weights must be sorted and span exactly 0..0.38, the canonical action range that
+        /// DariusRigMath004.State and DariusLocomotion008 interpolate over.
+        /// </summary>
+        private static void Span(float[] times)
+        {
+            Need(times.Length>=2,"Too few Darius keys");
+            Equal(times[0],0);Equal(times[times.Length-1],0.38,0.000001);
+            for(int i=1;i<times.Length;i++)Need(times[i]>times[i-1],"Unsorted Darius keys");
+        }
+        private static List<object> Rows(object value)
+        {Need(value is List<object>,"Expected array");return (List<object>)value;}
+        private static Vector2[] Points(object value,int count)
+        {return Arr(value,count).Select(V).ToArray();}
+        /// <summary>
+        /// Reads the external package.json and its part PNGs from an explicit local directory. The
+        /// locomotion package adds the torso and head parts and the lifecycle weights. Any failure
+        /// destroys the textures made so far and rethrows.
+        /// </summary>
+        internal static DariusPackage004 Load(string directory,bool locomotion)
+        {
+            DariusPackage004 result=new DariusPackage004(locomotion);
+            try
+            {
+                result.Root=SafeRoot(directory);
+                byte[] manifestBytes=result.Read("package.json",2*1024*1024);
+                result.ManifestHash=Sha(manifestBytes);
+                // The throwing UTF-8 decoder rejects invalid byte sequences instead of replacing
+                // them.
+                Dictionary<string,object> manifest=Obj(new DariusStrictJson004(new UTF8Encoding(false,true).GetString(manifestBytes)).Read());
+                string[] common={"schema","view","root","world_density","world_stride","parts","keys","torso","near_bind","far_bind"};
+                Keys(manifest,locomotion?common.Concat(new[]{"weights","quiet_near","quiet_far","quiet_wrist","neck",
+                    "lead_bounds","settle_duration","land_duration","lead_seconds"}).ToArray():common);
+                Need(Str(manifest["schema"])==(locomotion?"fennoria.artreview.darius_locomotion.v1":"fennoria.artreview.darius_basic.v1")
+                    &&Str(manifest["view"])=="W","Wrong Darius source scope");
+                // The fixed canvas root and the published paladin scale.
+                Vector2 root=V(manifest["root"]);Equal(root.x,128);Equal(root.y,232);
+                float scale=F(manifest["world_density"]),stride=F(manifest["world_stride"]);
+                Equal(scale,0.6725885,0.0000001);Need(stride>0,"Darius stride must be positive");
+                List<object> parts=Arr(manifest["parts"],result.PartOrder.Length);
+                for(int i=0;i<parts.Count;i++)
+                {
+                    Dictionary<string,object> row=Obj(parts[i]);Keys(row,"name","file","sha256","rgba_sha256");
+                    string name=result.PartOrder[i];Need(Str(row["name"])==name,"Darius parts out of order: "+name);
+                    // Stored before anything else can throw, so Dispose also frees it.
+                    result.Parts[i]=result.Texture(row,"part_"+name+".png",out Color32[] pixels);
+                    int left=256,top=256,right=-1,bottom=-1;
+                    // GetPixels32 starts at the bottom row; bounds are kept in top-down source rows.
+                    for(int y=0;y<256;y++)for(int x=0;x<256;x++)if(pixels[(255-y)*256+x].a>0)
+                    {left=System.Math.Min(left,x);right=System.Math.Max(right,x);top=System.Math.Min(top,y);bottom=System.Math.Max(bottom,y);}
+                    Need(right>=left&&bottom>=top,"Empty Darius part: "+name);
+                    result.SourceBounds[i]=Rect.MinMaxRect(left,top,right+1,bottom+1);
+                }
+                List<object> keyRows=Rows(manifest["keys"]);
+                DariusKey004[] keys=new DariusKey004[keyRows.Count];
+                for(int i=0;i<keys.Length;i++)
+                {
+                    Dictionary<string,object> k=Obj(keyRows[i]);Keys(k,"time","flex_degrees","torso_degrees","shift_x","crouch","wrist");
+                    keys[i]=new DariusKey004{Time=F(k["time"]),FlexDegrees=F(k["flex_degrees"]),TorsoDegrees=F(k["torso_degrees"]),
+                        ShiftX=F(k["shift_x"]),Crouch=F(k["crouch"]),Wrist=V(k["wrist"])};
+                }
+                Span(keys.Select(k=>k.Time).ToArray());
+                result.Math=new DariusRigMath004(keys,Points(manifest["torso"],6),Points(manifest["near_bind"],4),
+                    Points(manifest["far_bind"],4),scale,stride);
+                if(locomotion)
+                {
+                    List<object> weightRows=Rows(manifest["weights"]);
+                    result.Weights=new DariusWeight008[weightRows.Count];
+                    for(int i=0;i<weightRows.Count;i++)
+                    {
+                        Dictionary<string,object> w=Obj(weightRows[i]);
+                        Keys(w,"time","torso","pelvis","shift","crouch","head","shield","cloth_near","cloth_far");
+                        result.Weights[i]=new DariusWeight008{Time=F(w["time"]),Torso=F(w["torso"]),Pelvis=F(w["pelvis"]),
+                            Shift=F(w["shift"]),Crouch=F(w["crouch"]),Head=F(w["head"]),Shield=F(w["shield"]),
+                            ClothNear=F(w["cloth_near"]),ClothFar=F(w["cloth_far"])};
+                    }
+                    Span(result.Weights.Select(w=>w.Time).ToArray());
+                    result.QuietNear=V(manifest["quiet_near"]);result.QuietFar=V(manifest["quiet_far"]);
+                    result.QuietWrist=V(manifest["quiet_wrist"]);result.Neck=V(manifest["neck"]);
+                    result.LeadBounds=V(manifest["lead_bounds"]);
+                    result.SettleDuration=F(manifest["settle_duration"]);result.LandDuration=F(manifest["land_duration"]);
+                    result.LeadSeconds=F(manifest["lead_seconds"]);
+                    Need(result.SettleDuration>0&&result.LandDuration>0&&result.LeadSeconds>=0,"Darius lifecycle durations out of range");
+                }
+                return result;
+            }
+            catch
+            {
+                result.Dispose();throw;
+            }
+        }
         internal static string RequestedDirectory(string[] args)
         {
             // The locomotion flag picks which selector is read. Giving both is refused.

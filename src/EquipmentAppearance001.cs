@@ -42,6 +42,15 @@ public bool SetDefault(string hero,bool value)
 {Wardrobe row=State(hero,true); if(row==null || row.Default==value)return false; row.Default=value; return true;}
 public AppearanceReference001 Selected(string hero,string slot)
 {Wardrobe row=State(hero,false); AppearanceReference001 value; return row!=null && row.Selected.TryGetValue(slot,out value)?value:null;}
+/// <summary>The saved look request for a slot, from the first hero that has one; else an empty one.</summary>
+public AppearanceReference001 ReplacementFor(string slot)
+{foreach(string hero in Heroes){AppearanceReference001 value=Selected(hero,slot); if(value!=null)return value;} return new AppearanceReference001("","");}
+/// <summary>Catalog designs carry no restriction sets, so a known design is "unrestricted".</summary>
+public static string Compatibility(string key)
+{return EquipmentAppearanceCatalog001.Current.Find(key)==null?"unknown":"unrestricted";}
+/// <summary>Keys compare ordinally; a null key becomes "" and surrounding blanks are dropped.</summary>
+public static string NormalizeKey(string key)
+{return (key??"").Trim();}
 public bool Owns(string hero,string key)
 {Wardrobe row=State(hero,false); return row!=null && row.Owned.ContainsKey(key);}
 static bool Fits(AppearanceDesign001 design,string hero,string slot,AppearanceItem001 equipped)

@@ -24,6 +24,39 @@ namespace SeltaVik
         internal string SelectedSlot001 => slot;
         internal ScrollRect DesignScroll001 => scroll;
         internal RectTransform PanelForReview001 => panelForReview;
+        /// <summary>The key last chosen here; "gear_default" after USE EQUIPPED DESIGN.</summary>
+        internal string LastSelected001 { get; private set; } = "";
+        internal string LastError001 => notice;
+        /// <summary>The owned design listed for a slot: the selected row, else the first, else "".</summary>
+        internal string GearKeyFor001(string slotName)
+        {
+            var rows = hero.EquipmentAppearanceRows001(slotName);
+            var row = rows.Find(r => r.Selected) ?? (rows.Count > 0 ? rows[0] : null);
+            return row != null ? row.Key : "";
+        }
+        /// <summary>A button of the current build by name, or null when it is not shown.</summary>
+        Button Shown001(string name)
+        {
+            if (safe == null) return null;
+            foreach (var button in safe.GetComponentsInChildren<Button>())
+                if (button.name == name) return button;
+            return null;
+        }
+        // A design is previewed by choosing it, so its row button is both Play and Apply.
+        internal (Button Play, AppearanceRow001 Row) FindRow001(string key) =>
+            (Shown001("AppearanceApply001:" + key), hero.EquipmentAppearanceRows001(slot).Find(r => r.Key == key));
+        internal Button WeaponOriginalLookFor001 => slot == "weapon" ? Shown001("AppearanceUseEquipped001") : null;
+        internal Button WeaponApplyFor001 => Shown001("AppearanceApply001:" + GearKeyFor001("weapon"));
+        internal Button WeaponPlayFor001 => WeaponApplyFor001;
+        internal Button WeaponDefaultFor001 => Shown001("DefaultAppearanceToggle001");
+        internal Button ChestApplyFor001 => Shown001("AppearanceApply001:" + GearKeyFor001("chest"));
+        /// <summary>Shows a slot's designs, as its slot button does.</summary>
+        internal void ShowSlot001(string slotName)
+        {
+            slot = slotName;
+            notice = "";
+            Build("AppearanceSlot_" + slotName + "001", false);
+        }
 
         Game game;
         Hero hero;
@@ -282,6 +315,7 @@ namespace SeltaVik
             var useEquipped = Button(content, "USE EQUIPPED DESIGN", "AppearanceUseEquipped001", 0, contentY, contentWidth, () =>
             {
                 bool ok = presenter.UseEquipped(slot);
+                LastSelected001 = "gear_default";
                 notice = ok && !Prefs.LastSaveSucceeded ? "Could not save this choice. Retry before quitting." : "";
                 Build("AppearanceUseEquipped001");
             }, presenter.CanUseEquipped(slot));
@@ -305,6 +339,7 @@ namespace SeltaVik
                     "AppearanceApply001:" + row.Key, 0, contentY, contentWidth, () =>
                     {
                         bool ok = presenter.Select(slot, row);
+                        LastSelected001 = row.Key;
                         notice = ok && !Prefs.LastSaveSucceeded ? "Could not save this choice. Retry before quitting." : "";
                         // Keyed by row.Key, so focus returns to the same design after the rebuild.
                         Build("AppearanceApply001:" + row.Key);

@@ -266,6 +266,10 @@ namespace SeltaVik
             var fingers = new Dictionary<int, Vector2>();
             int starts = 0; int frame = 0; bool pumped3467 = false;
             var startFrames = new List<int>(); var releaseFrames = new List<int>();
+            // The keys held on the owned keyboard and the last pointer position queued to the
+            // owned mouse; every state event replaces the whole device state.
+            var keys3467 = new List<Key>();
+            Vector2 inputPos = Vector2.zero;
             float StepFrame()
             {
                 frame++;
@@ -342,10 +346,6 @@ namespace SeltaVik
                     hero.cooldowns[i] = 0f;
                 hero.level = 40;
             }
-            // The keys held on the owned keyboard and the last pointer position queued to the
-            // owned mouse; every state event replaces the whole device state.
-            var keys3467 = new List<Key>();
-            Vector2 inputPos = Vector2.zero;
             // A queued event reaches Controls with one input update and tick. The owned device must
             // still be added and enabled, or the update drops the event.
             void Track(InputDevice device)
@@ -382,9 +382,9 @@ namespace SeltaVik
             // A click is the button's press and release, both applied by the same update.
             InputDevice QueueClickState(Mouse device, int button)
             {
-                var state = new MouseState { position = inputPos };
-                InputSystem.QueueStateEvent(device, state.WithButton((MouseButton)button, true));
-                InputSystem.QueueStateEvent(device, state);
+                InputSystem.QueueStateEvent(device,
+                    new MouseState { position = inputPos }.WithButton((MouseButton)button, true));
+                InputSystem.QueueStateEvent(device, new MouseState { position = inputPos });
                 return device;
             }
             InputDevice QueueTouch(Touchscreen device, int id, Vector2 position,
@@ -727,11 +727,11 @@ namespace SeltaVik
                 Step3480("controls", () => { Controls.Bot = savedBot; Controls.SetBrowserMobile(savedMobile); });
                 Step3480("game state", () => {
                     inputGuard = savedGuard; mode = savedMode; autoAim = savedAim;
-                    menus.PlayJingle(savedMode, PointerOverUI);
+                    PointerOverUI = savedPointer;
                     saveDirty = savedDirty; saveTimer = savedSaveTimer;
                 });
                 Step3480("camera", () => { cam.transform.position = savedCameraPosition; cam.orthographicSize = savedCameraSize; });
-                Step3480("menus and controls tick", () => { menus.RefreshVectorLogotype(); menus.Refresh(); Controls.Tick(); });
+                Step3480("menus and controls tick", () => { menus.Clear(); menus.Refresh(); Controls.Tick(); });
                 Step3480("focus policy", () => { InputSystem.settings.backgroundBehavior = savedBackground; });
                 // This check runs outside Step3480, so a policy that failed to restore still fails
                 // the run even though the step itself swallowed the exception.

@@ -106,6 +106,15 @@ public partial class Game : MonoBehaviour
             // Null means no renderer passed every gate. Attempted stays false, so a later call may
             // still try.
             return null;
+            // Counts each rejection by gate name. A renderer rejection also keeps, per gate, the
+            // 1496 key of the last renderer rejected there and the spark's private flag once it
+            // was read (null before).
+            void Reject(string gate, SpriteRenderer rejected = null, bool? privateFlag = null)
+            {
+                if (rejections4167 == null) return;
+                rejections4167[gate] = (rejections4167.TryGetValue(gate, out var count) ? (int)count : 0) + 1;
+                if (rejected != null) rejections4167[gate + "_last"] = new Dictionary<string, object> { ["renderer_key1496"] = rejected.GetEntityId().ToString(), ["private_flag"] = privateFlag };
+            }
         }
     private IEnumerator VfxDrain1496(Dictionary<string, VfxSeen1496> seen, HashSet<string> baseline, string route, float start, float window, Dictionary<string, object> row, List<object> persisting) {
         // The wait is capped at 8 s of real time, which does not depend on timeScale. After each

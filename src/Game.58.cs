@@ -331,7 +331,7 @@ public partial class Game : MonoBehaviour {
         // becomes "" and is refused.
         if ((selected != "paladin" && selected != "codebreaker" && selected != "lyra" && selected != "angela") ||
             Array.LastIndexOf(args, "--gear-renderer-hero005") != selector) { Check(false, "Gear005 explicit hero selector must be one supported hero once"); yield break; }
-        if (selected == "paladin") yield return PaladinGearTrialCore005();
+        if (selected == "paladin") yield return PaladinGearTrial005();
         else if (selected == "angela") yield return AngelaGearTrialCore005();
         else yield return HumanGearTrialCore005(selected);
     }
@@ -509,7 +509,7 @@ public partial class Game : MonoBehaviour {
             int expectedBits = wholeBody ? 14 : 15, oldBits = wholeBody ? 2 : 3;
             Check(present && J.I(observed, "bits") == expectedBits && J.B(observed, "foot_green_livery_ready"),
                   "PaladinGear005 " + stage + " composed non-omitted green '"
-                  + address + "' is " + expectedBits + " only on the editorial synchronized-leg cycle");
+                  + h006GearTargetBoundAddress2733 + "' is " + expectedBits + " only on the editorial synchronized-leg cycle");
             Check(!present || (J.I(observed, "layered_foot_green_bits") == oldBits
                                && J.I(observed, "staged_foot_green_bits") == oldBits),
                   "PaladinGear005 " + stage + " preserves both GPU production-A and measured replay green roles");

@@ -541,8 +541,8 @@ namespace SeltaVik
             // The review proof opens once, stabilizes, then uses actual touch
             // gestures for tabs and for Apply/Restore so its two screenshots are
             // not front-end timing artifacts. State assertions are unchanged.
-            mode = GameMode.Perks;
-            menus.Show(GameMode.Perks);
+            mode = GameMode.Inventory;
+            menus.Show(GameMode.Inventory);
             menus.SelectPerkTabForReview001("appearance");
             // Waits four frames after selecting the tab so layout settles before geometry is
             // measured.
@@ -565,7 +565,7 @@ namespace SeltaVik
             yield return GearAppearanceTouch001(touchScreen, screen.WeaponApplyFor001, 44);
             Check(screen.LastSelected001 == "gear_default" && !EquipmentAppearance001.Restore(Prefs.gearAppearance).ReplacementFor("weapon").Valid, "Default selection has no persisted replacement request");
             Log("GEAR_APPEARANCE_SWIPE ge-30 touch scroll reached lower Look actions");
-            mode = GameMode.Perks;
+            mode = GameMode.Inventory;
             menus.SelectPerkTabForReview001("appearance");
             yield return GearAppearanceSwipe001(touchScreen, screen, 49);
             menus.OpenGearLook001(screen.GearKeyFor001("weapon"));

@@ -443,6 +443,51 @@ namespace SeltaVik
             menus.ShowPanel(kind == "weapons" ? "ELI / FIELD EQUIPMENT" : "MARA / SUPPLIES", "Gold: " + hero.gold.ToString() + "\nClass-compatible stock persists until the next chapter. Only backpack items can be sold here.", options, kind == "weapons" ? "eli" : "mara", 0, 200f);
         }
 
+        // A bought item leaves the persisted stock; gold is taken only once the backpack accepts it.
+        private void VendorBuy(string kind, Item item)
+        {
+            int price = Price(item);
+            if (hero.gold < price) { sound.Play("denied"); Toast("Not enough gold"); }
+            else if (!hero.AddItem(item)) { sound.Play("denied"); Toast("No backpack space"); }
+            else
+            {
+                hero.gold -= price;
+                var stock = VendorStock();
+                stock.RemoveAll(stocked => stocked.uid == item.uid);
+                SaveStock(stock);
+                SaveLoadout(true);
+                sound.Play("loot");
+            }
+            VendorMenu(kind);
+        }
+
+        private void VendorSell(string kind, Item item)
+        {
+            if (hero.SellItem(item.uid))
+            {
+                hero.gold += Mathf.Max(5, Price(item) / 4);
+                SaveLoadout(true);
+                sound.Play("loot");
+            }
+            VendorMenu(kind);
+        }
+
+        private void VendorRefillPotions(string kind)
+        {
+            if (hero.potions >= hero.maxPotions) Toast("Potion belt already full");
+            else if (hero.gold < 25) { sound.Play("denied"); Toast("Not enough gold"); }
+            else
+            {
+                hero.gold -= 25;
+                hero.potions = hero.maxPotions;
+                SaveLoadout(true);
+                sound.Play("loot");
+            }
+            VendorMenu(kind);
+        }
+
+        private void VendorStorageUpgrades(string kind) { menus.ShowStorageUpgrades(() => VendorMenu(kind)); }
+
         private void StyleMenu()
         {
             var options = new List<(string, Action)> { ("RETURN TO TOWN", Resume) };

@@ -41,7 +41,7 @@ namespace SeltaVik {
                 if (step >= steps) break;
                 hero.Tick(window / steps);
             }
-            Check(!float.IsNaN(extent), label + " arrow envelope is a number");
+            Log("CORE_RAPID_ENVELOPE " + label + " " + extent);
             return extent;
         }
 

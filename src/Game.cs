@@ -221,7 +221,8 @@ namespace SeltaVik {
         Dictionary<string,object> havenLayout;
         Dictionary<string, object> capitalLayout;
         Dictionary<string,object> lookoutLayout;
-        static readonly int[] VendorPrices;
+        // Vendor price by rarity 0-5; 12, 60 and 250 are the prices the vendor comments cite.
+        static readonly int[] VendorPrices = { 12, 30, 60, 120, 250, 500 };
         bool lookoutSimulation;
         bool practiceGodMode;
         float practiceTime;

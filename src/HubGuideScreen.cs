@@ -79,14 +79,14 @@ namespace SeltaVik {
 			} else {
 				foreach(Pickup pickup in game.pickups)
 					if(pickup!=null&&pickup.kind=="service"&&!pickup.opened&&pickup.gameObject.activeInHierarchy) {
-						MapData.Style style=MapData.ServiceStyle(pickup); string title=style.glyph+"  "+MapData.ServiceTitle(pickup);
-						Text label=Label(content,title,S(4),y,inner-S(8),S(56),19,style.color,"GuideService:"+pickup.key,true); float rowHeight=Mathf.Max(S(28), label.preferredHeight);
+						MapData.Style style=MapData.ServiceStyle(pickup); string serviceTitle=style.glyph+"  "+MapData.ServiceTitle(pickup);
+						Text label=Label(content,serviceTitle,S(4),y,inner-S(8),S(56),19,style.color,"GuideService:"+pickup.key,true); float rowHeight=Mathf.Max(S(28), label.preferredHeight);
 						label.rectTransform.sizeDelta=new(inner-S(8),rowHeight);
 						y+=rowHeight+S(6);
 						string purpose=Game.HubServicePurpose(pickup);
 						Text copy=Label(content,purpose,S(4),y,inner-S(8),S(100),17,Paper,"GuidePurpose:"+pickup.key); float purposeHeight=Mathf.Max(S(24), copy.preferredHeight);
 						copy.rectTransform.sizeDelta=new(inner-S(8),purposeHeight);
-						y+=purposeHeight+S(24); ServiceRows++; entries.Add(title+"\n"+purpose);
+						y+=purposeHeight+S(24); ServiceRows++; entries.Add(serviceTitle+"\n"+purpose);
 					}
 				Copy=string.Join("\n\n",entries);
 			}

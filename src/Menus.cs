@@ -546,6 +546,16 @@ namespace SeltaVik
         }
         public void ShowMap() { Clear(); MapScreen.Create(game, root); }
         public void ShowStorageUpgrades(Action afterClose = null) { StorageUpgradeScreen.Create(game, root, afterClose); }
+        // Looks live in the inventory: the "appearance" tab opens the appearance screen there.
+        internal void SelectPerkTabForReview001(string tab) { if (tab == "appearance") EquipmentAppearanceScreen001.Create(game, null); }
+        /// <summary>Opens the appearance screen on a slot, given the slot or one of its design keys.</summary>
+        internal void OpenGearLook001(string slotOrKey)
+        {
+            var screen = EquipmentAppearanceScreen001.Active ?? EquipmentAppearanceScreen001.Create(game, null);
+            string[] parts = slotOrKey.Split('/');
+            // Design keys read "gear-look.v1/hero/slot/kind/collection".
+            screen?.ShowSlot001(parts.Length >= 3 ? parts[2] : slotOrKey);
+        }
         public void ShowArchive(string selected)
         {
             game.mode = GameMode.Pause; Clear(); UI.Fill(UI.Image(root, Art.Square, new Color(0, 0, 0, .7f), "Dim").rectTransform);

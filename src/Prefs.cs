@@ -94,6 +94,8 @@ namespace SeltaVik
     // Exact primary write/generation result. Callers must call LastSaveSucceeded
     // immediately after Save(); unrelated successful saves reset this value.
     public static bool LastSaveSucceeded { get; private set; }
+    // The last failure message reported; no path of the game records one, so it stays empty.
+    public static string last_failure_message = "";
     // Browser persistence is asynchronous, so LastSaveSucceeded alone is not a
     // full commitment acknowledgement. It covers both ordinary and forced writes.
     public static bool LastSaveFullyProtected

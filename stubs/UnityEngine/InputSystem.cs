@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
-using UnityEngine.InputSystem.Layouts;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Utilities;
 
@@ -71,7 +70,7 @@ namespace UnityEngine.InputSystem
             return (TDevice)AddDevice(LayoutOf(typeof(TDevice)), name);
         }
 
-        public static InputDevice AddDevice(string layout, string name = null, string variants = null)
+        public static InputDevice AddDevice(string layout, string name = null)
         {
             var type = LayoutType(layout);
             if (type == null) throw new ArgumentException("Cannot find layout '" + layout + "'", nameof(layout));
@@ -94,7 +93,6 @@ namespace UnityEngine.InputSystem
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
             if (device.added) return;
-            if (device.m_DeviceId == 0) { device.m_Layout = LayoutOf(device.GetType()); device.m_Name = UniqueName(device.m_Layout); device.m_DeviceId = s_NextDeviceId++; }
             s_Devices.Add(device);
             device.m_Added = true;
             device.OnAdded();
@@ -160,19 +158,16 @@ namespace UnityEngine.InputSystem
         public enum BackgroundBehavior
         {
             ResetAndDisableNonBackgroundDevices,
-            ResetAndDisableAllDevices,
             IgnoreFocus
         }
 
         public enum UpdateMode
         {
-            ProcessEventsInDynamicUpdate = 1,
-            ProcessEventsInFixedUpdate,
-            ProcessEventsManually
+            ProcessEventsInDynamicUpdate = 1
         }
 
         public BackgroundBehavior backgroundBehavior { get; set; } = BackgroundBehavior.ResetAndDisableNonBackgroundDevices;
-        public UpdateMode updateMode { get; set; } = UpdateMode.ProcessEventsInDynamicUpdate;
+        public UpdateMode updateMode { get; } = UpdateMode.ProcessEventsInDynamicUpdate;
     }
 
     public static class CommonUsages
@@ -240,7 +235,6 @@ namespace UnityEngine.InputSystem
             foreach (var child in m_Children) child.SetDevice(device);
         }
 
-        public override string ToString() { return m_Layout + ":" + path; }
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -812,7 +806,6 @@ namespace UnityEngine.InputSystem.Utilities
     {
         readonly string m_Value;
         public InternedString(string text) { m_Value = text; }
-        public override string ToString() { return m_Value ?? string.Empty; }
     }
 }
 
