@@ -108,7 +108,7 @@ namespace SeltaVik
 
         public static void SetLabel(Button button, string label)
         {
-            button.GetComponentInChildren<Text>().text = label;
+            button.GetComponentInChildren<Text>(true).text = label;
         }
 
         /// <summary>A panel backdrop (Panel unless a colour is given) with a faint gold rim.</summary>

@@ -737,10 +737,12 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 scroll;
         public ushort buttons;
 
+        // A copy with the button set or cleared; this state stays as it is.
         public MouseState WithButton(MouseButton button, bool state = true)
         {
-            if (state) buttons |= (ushort)(1 << (int)button); else buttons &= (ushort)~(1 << (int)button);
-            return this;
+            var copy = this;
+            if (state) copy.buttons |= (ushort)(1 << (int)button); else copy.buttons &= (ushort)~(1 << (int)button);
+            return copy;
         }
 
         internal bool Get(MouseButton button) { return (buttons & (1 << (int)button)) != 0; }
@@ -754,10 +756,12 @@ namespace UnityEngine.InputSystem.LowLevel
         public float leftTrigger;
         public float rightTrigger;
 
+        // A copy with the button set or cleared; this state stays as it is.
         public GamepadState WithButton(GamepadButton button, bool value = true)
         {
-            if (value) buttons |= 1u << (int)button; else buttons &= ~(1u << (int)button);
-            return this;
+            var copy = this;
+            if (value) copy.buttons |= 1u << (int)button; else copy.buttons &= ~(1u << (int)button);
+            return copy;
         }
 
         internal bool Get(GamepadButton button) { return (buttons & (1u << (int)button)) != 0; }

@@ -151,6 +151,8 @@ namespace UnityEngine
 
         public static void RunFrame()
         {
+            // Destroys asked for between frames (by Awake while the scene loads) are done before the next frame.
+            RunDestroys(false);
             Time.Advance();
             BeforeFrame?.Invoke();
             var behaviours = Ordered();

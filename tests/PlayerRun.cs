@@ -1,0 +1,46 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace SeltaVik.Tests
+{
+    /// <summary>One run of the player (stubs/Player) in a child process with its own data folder.</summary>
+    public sealed class PlayerRun
+    {
+        public int ExitCode;
+        public string Output;
+        public string DataPath;
+
+        public string OutDir => Path.Combine(DataPath, "captures");
+        public string TestLog => File.Exists(Path.Combine(OutDir, "test_log.txt")) ? File.ReadAllText(Path.Combine(OutDir, "test_log.txt")) : "";
+        public string SaveFile => Path.Combine(DataPath, "seltavik_save.json");
+
+        public static PlayerRun Start(string arguments, int timeoutSeconds = 600, string dataPath = null, string inputScript = null)
+        {
+            var run = new PlayerRun { DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "seltavik-test-" + Guid.NewGuid().ToString("N")) };
+            Directory.CreateDirectory(run.DataPath);
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+            foreach (var a in arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries)) info.ArgumentList.Add(a);
+            if (inputScript != null)
+            {
+                string script = Path.Combine(run.DataPath, "input.txt");
+                File.WriteAllText(script, inputScript);
+                info.ArgumentList.Add("--input-script");
+                info.ArgumentList.Add(script);
+            }
+            info.Environment["SELTAVIK_DATA_PATH"] = run.DataPath;
+            using var p = Process.Start(info);
+            var stderr = p.StandardError.ReadToEndAsync();
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            if (!p.WaitForExit(timeoutSeconds * 1000)) { p.Kill(true); p.WaitForExit(); run.ExitCode = -1; }
+            else run.ExitCode = p.ExitCode;
+            run.Output = stdout.Result + stderr.Result;
+            return run;
+        }
+
+        /// <summary>The lines of the route's log that report a failed check, for the assertion message.</summary>
+        public string Failures => string.Join("\n", (TestLog + "\n" + Output).Split('\n').Where(l => l.Contains("FAIL") || l.Contains("Exception")).Distinct().Take(40));
+    }
+}
