@@ -218,18 +218,18 @@ namespace SeltaVik
                 "99 materials cannot buy a 100 weapon tier and charge nothing");
             EndgameAccount.Materials = 300;
             // Sets the on-disk baseline: 300 materials and the bow at tier 0.
-            SaveLoadout();
+            SaveLoadout(true);
             GearTiers.Upgrade(bow, out _); // 100 paid + tier 1 in memory, no commit
             // Simulates a crash before the save file is replaced. The flag is cleared at once so
             // the next save is real.
-            Prefs.testCrashBeforeReplace = true; SaveLoadout(); Prefs.testCrashBeforeReplace = false;
+            Prefs.testCrashBeforeReplace = true; SaveLoadout(true); Prefs.testCrashBeforeReplace = false;
             Relaunch();
             Item back = hero.backpack.Find(i => i.uid == bow.uid);
             // The relaunch restores the baseline, so neither the 100 charge nor the tier survives.
             Check(back != null && back.tier == 0 && EndgameAccount.Materials == 300,
                 "interrupted upgrade save: tier 0 and 300 materials (no charge, no tier)");
             GearTiers.Upgrade(back, out _);
-            SaveLoadout(); // crash did not cost the next real save
+            SaveLoadout(true); // crash did not cost the next real save
             Relaunch();
             back = hero.backpack.Find(i => i.uid == bow.uid);
             // 300 − 100 = 200 once the upgrade is committed.
@@ -244,7 +244,7 @@ namespace SeltaVik
                 "a corrupt save falls back to the last good copy");
 
             // salvage: item-value formula, one idempotent action (no duplicated value, ever)
-            SaveLoadout();
+            SaveLoadout(true);
             back = hero.backpack.Find(i => i.uid == bow.uid);
             int prize = GearTiers.SalvageValue(back);
             Check(prize == 10 + Mathf.FloorToInt(back.invested * 0.6f),
@@ -253,7 +253,7 @@ namespace SeltaVik
             // The test credits the prize itself, and only when the sale succeeds. The second sale
             // below must fail.
             if (hero.SellItem(back.uid)) EndgameAccount.Materials += prize;
-            SaveLoadout();
+            SaveLoadout(true);
             Check(!hero.SellItem(back.uid) && EndgameAccount.Materials == materials + prize,
                 "salvaging the same item twice pays once");
             Relaunch();
@@ -286,7 +286,7 @@ namespace SeltaVik
             Check(PerkReroll.Pay(perfected, out _) && perfected.rerollOptions.Count == 2
                 && perfected.rerollOptions[0] == candidates[0], "reroll reveals the deterministic offers");
             Check(!PerkReroll.Pay(perfected, out _), "a pending choice blocks a second payment");
-            SaveLoadout();
+            SaveLoadout(true);
             Relaunch();
             Item kept = hero.backpack.Find(i => i.uid == perfected.uid);
             Check(kept != null && kept.rerollOptions.Count == 2 && kept.rerollOptions[1] == candidates[1]

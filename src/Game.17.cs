@@ -433,7 +433,7 @@ namespace SeltaVik {
                     yield return HudDirectAssignmentUiChecks004(overlay, size);
                     if (kind == "seltavik") yield return Shot("hud_layout_" + size.x + "x" + size.y, true, false);
                     CoreUiInvoke(overlay, "Close"); Resume(); yield return Frames(2);
-                    if (kind == "paladin") yield return CoreHudPresentationProof(size);
+                    if (kind == "paladin") yield return CoreUiCycloneHud(size);
                 }
                 Log("CORE_UI " + kind + " all Cores purchased, free mixed-style equip, desktop and two mobile landscape sizes checked");
             }

@@ -299,12 +299,12 @@ namespace SeltaVik
             if (shownRank.HasValue)
             {
                 // Relies on the rank number being the second Text under the overclock badge.
-                string rankText = overclock.GetComponentsInChildren<Text>()[1].text;
+                string rankText = overclock.GetComponentsInChildren<Text>(true)[1].text;
                 Check(rankText == shownRank.Value.ToString(), context + " displayed OC rank agrees with its threshold");
             }
             else
             {
-                Check(level.GetComponentInChildren<Text>().text == shownLevel.ToString(), context + " displayed level agrees with its threshold");
+                Check(level.GetComponentInChildren<Text>(true).text == shownLevel.ToString(), context + " displayed level agrees with its threshold");
             }
             if (compact)
             {

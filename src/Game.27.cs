@@ -222,7 +222,7 @@ namespace SeltaVik
                 // Ignore a second death report while the death screen is already running.
                 if(mode==GameMode.Dead)return;
                 DeathExperienceNotice=hero.ApplyDeathExperiencePenalty();
-                SaveLoadout();
+                SaveLoadout(true);
                 if(deadnet!=null)DeadnetDied();
                 if(slam!=null)SlamDied();
                 if(sideOp!=null)SideOpDied();

@@ -255,7 +255,7 @@ namespace SeltaVik
             stage = 3; chosen = "seltavik"; BuildStage(); EnterPlay();
             hero.level = 20; hero.RecalculateEquipment(); hero.hp = hero.maxHp;
             hero.godMode = true;
-            encounter = beats.FindIndex(b => J.Has(J.Obj(b), "expansion_id"));
+            encounter = Mathf.Max(0, beats.FindIndex(b => J.Has(J.Obj(b), "expansion_id")));
             objective = Instruction(encounter);
             hero.Position = world.NearestWalkable(ObjectivePosition());
             // Skips collecting when there is no lift.

@@ -173,7 +173,7 @@ namespace SeltaVik
                 {
                     // Only recorded when banking succeeded. 900 - remaining includes death
                     // penalties, because they are taken off remaining.
-                    d.unlocksEarned = EndgameAccount.RecordDeadnetClear(d.depth, 900 - d.remaining, d.heroKind, d.difficulty, d.highestAtEntry);
+                    d.unlocksEarned = EndgameAccount.RecordDeadnetClear(d.depth, 900d - d.remaining, d.heroKind, d.difficulty, d.highestAtEntry);
                     var account = EndgameAccount.Data();
                     account["recovered_profiles"] = J.I(account, "recovered_profiles", 0) + d.profiles;
                 }

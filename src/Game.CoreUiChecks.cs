@@ -137,7 +137,8 @@ namespace SeltaVik {
 
         /// <summary>
         /// The paladin's fourth Core sits on the first branch, so compact layouts show that
-        /// branch before it is inspected.
+        /// branch before it is inspected. Compact layouts show the details in a drawer, opened
+        /// after the card is found.
         /// </summary>
         IEnumerator CoreUiCycloneDetails(Vector2Int size) {
             string context = hero.kind + " Cyclone details " + size;
@@ -146,8 +147,22 @@ namespace SeltaVik {
             yield return Frames(2); yield return Seconds(.15f);
             Canvas.ForceUpdateCanvases();
             Check(CoreUiCard(3) != null, context + " fourth Core card is visible");
+            CoreUiInvoke(skillScreen, "OpenDetails");
+            yield return Frames(2);
+            Canvas.ForceUpdateCanvases();
             CoreUiCycloneDetail(hero.tree.CoreRank(3), context);
             CoreUiPanelBounds(skillScreen.SafePanel, context);
+        }
+
+        /// <summary>
+        /// The HUD shows HOLD and SPIN only for a channelled Core, so the Cyclone is equipped for
+        /// the presentation proof and the previous Core is equipped again after it.
+        /// </summary>
+        IEnumerator CoreUiCycloneHud(Vector2Int size) {
+            int previous = hero.tree.sustained;
+            hero.tree.sustained = 3;
+            try { yield return CoreHudPresentationProof(size); }
+            finally { hero.tree.sustained = previous; }
         }
 
         /// <summary>

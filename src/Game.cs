@@ -170,14 +170,15 @@ namespace SeltaVik {
         Foe finaleCameraBoss834;
         public DeadnetRun deadnet;
         public const float SurgeTarget = 100f;
-        static readonly string[] HazardStyles;
+        // The modifiers that act on the hazard clock.
+        static readonly string[] HazardStyles = { "static", "meltdown", "ground", "failure", "null" };
         public const int ForgeSetCost = 80;
         public const int TransmuteCost = 60;
-        public static readonly string[] ContractKinds;
-        public static readonly int[] RestorationMilestones;
+        public static readonly string[] ContractKinds = { "survivors", "tech", "bleed" };
+        public static readonly int[] RestorationMilestones = { 1, 3, 6, 10, 15 };
         public SlamRun slam;
-        static readonly Vector2Int[] UplinkCells;
-        static readonly string[] SlamRotation;
+        static readonly Vector2Int[] UplinkCells = { new Vector2Int(48, 32), new Vector2Int(32, 48), new Vector2Int(16, 32), new Vector2Int(32, 16) };
+        static readonly string[] SlamRotation = { "commanders", "nodes", "lanes", "hold" };
         public const int TelegraphBudget = 5;
         ComicProp comicControl;
         Text comicTransmission;
@@ -256,10 +257,10 @@ namespace SeltaVik {
         internal const string MilitaryNetScene2400="carnage_intro";
         internal const string MilitaryNetId2400="military_net";
         bool militaryNetBrief2400;
-        static readonly Vector2[] LoreSpareSlots3114;
+        static readonly Vector2[] LoreSpareSlots3114 = { new Vector2(-1, 1), new Vector2(1, -1), new Vector2(-1, -1), new Vector2(3, 3) };
         public SideOpRun sideOp;
         static Dictionary<string, object> sideOpCatalog;
-        static readonly HashSet<string> SideOpMechanics;
+        static readonly HashSet<string> SideOpMechanics = new HashSet<string> { "heist", "pursuit", "darkness", "echoes", "hunt", "escape", "sequence", "ward", "mirror", "command_net" };
         internal bool sideOpSpawnBlockedForTest;
         int sideOpProvenance;
         int sideOpReleases;
@@ -417,7 +418,7 @@ namespace SeltaVik {
         int ngEchoRosterCounters010;
         Dictionary<string, object> ngEchoRosterOriginal010;
         Dictionary<string, object> ngEchoRosterSpecialized010;
-        static readonly MethodInfo ngFinaleThreatens014;
+        static readonly MethodInfo ngFinaleThreatens014 = typeof(FinaleHazard).GetMethod("Threatens", BindingFlags.Instance | BindingFlags.NonPublic);
         float ngWalkingRisk016;
         const string NamespaceOut1549 = "--player-namespace-out1549";
         const string NamespaceStart1549 = "--player-namespace-start1549";

@@ -94,7 +94,7 @@ namespace SeltaVik
                     "Rush forward behind your shield.",
                     "Fire piercing holy bolts in a fan.",
                     "Enter powered armor. Recast for a Judgment Core blast." },
-                accent = V.Hex("f1c26d"), baseAttributes = new[] { 50, 16, 14, 32 }, growth = new[] { 3, 1, 1, 2 },
+                accent = V.Hex("f1c26d"), baseAttributes = new[] { 50, 16, 14, 32 }, growth = new[] { 3, 1, 2, 2 },
                 primaryAttribute = "strength", usesAttack = true, melee = true
             },
             ["codebreaker"] = new HeroClass

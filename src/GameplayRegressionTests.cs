@@ -258,7 +258,7 @@ namespace SeltaVik
                         label + " glacial upgrade damages and chills two actual lined-up targets");
                     break;
                 case "lyra0":
-                case "inferno_arrow2":
+                case "seltavik2":
                     CoreLine(5);
                     CoreRelease(label, release);
                     Check(CoreActiveShots() == 1, label + " remains one precision projectile");
@@ -347,7 +347,7 @@ namespace SeltaVik
                     int wanted = rank == 2 ? 3 : 1;
                     Check(pierced == wanted, label + " actual Sunbolt pierces upgraded contact count");
                     break;
-                case "inferno_arrow0":
+                case "seltavik0":
                     CoreLine(4);
                     CoreRelease(label, release);
                     // Each step is just over the 0.075 s base spacing, so with attack speed 1
@@ -369,7 +369,7 @@ namespace SeltaVik
                         label + " actual ricochet chain reaches the correct distinct targets");
                     break;
                 case "angela2":
-                case "inferno_arrow1":
+                case "seltavik1":
                     var spread = new[] { -0.38f, -0.19f, 0f, 0.19f, 0.38f };
                     // The angles are radians at range 292, inside the ±0.19/±0.38 fan probed out
                     // to 340 by CoreFindOpenOrigin.

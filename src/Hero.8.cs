@@ -504,9 +504,9 @@ namespace SeltaVik
             if (rank >= 1) move.cost *= .9f;
             if (rank >= 2) switch (kind + index)
             {
-                case "inferno_arrow0": move.ricochets = 3; break;
-                case "inferno_arrow1": move.projectiles = 5; break;
-                case "inferno_arrow2": move.contacts = 5; break;
+                case "seltavik0": move.ricochets = 3; break;
+                case "seltavik1": move.projectiles = 5; break;
+                case "seltavik2": move.contacts = 5; break;
                 case "angela0": move.jumps = 4; break;
                 case "angela1": move.contacts = 2; break;
                 case "angela2": move.projectiles = 5; break;
@@ -583,7 +583,7 @@ namespace SeltaVik
             if (InMech) power *= 1.25f; if (InProtocol) power *= 1.2f;
             switch (kind + index)
             {
-                case "inferno_arrow0":
+                case "seltavik0":
                     rapidLeft = move.arrows; rapidInterval = .075f / AttackSpeed(); rapidClock = rapidInterval; rapidAim = aim;
                     rapidDamage = power;
                     rapidCritical = action.critical; rapidRicochets = move.ricochets; rapidReach = move.reach;

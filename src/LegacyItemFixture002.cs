@@ -9,15 +9,16 @@ public static partial class LegacyItemFixture002 {
 
     /// <summary>
     /// Old-shaped rows built from the catalog, without "unique" and "signature_version": every
-    /// loot kind of each hero at rarities 1 to 4, plus, at rarity 4, each armour kind in the
-    /// hero's first endgame set. Labels read kind/r{rarity}/{hero}_{0 plain, 1 set}.
+    /// loot kind of each hero at the perk-bearing rarities 3 to 5 (rarity 5 with the old
+    /// "execution" Perfected perk), plus, at rarity 4, each armour kind in the hero's second
+    /// endgame set ({hero}_1). Labels read kind/r{rarity}/{hero}_{0 plain, 1 set}.
     /// </summary>
     public static IEnumerable<Case> Cases() {
         foreach (string hero in Heroes) {
             var sets = EndgameLoot.SetsFor(hero);
-            string setId = sets.Count > 0 ? J.S(sets[0], "id", "") : "";
+            string setId = sets.Count > 1 ? J.S(sets[1], "id", "") : "";
             foreach (string kind in ItemCatalog.LootKinds(hero)) {
-                for (int rarity = 1; rarity <= 4; rarity++) yield return Row(hero, kind, rarity, "");
+                for (int rarity = 3; rarity <= 5; rarity++) yield return Row(hero, kind, rarity, "");
                 if (setId.Length > 0 && EndgameLoot.SetSlot(ItemCatalog.Types[kind].slot)) yield return Row(hero, kind, 4, setId);
             }
         }
@@ -28,7 +29,7 @@ public static partial class LegacyItemFixture002 {
         // Stats scale with 1 + rarity, so every case of a kind differs.
         var row = new Item {
             uid = "legacy002_" + hero + "_" + kind + "_r" + rarity + (set ? "_set" : ""), kind = kind, name = type.name, slot = type.slot,
-            perkClass = hero, w = type.w, h = type.h, rarity = rarity, itemLevel = 30, setId = setId,
+            perkClass = hero, w = type.w, h = type.h, rarity = rarity, itemLevel = 30, setId = setId, perfectedPerk = rarity == 5 ? "execution" : "",
             health = Mathf.RoundToInt(type.values[0] * (1 + rarity)), armor = type.values[1] * (1 + rarity),
             power = type.values[2] * (1 + rarity), haste = type.values[3] * (1 + rarity)
         }.ToData();

@@ -19,10 +19,12 @@ namespace SeltaVik
         public static readonly Color Panel = new Color(.035f, .035f, .05f, .94f);
 
         /// <summary>
-        /// A screen-space overlay canvas sorted by order. It scales from a 1920×1080 reference,
-        /// expanding so the whole reference area stays visible at any aspect ratio. Declared on
-        /// the name as an extension so that files with "using static SeltaVik.UI" still reach
-        /// UnityEngine.Canvas by its simple name (Canvas.ForceUpdateCanvases()).
+        /// A screen-space overlay canvas sorted by order. It scales from a 1600×900 reference,
+        /// matching its width (the scaler's default match): scale 1 at 1600×1000, 1.2 at
+        /// 1920×1080, 0.4 at 640×360, 0.5275 at 844×390, 1.6 at 2560×1250, so wide screens get a
+        /// shorter canvas and the inventory goes compact at 844×390. Declared on the name as an
+        /// extension so that files with "using static SeltaVik.UI" still reach UnityEngine.Canvas
+        /// by its simple name (Canvas.ForceUpdateCanvases()).
         /// </summary>
         public static Canvas Canvas(this string name, int order)
         {
@@ -32,8 +34,7 @@ namespace SeltaVik
             canvas.sortingOrder = order;
             var scaler = go.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Expand;
+            scaler.referenceResolution = new Vector2(1600, 900);
             go.AddComponent<GraphicRaycaster>();
             return canvas;
         }

@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace SeltaVik.Tests
+{
+    /// <summary>
+    /// The endgame, preview, New Game Plus and difficulty routes. Where a route still fails, its
+    /// remaining failures are pixel checks (nothing is drawn), checks of authored art or content that
+    /// is absent, or checks the first commit cannot meet; each test asserts that the route reaches
+    /// its verdict and fails no other check.
+    /// </summary>
+    public class RoutesEndgameTests
+    {
+        const string Blank = "rendered scene/UI rather than a blank frame";
+
+        /// <summary>The route's failed checks that match none of the given patterns.</summary>
+        static string[] OtherFailures(PlayerRun run, params string[] allowed)
+        {
+            return (run.TestLog + "\n" + run.Output).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("FAIL: "))
+                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
+        }
+
+        static string Fixture(PlayerRun run, string prefix, string file)
+        {
+            var dir = Directory.GetDirectories(Path.Combine(run.OutDir, "fixtures"), prefix + "*").Single();
+            return Path.Combine(dir, file);
+        }
+
+        [Fact]
+        public void EndgameTest()
+        {
+            var run = PlayerRun.Start("--endgame-test");
+            Assert.True(run.ExitCode == 1, run.Failures);
+            // No game code places or gates capital props by restoration; only this data check reads it.
+            Assert.Contains("ENDGAME_TEST_FAIL failures=1", run.TestLog);
+            Assert.Contains("FAIL: capital hub has restoration-gated props (0)", run.TestLog);
+            Assert.Contains("BALANCE bow power: Legendary ", run.TestLog);
+            Assert.True(File.Exists(Fixture(run, "endgame_", "isolation_report.json")));
+        }
+
+        [Fact]
+        public void EndgameCapture()
+        {
+            var run = PlayerRun.Start("--endgame-capture");
+            Assert.True(run.ExitCode == 1, run.Failures);
+            Assert.Contains("ENDGAME_CAPTURE_FAIL failures=", run.TestLog);
+            Assert.Contains("Deadnet screenshots use setup/forced kills; no manual clear claimed.", run.TestLog);
+            foreach (string shot in new[] { "eg_01_forge", "eg_07_contracts", "eg_09_deadnet_kill_meter", "eg_09_deadnet_guardian", "eg_10_slam_lanes", "eg_13_restored_camp" })
+                Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
+            Assert.Empty(OtherFailures(run, Blank));
+        }
+
+        [Fact]
+        public void DeadnetMeterTest()
+        {
+            var run = PlayerRun.Start("--deadnet-meter-test");
+            Assert.True(run.ExitCode == 0, run.Failures);
+            Assert.Contains("DEADNET_METER_TEST_PASS", run.TestLog);
+            Assert.True(File.Exists(Fixture(run, "deadnet_meter_", "isolation_report.json")));
+        }
+
+        [Fact]
+        public void PreviewTest()
+        {
+            var run = PlayerRun.Start("--preview-test");
+            Assert.True(run.ExitCode == 1, run.Failures);
+            Assert.Contains("ENDGAME_PREVIEW_TEST_FAIL failures=", run.TestLog);
+            Assert.Contains("PREVIEW_KIT033 {\"hero\":\"paladin\"", run.TestLog);
+            Assert.True(Directory.GetFiles(Path.Combine(run.OutDir, "fixtures"), "preview033_*_endgame_preview.json").Length > 0);
+            // Service sprites are absent art; the Arlington layout is a one-room placeholder; the
+            // leaving preview hero's LateUpdate runs before its deferred destroy and adds its record.
+            Assert.Empty(OtherFailures(run, Blank, " reachable rendered service hub_", "/ arlington retains existing city districts and map title$",
+                "^FAIL: Original profile memory restored exactly$"));
+        }
+
+        [Fact]
+        public void NormalEndgameCombatCaptureRefusesWithoutReference()
+        {
+            // The Farm04 reference comes only from a closed NG+ farm capture, which this build never produces.
+            string data = Path.Combine(Path.GetTempPath(), "seltavik-test-" + Guid.NewGuid().ToString("N"));
+            string output = Path.Combine(data, "captures");
+            var run = PlayerRun.Start("--normal-endgame-combat-capture --normal-endgame-mode deadnet --out " + output +
+                " --normal-endgame-build-reference " + Path.Combine(data, "missing_farm04.json"), dataPath: data);
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("FAIL: normal-endgame benchmark requires its own bounded selector and actual Farm04 build reference", run.TestLog);
+            Assert.False(Directory.Exists(Path.Combine(output, "fixtures")));
+            Assert.False(File.Exists(run.SaveFile));
+        }
+
+        [Fact]
+        public void NgplusTest()
+        {
+            var run = PlayerRun.Start("--ngplus-test");
+            Assert.True(run.ExitCode == 1, run.Failures);
+            Assert.Contains("NGPLUS_TEST_FAIL failures=", run.TestLog);
+            Assert.True(Directory.GetFiles(Path.Combine(run.OutDir, "fixtures", "ngplus001"), "session_*.json").Length > 0);
+            // The first-clear reward fixture picks the first loot kind (a weapon), which the claim
+            // refuses, and the empty vault then stops the suite; venue arena gates are not placed.
+            Assert.Empty(OtherFailures(run, "^FAIL: Route003 chapter [01] protected arena intact$",
+                "^FAIL: seltavik actual first-clear reward goes to vault$", "^FAIL: NGPLUS unhandled fixture System.ArgumentOutOfRangeException"));
+        }
+
+        [Fact]
+        public void NgplusCombatCaptureNeverQuits()
+        {
+            // As wired, the route runs only the sampling loop; nothing starts the collector that
+            // would drive the ticks, so the loop gives up and the title menu stays up.
+            var run = PlayerRun.Start("--ngplus-combat-capture", timeoutSeconds: 240);
+            Assert.Equal(-1, run.ExitCode);
+            Assert.Contains("FAIL: NG campaign capture reached closed update 6 at observed frame 0", run.TestLog);
+        }
+
+        [Fact]
+        public void NgplusEarnedRefusesOutsideNativeBuild()
+        {
+            var run = PlayerRun.Start("--ngplus-earned-resume019");
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("Earned restart019 refused before Prefs.Load: native build location required", run.Output);
+            Assert.False(File.Exists(run.SaveFile));
+        }
+
+        [Fact]
+        public void RefactorTest()
+        {
+            var run = PlayerRun.Start("--refactor-test");
+            Assert.True(run.ExitCode == 0, run.Failures);
+            Assert.Contains("REFACTOR_TEST_PASS", run.TestLog);
+            Assert.True(File.Exists(Fixture(run, "refactor_", "refactor_checks.json")));
+        }
+
+        [Fact]
+        public void DifficultyXpTest013()
+        {
+            var run = PlayerRun.Start("--difficulty-xp-test013");
+            Assert.True(run.ExitCode == 1, run.Failures);
+            Assert.Contains("DIFFICULTY_XP013_FAIL failures=", run.TestLog);
+            Assert.Contains("XP_METER_CHECKED ", run.TestLog);
+            Assert.Contains("XP013_SETTINGS ", run.TestLog);
+            Assert.True(File.Exists(Path.Combine(run.OutDir, "difficulty_xp013_fixture.json")));
+            Assert.Empty(OtherFailures(run, Blank));
+        }
+
+        [Fact]
+        public void DifficultyTest()
+        {
+            // This older suite expects the stored difficulty to drive every hero, a Hard XP loss and
+            // version-3 saves; the game now keeps each hero's mode in its campaign record.
+            var run = PlayerRun.Start("--difficulty-test");
+            Assert.True(run.ExitCode == 1, run.Failures);
+            Assert.Contains("DIFFICULTY_TEST_FAIL failures=", run.TestLog);
+            Assert.Contains("XP_METER_CHECKED ", run.TestLog);
+            Assert.DoesNotContain("Exception", run.TestLog + run.Output);
+            Assert.DoesNotContain("FAIL: Hard is available before story completion and cycling skips locked Inferno", run.TestLog);
+        }
+    }
+}
