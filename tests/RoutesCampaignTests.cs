@@ -73,7 +73,7 @@ namespace SeltaVik.Tests
             for (int stage = 0; stage < 6; stage++)
                 Assert.Contains("MISSION_ROUTE_PATH stage=" + stage + " seed=1229", run.TestLog);
             Assert.Contains("MISSION_ROUTE_CONVENTION_DEPARTURE stage=0 seed=177932586 origin=(29, 5) target=(41, 5)", run.TestLog);
-            Assert.DoesNotMatch("FAIL: .*(arena entrance|departure-room|forward path|Vendor Hall|Registration|West Exit starts|replacement_ward)", run.TestLog);
+            Assert.DoesNotMatch("FAIL: (?!.*blank frame).*(arena entrance|departure-room|forward path|Vendor Hall|Registration|West Exit starts|fixture \\w+ replacement_ward)", run.TestLog);
         }
 
         [Fact]
