@@ -339,7 +339,7 @@ namespace SeltaVik {
                 // the event log or the keyboard existed.
                 if (writer != null) writer.Close();
                 ngCombat002 = false; InputSystem.onBeforeUpdate -= NgCombatMenuInput002;
-                bot = null; Controls.Bot = null;
+                bot = null; Controls.Bot = null; NgCollectorClose018();
                 if (ngEvents002 != null) ngEvents002.Close();
                 if (ngMenuKeyboard002 != null && ngMenuKeyboard002.added) InputSystem.RemoveDevice(ngMenuKeyboard002);
                 if (isolatedInput != null) isolatedInput.backgroundBehavior = savedInputBackground;
@@ -352,6 +352,21 @@ namespace SeltaVik {
                 NgRestorePrefs001(originalPrefs); Controls.Bot = human; autoAim = savedAuto;
                 UnityEngine.Random.state = savedState; Time.captureFramerate = savedCapture;
                 Application.targetFrameRate = savedTarget; QualitySettings.vSyncCount = savedVSync; enabled = gameWasEnabled;
+                if (failures > 0) status = "FAIL";
+                File.WriteAllText(Path.Combine(OutDir(), "ngplus_combat_report.json"), Json.Write(new Dictionary<string, object> {
+                    ["result"] = status, ["reason"] = reason, ["failures"] = failures, ["mode"] = mode, ["hero"] = hero, ["seed"] = seed,
+                    ["seconds"] = seconds, ["image_every"] = imageEvery, ["requested_chapters"] = chapters, ["flags"] = new List<string>(args),
+                    ["assembly_sha256"] = NgFileHash001(typeof(Game).Assembly.Location),
+                    ["fixture_save"] = root, ["fixture_save_sha256"] = NgFileHash001(root), ["starting_build_json"] = build,
+                    ["captured_samples"] = sampleFrames, ["images"] = observations, ["transitions"] = states,
+                    ["actual_world_updates"] = ngTicks002, ["actual_world_update_seconds"] = ngWorldSeconds002,
+                    ["production_portal_entries"] = ngPortals002, ["real_action_releases"] = ngReleases002, ["real_hero_hp_loss_events"] = ngDamage002,
+                    ["optional_actual_earned_Load017"] = NgEarnedLoadReport017(), ["optional_echo_roster_study"] = NgEchoRosterReport010() }));
+                Log("NGPLUS_COMBAT_" + status + " reason=" + reason + " samples=" + sampleFrames);
+                log?.Close();
+                // Exit codes are 0 for the requested chapters completed, 1 for a failure, and 2 for
+                // incomplete.
+                Application.Quit(status == "COMPLETE_REQUESTED_CHAPTERS" ? 0 : status == "FAIL" ? 1 : 2);
             }
         }
     }

@@ -34,7 +34,7 @@ namespace SeltaVik {
             menus.PendingContinue();
             stage = 3; Prefs.stage = 3; Prefs.encounter = 0; BuildStage(); mode = GameMode.Play;
             menus.Clear();
-            var boss = J.Obj(beats.Find(b => J.Str(J.Obj(b)["kind"]) == "boss"));
+            var boss = J.Obj(beats.Find(b => J.S(J.Obj(b), "role", "") == "boss"));
             ReleaseStoryGuardChecks1681(boss);
             if (!ReleaseBossClear1681()) yield break;
             automated = false; hero.Position = Iso.World(world.zones[0].at);
@@ -144,7 +144,7 @@ namespace SeltaVik {
             mode = GameMode.Play;
             foreach (int authored in new[]{4,6}) {
                 // FindIndex gives -1 when no beat has this authored number.
-                int author = beats.FindIndex(b => J.Int(J.Obj(b)["authored"])==authored);
+                int author = beats.FindIndex(b => J.I(J.Obj(b), "authored_index", -1)==authored);
                 Check(author >= 0, "story1681 actual deferred authored beat exists " + authored);
                 if (author < 0) yield break;
                 StoryCleared(J.Obj(beats[author]), author);

@@ -160,6 +160,10 @@ namespace SeltaVik
         }
         private System.Collections.IEnumerator NgCampaignCombatCapture002()
         {
+            // The collector alone drives the live run (ngCombat002, ngTicks002, ngFrame002), writes
+            // its report and quits with its result, so the sampling below never shares its frames.
+            yield return CampaignNgCombatObserve002();
+            yield break;
             for (ngFrame002 = 0; ngFrame002 < NgCombatFrames002; ngFrame002++)
             {
                 // Each capture waits for exactly six more world updates. Frame 0 waits for 6 and

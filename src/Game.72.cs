@@ -315,6 +315,7 @@ namespace SeltaVik
             Screen.SetResolution(1600, 1000, false);
             yield return Frames(8);
             yield return KeyboardMapChecks("Convention", true);
+            yield return MapKeyboardBindingChecks("Convention", true);
             foreach (Vector2Int size in new[] { new Vector2Int(2560, 1250), new Vector2Int(844, 390), new Vector2Int(390, 844) })
             {
                 Screen.SetResolution(size.x, size.y, false);

@@ -64,7 +64,8 @@ namespace SeltaVik
 
         /// <summary>
         /// With --animation-diagnostic the animation diagnostic runs instead; it writes its own
-        /// report and quits. Otherwise the walk cycles are recorded and the verdict follows.
+        /// report and quits. Otherwise the walk cycles are recorded (then, with
+        /// --lightstorm-quiet-alias-visual015, the forced quiet staff visuals) and the verdict follows.
         /// </summary>
         IEnumerator WalkCapture()
         {
@@ -74,6 +75,7 @@ namespace SeltaVik
                 yield break;
             }
             yield return WalkCaptureBody030();
+            yield return StaffQuietAliasVisual015();
             Log(failures == 0 ? "WALK_CAPTURE_PASS" : "WALK_CAPTURE_FAIL failures=" + failures);
             log?.Close();
             Application.Quit(failures != 0 ? 1 : 0);

@@ -229,22 +229,22 @@ public partial class Game : MonoBehaviour
 
     IEnumerable<(string key, Dictionary<string, object> row, bool scene)> AllRows()
     {
-        foreach (var b in NarrativeCatalog.List("radio"))
+        foreach (var b in J.Arr(NarrativeCatalog.Data("radio")))
             yield return ("radio", J.Obj(b), false);
-        foreach (var b in NarrativeCatalog.List("events"))
+        foreach (var b in J.Arr(NarrativeCatalog.Data("events")))
             yield return ("event", J.Obj(b), false);
         foreach (var b in NarrativeCatalog.Comic())
             yield return ("comic 1-" + ((J.I(b, "row", 0) + 11) / 12) + ".3-" + (((J.I(b, "row", 0) + 11) % 12) + 1),
                 J.Obj(b), false);
-        foreach (var b in NarrativeCatalog.List("radio15"))
+        foreach (var b in J.Arr(NarrativeCatalog.Data("radio15")))
             yield return ("radio15", J.Obj(b), false);
-        foreach (var b in NarrativeCatalog.List("finale"))
+        foreach (var b in J.Arr(NarrativeCatalog.Data("finale")))
             yield return ("finale", J.Obj(b), false);
         foreach (var b in NarrativeCatalog.Objective())
             yield return ("objective", J.Obj(b), false);
-        foreach (var b in NarrativeCatalog.List("tutorial"))
+        foreach (var b in J.Arr(NarrativeCatalog.Data("tutorial")))
             yield return ("tutorial", J.Obj(b), false);
-        foreach (var b in NarrativeCatalog.List("briefings"))
+        foreach (var b in J.Arr(NarrativeCatalog.Data("briefings")))
             yield return ("briefing", J.Obj(b), false);
         var postboss = NarrativeCatalog.Obj("minibosses");
         foreach (var kv in postboss) yield return ("miniboss", J.Obj(kv.Value), false);
@@ -257,7 +257,7 @@ public partial class Game : MonoBehaviour
         // nightfire_fate rows are read for seltavik only.
         foreach (var row in NarrativeCatalog.Scene("nightfire_fate", "seltavik"))
             yield return ("scene nightfire_fate/seltavik", row, true);
-        foreach (var b in NarrativeCatalog.List("aftergame"))
+        foreach (var b in J.Arr(NarrativeCatalog.Data("aftergame")))
             yield return ("aftergame", J.Obj(b), false);
     }
 

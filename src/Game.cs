@@ -187,7 +187,7 @@ namespace SeltaVik {
         const string BossDefeatShown1634="boss_defeat_shown1634";
         static readonly Dictionary<int,string> BossDefeatScenes1634=new Dictionary<int,string>{
             [10]="cabin",[15]="runway",[17]="patrol",[19]="vessel",[20]="cult",[21]="manifest",[22]="bombsite",
-            [23]="manhunt",[25]="airlift",[28]="danger",[29]="asylum",[30]="warden"
+            [23]="manhunt",[25]="airlift",[28]="danger",[29]="asylum",[30]="warden",[3]="surrender"
         };
         static readonly HashSet<string> KeepMidMission1634=new HashSet<string>{"bunker","rooftop","airlock","gauntlet"};
         GameObject guardianRoot027;
@@ -290,7 +290,8 @@ namespace SeltaVik {
         const BindingFlags StoragePrivate=BindingFlags.Instance | BindingFlags.NonPublic;
         Vector2Int storyCaptureRequested016;
         BotInput storyCaptureBot016;
-        static readonly HashSet<string> Speakers=new HashSet<string>{"reed","maple","solis","jolt","finch"};
+        // The speakers NarrativeCatalog.Speaker names; StoryDataChecks adds the miniboss ids.
+        static readonly HashSet<string> Speakers=new HashSet<string>(NarrativeCatalog.Names.Keys);
         const int CommsLimit = 170;
         const int SceneLimit = 240;
         const int PanelLimit = 340;
@@ -312,15 +313,8 @@ namespace SeltaVik {
         int glideSegment3311R2;
         int glideRows3311R2;
         float glideSlipSum3311R2;
-        static readonly string[] ChapterStories={
-            "The Arlington watches over her quiet operations. Holocron Sprite, the vault checkpoint, and the staffed beacon still own separate work; drones, patrols, and jammers keep that work disconnected without weakening the protected records or adding another objective.",
-            "Ashveil was official and survived anyway. The same stubborn workers who kept the lights on during the riots share the planning room with officers who arrived after the checkpoint opened, while Minefield of Death and Wolvog's come into view as the depth and health record.",
-            "Iron Leopard's court answers steel with steel. Key Cards simply point to high-side terminal, vessel, command, and Crow Wrench work; comics, codenames, trophies, builds, credits, and field notes never unlock objectives or disguise required records.",
-            "Blade Town trusts nothing. Even its principal can be closed behind concrete while returning personnel board supply flights, and courier backups add travel pressure without changing the data stakes.",
-            "The Operations desk remains visible. Blood beats Gold outcomes tell one time story, so recovery asks for more material without becoming timed, marked, crowded, or a hidden competitive modifier.",
-            "Dawnward has the ruins and estates. Drew's basin, Pone's intercept, Tarma Vell's book, and the records under Exodus write beside each other instead of overwriting one another.",
-            "Coven court politics move through luminous phones and courier lines. A flash call threatens the site, and only a routed compressed courier opens a portal that follows the player once been offered.",
-        };
+        // The chapter outro scene of each stage; stage 3 plays surrender then build_farm (EnterPortal).
+        static readonly string[] ChapterStories={"relay","aftermath","crown_arrival","build_farm","protocol","ending"};
         int streak, burst;
         float streakClock, burstClock;
 

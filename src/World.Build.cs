@@ -199,8 +199,10 @@ namespace SeltaVik
         // ---------------------------------------------------------------- hubs, Deadnet, Slam
 
         /// <summary>
-        /// Builds a hub from its layout's rooms, links and decorative placements. Hub floor stays
-        /// open: dressing never turns solid here.
+        /// Builds a hub from its layout's rooms, links and placements. A placement whose module has
+        /// a collision polygon is a physical prop, as in a venue; the rest are drawn only. The
+        /// random street dressing never comes here, so the hub floor stays open.
+        /// A placement with requires_restoration waits for that many restored contracts.
         /// </summary>
         public void BuildHaven(Dictionary<string, object> layout)
         {
@@ -220,10 +222,14 @@ namespace SeltaVik
             foreach (object raw in placements)
             {
                 var placement = J.Obj(raw);
-                var module = J.Obj(modules, J.S(placement, "prop", J.S(placement, "kind", "")));
+                int restoration = J.I(placement, "requires_restoration", 0);
+                if (restoration > 0 && Game.Restoration < restoration) continue;
+                string kind = J.S(placement, "prop", J.S(placement, "kind", ""));
+                var module = J.Obj(modules, kind);
+                Vector2 at = Iso.World(J.V2(J.Get(placement, "at")));
+                if (AddProp(at, module, J.F(placement, "scale", 1f), "Prop_" + kind) != null) continue;
                 Sprite sprite = PropSprite(propFolder, module);
                 if (sprite == null) continue;
-                Vector2 at = Iso.World(J.V2(J.Get(placement, "at")));
                 SpriteRenderer body = Art.Renderer(Child("Dressing"), "Placement", sprite, Art.SpriteMat, Depth.Of(at.y));
                 body.transform.position = at;
                 body.transform.localScale = Vector3.one * J.F(placement, "scale", J.F(module, "native_scale", 1f));

@@ -48,9 +48,8 @@ namespace SeltaVik.Tests
             Assert.Contains("WALK_CAPTURE_BODY030_CLOSED", run.TestLog);
             Assert.Equal(654, File.ReadAllLines(Path.Combine(run.OutDir, "walk_log.txt")).Length);
             Assert.Equal(654, Directory.GetFiles(Path.Combine(run.OutDir, "seltavik"), "*.jpg").Length);
-            // The lookout layout has no blocker to route around; the walk clips are absent art.
-            Assert.Empty(OtherFailures(run, "walk capture contains a rendered scene", "obstructed click-path fixture found",
-                "click path advances around obstacles", "sampled walking contact"));
+            // The walk clips are absent art.
+            Assert.Empty(OtherFailures(run, "walk capture contains a rendered scene", "sampled walking contact"));
         }
 
         [Fact]

@@ -33,10 +33,8 @@ namespace SeltaVik.Tests
         public void EndgameTest()
         {
             var run = PlayerRun.Start("--endgame-test");
-            Assert.True(run.ExitCode == 1, run.Failures);
-            // No game code places or gates capital props by restoration; only this data check reads it.
-            Assert.Contains("ENDGAME_TEST_FAIL failures=1", run.TestLog);
-            Assert.Contains("FAIL: capital hub has restoration-gated props (0)", run.TestLog);
+            Assert.True(run.ExitCode == 0, run.Failures);
+            Assert.Contains("ENDGAME_TEST_PASS", run.TestLog);
             Assert.Contains("BALANCE bow power: Legendary ", run.TestLog);
             Assert.True(File.Exists(Fixture(run, "endgame_", "isolation_report.json")));
         }
@@ -70,10 +68,9 @@ namespace SeltaVik.Tests
             Assert.Contains("ENDGAME_PREVIEW_TEST_FAIL failures=", run.TestLog);
             Assert.Contains("PREVIEW_KIT033 {\"hero\":\"paladin\"", run.TestLog);
             Assert.True(Directory.GetFiles(Path.Combine(run.OutDir, "fixtures"), "preview033_*_endgame_preview.json").Length > 0);
-            // Service sprites are absent art; the Arlington layout is a one-room placeholder; the
-            // leaving preview hero's LateUpdate runs before its deferred destroy and adds its record.
-            Assert.Empty(OtherFailures(run, Blank, " reachable rendered service hub_", "/ arlington retains existing city districts and map title$",
-                "^FAIL: Original profile memory restored exactly$"));
+            // Service sprites are absent art; the leaving preview hero's LateUpdate runs before its
+            // deferred destroy and adds its record.
+            Assert.Empty(OtherFailures(run, Blank, " reachable rendered service hub_", "^FAIL: Original profile memory restored exactly$"));
         }
 
         [Fact]
@@ -97,20 +94,27 @@ namespace SeltaVik.Tests
             Assert.True(run.ExitCode == 1, run.Failures);
             Assert.Contains("NGPLUS_TEST_FAIL failures=", run.TestLog);
             Assert.True(Directory.GetFiles(Path.Combine(run.OutDir, "fixtures", "ngplus001"), "session_*.json").Length > 0);
-            // The first-clear reward fixture picks the first loot kind (a weapon), which the claim
-            // refuses, and the empty vault then stops the suite; venue arena gates are not placed.
-            Assert.Empty(OtherFailures(run, "^FAIL: Route003 chapter [01] protected arena intact$",
-                "^FAIL: seltavik actual first-clear reward goes to vault$", "^FAIL: NGPLUS unhandled fixture System.ArgumentOutOfRangeException"));
+            // The first-clear reward fixture picks the first loot kind whose catalog "tier" is 0; catalog
+            // kinds have no tier, so it picks a weapon, which the armour-only claim refuses, and the
+            // empty vault then stops the suite.
+            Assert.Empty(OtherFailures(run, "^FAIL: seltavik actual first-clear reward goes to vault$",
+                "^FAIL: NGPLUS unhandled fixture System.ArgumentOutOfRangeException"));
         }
 
         [Fact]
-        public void NgplusCombatCaptureNeverQuits()
+        public void NgplusCombatCapture()
         {
-            // As wired, the route runs only the sampling loop; nothing starts the collector that
-            // would drive the ticks, so the loop gives up and the title menu stays up.
-            var run = PlayerRun.Start("--ngplus-combat-capture", timeoutSeconds: 240);
-            Assert.Equal(-1, run.ExitCode);
-            Assert.Contains("FAIL: NG campaign capture reached closed update 6 at observed frame 0", run.TestLog);
+            // The collector plays chapter 1 with the bot through the ordinary Game.Update and
+            // stops at its first production portal; one screenshot a second keeps the run short.
+            var run = PlayerRun.Start("--ngplus-combat-capture --ngplus-image-every 30");
+            Assert.True(run.ExitCode == 0, run.Failures);
+            Assert.Contains("NGPLUS_COMBAT_LIVE mode=original hero=seltavik seed=7341001 seconds=180", run.TestLog);
+            Assert.Contains("NGPLUS_COMBAT_COMPLETE_REQUESTED_CHAPTERS reason=actual_portals_and_committed_production_ledger", run.TestLog);
+            string report = File.ReadAllText(Path.Combine(run.OutDir, "ngplus_combat_report.json"));
+            Assert.Contains("\"production_portal_entries\":1", report);
+            Assert.Contains("\"failures\":0", report);
+            Assert.Contains("production_portal_entry", File.ReadAllText(Path.Combine(run.OutDir, "combat_events.jsonl")));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.OutDir, "original_frames"), "frame_*.png"));
         }
 
         [Fact]

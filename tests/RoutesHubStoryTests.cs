@@ -6,9 +6,10 @@ using Xunit;
 namespace SeltaVik.Tests
 {
     /// <summary>
-    /// The hub, story and screenshot-tour routes. Nothing is drawn and the authored art and
-    /// narrative files are absent, so their pixel, sprite and scene-text checks fail; each test
-    /// asserts that the route reaches its verdict, writes its reports, and fails no other check.
+    /// The hub, story and screenshot-tour routes. Nothing is drawn, the authored art is absent and
+    /// the narrative data holds only plain rows, so their pixel, sprite and authored-text checks
+    /// fail; each test asserts that the route reaches its verdict, writes its reports, and fails
+    /// no other check.
     /// </summary>
     public class RoutesHubStoryTests
     {
@@ -61,12 +62,31 @@ namespace SeltaVik.Tests
             Assert.Empty(OtherFailures(run, Blank));
         }
 
-        [Fact(Skip = "NarrativeCatalog.List(\"radio\") reads the profile's narrative state, which has no such key, so StoryDataChecks throws; the suite also needs the absent narrative/story_arcs and dialogue files")]
+        [Fact]
         public void StoryTest()
         {
             var run = PlayerRun.Start("--story-test");
-            Assert.NotEqual(-1, run.ExitCode);
-            Assert.Contains("STORY_TEST_", run.TestLog);
+            Assert.True(run.ExitCode == 1, run.Failures);
+            Assert.Contains("STORY_TEST_FAIL failures=", run.TestLog);
+            foreach (string step in new[] { "TEST: story branch checks", "TEST: story hub checks", "TEST: story interruption checks",
+                "SIDEOP_STORY data=1", "P3_ARCHITECT data=1", "STORY_INPUT4695_RESTORED bot_restored=True" })
+                Assert.Contains(step, run.TestLog);
+            // Each hero walks the six chapters to the campaign's end.
+            foreach (string kind in new[] { "seltavik", "angela", "paladin", "lyra" })
+                Assert.Contains("TEST: " + kind + " walk reached ", run.TestLog);
+            Assert.Matches(@"TEST: story data checks over \d+ rows", run.TestLog);
+            // Allowed: absent art and keyframe plates; authored lines, records and refuge news the
+            // checks quote; scenes and Sam's restoration that the absent cinematics triggers start;
+            // the ranked_tyrant miniboss beat absent from the campaign data; Lyra's rack scene,
+            // whose tick has no caller; the compact comms clock fixture and the readability banner
+            // and hero-body checks, which need rendered sprites or exact text metrics.
+            Assert.Empty(OtherFailures(run, Blank, "keyframes resolve", "every prologue line has its own plate$",
+                "^FAIL: (holding the crossing pins the convoy|a public archive puts contestants in the Build Farm|Lyra's ending reflects publishing|Lightstorm's ending reflects deferring|lookout talk remembers the crossing|NightFire's lock traps Theo|default ending reactions name the people|refuge news only after the people are rescued)$",
+                "^FAIL: P3 ", "Sweatbox shows the Architect's terminal, not the Titan's$", "sees Lyra come down to the rack for the Architect$",
+                "reaches scene (queue_burn|shelter_strike|founder_record|crew_release|sovereign_network|memory_names|nightfire_fate)$",
+                "restores Sam before using the Purge Route exit$", "restored Sam at Shelter Nine$",
+                "story1681 actual StoryCleared queues two scenes without mid-field interruption$", "reaches event:ranked_tyrant_defeat$",
+                "^FAIL: pause3040 compact clock ", "^FAIL: readability4448 ", "desktop caption regression has a visible hero body$"));
         }
 
         [Fact]
@@ -76,10 +96,13 @@ namespace SeltaVik.Tests
             Assert.True(run.ExitCode == 1, run.Failures);
             Assert.Contains("STORY_CAPTURE016 input=desktop actual=1920x1080", run.TestLog);
             Assert.Contains("STORY_CAPTURE_FAIL failures=", run.TestLog);
-            Assert.True(File.Exists(Path.Combine(run.OutDir, "st_06_decision_console.png")));
-            // The scenes have no dialogue rows, Sam's trace row lives in the absent story arcs and
-            // his bear portrait is absent art, so the capture stops at the Sam radio fixture.
-            Assert.Empty(OtherFailures(run, Blank, "story016 scene remains available ",
+            Assert.Contains("STORY_FRAME016 scene=prologue hero=seltavik line=7 ", run.TestLog);
+            Assert.Contains("STORY_FRAME016 scene=ending hero=seltavik line=10 ", run.TestLog);
+            foreach (string shot in new[] { "st_01_prologue_07", "st_02_relay_04", "st_03_surrender_04", "st_04_nightfire_fate_02", "st_05_ending_10", "st_06_decision_console" })
+                Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
+            // The scene plates and Sam's bear portrait are absent art, and the campaign's mission
+            // chain has no trace step for Sam's row, so the capture stops at the Sam radio fixture.
+            Assert.Empty(OtherFailures(run, Blank, "story016 actual loaded texture matches current line resource ",
                 "story288 Sam radio retains its stage2 mission0 trace-node0 source row", "story288 Sam radio resolves the existing non-null bear portrait"));
         }
 

@@ -39,10 +39,11 @@ namespace SeltaVik.Tests
         public void PremiumUiTest()
         {
             var run = PlayerRun.Start("--premium-ui-test");
-            // The item body overflows its viewport by the stand-in's text measure (one line height
-            // per line at 1.15 of the base size, half a size per character), not by real font metrics.
-            Verdict(run, "PREMIUM_UI_TEST_FAIL", Blank, "no overflow rail for fitting item",
-                "ordinary equipped head fits without scrolling", "first through last requirement line are inside default viewport");
+            // On the compact desktop screen (canvas scale .4) the head's ten detail lines of 14 to 20 px,
+            // 1.15 line heights each, need 182 px; the viewport is 158 px, so the body scrolls there.
+            Verdict(run, "PREMIUM_UI_TEST_FAIL", Blank, "compact desktop head no overflow rail for fitting item",
+                "compact desktop head ordinary equipped head fits without scrolling",
+                "compact desktop head first through last requirement line are inside default viewport");
             Assert.Contains("TEST: premium UI matched legacy/after, all5 portraits", run.TestLog);
         }
 
@@ -61,15 +62,13 @@ namespace SeltaVik.Tests
         {
             var run = PlayerRun.Start("--loot-map-test");
             // No key closes the map on Tab (Map is bound to M), and the Convention pass starts in Pause
-            // left by the signature-effect fixture, so its keyboard steps cascade; the 640x360 key
-            // label wraps by the stand-in's text measure; Arlington's hard-coded objective cell
-            // (Game.43.cs) lies outside the current hub layout.
+            // left by the signature-effect fixture, so its keyboard steps cascade.
             Verdict(run, "LOOT_MAP_TEST_FAIL", Blank, "keyboard Tab", "Convention keyboard", "detached keyboard cannot toggle map",
-                "touch/gamepad navigation focuses big close button", "keyboard Escape closes map",
-                "full-map key category text fits actual row", "arlington \\(\\d+, \\d+\\) marker inside full map objective");
+                "touch/gamepad navigation focuses big close button", "keyboard Escape closes map");
             Assert.Contains("LOOT Inferno-only Transcendent gate, rarity weights, quality, perk, forge, save and discovery checked", run.TestLog);
             Assert.Contains("LEGACY_SIGNATURE_COMPATIBILITY002 cases=166", run.TestLog);
             Assert.Contains("SIGNATURE_EFFECTS003 actual private", run.TestLog);
+            Assert.Contains("MAP_KEYBOARD_CHECKED Convention real keyboard events, both PC profiles", run.TestLog);
         }
 
         [Fact]
@@ -86,11 +85,9 @@ namespace SeltaVik.Tests
             var run = PlayerRun.Start("--hub-guide-test");
             // The Atelier lists at most 8 options a page, so the later of a hero's nine earned looks
             // are not on its first page and cannot be equipped there (with the colour checks that
-            // follow); the 640x360 key label wraps by the stand-in's text measure; Arlington's
-            // hard-coded objective cell lies outside the current hub layout.
+            // follow).
             Verdict(run, "HUB_GUIDE_TEST_FAIL", Blank, "Atelier shows .* as OWNED", "Atelier equips", "footmarker shows",
-                "projectile light shows", "kit light reads", "full-map key category text fits actual row",
-                "arlington fit keeps every badge visible");
+                "projectile light shows", "kit light reads");
             Assert.Contains("SIDEOP_CB_LIGHTS looks=3 real_bursts=1 default_green=1", run.TestLog);
             Assert.Contains("SIDEOP_LOOKS observed=45", run.TestLog);
         }

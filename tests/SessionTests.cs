@@ -10,8 +10,9 @@ namespace SeltaVik.Tests
     /// </summary>
     public class SessionTests
     {
-        // The README's script: NEW GAME, the second hero (Right) and the chapter card with Enter, a walk right with the
-        // pad stick, an attack, Escape to pause, eight Downs to MAIN MENU, then four Downs from CONTINUE to the title's QUIT.
+        // The README's script: NEW GAME, the second hero (Right) and the chapter card with Enter, Escape held to skip the
+        // prologue, a walk right with the pad stick, an attack, Escape to pause, eight Downs to MAIN MENU, then four Downs
+        // from CONTINUE to the title's QUIT.
         const string Play = @"60 key down Enter
 62 key up Enter
 110 key down RightArrow
@@ -20,30 +21,22 @@ namespace SeltaVik.Tests
 122 key up Enter
 180 key down Enter
 182 key up Enter
-240 pad stick left 1 0
-300 pad stick left 0 0
-310 pad down buttonSouth
-330 pad up buttonSouth
-400 key down Escape
-402 key up Escape
-420 key down DownArrow
-422 key up DownArrow
-430 key down DownArrow
-432 key up DownArrow
-440 key down DownArrow
-442 key up DownArrow
-450 key down DownArrow
-452 key up DownArrow
-460 key down DownArrow
-462 key up DownArrow
-470 key down DownArrow
-472 key up DownArrow
-480 key down DownArrow
-482 key up DownArrow
-490 key down DownArrow
-492 key up DownArrow
-500 key down Enter
-502 key up Enter
+200 key down Escape
+260 key up Escape
+340 pad stick left 1 0
+400 pad stick left 0 0
+410 pad down buttonSouth
+430 pad up buttonSouth
+500 key down Escape
+502 key up Escape
+520 key down DownArrow
+522 key up DownArrow
+530 key down DownArrow
+532 key up DownArrow
+540 key down DownArrow
+542 key up DownArrow
+550 key down DownArrow
+552 key up DownArrow
 560 key down DownArrow
 562 key up DownArrow
 570 key down DownArrow
@@ -54,6 +47,16 @@ namespace SeltaVik.Tests
 592 key up DownArrow
 600 key down Enter
 602 key up Enter
+660 key down DownArrow
+662 key up DownArrow
+670 key down DownArrow
+672 key up DownArrow
+680 key down DownArrow
+682 key up DownArrow
+690 key down DownArrow
+692 key up DownArrow
+700 key down Enter
+702 key up Enter
 ";
 
         static string Presses(int frame, string key, int count)

@@ -1,8 +1,11 @@
 // Stand-in for Unity's uGUI: graphics (Graphic, Image, RawImage, Text), fonts and text measuring, mesh effects and masks.
-// Nothing is drawn. Text is measured by a simple deterministic rule: each visible character advances half the font
-// size, a line is 1.15 font sizes high times lineSpacing, and Wrap breaks lines at spaces to fit the rect width.
+// Nothing is drawn. Text is measured by a simple deterministic rule: each visible character advances a fraction of
+// its font size by character class, near the widths of an Arial-like proportional font (bold a little wider), rich
+// text <size=N> and <b> tags set the size and weight, a line is 1.15 times its largest font size high times
+// lineSpacing, and Wrap breaks lines at spaces to fit the rect width.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using UnityEngine.EventSystems;
 
@@ -47,77 +50,145 @@ namespace UnityEngine
     // Sizes are in pixels: the settings' font sizes and extents times scaleFactor.
     public sealed class TextGenerator
     {
-        static readonly Regex s_Tags = new Regex("</?(b|i|color|size|material)(=[^>]*)?>", RegexOptions.Compiled);
+        static readonly Regex s_Tag = new Regex("\\G</?(b|i|color|size|material)(=[^>]*)?>", RegexOptions.Compiled);
         public int lineCount { get; private set; }
         public int fontSizeUsedForBestFit { get; private set; }
 
+        struct Glyph { public char c; public float size, advance; }
+
         static float Scale(TextGenerationSettings s) { return s.scaleFactor > 0 ? s.scaleFactor : 1; }
-        static string Visible(string text, TextGenerationSettings s) { return s.richText ? s_Tags.Replace(text ?? "", "") : text ?? ""; }
         static float LineHeight(float size, TextGenerationSettings s) { return size * 1.15f * (s.lineSpacing != 0 ? s.lineSpacing : 1); }
 
-        // Widths of the lines that the text takes at a font size; wrapWidth <= 0 breaks only at newlines.
-        static List<float> Lines(string text, float size, float wrapWidth)
+        // Advance widths as fractions of the font size by character class: narrow letters and punctuation, wide
+        // letters, capitals, digits and the rest.
+        static float Advance(char c)
         {
-            var widths = new List<float>();
-            if (text.Length == 0) return widths;
-            float advance = size * .5f;
-            foreach (string paragraph in text.Split('\n'))
+            if (" iljtfrI.,:;'!|-()[]/\\\"`•".IndexOf(c) >= 0) return .28f;
+            if ("mwMW%@—→".IndexOf(c) >= 0) return .86f;
+            if (c >= 'A' && c <= 'Z') return .68f;
+            if (c >= '0' && c <= '9') return .56f;
+            return .53f;
+        }
+
+        // The visible characters with their font sizes and advances at a base size; with rich text the tags are
+        // hidden, <size=N> sets the size (scaled as the base size is) and <b> the weight.
+        static List<Glyph> Glyphs(string text, TextGenerationSettings s, float size)
+        {
+            text = text ?? "";
+            var glyphs = new List<Glyph>(text.Length);
+            var sizes = new Stack<float>();
+            int bold = s.fontStyle == FontStyle.Bold || s.fontStyle == FontStyle.BoldAndItalic ? 1 : 0;
+            for (int i = 0; i < text.Length;)
             {
-                if (wrapWidth <= 0) { widths.Add(paragraph.Length * advance); continue; }
-                float line = -1;
-                foreach (string word in paragraph.Split(' '))
+                float current = sizes.Count > 0 ? sizes.Peek() : size;
+                Match tag = s.richText && text[i] == '<' ? s_Tag.Match(text, i) : null;
+                if (tag != null && tag.Success)
                 {
-                    float w = word.Length * advance;
-                    if (line >= 0 && line + advance + w <= wrapWidth) { line += advance + w; continue; }
-                    if (line >= 0) widths.Add(line);
-                    // A word wider than the line is broken between characters.
-                    int perLine = Math.Max(1, (int)(wrapWidth / advance));
-                    int chars = word.Length;
-                    while (chars > perLine) { widths.Add(perLine * advance); chars -= perLine; }
-                    line = chars * advance;
+                    bool close = text[i + 1] == '/';
+                    if (tag.Groups[1].Value == "size")
+                    {
+                        if (close) { if (sizes.Count > 0) sizes.Pop(); }
+                        else sizes.Push(float.TryParse(tag.Groups[2].Value.TrimStart('='), NumberStyles.Float, CultureInfo.InvariantCulture, out float n) ? n * Scale(s) : current);
+                    }
+                    else if (tag.Groups[1].Value == "b") bold = Math.Max(0, bold + (close ? -1 : 1));
+                    i += tag.Length;
+                    continue;
                 }
-                widths.Add(Math.Max(0, line));
+                glyphs.Add(new Glyph { c = text[i], size = current, advance = current * Advance(text[i]) * (bold > 0 ? 1.08f : 1) });
+                i++;
             }
-            return widths;
+            return glyphs;
+        }
+
+        // The lines that the glyphs take, each as (width, largest font size on it); wrapWidth <= 0 breaks only at
+        // newlines. An empty line takes the size of its newline.
+        static List<Vector2> Lines(List<Glyph> glyphs, float wrapWidth)
+        {
+            var lines = new List<Vector2>();
+            if (glyphs.Count == 0) return lines;
+            float line = -1, height = 0, space = 0, empty = glyphs[0].size;
+            int start = 0;
+            for (int k = 0; k <= glyphs.Count; k++)
+            {
+                char c = k < glyphs.Count ? glyphs[k].c : '\n';
+                if (c != ' ' && c != '\n') continue;
+                float w = 0;
+                for (int j = start; j < k; j++) w += glyphs[j].advance;
+                if (line >= 0 && (wrapWidth <= 0 || line + space + w <= wrapWidth))
+                {
+                    line += space + w;
+                    for (int j = start; j < k; j++) height = Math.Max(height, glyphs[j].size);
+                }
+                else
+                {
+                    if (line >= 0) { lines.Add(new Vector2(line, height > 0 ? height : empty)); height = 0; }
+                    // A word wider than the line is broken between characters.
+                    line = 0;
+                    for (int j = start; j < k; j++)
+                    {
+                        if (wrapWidth > 0 && line > 0 && line + glyphs[j].advance > wrapWidth) { lines.Add(new Vector2(line, height)); line = 0; height = 0; }
+                        line += glyphs[j].advance;
+                        height = Math.Max(height, glyphs[j].size);
+                    }
+                }
+                if (k < glyphs.Count) empty = glyphs[k].size;
+                space = c == ' ' ? glyphs[k].advance : 0;
+                if (c == '\n') { lines.Add(new Vector2(line, height > 0 ? height : empty)); line = -1; height = 0; }
+                start = k + 1;
+            }
+            return lines;
+        }
+
+        static float Height(List<Vector2> lines, TextGenerationSettings s)
+        {
+            float height = 0;
+            foreach (Vector2 line in lines) height += LineHeight(line.y, s);
+            return height;
         }
 
         public float GetPreferredWidth(string str, TextGenerationSettings settings)
         {
-            float scale = Scale(settings), max = 0;
-            foreach (float w in Lines(Visible(str, settings), settings.fontSize * scale, 0)) max = Math.Max(max, w);
+            float max = 0;
+            foreach (Vector2 line in Lines(Glyphs(str, settings, settings.fontSize * Scale(settings)), 0)) max = Math.Max(max, line.x);
             return max;
         }
         public float GetPreferredHeight(string str, TextGenerationSettings settings)
         {
-            float scale = Scale(settings), size = settings.fontSize * scale;
+            float scale = Scale(settings);
             float wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap ? settings.generationExtents.x * scale : 0;
-            return Lines(Visible(str, settings), size, wrap).Count * LineHeight(size, settings);
+            return Height(Lines(Glyphs(str, settings, settings.fontSize * scale), wrap), settings);
         }
 
         // Lays the text out in the extents: best fit picks the largest size between the min and max sizes that fits.
         public bool Populate(string str, TextGenerationSettings settings)
         {
             float scale = Scale(settings);
-            string text = Visible(str, settings);
             float width = settings.generationExtents.x * scale, height = settings.generationExtents.y * scale;
             float wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap ? width : 0;
             int size = Mathf.RoundToInt(settings.fontSize * scale);
-            List<float> lines = Lines(text, size, wrap);
+            List<Vector2> lines = Lines(Glyphs(str, settings, size), wrap);
             if (settings.resizeTextForBestFit)
             {
                 int min = Mathf.RoundToInt(settings.resizeTextMinSize * scale), max = Mathf.RoundToInt(settings.resizeTextMaxSize * scale);
                 for (size = max; size >= min; size--)
                 {
-                    lines = Lines(text, size, wrap);
+                    lines = Lines(Glyphs(str, settings, size), wrap);
                     float widest = 0;
-                    foreach (float w in lines) widest = Math.Max(widest, w);
-                    if (widest <= width && lines.Count * LineHeight(size, settings) <= height) break;
+                    foreach (Vector2 line in lines) widest = Math.Max(widest, line.x);
+                    if (widest <= width && Height(lines, settings) <= height) break;
                 }
-                if (size < min) { size = min; lines = Lines(text, size, wrap); }
+                if (size < min) { size = min; lines = Lines(Glyphs(str, settings, size), wrap); }
             }
             int count = lines.Count;
             if (settings.verticalOverflow == VerticalWrapMode.Truncate)
-                count = Math.Min(count, (int)(height / LineHeight(size, settings) + .001f));
+            {
+                float used = 0;
+                for (count = 0; count < lines.Count; count++)
+                {
+                    used += LineHeight(lines[count].y, settings);
+                    if (used > height + .001f) break;
+                }
+            }
             lineCount = count;
             fontSizeUsedForBestFit = size;
             return true;
