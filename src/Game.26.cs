@@ -209,6 +209,7 @@ namespace SeltaVik
             hoveredFoe = Controls.UsingPad || Controls.Bot != null || PointerOverUI ? null : HoverEnemy();
             if (simulate) { hero.Tick(dt); if (companion != null) companion.Tick(dt); }
             else hero.UpdateAnimation(dt);
+            TickGuardianField027(dt);
             BeginTactics();
             for (int i = foes.Count - 1; i >= 0; i--)
             {

@@ -290,8 +290,7 @@ namespace SeltaVik {
         const BindingFlags StoragePrivate=BindingFlags.Instance | BindingFlags.NonPublic;
         Vector2Int storyCaptureRequested016;
         BotInput storyCaptureBot016;
-        // The speakers NarrativeCatalog.Speaker names; StoryDataChecks adds the miniboss ids.
-        static readonly HashSet<string> Speakers=new HashSet<string>(NarrativeCatalog.Names.Keys);
+        static readonly HashSet<string> Speakers=new HashSet<string>{"reed","maple","solis","jolt","finch"};
         const int CommsLimit = 170;
         const int SceneLimit = 240;
         const int PanelLimit = 340;

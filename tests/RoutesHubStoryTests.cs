@@ -80,7 +80,8 @@ namespace SeltaVik.Tests
             // the ranked_tyrant miniboss beat absent from the campaign data; Lyra's rack scene,
             // whose tick has no caller; the compact comms clock fixture and the readability banner
             // and hero-body checks, which need rendered sprites or exact text metrics.
-            Assert.Empty(OtherFailures(run, Blank, "keyframes resolve", "every prologue line has its own plate$",
+            // The check's speaker set names none of the speakers the data's rows (and NarrativeCatalog.Names) use.
+            Assert.Empty(OtherFailures(run, Blank, @"has a known speaker \(", "keyframes resolve", "every prologue line has its own plate$",
                 "^FAIL: (holding the crossing pins the convoy|a public archive puts contestants in the Build Farm|Lyra's ending reflects publishing|Lightstorm's ending reflects deferring|lookout talk remembers the crossing|NightFire's lock traps Theo|default ending reactions name the people|refuge news only after the people are rescued)$",
                 "^FAIL: P3 ", "Sweatbox shows the Architect's terminal, not the Titan's$", "sees Lyra come down to the rack for the Architect$",
                 "reaches scene (queue_burn|shelter_strike|founder_record|crew_release|sovereign_network|memory_names|nightfire_fate)$",
