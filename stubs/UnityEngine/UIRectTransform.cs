@@ -152,6 +152,11 @@ namespace UnityEngine
         {
             RectTransform[] rects = child.GetComponentsInChildren<RectTransform>(false);
             if (rects.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
+            return RelativeBounds(root, rects);
+        }
+        // The bounds of the rects' world corners in root's local space.
+        internal static Bounds RelativeBounds(Transform root, RectTransform[] rects)
+        {
             var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
             var max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
             var corners = new Vector3[4];

@@ -837,18 +837,7 @@ namespace UnityEngine.UI
             Rect view = viewRect.rect;
             m_ViewBounds = new Bounds(view.center, view.size);
             if (m_Content == null) { m_ContentBounds = new Bounds(); return; }
-            var corners = new Vector3[4];
-            m_Content.GetWorldCorners(corners);
-            var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
-            var max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
-            for (int j = 0; j < 4; j++)
-            {
-                Vector3 v = viewRect.InverseTransformPoint(corners[j]);
-                min = Vector3.Min(v, min);
-                max = Vector3.Max(v, max);
-            }
-            var bounds = new Bounds(min, Vector3.zero);
-            bounds.Encapsulate(max);
+            var bounds = RectTransformUtility.RelativeBounds(viewRect, new[] { m_Content });
             Vector3 size = bounds.size, center = bounds.center, excess = m_ViewBounds.size - size;
             Vector2 pivot = m_Content.pivot;
             if (excess.x > 0) { center.x -= excess.x * (pivot.x - .5f); size.x = m_ViewBounds.size.x; }
