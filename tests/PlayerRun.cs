@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SeltaVik.Tests
 {
@@ -38,6 +39,14 @@ namespace SeltaVik.Tests
             else run.ExitCode = p.ExitCode;
             run.Output = stdout.Result + stderr.Result;
             return run;
+        }
+
+        /// <summary>The run's failed checks that match none of the given patterns.</summary>
+        public string[] OtherFailures(params string[] allowed)
+        {
+            return (TestLog + "\n" + Output).Split('\n').Select(l => l.TrimEnd('\r'))
+                .Where(l => l.StartsWith("FAIL: "))
+                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
         }
 
         /// <summary>The lines of the route's log that report a failed check, for the assertion message.</summary>

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SeltaVik.Tests
@@ -12,13 +11,6 @@ namespace SeltaVik.Tests
     /// </summary>
     public class RoutesAnimationTests
     {
-        /// <summary>The route's failed checks that match none of the given patterns.</summary>
-        static string[] OtherFailures(PlayerRun run, params string[] allowed)
-        {
-            return run.TestLog.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("FAIL: "))
-                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
-        }
-
         [Fact]
         public void AnimationMotionTest()
         {
@@ -32,7 +24,7 @@ namespace SeltaVik.Tests
             }
             Assert.True(File.Exists(Path.Combine(run.OutDir, "motion_clip_catalog.json")));
             // Absent atlases leave clips empty, so UpdateAnimation keeps its pose and decays nothing.
-            Assert.Empty(OtherFailures(run, " resolves \\w+_[NSEW]+$", "single-step (reaction|hit) decay",
+            Assert.Empty(run.OtherFailures(" resolves \\w+_[NSEW]+$", "single-step (reaction|hit) decay",
                 "articulated contact", "rendered scene/UI rather than a blank frame", "Repeated Darius source walk exists",
                 "Lightstorm016 production complete owner exists", "Darius keeps approved exact-pixel single-equipment compositor"));
         }
@@ -49,7 +41,7 @@ namespace SeltaVik.Tests
             Assert.Equal(654, File.ReadAllLines(Path.Combine(run.OutDir, "walk_log.txt")).Length);
             Assert.Equal(654, Directory.GetFiles(Path.Combine(run.OutDir, "seltavik"), "*.jpg").Length);
             // The walk clips are absent art.
-            Assert.Empty(OtherFailures(run, "walk capture contains a rendered scene", "sampled walking contact"));
+            Assert.Empty(run.OtherFailures("walk capture contains a rendered scene", "sampled walking contact"));
         }
 
         [Fact]
@@ -61,7 +53,7 @@ namespace SeltaVik.Tests
             Assert.Contains("\"failures\":1,", File.ReadAllText(Path.Combine(run.OutDir, "animation_diagnostic.json")));
             Assert.Equal(180, File.ReadAllLines(Path.Combine(run.OutDir, "animation_frames.jsonl")).Length);
             Assert.Equal(180, Directory.GetFiles(Path.Combine(run.OutDir, "seltavik", "standing_release_boundaries"), "frame_*.jpg").Length);
-            Assert.Empty(OtherFailures(run, "animation diagnostic renders scene: seltavik/standing_release_boundaries$"));
+            Assert.Empty(run.OtherFailures("animation diagnostic renders scene: seltavik/standing_release_boundaries$"));
         }
 
         [Fact]
@@ -74,7 +66,7 @@ namespace SeltaVik.Tests
             Assert.True(File.Exists(Path.Combine(run.OutDir, "textures.json")));
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.OutDir, "textures"), "t*.png"));
             // The bleed sets build their clips from atlases that are absent.
-            Assert.Empty(OtherFailures(run, "^FAIL: bleed_(gamer|enforcer|trooper) \\w+_[NSEW]+ has frames$"));
+            Assert.Empty(run.OtherFailures("^FAIL: bleed_(gamer|enforcer|trooper) \\w+_[NSEW]+ has frames$"));
         }
 
         [Fact]
@@ -85,7 +77,7 @@ namespace SeltaVik.Tests
             Assert.Contains("ENEMY_MOTION015_FAIL failures=", run.TestLog);
             Assert.Contains("\"status\":\"FAIL\"", File.ReadAllText(Path.Combine(run.OutDir, "enemy_motion015.json")));
             // No enemy gait packet or atlas exists, so no kind is admitted.
-            Assert.Empty(OtherFailures(run, "admitted enemy gait packet exists", "real held Foe retains its original bank",
+            Assert.Empty(run.OtherFailures("admitted enemy gait packet exists", "real held Foe retains its original bank",
                 "both visually held identities", "admitted ordinary enemy runs", "admitted kinds have actual 24-frame"));
         }
 

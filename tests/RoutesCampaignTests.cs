@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SeltaVik.Tests
@@ -15,13 +14,6 @@ namespace SeltaVik.Tests
     public class RoutesCampaignTests
     {
         const string Blank = "rendered scene/UI rather than a blank frame";
-
-        /// <summary>The route's failed checks that match none of the given patterns.</summary>
-        static string[] OtherFailures(PlayerRun run, params string[] allowed)
-        {
-            return (run.TestLog + "\n" + run.Output).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("FAIL: "))
-                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
-        }
 
         [Fact]
         public void SmokeTest()
@@ -110,7 +102,7 @@ namespace SeltaVik.Tests
             Assert.True(File.Exists(Path.Combine(run.OutDir, "finale022_1496", "finale022_state1496.json")));
             // The VFX art is absent; the clear records its checkpoint keys in Prefs.claimed, which
             // the fixture's own count check does not allow for.
-            Assert.Empty(OtherFailures(run, Blank, "^FAIL: 2411 \\w+ (current authored resource exists|observes actual authored frame changes|.* body visibility matches)",
+            Assert.Empty(run.OtherFailures(Blank, "^FAIL: 2411 \\w+ (current authored resource exists|observes actual authored frame changes|.* body visibility matches)",
                 "1496 fixture claims no rewards and completes no campaign"));
         }
     }

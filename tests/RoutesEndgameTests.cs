@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SeltaVik.Tests
@@ -15,13 +14,6 @@ namespace SeltaVik.Tests
     public class RoutesEndgameTests
     {
         const string Blank = "rendered scene/UI rather than a blank frame";
-
-        /// <summary>The route's failed checks that match none of the given patterns.</summary>
-        static string[] OtherFailures(PlayerRun run, params string[] allowed)
-        {
-            return (run.TestLog + "\n" + run.Output).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("FAIL: "))
-                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
-        }
 
         static string Fixture(PlayerRun run, string prefix, string file)
         {
@@ -48,7 +40,7 @@ namespace SeltaVik.Tests
             Assert.Contains("Deadnet screenshots use setup/forced kills; no manual clear claimed.", run.TestLog);
             foreach (string shot in new[] { "eg_01_forge", "eg_07_contracts", "eg_09_deadnet_kill_meter", "eg_09_deadnet_guardian", "eg_10_slam_lanes", "eg_13_restored_camp" })
                 Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
-            Assert.Empty(OtherFailures(run, Blank));
+            Assert.Empty(run.OtherFailures(Blank));
         }
 
         [Fact]
@@ -70,7 +62,7 @@ namespace SeltaVik.Tests
             Assert.True(Directory.GetFiles(Path.Combine(run.OutDir, "fixtures"), "preview033_*_endgame_preview.json").Length > 0);
             // Service sprites are absent art; the leaving preview hero's LateUpdate runs before its
             // deferred destroy and adds its record.
-            Assert.Empty(OtherFailures(run, Blank, " reachable rendered service hub_", "^FAIL: Original profile memory restored exactly$"));
+            Assert.Empty(run.OtherFailures(Blank, " reachable rendered service hub_", "^FAIL: Original profile memory restored exactly$"));
         }
 
         [Fact]
@@ -97,7 +89,7 @@ namespace SeltaVik.Tests
             // The first-clear reward fixture picks the first loot kind whose catalog "tier" is 0; catalog
             // kinds have no tier, so it picks a weapon, which the armour-only claim refuses, and the
             // empty vault then stops the suite.
-            Assert.Empty(OtherFailures(run, "^FAIL: seltavik actual first-clear reward goes to vault$",
+            Assert.Empty(run.OtherFailures("^FAIL: seltavik actual first-clear reward goes to vault$",
                 "^FAIL: NGPLUS unhandled fixture System.ArgumentOutOfRangeException"));
         }
 
@@ -144,7 +136,7 @@ namespace SeltaVik.Tests
             Assert.Contains("XP_METER_CHECKED ", run.TestLog);
             Assert.Contains("XP013_SETTINGS ", run.TestLog);
             Assert.True(File.Exists(Path.Combine(run.OutDir, "difficulty_xp013_fixture.json")));
-            Assert.Empty(OtherFailures(run, Blank));
+            Assert.Empty(run.OtherFailures(Blank));
         }
 
         [Fact]

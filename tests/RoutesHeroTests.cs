@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SeltaVik.Tests
@@ -15,13 +14,6 @@ namespace SeltaVik.Tests
     {
         static readonly string[] Heroes = { "seltavik", "angela", "lyra", "paladin", "codebreaker" };
         const string BlankFrame = "rendered scene/UI rather than a blank frame";
-
-        /// <summary>The route's failed checks that match none of the given patterns.</summary>
-        static string[] OtherFailures(PlayerRun run, params string[] allowed)
-        {
-            return run.TestLog.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("FAIL: "))
-                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
-        }
 
         // Checks that need the painted NightFire and Darius clips (contact pose, planted legs, arrow art).
         static readonly string[] CoreArt = { BlankFrame, "imported contact pose", "each visible emission restarts the contact pose",
@@ -46,7 +38,7 @@ namespace SeltaVik.Tests
             Assert.Contains("CORE_COMBAT seltavik Core 2 rank 2 cost=8.1 hitActors=5", run.TestLog);
             Assert.Contains("CYCLONE_COMBAT rank=2 step=2.88 regen=4.45 sixContacts", run.TestLog);
             Assert.Contains("WHIRLWIND_INPUT_COMPLETE ", run.TestLog);
-            Assert.Empty(OtherFailures(run, CoreArt));
+            Assert.Empty(run.OtherFailures(CoreArt));
         }
 
         [Fact]
@@ -60,7 +52,7 @@ namespace SeltaVik.Tests
             // ticks (the press edge is gone, as in Unity), it counts a start only from a timer already
             // at zero while Hero.Tick expires and restarts in one tick, it presses keyboard X (no Core
             // binding) and touches the Core button's local rect centre as a screen point.
-            Assert.Empty(OtherFailures(run, CoreArt.Concat(new[] { "inside (first|buffered) tap starts", "held E starts on each of four expiries",
+            Assert.Empty(run.OtherFailures(CoreArt.Concat(new[] { "inside (first|buffered) tap starts", "held E starts on each of four expiries",
                 "held E release \\d+ keeps the authored windup frames", "the queued Skill1 starts before the buffered Core",
                 "the buffered Core yields to the skill", "fizzle fixture reaches its release frame",
                 "successful release adds the Lightstorm release cue", "motion effects off: the Core release adds no 3458 cue" }).ToArray()));
@@ -80,7 +72,7 @@ namespace SeltaVik.Tests
             }
             foreach (string size in new[] { "2560x1250", "1600x1000", "844x390", "640x360" })
                 Assert.Contains("CYCLONE_UI_HUD " + size + " existing HOLD/SPIN tiles", run.TestLog);
-            Assert.Empty(OtherFailures(run, BlankFrame));
+            Assert.Empty(run.OtherFailures(BlankFrame));
         }
 
         [Fact]
@@ -92,7 +84,7 @@ namespace SeltaVik.Tests
             Assert.Contains("GLYPH009 actual five-hero uGUI labels", run.TestLog);
             foreach (string kind in Heroes)
                 Assert.True(File.Exists(Path.Combine(run.OutDir, "glyph009_" + kind + "_pc_keys_1600x1000.png")), kind);
-            Assert.Empty(OtherFailures(run, BlankFrame));
+            Assert.Empty(run.OtherFailures(BlankFrame));
         }
 
         [Fact]
@@ -105,7 +97,7 @@ namespace SeltaVik.Tests
             Assert.Contains("GEAR_APPEARANCE_CHANNELS codebreaker fresh appearance menu weapon=factory", run.TestLog);
             Assert.True(File.Exists(Path.Combine(run.OutDir, "fixtures", "gear_appearance_save.json")));
             // The Looks screen opens on its own canvas; no Stats tab under the menus holds it.
-            Assert.Empty(OtherFailures(run, "Appearance screen exists inside Stats > Looks"));
+            Assert.Empty(run.OtherFailures("Appearance screen exists inside Stats > Looks"));
         }
 
         [Theory]
@@ -125,7 +117,7 @@ namespace SeltaVik.Tests
             Assert.Contains("\"prefs_namespace_restored\":true", cleanup);
             Assert.True(File.Exists(Path.Combine(run.OutDir, "gear_roster_cleanup004.json")));
             // The gear packages are hash-pinned art and absent, so every trial stops at its source load.
-            Assert.Empty(OtherFailures(run, BlankFrame, "^FAIL: Gear004 ", "^FAIL: NF018 ", "^FAIL: PaladinGear005 ", "^FAIL: HumanGear005 ",
+            Assert.Empty(run.OtherFailures(BlankFrame, "^FAIL: Gear004 ", "^FAIL: NF018 ", "^FAIL: PaladinGear005 ", "^FAIL: HumanGear005 ",
                 "^FAIL: Angela005 ", "Gear005 fixture exception closes safely: System.IO.InvalidDataException: AngelaGear005: fixed manifest resource"));
         }
     }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SeltaVik.Tests
@@ -13,13 +12,6 @@ namespace SeltaVik.Tests
     /// </summary>
     public class RoutesHubStoryTests
     {
-        /// <summary>The route's failed checks that match none of the given patterns.</summary>
-        static string[] OtherFailures(PlayerRun run, params string[] allowed)
-        {
-            return run.TestLog.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("FAIL: "))
-                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
-        }
-
         const string Blank = "contains rendered scene/UI rather than a blank frame";
 
         [Fact]
@@ -34,7 +26,7 @@ namespace SeltaVik.Tests
             // Service sprites are absent art. The normal-return fixture sets only the global
             // completion flags, so a fresh profile's hero is not endgame eligible and the
             // Deadnet/Slam gates offer no ENTER action.
-            Assert.Empty(OtherFailures(run, "Capital service has a rendered sprite", "lookout service reachable and rendered",
+            Assert.Empty(run.OtherFailures("Capital service has a rendered sprite", "lookout service reachable and rendered",
                 "Actual hub action available: ENTER ", "normal city gate deploys (Deadnet|Slam)$",
                 "normal (Deadnet|Slam) returns directly to source city$"));
         }
@@ -47,7 +39,7 @@ namespace SeltaVik.Tests
             Assert.Contains("HUB_CAPTURE_FAIL failures=10", run.TestLog);
             foreach (string shot in new[] { "23_capital_freedom_plaza", "27_sam_capital_transit", "32_refuge_lookout_entrance" })
                 Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
-            Assert.Empty(OtherFailures(run, Blank));
+            Assert.Empty(run.OtherFailures(Blank));
         }
 
         [Fact]
@@ -59,7 +51,7 @@ namespace SeltaVik.Tests
             Assert.Equal(32, Directory.GetFiles(run.OutDir, "*.png").Length);
             foreach (string shot in new[] { "01_title", "13_pause", "19_mission_guide", "22_mobile_inventory", "32_refuge_lookout_entrance" })
                 Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
-            Assert.Empty(OtherFailures(run, Blank));
+            Assert.Empty(run.OtherFailures(Blank));
         }
 
         [Fact]
@@ -81,7 +73,7 @@ namespace SeltaVik.Tests
             // whose tick has no caller; the compact comms clock fixture and the readability banner
             // and hero-body checks, which need rendered sprites or exact text metrics.
             // The check's speaker set names none of the speakers the data's rows (and NarrativeCatalog.Names) use.
-            Assert.Empty(OtherFailures(run, Blank, @"has a known speaker \(", "keyframes resolve", "every prologue line has its own plate$",
+            Assert.Empty(run.OtherFailures(Blank, @"has a known speaker \(", "keyframes resolve", "every prologue line has its own plate$",
                 "^FAIL: (holding the crossing pins the convoy|a public archive puts contestants in the Build Farm|Lyra's ending reflects publishing|Lightstorm's ending reflects deferring|lookout talk remembers the crossing|NightFire's lock traps Theo|default ending reactions name the people|refuge news only after the people are rescued)$",
                 "^FAIL: P3 ", "Sweatbox shows the Architect's terminal, not the Titan's$", "sees Lyra come down to the rack for the Architect$",
                 "reaches scene (queue_burn|shelter_strike|founder_record|crew_release|sovereign_network|memory_names|nightfire_fate)$",
@@ -103,7 +95,7 @@ namespace SeltaVik.Tests
                 Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
             // The scene plates and Sam's bear portrait are absent art, and the campaign's mission
             // chain has no trace step for Sam's row, so the capture stops at the Sam radio fixture.
-            Assert.Empty(OtherFailures(run, Blank, "story016 actual loaded texture matches current line resource ",
+            Assert.Empty(run.OtherFailures(Blank, "story016 actual loaded texture matches current line resource ",
                 "story288 Sam radio retains its stage2 mission0 trace-node0 source row", "story288 Sam radio resolves the existing non-null bear portrait"));
         }
 
@@ -120,7 +112,7 @@ namespace SeltaVik.Tests
                 Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
             // Without the hero's sprite clips UpdateAnimation returns before the silhouette and the
             // effect dimmer are synced.
-            Assert.Empty(OtherFailures(run, Blank, "player has matching foreground silhouette$", "Player silhouette renders above overlapping airborne bursts$",
+            Assert.Empty(run.OtherFailures(Blank, "player has matching foreground silhouette$", "Player silhouette renders above overlapping airborne bursts$",
                 "C3310R4 (dense bursts|registered guidance|the dimmer returns|the storm material|guidance (that grows|moved|enabled|created)|a body changed)"));
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SeltaVik.Tests
@@ -17,20 +16,13 @@ namespace SeltaVik.Tests
     {
         const string Blank = "rendered scene/UI rather than a blank frame";
 
-        /// <summary>The route's failed checks and exceptions that match none of the given patterns.</summary>
-        static string[] OtherFailures(PlayerRun run, params string[] allowed)
-        {
-            return (run.TestLog + "\n" + run.Output).Split('\n').Select(l => l.TrimEnd('\r'))
-                .Where(l => l.StartsWith("FAIL: ") || l.Contains("Exception"))
-                .Where(l => !allowed.Any(p => Regex.IsMatch(l, p))).Distinct().ToArray();
-        }
-
         static void Verdict(PlayerRun run, string marker, params string[] allowed)
         {
             // Exit code 1 is the route's own failure verdict; -1 would mean it was killed.
             Assert.True(run.ExitCode == 1, run.Failures);
             Assert.Contains(marker, run.TestLog);
-            string[] other = OtherFailures(run, allowed);
+            Assert.DoesNotContain("Exception", run.Output);
+            string[] other = run.OtherFailures(allowed);
             Assert.True(other.Length == 0, string.Join("\n", other));
             Assert.NotEmpty(Directory.GetFiles(run.OutDir, "*.png"));
         }
