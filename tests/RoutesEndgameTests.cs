@@ -66,9 +66,23 @@ namespace SeltaVik.Tests
         }
 
         [Fact]
+        public void NormalEndgameCombatCapture()
+        {
+            // The Farm04 reference is the report of an NG+ farm capture with Angela. Deadnet needs about
+            // 131 game seconds, so the default bound stays; fewer images keep the run short.
+            var farm = PlayerRun.Start("--ngplus-combat-capture --ngplus-combat-mode farm --ngplus-combat-hero angela --ngplus-image-every 30");
+            Assert.True(farm.ExitCode == 0, farm.Failures);
+            string data = Path.Combine(Path.GetTempPath(), "seltavik-test-" + Guid.NewGuid().ToString("N"));
+            var run = PlayerRun.Start("--normal-endgame-combat-capture --normal-endgame-mode deadnet --normal-endgame-image-every 30 --out " +
+                Path.Combine(data, "captures") + " --normal-endgame-build-reference " + Path.Combine(farm.OutDir, "ngplus_combat_report.json"), dataPath: data);
+            Assert.True(run.ExitCode == 0, run.Failures);
+            Assert.Contains("NORMAL_ENDGAME_COMPLETE_ACTIVITY reason=real_activity_results_banked_and_returned", run.TestLog);
+            Assert.Contains("\"failures\":0", File.ReadAllText(Path.Combine(run.OutDir, "normal_endgame_report.json")));
+        }
+
+        [Fact]
         public void NormalEndgameCombatCaptureRefusesWithoutReference()
         {
-            // The Farm04 reference comes only from a closed NG+ farm capture, which this build never produces.
             string data = Path.Combine(Path.GetTempPath(), "seltavik-test-" + Guid.NewGuid().ToString("N"));
             string output = Path.Combine(data, "captures");
             var run = PlayerRun.Start("--normal-endgame-combat-capture --normal-endgame-mode deadnet --out " + output +
