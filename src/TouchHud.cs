@@ -90,9 +90,9 @@ namespace SeltaVik {
             }
         }
 
-        // Every control's rect by its action.
-        internal Dictionary<Act, RectTransform> Buttons {
-            get { var result = new Dictionary<Act, RectTransform>(); foreach (Control c in All()) result[c.act] = c.rect; return result; }
+        // Every control's screen rect by its action, laid out first.
+        internal Dictionary<Act, (RectTransform transform, Rect rect)> Buttons {
+            get { Poll(); var result = new Dictionary<Act, (RectTransform, Rect)>(); foreach (Control c in All()) result[c.act] = (c.rect, Hud.RenderedBounds(c.rect)); return result; }
         }
 
         // The combat subset: the five skills, FIRE and CORE.

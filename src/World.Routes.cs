@@ -188,8 +188,8 @@ namespace SeltaVik
 
         /// <summary>
         /// Finds the arena's gate: the straight line of at most eight walkable cells nearest the
-        /// arena centre whose closing cuts the arena off from zone 0. At equal distance a vertical
-        /// line is preferred.
+        /// arena centre whose closing cuts the arena off from zone 0: horizontal in the comic venue,
+        /// vertical on every other map.
         /// </summary>
         void PlaceArenaGate(int arena)
         {
@@ -212,7 +212,7 @@ namespace SeltaVik
             var tried = new HashSet<(bool, int, int)>();
             int tests = 0;
             foreach (Vector2Int c in order)
-                foreach (bool horizontal in new[] { false, true })
+                foreach (bool horizontal in new[] { !cafe && !district })
                 {
                     List<Vector2Int> run = GateRun(c, horizontal);
                     if (run == null || run.Contains(boss) || run.Contains(arrival)) continue;

@@ -25,10 +25,10 @@ namespace SeltaVik.Tests
             Assert.Contains("SMOKE_TEST_FAIL failures=", run.TestLog);
             Assert.DoesNotContain("Exception", run.Output);
             Assert.Contains("TEST: chapter 6 Inferno Protocol", run.TestLog);
-            // Every chapter's portal leads on, the campaign completes and saves, and the Comic-Con
-            // arena gate holds.
+            // Every chapter's portal leads on, the campaign completes and saves, and each arena gate
+            // holds, horizontal only in the Comic-Con venue.
             Assert.DoesNotMatch(@"FAIL: (reached chapter|chapter \d portal|campaign completes|completion saved|the clinic|smoke the Titan)", run.TestLog);
-            Assert.DoesNotMatch(@"FAIL: world1681 (?!.*blank frame).* stage=0\r?\n", run.TestLog);
+            Assert.DoesNotMatch(@"FAIL: world1681 (?!selected new boss anchor stage=[1-5])", run.TestLog);
         }
 
         [Fact]

@@ -49,9 +49,9 @@ namespace SeltaVik.Tests
             Assert.Contains("LIGHTSTORM_TAP3467_COMPLETE ", run.TestLog);
             Assert.Contains("LIGHTSTORM_TAP3467_FOCUS_RESTORED ", run.TestLog);
             // The fixture's own faults: its press helper runs two more input updates before the hero
-            // ticks (the press edge is gone, as in Unity), it counts a start only from a timer already
-            // at zero while Hero.Tick expires and restarts in one tick, it presses keyboard X (no Core
-            // binding) and touches the Core button's local rect centre as a screen point.
+            // ticks (the press edge is gone, as in Unity; a touch press too), it counts a start only from
+            // a timer already at zero while Hero.Tick expires and restarts in one tick, and it presses
+            // keyboard X (no Core binding).
             Assert.Empty(run.OtherFailures(CoreArt.Concat(new[] { "inside (first|buffered) tap starts", "held E starts on each of four expiries",
                 "held E release \\d+ keeps the authored windup frames", "the queued Skill1 starts before the buffered Core",
                 "the buffered Core yields to the skill", "fizzle fixture reaches its release frame",
