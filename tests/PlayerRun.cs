@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace SeltaVik.Tests
 {
-    /// <summary>One run of the player (stubs/Player) in a child process with its own data folder.</summary>
+    /// <summary>One run of the player (stubs/Player), or of the launcher beside it, in a child process with its own data folder.</summary>
     public sealed class PlayerRun
     {
         public int ExitCode;
@@ -17,12 +17,12 @@ namespace SeltaVik.Tests
         public string TestLog => File.Exists(Path.Combine(OutDir, "test_log.txt")) ? File.ReadAllText(Path.Combine(OutDir, "test_log.txt")) : "";
         public string SaveFile => Path.Combine(DataPath, "seltavik_save.json");
 
-        public static PlayerRun Start(string arguments, int timeoutSeconds = 600, string dataPath = null, string inputScript = null)
+        public static PlayerRun Start(string arguments, int timeoutSeconds = 600, string dataPath = null, string inputScript = null, string program = "Player.dll")
         {
             var run = new PlayerRun { DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "seltavik-test-" + Guid.NewGuid().ToString("N")) };
             Directory.CreateDirectory(run.DataPath);
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
             foreach (var a in arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries)) info.ArgumentList.Add(a);
             if (inputScript != null)
             {

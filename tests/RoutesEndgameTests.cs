@@ -110,6 +110,18 @@ namespace SeltaVik.Tests
         }
 
         [Fact]
+        public void NgplusEarnedRestartThroughLauncher()
+        {
+            // The lab launcher stand-in runs the earned origin capture, writes its receipt and proof
+            // from the origin's files, then the restart, which checks them all before Prefs.Load.
+            string data = Path.Combine(Path.GetTempPath(), "seltavik-test-" + Guid.NewGuid().ToString("N"));
+            var run = PlayerRun.Start(Path.Combine(data, "lab") + " 2 --ngplus-image-every 30", dataPath: data, program: "Launcher.dll");
+            Assert.True(run.ExitCode == 0, run.Failures);
+            string restart = Directory.GetDirectories(Path.Combine(data, "lab", "Media", "ngplus001"), "restart_*").Single();
+            Assert.Contains("NGPLUS_EARNED_RESTART019_PASS", File.ReadAllText(Path.Combine(restart, "case", "test_log.txt")));
+        }
+
+        [Fact]
         public void NgplusEarnedRefusesOutsideNativeBuild()
         {
             var run = PlayerRun.Start("--ngplus-earned-resume019");
