@@ -67,18 +67,14 @@ namespace SeltaVik.Tests
             foreach (string kind in new[] { "seltavik", "angela", "paladin", "lyra" })
                 Assert.Contains("TEST: " + kind + " walk reached ", run.TestLog);
             Assert.Matches(@"TEST: story data checks over \d+ rows", run.TestLog);
-            // Allowed: absent art and keyframe plates; authored lines, records and refuge news the
-            // checks quote; scenes and Sam's restoration that the absent cinematics triggers start;
-            // the ranked_tyrant miniboss beat absent from the campaign data; Lyra's rack scene,
-            // whose tick has no caller; the compact comms clock fixture and the readability banner
-            // and hero-body checks, which need rendered sprites or exact text metrics.
-            // The check's speaker set names none of the speakers the data's rows (and NarrativeCatalog.Names) use.
+            // Allowed: absent art and keyframe plates; the Architect lines that quote authored
+            // fight rows and Karen's absent alternate events, and Lyra's rack comms, whose fixed
+            // lines in the first commit name the Titan; the compact comms clock fixture and the
+            // readability banner and hero-body checks, which need rendered sprites or exact text
+            // metrics. The check's speaker set names none of the speakers the data's rows (and
+            // NarrativeCatalog.Names) use.
             Assert.Empty(run.OtherFailures(Blank, @"has a known speaker \(", "keyframes resolve", "every prologue line has its own plate$",
-                "^FAIL: (holding the crossing pins the convoy|a public archive puts contestants in the Build Farm|Lyra's ending reflects publishing|Lightstorm's ending reflects deferring|lookout talk remembers the crossing|NightFire's lock traps Theo|default ending reactions name the people|refuge news only after the people are rescued)$",
-                "^FAIL: P3 ", "Sweatbox shows the Architect's terminal, not the Titan's$", "sees Lyra come down to the rack for the Architect$",
-                "reaches scene (queue_burn|shelter_strike|founder_record|crew_release|sovereign_network|memory_names|nightfire_fate)$",
-                "restores Sam before using the Purge Route exit$", "restored Sam at Shelter Nine$",
-                "story1681 actual StoryCleared queues two scenes without mid-field interruption$", "reaches event:ranked_tyrant_defeat$",
+                "^FAIL: P3 (Eli names the Architect at the fight|Karen's Retry Engine keeps its Titan, now with the Army origin|Lyra's rack comms fit the Architect)$",
                 "^FAIL: pause3040 compact clock ", "^FAIL: readability4448 ", "desktop caption regression has a visible hero body$"));
         }
 
@@ -93,10 +89,10 @@ namespace SeltaVik.Tests
             Assert.Contains("STORY_FRAME016 scene=ending hero=seltavik line=10 ", run.TestLog);
             foreach (string shot in new[] { "st_01_prologue_07", "st_02_relay_04", "st_03_surrender_04", "st_04_nightfire_fate_02", "st_05_ending_10", "st_06_decision_console" })
                 Assert.True(File.Exists(Path.Combine(run.OutDir, shot + ".png")), shot);
-            // The scene plates and Sam's bear portrait are absent art, and the campaign's mission
-            // chain has no trace step for Sam's row, so the capture stops at the Sam radio fixture.
+            // The scene plates and Sam's bear portrait are absent art, so the capture stops at the
+            // Sam radio fixture.
             Assert.Empty(run.OtherFailures(Blank, "story016 actual loaded texture matches current line resource ",
-                "story288 Sam radio retains its stage2 mission0 trace-node0 source row", "story288 Sam radio resolves the existing non-null bear portrait"));
+                "story288 Sam radio resolves the existing non-null bear portrait"));
         }
 
         [Fact]
