@@ -327,7 +327,7 @@ namespace SeltaVik {
         static readonly string[] BankKinds1496={"lan_intercept","lan_sting","lan_meteor","lan_active","lan_release","zero_wink","zero_beam","zero_timing","wink_target","wink_accepted","ctrl_begin","ctrl_sting","ctrl_held","ctrl_banked","ctrl_discharge","ctrl_recover","forbidden_aura","forgotten_link","retroactive_aura","forgotten_miss","void_decline","void_consented","companion_offer","companion_decline","companion_summon","condemned_window","condemned_sealed","condemned_cleared","puff_sun","puff_eclipse","puff_claw","puff_brig","puff_showers","puff_checker","puff_gold","puff_goggles","puff_flame","puff_void"};
         const float BankStep1496=13.001f;
         static readonly HashSet<string> MissionRoles=new HashSet<string>{"rescue","site_strike","objective_hunt","artifact_study","courier_run","raid","research_hold","custody_ring","daybreak_signal"};
-        static readonly HashSet<string> NodeRoles=new HashSet<string>{"courier_dispatch","supply_drop","circulars","rescue_signal"};
+        static readonly HashSet<string> NodeRoles=new HashSet<string>{"courier_dispatch","supply_drop","circulars","rescue_signal","trace","routing","rescue_path","evidence","intercept","sabotage"};
         int nodesTotal;
         float killXpCredit; // banked sub-integer experience from abundant slighter foes
         int chapterSeed, conSpawns;

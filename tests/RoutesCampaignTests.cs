@@ -57,15 +57,15 @@ namespace SeltaVik.Tests
         public void MissionRouteTest()
         {
             var run = PlayerRun.Start("--mission-route-test");
-            // Left failing: pixels, the routing circuit's nodes (the first commit's NodeRoles lacks
-            // "routing"), the district cell of the original data, and the Recorded Combat provenance fixture.
+            // Left failing: pixels, the district cell of the original data, and the Recorded Combat provenance fixture.
             Assert.True(run.ExitCode == 1, run.Failures);
             Assert.Contains("MISSION_ROUTE_TEST_FAIL ", run.TestLog);
             Assert.DoesNotContain("Exception", run.Output);
             for (int stage = 0; stage < 6; stage++)
                 Assert.Contains("MISSION_ROUTE_PATH stage=" + stage + " seed=1229", run.TestLog);
             Assert.Contains("MISSION_ROUTE_CONVENTION_DEPARTURE stage=0 seed=177932586 origin=(29, 5) target=(41, 5)", run.TestLog);
-            Assert.DoesNotMatch("FAIL: (?!.*blank frame).*(arena entrance|departure-room|forward path|Vendor Hall|Registration|West Exit starts|fixture \\w+ replacement_ward|mobile routing objective exists)", run.TestLog);
+            Assert.DoesNotMatch("FAIL: (?!.*blank frame).*(arena entrance|departure-room|forward path|Vendor Hall|Registration|West Exit starts|fixture \\w+ replacement_ward|mobile routing objective exists|node|circuit|C2976)", run.TestLog);
+            Assert.Contains("MISSION_ROUTE_INTERACTION stage=5 ordered_nodes=1", run.TestLog);
         }
 
         [Fact]
