@@ -209,21 +209,21 @@ namespace SeltaVik
                     seen.Add(n); order.Add(n);
                 }
             }
-            var tried = new HashSet<(bool, int, int)>();
+            bool horizontal = !cafe && !district;
+            var tried = new HashSet<(int, int)>();
             int tests = 0;
             foreach (Vector2Int c in order)
-                foreach (bool horizontal in new[] { !cafe && !district })
-                {
-                    List<Vector2Int> run = GateRun(c, horizontal);
-                    if (run == null || run.Contains(boss) || run.Contains(arrival)) continue;
-                    if (!tried.Add((horizontal, horizontal ? run[0].y : run[0].x, horizontal ? run[0].x : run[0].y))) continue;
-                    if (++tests > 400) return;
-                    if (Connected(arrival, boss, new HashSet<Vector2Int>(run), false)) continue;
-                    hasGate = true; gateHorizontal = horizontal; gateCells.AddRange(run);
-                    gateX = horizontal ? c.y : c.x;
-                    gateY = horizontal ? new Vector2(run[0].x, run[run.Count - 1].x) : new Vector2(run[0].y, run[run.Count - 1].y);
-                    return;
-                }
+            {
+                List<Vector2Int> run = GateRun(c, horizontal);
+                if (run == null || run.Contains(boss) || run.Contains(arrival)) continue;
+                if (!tried.Add(horizontal ? (run[0].y, run[0].x) : (run[0].x, run[0].y))) continue;
+                if (++tests > 400) return;
+                if (Connected(arrival, boss, new HashSet<Vector2Int>(run), false)) continue;
+                hasGate = true; gateHorizontal = horizontal; gateCells.AddRange(run);
+                gateX = horizontal ? c.y : c.x;
+                gateY = horizontal ? new Vector2(run[0].x, run[run.Count - 1].x) : new Vector2(run[0].y, run[run.Count - 1].y);
+                return;
+            }
         }
 
         /// <summary>
