@@ -257,7 +257,7 @@ namespace SeltaVik
             // s. Transport at 3 s happens under full black.
             blackout.color = new Color(0f, 0f, 0f, Mathf.Clamp01((elapsed - 2.4f) / 0.5f) * Mathf.Clamp01((4.6f - elapsed) / 1.4f));
             if (elapsed >= 3f && !transported) Transport();
-            if (transported) Animate();
+            if (transported && root != null) Animate();
         }
 
         void OnDestroy()
