@@ -159,6 +159,7 @@ namespace SeltaVik
                 Check(mobileInventory != null, "Mobile layout uses compact inventory");
                 if (mobileInventory == null) yield break;
                 Button mobileEntry = StorageButton(mobileInventory.transform, "Inventory:appearance");
+                Check(mobileEntry != null, "Compact inventory exposes appearance entry");
                 if (mobileEntry == null) yield break;
                 Vector2 open = Hud.RenderedBounds((RectTransform)mobileEntry.transform).center;
                 // A Began and an Ended event with the same touchId at the same point make one tap.
