@@ -53,15 +53,16 @@ namespace SeltaVik
                 {
                     int mirrorBefore = mirror.StreakSlot;
                     int landedBefore = mirror.LandedReleases;
+                    int mintedBefore = SideOpReleasesMinted;
                     // Snapshot so that only sparks spawned by this release are color-checked.
                     var sparksBefore = new HashSet<Spark>(sparks);
                     bool moved = ZStart(slot, how);
                     Check(moved, how + " moved");
                     hero.Tick(1f / 60f);
                     SideOpMarkCurrentRelease();
-                    // Clamped so that a count below the earlier landed total reads as zero, not
+                    // Clamped so that a count below the earlier minted total reads as zero, not
                     // negative.
-                    int minted = Mathf.Max(0, SideOpProvenance - landedBefore);
+                    int minted = Mathf.Max(0, SideOpReleasesMinted - mintedBefore);
                     MRecord("recorded_combat", "hero_scheme_contact", new JSONObject()
                         .Set("how", how).Set("cast", slot).Set("already_released", false)
                         .Set("mirror_slot", mirror.StreakSlot).Set("seq", SideOpProvenance).Set("minted", minted).Set("landed", true));
