@@ -273,8 +273,8 @@ namespace SeltaVik
             float StepFrame()
             {
                 frame++;
-                // frame is never reset, so this fires once for the whole fixture, on the tenth
-                // StepFrame overall, not once per scenario.
+                // pumped3467 keeps this to once for the whole fixture, on the tenth StepFrame of
+                // the first scenario, not once per scenario.
                 if (frame == 10 && !pumped3467)
                 {
                     // GameLoop.Now is read through reflection and may be public or non-public; if
@@ -429,7 +429,7 @@ namespace SeltaVik
             {
                 ReleaseInput();
                 CorePrepare(origin, core, 0);
-                starts = 0; startFrames.Clear(); releaseFrames.Clear();
+                starts = 0; frame = 0; startFrames.Clear(); releaseFrames.Clear();
                 Controls.Bot = null; mode = GameMode.Play; inputGuard = 0;
                 PointerOverUI = false; autoAim = null; saveDirty = false;
                 Prefs.clickToMove = false; Prefs.touchControls = 2;
@@ -579,8 +579,8 @@ namespace SeltaVik
                 Pump(ReleaseFrames3467(CoreGet<float>("releaseWait", hero)) + 1);
                 // The resource drops below cost only after the first release has played out, so it
                 // is the second press that meets the shortage.
-                hero.resource = hero.CoreConfigured(1).cost - 1f;
                 while (frame * 0.016666668f < unaffordableStart - 0.1f) StepFrame();
+                hero.resource = hero.CoreConfigured(1).cost - 1f;
                 Track(QueueKeyPress(keyboard, Key.E)); StepFrame(); Track(QueueKeyRelease(keyboard, Key.E));
                 Check(BufferRemaining() == 0f, "a press the resource cannot pay is never buffered");
                 Pump(FrameCount(unaffordableStart) + 4);
@@ -690,16 +690,16 @@ namespace SeltaVik
                 Step3480("remove owned keyboard", () => {
                     if (keyboard != null && keyboard.added) InputSystem.RemoveDevice(keyboard);
                 });
-                Step3480("current keyboard", () => InputSystem.SetDeviceUsage(oldKeyboard, CommonUsages.LeftHand));
-                Step3480("current mouse", () => InputSystem.SetDeviceUsage(oldMouse, CommonUsages.RightHand));
+                Step3480("current keyboard", () => { if (oldKeyboard != null && oldKeyboard.added) oldKeyboard.MakeCurrent(); });
+                Step3480("current mouse", () => { if (oldMouse != null && oldMouse.added) oldMouse.MakeCurrent(); });
                 Step3480("current gamepad", () => {
                     // The device this fixture added is skipped; it has just been removed.
                     if (oldPad != null && oldPad.added && oldPad != pad)
-                        InputSystem.SetDeviceUsage(oldPad, CoreGet<InternedString>("leftHand", null));
+                        oldPad.MakeCurrent();
                 });
                 Step3480("current touchscreen", () => {
                     if (oldScreen != null && oldScreen.added && oldScreen != screen)
-                        InputSystem.SetDeviceUsage(oldScreen, CoreGet<InternedString>("primaryTouch", null));
+                        oldScreen.MakeCurrent();
                 });
                 Step3480("reset action", CoreResetAction);
                 Step3480("skill tree", () => hero.tree.ResetHudOrder());
