@@ -109,7 +109,7 @@ public partial class Game : MonoBehaviour {
                         failed = "START device/inode not 64-bit";
                     else if (device != expectedDevice || fileHigh != 0 || fileLow != expectedInode)
                         failed = "OS-resolved company root identity differs from START";
-                    else if (!string.Equals(os.TrimEnd('\\'), resolved.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                    else if (!string.Equals(os.TrimEnd('\\'), startResolved.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                         failed = "OS-resolved final path differs from START";
                     else if (!string.Equals(literal.TrimEnd('\\'), startLiteral.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                         failed = "company root literal differs from START";
