@@ -108,7 +108,7 @@ public partial class Game:MonoBehaviour {
   if(videoEncoder==null){File.WriteAllBytes(path,jpg);yield break;}
   // The encoder reads MJPEG from stdin. Width 1280 with -2 keeps the aspect ratio at an even
   // height, and quotes in the path are escaped.
-  if(videoProcess==null){var info=new System.Diagnostics.ProcessStartInfo(videoEncoder,"-y -loglevel error -f image2pipe -framerate 30 -c:v mjpeg -i - -vf scale=1280:-2 -c:v libx264 -preset veryfast -crf 25 -pix_fmt yuv420p -movflags +faststart \""+videoPath.Replace("\"","\\\"")+"\""){UseShellExecute=false,RedirectStandardInput=true,CreateNoWindow=true};
+  if(videoProcess==null){if(bot.done)yield break;var info=new System.Diagnostics.ProcessStartInfo(videoEncoder,"-y -loglevel error -f image2pipe -framerate 30 -c:v mjpeg -i - -vf scale=1280:-2 -c:v libx264 -preset veryfast -crf 25 -pix_fmt yuv420p -movflags +faststart \""+videoPath.Replace("\"","\\\"")+"\""){UseShellExecute=false,RedirectStandardInput=true,CreateNoWindow=true};
    videoProcess=System.Diagnostics.Process.Start(info);}
   // On a failed pipe write, videoEncoder is cleared so that later frames fall back to separate JPG
   // files.
