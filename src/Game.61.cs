@@ -355,14 +355,14 @@ namespace SeltaVik
                     List<Vector2> itinerary = world.FindForwardRoute(cursor, entry, cleared, clearedZone, zone);
                     Check(itinerary.Count > 0 && world.Reachable(cursor, entry), "Route003 chapter " + c + " forward itinerary " + n);
                     for (int i = 1; i < itinerary.Count; i++) resolved += Vector2.Distance(itinerary[i - 1], itinerary[i]);
-                    cursor = entry;
                     List<object> path = J.Arr(beat, "node_cells"); float lastAhead = float.NegativeInfinity;
-                    Vector2 direction = ((n + 1 < beats.Count ? Iso.World(world.zones[J.I(J.Obj(beats[n + 1]), "zone", 0)].at) : cursor) - entry).normalized;
+                    Vector2 direction = (n + 1 < beats.Count ? Iso.World(world.zones[J.I(J.Obj(beats[n + 1]), "zone", 0)].at) - entry : entry - cursor).normalized;
+                    cursor = entry;
                     foreach (object raw in path)
                     {
                         Vector2 node = world.NearestWalkable(Iso.World(J.V2(raw)), 0f);
                         // Each node must lie strictly further along the direction toward the next
-                        // beat's zone than the node before it.
+                        // beat's zone (on the last beat, the arrival direction) than the node before it.
                         float ahead = Vector2.Dot(node - entry, direction);
                         Check(ahead > lastAhead && world.BodyClear(node, hero.radius) && world.Reachable(cursor, node), "Route003 chapter " + c + " actual ordered node ahead/reachable/body-clear");
                         lastAhead = ahead;
