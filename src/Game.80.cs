@@ -85,6 +85,7 @@ namespace SeltaVik {
                 // fails.
                 string head = hero.equipped.TryGetValue("head", out Item headset) ? headset.uid : "";
                 Check(head.Length > 0, kind + " equipped head item for repeated Details");
+                if (head.Length == 0) continue;
                 // These are baselines for the inspection checks. They are taken once per hero, so
                 // both layouts are compared against the same state.
                 string owned = StorageOwned(hero), stats = StorageStats(hero), appearance = Json.Write(Prefs.gearAppearance), bindings = Json.Write(Prefs.pcBindings);
