@@ -130,7 +130,7 @@ IEnumerator WalkShot(string heroKind){
  int halfCrop=Mathf.Min(360,full.width);
  int cropHeight=Mathf.Min(380,full.height);
  int cropX=Mathf.Clamp(full.width/2-halfCrop/2,0,full.width-halfCrop);
- int cropY=Mathf.Clamp(heroCenterTop-TransmuteCost,0,full.height-cropHeight);
+ int cropY=Mathf.Clamp(heroCenterTop-60,0,full.height-cropHeight);
  var jpg=new Texture2D(halfCrop,cropHeight,TextureFormat.RGB24,false);
  jpg.SetPixels(full.GetPixels(cropX,cropY,halfCrop,cropHeight));jpg.Apply();
  // The first frame must actually show a rendered scene, not be a black or
