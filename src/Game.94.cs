@@ -106,7 +106,7 @@ namespace SeltaVik
             comicShutters.Clear(); comicControl = null; comicTransmission = null; comicWaiting = ""; comicReveal = 0;
             if (!ComicActive || world.zones.Count < 8) return;
             string[] plates = { "COMIC-CON / WELCOME", "REGISTRATION / BADGES", "VENDOR HALL / COLLECTIBLES", "ARTIST ALLEY / LIVE SKETCHES", "COSPLAY / PHOTO STAGE", "TABLETOP / OPEN DEMOS", "FOOD COURT / COMMUNITY", "MAIN STAGE / SAM", "BACKSTAGE / CREW" };
-            for (int i = 0; i < plates.Length; i++) {
+            for (int i = 0; i < plates.Length && i < world.zones.Count; i++) {
                 GameObject sign = new GameObject("ConventionWayfinding_" + i); sign.transform.SetParent(world.transform, false);
                 // Only the welcome sign is pushed off its zone center. The others snap to the
                 // nearest walkable point.
