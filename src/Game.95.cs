@@ -32,7 +32,7 @@ namespace SeltaVik
             guardianClock027 += dt;
             // The fps is floored at 1 so a zero-fps clip still advances. For example, clock 2.5s
             // at 8 fps over 6 frames gives frame 20 % 6 = 2.
-            if (guardianIdle027 != null && guardianIdle027.frames.Length != 0)
+            if (guardianIdle027 != null && guardianIdle027.frames != null && guardianIdle027.frames.Length != 0)
                 guardianBody027.sprite = guardianIdle027.frames[(int)(guardianClock027 * Mathf.Max(1f, guardianIdle027.fps)) % guardianIdle027.frames.Length];
             guardianGlow027.color = V.A(V.Hex("60e2d4", 1f), GlideWideCluster3311R2 + 0.25f * Mathf.Sin(guardianClock027 * 4f));
             // The first burst fires 0.2s after spawn, then one every 1.4s.
