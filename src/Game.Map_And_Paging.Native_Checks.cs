@@ -62,7 +62,7 @@ namespace SeltaVik {
 					}
 					// A map opened from Pause must close back to Pause, not Play, for each of
 					// these keys.
-					foreach (var entry in new[] { Key.M, (Key)TransmuteCost }) {
+					foreach (var entry in new[] { Key.M, Key.Escape }) {
 						var pauseEntry = entry;
 						ShowPause();
 						Button mapButton = null;
