@@ -138,11 +138,12 @@ namespace SeltaVik
             // Two stages per tier, rounded up: stages 1-2 give I, 3-4 give II, and 5 gives III.
             var tier = Mathf.Min(MaxTier, (stage + 1) / 2);
             // An existing higher tier is never lowered.
+            int priorTier = item.tier;
             item.tier = Mathf.Max(item.tier, tier);
-            int owed = CostTo(item, item.tier);
+            int owed = CostTo(item, item.tier) - CostTo(item, priorTier);
             // Invested never shrinks and counts only what the granted tier costs. The surplus is
             // returned.
-            item.invested = Mathf.Max(item.invested, Mathf.Min(refund, owed));
+            item.invested += Mathf.Min(refund, owed);
             return Mathf.Max(0, refund - owed);
         }
     }
