@@ -54,6 +54,8 @@ namespace SeltaVik
             {
                 // A single click at melee range becomes the complete dash-and-hit action.
                 if (needsDash && clickTarget != null && !clickTarget.dead) engaging = true;
+                // A Core click released before the hero walked into reach casts once on arrival.
+                if (attackAction == Act.Core && !PointerAttackActive && clickTarget != null && !clickTarget.dead) coreBuffer3459 = 0.2f;
                 click = ClickMode.None;
             }
             // Force-attack plants the hero. Keyboard movement also takes precedence over steering.
