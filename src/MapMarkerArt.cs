@@ -234,7 +234,7 @@ namespace SeltaVik
             var inner = new Rect(area.xMin + inset, area.yMin + inset, Mathf.Max(0, area.width - 2 * inset), Mathf.Max(0, area.height - 2 * inset));
             // In circle mode, the padded box's corner farthest from the centre must lie within the
             // radius.
-            Func<Vector2, bool> inside = at => inner.Contains(at) && (circleRadius <= 0 || new Vector2(Mathf.Abs(at.x) + inset, Mathf.Abs(at.y) + inset).sqrMagnitude <= circleRadius * circleRadius);
+            Func<Vector2, bool> inside = at => at.x >= inner.xMin && at.x <= inner.xMax + .01f && at.y >= inner.yMin && at.y <= inner.yMax + .01f && (circleRadius <= 0 || new Vector2(Mathf.Abs(at.x) + inset, Mathf.Abs(at.y) + inset).sqrMagnitude <= circleRadius * circleRadius);
             position = new Vector2(Mathf.Clamp(desired.x, inner.xMin, inner.xMax), Mathf.Clamp(desired.y, inner.yMin, inner.yMax));
             // Pulls the point inward by a margin of inset * 1.42, room for that corner. It is
             // checked again on the next line.
