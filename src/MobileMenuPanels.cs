@@ -15,7 +15,9 @@ public class MobileMenuPanels:MonoBehaviour{
  bool selectHeroes,heroCombatDetails3040;Sprite portrait;ScrollRect scroll;float scrollPosition=1;GameObject lastSelection;
 
  static bool RightStickPath001(string path)=>!string.IsNullOrEmpty(path)&&(path.Equals("<Gamepad>/rightStick",StringComparison.OrdinalIgnoreCase)||path.StartsWith("<Gamepad>/rightStick/",StringComparison.OrdinalIgnoreCase));
+#if ENABLE_INPUT_SYSTEM
  InputAction readingNavigate001;readonly List<(Guid id,InputBinding original)>readingOverrides001=new();
+#endif
  void AcquireReadingNavigation001(){
   if(description.Length==0||scroll==null||scroll.content.rect.height<=scroll.viewport.rect.height+.5f)return;
 #if ENABLE_INPUT_SYSTEM
@@ -26,8 +28,8 @@ public class MobileMenuPanels:MonoBehaviour{
  void ReleaseReadingNavigation001(){
 #if ENABLE_INPUT_SYSTEM
   if(readingNavigate001!=null)foreach(var(id,original)in readingOverrides001)for(int i=0;i<readingNavigate001.bindings.Count;i++){if(readingNavigate001.bindings[i].id==id){readingNavigate001.ApplyBindingOverride(i,original);break;}}
-#endif
   readingOverrides001.Clear();readingNavigate001=null;
+#endif
  }
  void OnEnable(){if(scroll!=null)AcquireReadingNavigation001();}void OnDisable()=>ReleaseReadingNavigation001();void OnDestroy()=>ReleaseReadingNavigation001();
  float S(float pixels)=>pixels*unit;int Font(float pixels)=>Mathf.RoundToInt(S(pixels));RectTransform At(RectTransform rect,float x,float y,float w,float h)=>UI.Place(rect,new Vector2(0,1),new Vector2(S(x),-S(y)),new Vector2(S(w),S(h)),new Vector2(0,1));
