@@ -291,9 +291,9 @@ namespace SeltaVik
                 // Within 420 units, the character turns its back when the player stands more than
                 // 35 units above it. The sprite is swapped only when the facing changes.
                 if(kind=="service"&&person.Length>0&&player!=null&&Vector2.Distance(player.Position,Position)<420){bool back=player.Position.y-Position.y>35;if(back!=facingBack){facingBack=back;visual.sprite=ServiceSprite(back);FitVisual();}}
-                // Animated heroes and "sam" are re-fetched every frame so their idle frames
+                // Animated heroes are re-fetched every frame so their idle frames
                 // advance.
-                if((kind=="service")&&(person.StartsWith("hero:")||person=="sam")){visual.sprite=ServiceSprite(facingBack);FitVisual();}
+                if((kind=="service")&&person.StartsWith("hero:")){visual.sprite=ServiceSprite(facingBack);FitVisual();}
                 // Loot spins 540° in total during flight, slowing to 0 on landing. The direction
                 // follows the side it came from.
                 visual.transform.localPosition=new Vector3(off.x,lift+off.y+bob);if(kind=="equipment"||kind=="gold")visual.transform.localRotation=Quaternion.Euler(0,0,(1-arcTime)*540*(arcOffset.x>=0?1:-1));}
