@@ -130,10 +130,12 @@ namespace SeltaVik
                     draws[i].SetMatrix(Mvp, projection * BottomUp(pose.Affines[i])); commands.DrawMesh(mesh, Matrix4x4.identity, material, 0, 0, draws[i]);
                     var rect = role.LogicalTopDown;
                     if (i == 0 && motion != null) {
-                        // bodyVertices are already flipped by BodyMesh016 and are not passed
-                        // through the affine here, so only the pivot offset is removed.
+                        // bodyVertices are already flipped by BodyMesh016, so the same bottom-up
+                        // affine the draw uses is applied here, then the pivot offset is removed.
+                        var bodyAffine = BottomUp(pose.Affines[i]);
                         foreach (var sourceVertex in bodyVertices) {
-                            var protectedBounds = new Vector3(sourceVertex.x - 128, sourceVertex.y - 24, 0);
+                            var placed = bodyAffine.MultiplyPoint3x4(sourceVertex);
+                            var protectedBounds = new Vector3(placed.x - 128, placed.y - 24, 0);
                             // The first point seeds the bounds. Starting from a default Bounds
                             // would wrongly include the origin.
                             if (first) { LocalPaintBounds = new Bounds(protectedBounds, Vector3.zero); first = false; }
