@@ -62,6 +62,12 @@ namespace SeltaVik
             great.calibration = 3;
             var greatData = great.ToData();
             pack.Add(greatData);
+            // A record that already holds Tier II beside two calibrations paid for that tier on its
+            // own, so both retired steps (40 + 80) come back and the tier stays.
+            Item tiered = Gear("bow", 3, "seltavik", 30);
+            tiered.calibration = 2; tiered.tier = 2; tiered.invested = GearTiers.CostTo(tiered, 2);
+            pack.Add(tiered.ToData());
+            expectedRefund += 40 + 80;
             fixture["backpack"] = pack;
             fixture["stash"] = new List<object>();
             fixture["equipped"] = new Dictionary<string, object>();
