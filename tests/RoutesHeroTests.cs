@@ -53,8 +53,7 @@ namespace SeltaVik.Tests
             // a timer already at zero while Hero.Tick expires and restarts in one tick, and it presses
             // keyboard X (no Core binding).
             Assert.Empty(run.OtherFailures(CoreArt.Concat(new[] { "inside (first|buffered) tap starts", "held E starts on each of four expiries",
-                "held E release \\d+ keeps the authored windup frames", "the queued Skill1 starts before the buffered Core",
-                "the buffered Core yields to the skill", "fizzle fixture reaches its release frame",
+                "held E release \\d+ keeps the authored windup frames", "fizzle fixture reaches its release frame",
                 "successful release adds the Lightstorm release cue", "motion effects off: the Core release adds no 3458 cue" }).ToArray()));
         }
 
