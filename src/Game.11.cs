@@ -466,7 +466,7 @@ namespace SeltaVik
                 + " gate_recovery=1 source_component_placement=1");
         }
 
-        // Issue 018: physical dressing blocks bodies, sweeps and sight with its exact
+        // Physical dressing blocks bodies, sweeps and sight with its exact
         // polygon and refuses reserved routes. This checks all five route-critical kinds.
         private void CollisionSolidProps018()
         {
@@ -581,7 +581,7 @@ namespace SeltaVik
                 + " haven_preserved=5");
         }
 
-        // Issue 020: route endpoints and forward waypoints around an occupied cell are
+        // Route endpoints and forward waypoints around an occupied cell are
         // checked against the full body and reached by Move.
         private void CollisionPathAnchors020()
         {

@@ -10,7 +10,7 @@ using UnityEngine;
 namespace SeltaVik {
     public partial class Game : MonoBehaviour {
 
-        // ------------------------------------------------------------------ #1496
+        // ------------------------------------------------------------------
         // Humanoid enemy bank checks.  Walk, attack and hurt share the same
         // 104-world-unit stride owned by EnemyLocomotion015.  The installed
         // rendered-bank candidates are two-page banks; a kind that is not yet a
@@ -452,7 +452,7 @@ namespace SeltaVik {
             yield return Shot("bank1496_" + name, false, false);
         }
 
-        // ------------------------------------------------------------------ #1342v
+        // ------------------------------------------------------------------
         // Browser-backed persistence commit.
         public bool BrowserCommitBusy002 { get { return BrowserPersistence002.CriticalBusy; } }
 

@@ -395,7 +395,7 @@ namespace SeltaVik
                 }
                 finally { hoveredFoe = desktopHover; }
 
-                // Phase 1: damage through the regular strike path (the dedup gate from b4a1619 sits
+                // Phase 1: damage through the regular strike path (the dedup gate sits
                 // here) until the middle signatures unlock (40% health).
                 mode = GameMode.Play;
                 // Each strike deals 5% of max health. About 8 strikes bring it to 60% (40% lost)

@@ -114,7 +114,7 @@ namespace SeltaVik {
                             Check(inventory.PremiumDetailScroll001 != null && inventory.PremiumDetailText001.text.Contains("PRIMARY STATS"), kind + " desktop long details have grouped scroll content");
                             PremiumCommonDetailsFit004(inventory.PremiumDetailScroll001, inventory.PremiumDetailText001, kind + " 2560 desktop head");
                         }
-                        // Felt #1/#104 exercise the actual backpack grid, not only the
+                        // These checks exercise the actual backpack grid, not only the
                         // equipped paper-doll slots: hover chrome must surround every
                         // owned cell of a moving multi-cell item, then clear when the
                         // pointer leaves all inventory item bounds.

@@ -541,7 +541,7 @@ namespace SeltaVik
         }
     }
 
-    // #2151: transient hostile-crescent sources.
+    // Transient hostile-crescent sources.
     internal static class HostileCrescentSurface2151
     {
         private static bool tried;
