@@ -216,7 +216,7 @@ namespace SeltaVik
 
             //  Above the characters it joins, on the bloom layer.
             arc.line.sortingOrder = 26012;
-            Lights.SetLayerRecursive(go, 9);
+            Lights.SetLayerRecursive(go, Presentation.FxLayer);
 
             // Drawn once here so the line has positions before its first Update.
             arc.Draw();

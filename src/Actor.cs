@@ -263,7 +263,7 @@ namespace SeltaVik
                 // Readability silhouette: shown only when the hero is obscured.
                 readability = Art.Renderer(body.transform, "PlayerSilhouette", null,
                     Art.PlayerSilhouetteMat, 29999);
-                Lights.SetLayerRecursive(readability.gameObject, 9);
+                Lights.SetLayerRecursive(readability.gameObject, Presentation.FxLayer);
                 readability.enabled = false;
                 fxEraserBody3310R4 = FxEraser3310R4.Create(body.transform);
             }

@@ -91,7 +91,7 @@ public class FinaleHazard : MonoBehaviour {
             SpriteRenderer r = null;
             if (CoverTargetAllowed1824(p)) {
                 r = Art.Renderer(transform, "CoverTarget1824", CoverTargetGlyph1824(), Art.AdditiveMat, 29960);
-                r.gameObject.layer = 9; r.transform.position = p; Art.Fit(r, Vector2.one * 96f);
+                r.gameObject.layer = Presentation.FxLayer; r.transform.position = p; Art.Fit(r, Vector2.one * 96f);
                 r.color = V.A(V.Hex("d8ffff"), 0.95f); r.enabled = false;
             }
             coverTargets1824.Add(r);

@@ -157,7 +157,7 @@ public partial class Game : MonoBehaviour {
         Check(heroBounds != null && Convert.ToBoolean(heroBounds["entire_rect_in_viewport"]), "Darius009 entire hero art rectangle remains in capture viewport");
         int nearbyWorldSprites = 0;
         if (captureHero != null) foreach (var renderer in world.GetComponentsInChildren<SpriteRenderer>(true))
-            if (renderer != null && renderer.enabled && renderer.gameObject.activeInHierarchy && renderer.sprite != null && renderer.gameObject.layer != 8 &&
+            if (renderer != null && renderer.enabled && renderer.gameObject.activeInHierarchy && renderer.sprite != null && renderer.gameObject.layer != Lights.Layer &&
                     BitsyClearSceneBounds.Overlaps(DiagClearBox(captureHero.bounds, Vector2.zero), DiagClearBox(renderer.bounds, Vector2.zero))) nearbyWorldSprites++;
         Check(nearbyWorldSprites == 0, "Darius009 actual photographed hero rectangle is clear of World-owned sprites");
         var data = new Dictionary<string, object> {["input_time_seconds"] = darius009SampleFrame / (double)darius009Rate,
@@ -206,7 +206,7 @@ public partial class Game : MonoBehaviour {
             if (renderer == null || !renderer.enabled || !renderer.gameObject.activeInHierarchy || renderer.sprite == null) continue;
             // Layer 8 renderers are only counted as lights and never block a candidate. The
             // capture check excludes the same layer.
-            if (renderer.gameObject.layer == 8) lights++; else scene.Add(DiagClearBox(renderer.bounds, Vector2.zero));
+            if (renderer.gameObject.layer == Lights.Layer) lights++; else scene.Add(DiagClearBox(renderer.bounds, Vector2.zero));
         }
         SpriteSet heroSprites = DiagField(hero, "sprites") as SpriteSet; float heroScale = Convert.ToSingle(DiagField(hero, "baseScale"));
         if (heroSprites == null) { Check(false, "Darius009 initialized hero source is required for scene selection"); return false; }

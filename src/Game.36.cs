@@ -71,7 +71,7 @@ namespace SeltaVik
                     {
                         r = r, id = id, route = route, name = r.name, owner = ownerName, cls = cls, detail = detail,
                         shader = r.sharedMaterial != null && r.sharedMaterial.shader != null ? r.sharedMaterial.shader.name : "",
-                        order = r.sortingOrder, fxLayer = r.gameObject.layer == 9,
+                        order = r.sortingOrder, fxLayer = r.gameObject.layer == Presentation.FxLayer,
                         first = t, last = t, samples = 1, color = r.color,
                         rotation = r.transform.eulerAngles.z,
                         aimDelta = Mathf.DeltaAngle(aimDeg, r.transform.eulerAngles.z),
@@ -198,7 +198,7 @@ namespace SeltaVik
             detail = "";
             if (r.sprite == null) { detail = "null_sprite"; return "missing"; }
             string texture = r.sprite.texture != null ? r.sprite.texture.name : "";
-            if (r.gameObject.layer == 8 && r.sprite == Lights.Sprite)
+            if (r.gameObject.layer == Lights.Layer && r.sprite == Lights.Sprite)
             { detail = "light"; return "light"; }
             foreach (string family in HybridFamilies1496)
                 if (texture.StartsWith(family, StringComparison.Ordinal))

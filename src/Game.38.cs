@@ -100,7 +100,7 @@ namespace SeltaVik {
                         carrier.stretch &&
                         carrier.stretchSize.Equals(new UnityEngine.Vector2(28f, 7f)) &&
                         carrier.gravity == -1200f && carrier.drag == 1.4f &&
-                        carrier.r.gameObject.layer == 9 &&
+                        carrier.r.gameObject.layer == Presentation.FxLayer &&
                         carrier.r.sortingOrder == 26020 && !carrier.r.enabled;
                 }
                 factory["carrier_identity_exact"] = exactCarrier;
@@ -184,7 +184,7 @@ namespace SeltaVik {
                             block.GetFloat("_VfxFamily2400") == 8f &&
                             block.GetFloat("_VfxStrength2400") == 1f;
                         bound[i] &= sr.sprite == HostileVfx.Spark &&
-                            sr.gameObject.layer == 9 && material != null &&
+                            sr.gameObject.layer == Presentation.FxLayer && material != null &&
                             material.shader != null &&
                             material.shader.name == "Inferno/MotionAdditive2400" &&
                             material.GetFloat("_VfxPhaseOn2400") == 1f &&

@@ -266,7 +266,7 @@ namespace SeltaVik
                 if (sprite == null || !sprite.enabled || !sprite.gameObject.activeInHierarchy || sprite.sprite == null) continue;
                 // Light-buffer sprites (layer 8) are counted but not treated as
                 // world blockers.
-                if (sprite.gameObject.layer == 8)
+                if (sprite.gameObject.layer == Lights.Layer)
                 {
                     separateLightBufferSprites++;
                     continue;

@@ -120,7 +120,7 @@ namespace SeltaVik
                 for (var i = 0; i < 3; i++) Burst(hero.Center, 130f, new Color(.55f, .5f, 1f), .7f, 3, 0f, false);
                 hero.UpdateAnimation(0f);
                 yield return Frames(2);
-                Check(silhouette.gameObject.layer == 9 && silhouette.enabled, "Player silhouette renders above overlapping airborne bursts");
+                Check(silhouette.gameObject.layer == Presentation.FxLayer && silhouette.enabled, "Player silhouette renders above overlapping airborne bursts");
                 yield return Shot("player_bursts", true);
 
                 {
@@ -128,7 +128,7 @@ namespace SeltaVik
                     // effect layer at its own sorting order.
                     var bodyRenderer3310R4 = hero.transform.Find("Body").GetComponent<SpriteRenderer>();
                     var dimmer3310R4 = hero.transform.Find("Body/FxEraser3310R4")?.GetComponent<SpriteRenderer>();
-                    Check(dimmer3310R4 != null && dimmer3310R4.gameObject.layer == 9 && dimmer3310R4.sortingOrder == FxEraser3310R4.Order && FxEraser3310R4.Order < 29960 && hero.transform.Find("Body/Legs/FxEraser3310R4") == null,
+                    Check(dimmer3310R4 != null && dimmer3310R4.gameObject.layer == Presentation.FxLayer && dimmer3310R4.sortingOrder == FxEraser3310R4.Order && FxEraser3310R4.Order < 29960 && hero.transform.Find("Body/Legs/FxEraser3310R4") == null,
                         "C3310R4 ONE player effect dimmer sits on FxLayer after the combat band and before Overlay guidance and the outline");
 
                     // Dense bursts over the player engage the dimmer, at most 60%, switched on
@@ -161,7 +161,7 @@ namespace SeltaVik
                     // The guide has the same sprite, material and layer 9 as a real glow.
                     // Registration through Protect below is what makes the dimmer yield to it.
                     guideRenderer3310R4.sortingOrder = -30839;
-                    guide3310R4.layer = 9;
+                    guide3310R4.layer = Presentation.FxLayer;
                     guide3310R4.transform.position = hero.Position;
                     FxGuidance3310R4.Protect(guideRenderer3310R4);
                     hero.UpdateAnimation(.1f);
@@ -221,7 +221,7 @@ namespace SeltaVik
                     createdRenderer3310R4.sprite = Art.Glow;
                     createdRenderer3310R4.sharedMaterial = Art.AdditiveMat;
                     createdRenderer3310R4.sortingOrder = -30839;
-                    created3310R4.layer = 9;
+                    created3310R4.layer = Presentation.FxLayer;
                     created3310R4.transform.position = hero.Position;
                     FxGuidance3310R4.Protect(createdRenderer3310R4);
                     yield return new WaitForEndOfFrame();

@@ -239,7 +239,7 @@ namespace SeltaVik
             // The step is 2π/63, so point 63 lands on point 0 and closes the ellipse with
             // half-axes 150 by 75.
             for (int i = 0; i < 64; i++) { float a = i * Mathf.PI * 2 / 63; u.ring.SetPosition(i, new Vector3(Mathf.Cos(a) * 150, Mathf.Sin(a) * 75, 0)); }
-            Lights.SetLayerRecursive(circle, 9);
+            Lights.SetLayerRecursive(circle, Presentation.FxLayer);
             FxGuidance3310R4.Protect(u.ring);
             u.core = Art.Renderer(go.transform, "Core", Art.Glow, Art.AdditiveMat, -30840);
             Art.Fit(u.core, new Vector2(60, 30));

@@ -69,7 +69,7 @@ namespace SeltaVik
                 if (s != null) { s.gameObject.SetActive(true); return s; }
             }
             var r = Art.Renderer(transform, fx ? "VfxFx" : "VfxGround", null, Art.AdditiveMat);
-            if (fx) r.gameObject.layer = 9;
+            if (fx) r.gameObject.layer = Presentation.FxLayer;
             return r;
         }
 
@@ -411,7 +411,7 @@ namespace SeltaVik
                 signal.diamonds[i] = Art.Renderer(go.transform, "Diamond", Art.Square, Art.AdditiveMat, depth + 2);
                 signal.diamonds[i].transform.localRotation = Quaternion.Euler(0, 0, 45);
             }
-            Lights.SetLayerRecursive(go, 9);
+            Lights.SetLayerRecursive(go, Presentation.FxLayer);
             FxGuidance3310R4.ProtectAll(go);
             game.sound.Play("perfected");
         }

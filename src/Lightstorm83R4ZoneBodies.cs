@@ -34,7 +34,7 @@ namespace SeltaVik
         internal static SpriteRenderer Create(Transform parent)
         {
             var r = Art.Renderer(parent, "FxEraser3310R4", null, Art.FxEraserMat3310R4, Order);
-            r.transform.localPosition = new Vector3(0, 0, -0.03f); Lights.SetLayerRecursive(r.gameObject, 9); r.enabled = false; Want(r, false, null); return r;
+            r.transform.localPosition = new Vector3(0, 0, -0.03f); Lights.SetLayerRecursive(r.gameObject, Presentation.FxLayer); r.enabled = false; Want(r, false, null); return r;
         }
 
         /// The caller owns its desired state; Apply performs the final enforcement.
@@ -107,7 +107,7 @@ namespace SeltaVik
             root.GetComponentsInChildren<SpriteRenderer>(false, scan);
             float area = 0f;
             for (int i = 0; i < scan.Count; i++) {
-                var r = scan[i]; if (r == null || !r.enabled || r.sprite == null || r.gameObject.layer != 9
+                var r = scan[i]; if (r == null || !r.enabled || r.sprite == null || r.gameObject.layer != Presentation.FxLayer
                     || r.sortingOrder < 25936 || r.sortingOrder >= FxEraser3310R4.Order
                     || r.transform.IsChildOf(actor.transform) || FxGuidance3310R4.IsProtected(r)) continue;
                 float alpha = Mathf.Min(r.color.a, 1f);

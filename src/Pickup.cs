@@ -250,7 +250,7 @@ namespace SeltaVik
                 var c = ItemCatalog.Colors[rarity];
                 beam = Art.Renderer(transform, "Beam", Art.Glow, Art.AdditiveMat, Depth.Of(Position.y)-1); beam.color = new Color(c.r,c.g,c.b,.55f); beam.transform.localScale = new Vector3(35f/32f, 450f/32f, 1); beam.transform.localPosition = new Vector3(0, 300);
                 beamCore = Art.Renderer(transform, "BeamCore", Art.Glow, Art.AdditiveMat, Depth.Of(Position.y)-1); beamCore.color = V.A(V.Lighten(c, .5f), .8f); beamCore.transform.localScale = new Vector3(9f/32f, 410f/32f, 1); beamCore.transform.localPosition = new Vector3(0, 280);
-                Lights.SetLayerRecursive(beam.gameObject, 9); Lights.SetLayerRecursive(beamCore.gameObject, 9);
+                Lights.SetLayerRecursive(beam.gameObject, Presentation.FxLayer); Lights.SetLayerRecursive(beamCore.gameObject, Presentation.FxLayer);
                 FxGuidance3310R4.Protect(beam); FxGuidance3310R4.Protect(beamCore);
                  game.sound.Play("legendary");
             }

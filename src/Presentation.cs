@@ -66,7 +66,7 @@ namespace SeltaVik
             final.clearFlags = CameraClearFlags.SolidColor;
             final.backgroundColor = Color.black;
             final.orthographic = true;
-            p.lightCam = p.Child("LightCamera", 1 << 8, -2);
+            p.lightCam = p.Child("LightCamera", 1 << Lights.Layer, -2);
             p.fxCam = p.Child("FxCamera", 1 << FxLayer, -1);
             // If the shader isn't found by name, the copy under Resources is used.
             p.post = new Material(Shader.Find("Hidden/Inferno/Post") ?? Resources.Load<Shader>("Shaders/InfernoPost"));
@@ -119,7 +119,7 @@ namespace SeltaVik
                 fxRT = Ensure(fxRT, w, h, "Fx");
             }
             // every layer except lighting and FX goes into the world target
-            world.cullingMask = ~((1 << 8) | (1 << FxLayer));
+            world.cullingMask = ~((1 << Lights.Layer) | (1 << FxLayer));
             // A null target makes the camera draw straight to the screen.
             world.targetTexture = on ? worldRT : null;
             lightCam.enabled = on;

@@ -64,7 +64,7 @@ namespace SeltaVik
             t.sharedMaterial = Art.GlowMat;
             t.time = 0.14f; t.minVertexDistance = 6;
             t.widthMultiplier = 1f; t.sortingOrder = 25999; t.numCapVertices = 2;
-            Lights.SetLayerRecursive(go, 9);
+            Lights.SetLayerRecursive(go, Presentation.FxLayer);
             p.lamp = Lights.Attach(p.visual, Color.white, 140f, 0.9f);
             return p;
         }

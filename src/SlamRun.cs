@@ -69,7 +69,7 @@ namespace SeltaVik
             go.transform.SetParent(parent, false);
             var l = go.AddComponent<LineRenderer>(); l.sharedMaterial = Art.GlowMat; l.useWorldSpace = false; l.loop = false;
             l.positionCount = points; l.startWidth = l.endWidth = width; l.sortingOrder = Depth.Floor - 39;
-            Lights.SetLayerRecursive(go, 9);
+            Lights.SetLayerRecursive(go, Presentation.FxLayer);
             FxGuidance3310R4.Protect(l);
             return l;
         }

@@ -178,7 +178,7 @@ namespace SeltaVik
             // This mirrors the depth rule above: bow charges and uncharged ground tiles 4, 5 and
             // 11 stay off layer 9.
             if (!(BowCharge3164 || !charging && (tile == 4 || tile == 5 || tile == 11)))
-                Lights.SetLayerRecursive(gameObject, 9);
+                Lights.SetLayerRecursive(gameObject, Presentation.FxLayer);
             // Lamp reach is at least 60: radius 20 gives 60, and radius 100 gives 240.
             lamp = Lights.Attach(transform, color, Mathf.Max(60f, radius * 2.4f), 1f);
             Draw();
