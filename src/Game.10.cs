@@ -561,7 +561,7 @@ yield return new Staff012Recipe
 { Name = "core0_storm_conduit_hit", Action = Act.Core, Core = 0 };
 yield return new Staff012Recipe
 { Name = "core0_storm_conduit_miss", Action = Act.Core, Core = 0,
-Miss = true, Frames = TransmuteCost };
+Miss = true, Frames = 60 };
 Staff012Recipe head = new Staff012Recipe
 { Name = "core1_frost_stream", Action = Act.Core, Core = 1 };
 yield return head;

@@ -105,8 +105,8 @@ namespace SeltaVik
                 Check(!InSideOp && stage == 5 && encounter == chaosBeat && MilitaryNetState2400 == MilitaryNetTitanDown2400,
                     "after the Titan the reload is at the Chaos approach");
                 hero.Position = world.NearestWalkable(ObjectivePosition() + new Vector2(-100f, 0f), hero.radius);
-                // Waits up to TransmuteCost frames for the scene to start.
-                for (int i = 0; i < TransmuteCost && cutscene == null; i++)
+                // Waits up to 60 frames for the scene to start.
+                for (int i = 0; i < 60 && cutscene == null; i++)
                 {
                     yield return Frames(1);
                 }

@@ -96,7 +96,7 @@ namespace SeltaVik
                 bool landed = ZEvidenceLanded(-1);
                 // One tick as dead cancels the pending primary before its contact.
                 hero.dead = true; hero.Tick(1f / 60f); hero.dead = false;
-                for (int i = 0; i < TransmuteCost; i++) hero.Tick(1f / 60f);
+                for (int i = 0; i < 60; i++) hero.Tick(1f / 60f);
                 bool noMint = landed && SideOpReleasesMinted == minted;
                 Check(noMint, "a primary cancelled before its contact is never a release");
                 ZFinish();

@@ -42,7 +42,7 @@ namespace SeltaVik
                     // size.
                     Prefs.touchControls = compact ? 1 : 2; TouchHud.Instance.RefreshLayout();
                     string context = "XP " + size;
-                    XpSeed(1, TransmuteCost + 12, false, 1, 0); XpRender(0f);
+                    XpSeed(1, 60 + 12, false, 1, 0); XpRender(0f);
                     // Arguments are the fill, the long and short captions, the displayed level,
                     // the displayed OC rank (null outside OC), and the label.
                     XpRenderedCheck(72f / 80f, "XP 72 / 80", "XP 72/80", 1, null, context + " near full", compact);
@@ -59,7 +59,7 @@ namespace SeltaVik
                     yield return Shot("xp_level1_full_" + size.x + "x" + size.y, true);
                     XpRender(0.02f); XpRenderedCheck(6f / 130f, "XP 6 / 130", "XP 6/130", 2, null, context + " rolled remainder", compact);
                     yield return Shot("xp_level2_rolled_" + size.x + "x" + size.y, true);
-                    XpSeed(1, TransmuteCost + 12, false, 1, 0); XpRender(0f);
+                    XpSeed(1, 60 + 12, false, 1, 0); XpRender(0f);
                     hero.GainXp(10); XpRender(.2f); hero.GainXp(10); XpRender(.2f);
                     Check(hero.level == 2 && hero.xp == 20, context + " another award during full hold remains immediate");
                     // Even a second award can't consume the full frame. Both remainders show only
@@ -164,14 +164,14 @@ namespace SeltaVik
                     // A death while the level gain is still animating must drop the queued gain
                     // and its banner. The meter then shows 60 of 80.
                     DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
-                    Check(hero.dead && hero.level == 1 && hero.xp == TransmuteCost, context + " actual Inferno death interrupts a pending level gain");
-                    XpRenderedCheck(TransmuteCost / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " losing XP/level clears gain queue", compact);
+                    Check(hero.dead && hero.level == 1 && hero.xp == 60, context + " actual Inferno death interrupts a pending level gain");
+                    XpRenderedCheck(60 / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " losing XP/level clears gain queue", compact);
                     Check(DifficultyPendingLevelNotices() == 0, context + " actual death discards queued level notices");
                     hero.dead = false; mode = GameMode.Play; XpRender(0f); Check(!hud.root.Find("LevelBanner").gameObject.activeInHierarchy, context + " queued old level cannot reappear after defeat");
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(2f); yield return Frames(1); XpRender(.2f);
                     Check(hud.root.Find("LevelBanner").gameObject.activeInHierarchy, context + " new level presents its legitimate banner");
                     DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
-                    hero.dead = false; mode = GameMode.Play; XpRender(0f); XpRenderedCheck(TransmuteCost / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " active banner loss returns to actual XP", compact);
+                    hero.dead = false; mode = GameMode.Play; XpRender(0f); XpRenderedCheck(60 / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " active banner loss returns to actual XP", compact);
                     Check(!hud.root.Find("LevelBanner").gameObject.activeInHierarchy && DifficultyPendingLevelNotices() == 0, context + " active old level banner stays cleared after defeat");
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(.02f);
                     // Pause snaps the meter to the real state, and the Menu→Play round trip must

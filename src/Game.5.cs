@@ -136,7 +136,7 @@ public partial class Game : MonoBehaviour {
         if(scenario=="bitsy_bite_W")diagCompanion005Gate=new CompanionCaptureGate005();
         // 360 frames is 8 views of 45 frames each, and 180 is 4 release segments of 45. Both must
         // stay in step with the i/45 segment math below and the Count==4 check after the loop.
-        int frames=scenario=="enemy_attack_W"||scenario=="bitsy_bite_W"||scenario=="hero_attack_W"?90:TransmuteCost;if(scenario=="moving_attack_turns"||scenario=="backstep_attack_turns")frames=120;if(scenario=="cyclone_crowded")frames=180;if(scenario=="standing_attack_turns")frames=360;if(scenario=="standing_release_boundaries")frames=180;
+        int frames=scenario=="enemy_attack_W"||scenario=="bitsy_bite_W"||scenario=="hero_attack_W"?90:60;if(scenario=="moving_attack_turns"||scenario=="backstep_attack_turns")frames=120;if(scenario=="cyclone_crowded")frames=180;if(scenario=="standing_attack_turns")frames=360;if(scenario=="standing_release_boundaries")frames=180;
         HashSet<int> boundaryReleases=new HashSet<int>();
         HashSet<int>[] standingSeen=new HashSet<int>[8];bool[] standingReleaseSeen=new bool[8],standingBeginSeen=new bool[8];HashSet<string> standingCarrySeen=new HashSet<string>();for(int v=0;v<8;v++)standingSeen[v]=new HashSet<int>();
         float startHp=hero.hp;

@@ -25,8 +25,8 @@ public partial class Game:MonoBehaviour {
   startStage=Mathf.Clamp(IntArg(args,"--start-stage",0),0,5);
   startEncounter=Mathf.Max(0,IntArg(args,"--encounter",0));
   slamTest=Array.Exists(args,a=>a=="--slam");
-  // --slam implies the deadnet fixture, and the depth defaults to TransmuteCost with a floor of 1.
-  deadnetDepth=(Array.Exists(args,a=>a=="--deadnet")||slamTest)?Mathf.Max(1,IntArg(args,"--depth",TransmuteCost)):0;
+  // --slam implies the deadnet fixture, and the depth defaults to 60 with a floor of 1.
+  deadnetDepth=(Array.Exists(args,a=>a=="--deadnet")||slamTest)?Mathf.Max(1,IntArg(args,"--depth",60)):0;
   deadnetEntry=Array.Exists(args,a=>a=="--entry");
   // Finale pacing is never measured during a deadnet run.
   bot.finalePacing=Array.Exists(args,a=>a=="--finale-pacing")&&deadnetDepth<=0;

@@ -257,7 +257,7 @@ namespace SeltaVik
             // the approach without finish_chapter_6 running early". A human run races it.
             bool instant = automated || NarrativeCatalog.Scene(MilitaryNetScene2400, chosen).Count == 0;
             int handoffFrames = 0;
-            while (handoffFrames < TransmuteCost &&
+            while (handoffFrames < 60 &&
                    (instant ? MilitaryNetState2400 == MilitaryNetTitanDown2400 : cutscene == null)) { yield return Frames(1); handoffFrames++; }
             string scene = cutscene != null ? cutscene.SceneId : "none";
             bool sceneTraced = storyTrace.Contains(sceneKey);
@@ -426,7 +426,7 @@ namespace SeltaVik
                 // The failure leg: a hero death in the rehearsal restarts cleanly — the hero back in
                 // the net, the overrides kept, the Titan reset at its hangar, the encounter live.
                 hero.godMode = false;
-                for (guard = 0; !hero.dead && guard < TransmuteCost; guard++)
+                for (guard = 0; !hero.dead && guard < 60; guard++)
                 {
                     hero.TakeDamage(hero.maxHp * 50f, titan.Position, false, "physical");
                     yield return null;

@@ -43,7 +43,7 @@ void Staff012BeforeInput(){
  // released, and the cursor is always at screen centre.
  var m=new UnityEngine.InputSystem.LowLevel.MouseState{position=new Vector2(Screen.width*.5f,Screen.height*.5f)};
  Act? a=u==12?(Act?)staff012Recipe.Action:null;
- if(staff012Recipe.Proc&&u==Game.TransmuteCost)a=Act.Skill2;
+ if(staff012Recipe.Proc&&u==60)a=Act.Skill2;
  if(staff012Recipe.Proc&&u==104)a=Act.Skill4;
  // Moving recipes hold D for updates 5 through 23 (19 updates), so the update-12 action is pressed
  // mid-walk.
