@@ -250,7 +250,7 @@ public partial class Game : MonoBehaviour {
         /// <summary>
         /// Max(1, maxHp) keeps the division finite when maxHp is zero.
         /// </summary>
-        public override string Progress() { if (captured >= Total) return titan != null && !titan.dead ? "Patchwork Titan " + Mathf.CeilToInt(titan.hp / Mathf.Max(1f, titan.maxHp) * SurgeTarget) + "%  •  phase " + titan.phase : "Hangar"; return "Fire control " + captured + "/" + Total; }
+        public override string Progress() { if (captured >= Total) return titan != null && !titan.dead ? "Patchwork Titan " + Mathf.CeilToInt(titan.hp / Mathf.Max(1f, titan.maxHp) * 100f) + "%  •  phase " + titan.phase : "Hangar"; return "Fire control " + captured + "/" + Total; }
         /// <summary>
         /// Opened nodes and nodes no longer in the run are skipped, so this can be null while
         /// captures remain.

@@ -31,9 +31,9 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
         // Disabling this component keeps its own Update from ticking the game between the proof's
         // manual ticks.
         enabled = false; CoreResetAction(); mode = GameMode.Play;
-        // Starting resource at SurgeTarget gives the cost check after the first press a known
+        // Starting resource at 100 gives the cost check after the first press a known
         // baseline.
-        inputGuard = 0; hero.godMode = true; hero.resource = SurgeTarget;
+        inputGuard = 0; hero.godMode = true; hero.resource = 100f;
         hero.tree.ResetHudOrder();
         autoAim = hero.Position + Vector2.right * 600;
         // Empty PC bindings make the labels come from the default controls, not from saved user
@@ -66,8 +66,8 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
         yield return tile;
         Controls.Bot.held.Add(Act.Core); CoreRapidTick(0f, false);
         Check(hero.WhirlwindChanneling, caption + " paid production channel begins");
-        // Expected value is SurgeTarget minus step 3's configured cost, within .015.
-        CoreNear(hero.resource, SurgeTarget - hero.CoreConfigured(3).cost, caption + " initial contact pays the displayed step", .015f);
+        // Expected value is 100 minus step 3's configured cost, within .015.
+        CoreNear(hero.resource, 100f - hero.CoreConfigured(3).cost, caption + " initial contact pays the displayed step", .015f);
         // The tile switches from HOLD to SPIN only after the channel starts, so the layout is
         // rebuilt before checking.
         TouchHud.Instance.RefreshLayout(); hud.Refresh(); Canvas.ForceUpdateCanvases();
@@ -94,7 +94,7 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
                 yield return tile;
                 // Reset the attack timer and resource so the X press can start and pay for a fresh
                 // channel.
-                hero.attackTimer = 0; hero.resource = SurgeTarget;
+                hero.attackTimer = 0; hero.resource = 100f;
                 PadState(pad, default(GamepadState).WithButton(GamepadButton.X, true)); CoreRapidTick(0f, false);
                 TouchHud.Instance.RefreshLayout(); hud.Refresh(); Canvas.ForceUpdateCanvases();
                 Check(hero.WhirlwindChanneling, "Cyclone controller " + sizeLabel + " actual X press begins channel");

@@ -57,7 +57,7 @@ namespace SeltaVik {
             // world or stage.
             foreach (Pickup p in new Pickup[]{gold,gear,chest,portal}) {
                 hero.Position = p.Position;
-                Check(p.CanCollectFrom(hero, SurgeTarget), "story1681 priority check is landed/in-reach " + p.kind);
+                Check(p.CanCollectFrom(hero, 100f), "story1681 priority check is landed/in-reach " + p.kind);
                 p.Collect();
                 Check(!p.opened && hero.gold == g0 && hero.backpack.Count == n0 && hero.ItemById(wantedId)==null && mode == GameMode.Play && world == zone && levelRoot == vista && stage == 3,
                     "story1681 boss priority blocks real pickup " + p.kind + " before first story tick");

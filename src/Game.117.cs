@@ -42,7 +42,7 @@ namespace SeltaVik
                 for (var i = 0; i < 12 && !Hero.SkillUnlocked(hero.level, 1); i++) hero.GainXp(GameData.XpNeeded(hero.level));
                 // God mode keeps the hero alive through the echo's hits, and a full resource lets
                 // the skill casts go through.
-                hero.godMode = true; hero.resource = SurgeTarget;
+                hero.godMode = true; hero.resource = 100f;
                 mode = GameMode.Play;
                 yield return Frames(4);
 
@@ -85,7 +85,7 @@ namespace SeltaVik
                 Check(SideOpBurstColor2400(kept, V.Hex("7dff9a", 1f)) && SideOpSameColor(hero.CbAccentView2400, V.Hex("7dff9a", 1f)), "with no skill light selected her real contact burst keeps her own green");
                 int repeated = Release(-1, "repeated primary");
                 Check(repeated == 1 && mirror.StreakSlot == -1, "a repeated primary is a distinct release, counted again (" + repeated + ")");
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 int flurry = Release(0, "flurry");
                 Check(flurry == 1 && mirror.StreakSlot == 0, "her flurry (Cast 0) counts once as slot 0 across its beats (" + flurry + ")");
                 int primary = Release(-1, "primary after a skill");
@@ -100,7 +100,7 @@ namespace SeltaVik
                 bool noMint = landed && SideOpReleasesMinted == minted;
                 Check(noMint, "a primary cancelled before its contact is never a release");
                 ZFinish();
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 ZGuard("guard");
                 int preCounter = mirror.LandedReleases;
                 bool guardLanded = ZEvidenceLanded(1);

@@ -124,7 +124,7 @@ namespace SeltaVik {
             hero.cooldowns[0] = 0;
             // A cleared cooldown and this resource value keep Cast from being refused before the
             // check.
-            hero.resource = SurgeTarget;
+            hero.resource = 100f;
             int mintedBefore = SideOpReleasesMinted;
             mode = GameMode.Play;
             bool castStarted = hero.Cast(0);
@@ -139,7 +139,7 @@ namespace SeltaVik {
 
             // A cast cancelled before release mints no release.
             hero.cooldowns[0] = 0;
-            hero.resource = SurgeTarget;
+            hero.resource = 100f;
             mode = GameMode.Play;
             float swingBefore = hero.attackAnim;
             bool cancelStarted = false;

@@ -247,7 +247,7 @@ namespace SeltaVik
                 foreach (Vector2 p in pads)
                 {
                     Check(world.BodyClear(p, 16) && world.Reachable(hero.Position, p) && world.ClearSight(caster.Position, p), "warned robotic fighter pad is body-clear, visible and in the actual arena component");
-                    Check(Vector2.Distance(p, hero.Position) >= SurgeTarget, "warned fighter preserves the minimum hero safety gap");
+                    Check(Vector2.Distance(p, hero.Position) >= 100f, "warned fighter preserves the minimum hero safety gap");
                 }
                 int before = caster.RoboticFighterCount;
                 for (int i = 0; i < 13; i++) caster.Tick(.1f);

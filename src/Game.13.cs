@@ -333,7 +333,7 @@ namespace SeltaVik
             }
             void Reset(int core)
             {
-                JumpCore(core); hero.resource = SurgeTarget;
+                JumpCore(core); hero.resource = 100f;
                 // Rebuild runs after the overclock entries are cleared, so it sees them empty.
                 hero.crit = 0f; CoreOverclock().Clear();
                 Rebuild(() => { });
@@ -631,7 +631,7 @@ namespace SeltaVik
                 Check(sparks.Count == sparkFizzle,
                     "failed release adds no release cue");
                 float firstDenial = hero.deniedTime;
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 while (hero.attackTimer > 0f) StepFrame();
                 Track(QueueKeyPress(keyboard, Key.E)); StepFrame(); Track(QueueKeyRelease(keyboard, Key.E));
                 hero.resource = fizzleCost - 1f;

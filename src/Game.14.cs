@@ -257,7 +257,7 @@ namespace SeltaVik {
         }
 
         private void CoreCostAndGates(Vector2 origin) {
-            const float exact = SurgeTarget;
+            const float exact = 100f;
             for (int track = 0; track < 3; track++) {
                 CorePrepare(origin, track, 0);
                 hero.level = hero.tree.level = 1;
@@ -331,7 +331,7 @@ namespace SeltaVik {
         }
 
         private void CoreCommittedWindup(Vector2 origin) {
-            const float full = SurgeTarget;
+            const float full = 100f;
             int track = 1;
             CorePrepare(origin, track, 0);
             if (hero.kind == "codebreaker") CoreLine(2);
@@ -493,7 +493,7 @@ namespace SeltaVik {
                 mode = GameMode.Play;
                 // An attacker 80px ahead along the facing must trigger the counter and leave HP
                 // unchanged.
-                hero.TakeDamage(SurgeTarget, origin + direction * 80f, false, "physical");
+                hero.TakeDamage(100f, origin + direction * 80f, false, "physical");
                 Check(CoreGet<string>("cbMove", hero) == "counter" && !hero.Guarding,
                     caption + " frontal real incoming damage activates the counter");
                 CoreNear(hero.hp, hp, caption + " counter prevents frontal HP damage", 0.015f);
@@ -506,7 +506,7 @@ namespace SeltaVik {
                 hp = hero.hp;
                 mode = GameMode.Play;
                 // The same hit from 80px behind must hurt and leave the guard up.
-                hero.TakeDamage(SurgeTarget, origin - direction * 80f, false, "physical");
+                hero.TakeDamage(100f, origin - direction * 80f, false, "physical");
                 Check(CoreGet<string>("cbMove", hero) != "counter" && hero.Guarding && hero.hp < hp,
                     caption + " does not counter an actual attack from behind");
                 Log("CODEBREAKER_GUARD_DIRECTION " + (direction.x < 0 ? "west" : "east") +

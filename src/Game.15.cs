@@ -52,7 +52,7 @@ namespace SeltaVik
                 Check(hero.CoreAttack() && hero.WhirlwindChanneling,
                     "Cyclone rank " + rank + " starts through production CoreAttack");
                 // The first step is charged at activation, before any tick.
-                CoreNear(hero.resource, SurgeTarget - move.cost,
+                CoreNear(hero.resource, 100f - move.cost,
                     "Cyclone charges its first contact before returning");
                 for (int flank = 0; flank < 4; flank++)
                 {
@@ -73,7 +73,7 @@ namespace SeltaVik
                     CoreNear(foe.maxHp - foe.hp, contact * 6f,
                         "Low-rate Cyclone executes six total contacts per target", 0.08f);
                 }
-                CoreNear(hero.resource, SurgeTarget + regen * 1.02f - move.cost * 6f,
+                CoreNear(hero.resource, 100f + regen * 1.02f - move.cost * 6f,
                     "Low-rate Cyclone pays every scheduled contact with normal regeneration", 0.025f);
                 var resourceBeforeRelease = hero.resource;
                 float targetBeforeRelease = coreTargets[0].hp;
@@ -158,7 +158,7 @@ namespace SeltaVik
             CoreNear(discounted.cost, 3.2f * 0.9f * 0.82f,
                 "Cyclone rank efficiency and EndgameCost stack exactly once");
             Check(hero.CoreAttack(), "Discounted Cyclone starts");
-            CoreNear(hero.resource, SurgeTarget - discounted.cost,
+            CoreNear(hero.resource, 100f - discounted.cost,
                 "Discounted first paid contact uses displayed step cost");
             CoreWhirlwindPrepare(origin, 2);
             CoreTarget(Vector2.right * 80f);

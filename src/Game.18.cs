@@ -134,7 +134,7 @@ namespace SeltaVik
                     "a weak channel contact does not override independent stronger impact feedback");
                 // Steps are paid at 0, 0.2, 0.4 and 0.6 s, giving four spends. The Xp term covers
                 // the 0.6 s that elapsed.
-                CoreNear(hero.resource, SurgeTarget + Xp(0f, .6f) - hero.CoreConfigured(3).cost * 4f,
+                CoreNear(hero.resource, 100f + Xp(0f, .6f) - hero.CoreConfigured(3).cost * 4f,
                     "WHIRLWIND_INPUT feedback routing retains four exact step spends", .015f);
                 float hpBeforeRelease = key.hp;
                 PadState(pad, new GamepadState()); CoreRapidTick(.2f);
@@ -152,7 +152,7 @@ namespace SeltaVik
                     "paid missed channel steps do not buzz without a connected enemy");
                 // Two steps are paid, at 0 and 0.2 s, and the Xp term covers the 0.2 s that
                 // elapsed.
-                CoreNear(hero.resource, SurgeTarget + Xp(0f, .2f) - hero.CoreConfigured(3).cost * 2f,
+                CoreNear(hero.resource, 100f + Xp(0f, .2f) - hero.CoreConfigured(3).cost * 2f,
                     "WHIRLWIND_INPUT silent misses still pay both exact step costs", .015f);
                 key = Hostile(3);
                 PadState(pad, new GamepadState().WithButton(GamepadButton.X, true));

@@ -87,7 +87,7 @@ namespace SeltaVik
                     yield return Shot("xp_oc2_rolled_" + size.x + "x" + size.y, true);
                     XpSeed(30, 0, true, 2, 320); XpRender(0f);
                     EndgameAccount.Gain(20, chosen); XpRender(.02f); string confirmedAccount = Json.Write(EndgameAccount.Data());
-                    DifficultyXpOwnState013(chosen, 3, true); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+                    DifficultyXpOwnState013(chosen, 3, true); hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical");
                     // Death lowers the level to 29, but the earned level stays 30 and OC
                     // eligibility is kept.
                     Check(hero.dead && hero.level == 29 && hero.tree.EarnedLevel == 30 && EndgameAccount.Eligible(hero), context + " real Inferno death retains earned endgame eligibility");
@@ -101,7 +101,7 @@ namespace SeltaVik
                     Prefs.loadouts = new Dictionary<string, object>(); Prefs.Load(); hero.Restore(J.Obj(Prefs.loadouts, chosen)); hero.dead = false;
                     mode = GameMode.Pause; XpRender(0f); XpRenderedCheck((float)recovery / (float)needed29, "XP " + recovery + " / " + needed29, "XP " + recovery + "/" + needed29, 29, null, context + " actual disk restore", compact);
                     DifficultyXpOwnState013(chosen, 1, true); mode = GameMode.Play; hero.GainXp(100); XpRender(.2f);
-                    XpRenderedCheck((recovery + SurgeTarget) / (float)needed29, "XP " + (recovery + 100) + " / " + needed29, "XP " + (recovery + 100) + "/" + needed29, 29, null, context + " recovered XP visibly advances", compact);
+                    XpRenderedCheck((recovery + 100f) / (float)needed29, "XP " + (recovery + 100) + " / " + needed29, "XP " + (recovery + 100) + "/" + needed29, 29, null, context + " recovered XP visibly advances", compact);
                     // Setting XP while paused makes the render snap without animating. The single
                     // point of XP after that is the only gain seen.
                     mode = GameMode.Pause; hero.xp = needed29 - 1; XpRender(0f); mode = GameMode.Play; hero.GainXp(1); XpRender(.2f);
@@ -127,7 +127,7 @@ namespace SeltaVik
                     Check(hud.ToastPanel.gameObject.activeInHierarchy && hud.ToastPanel.GetComponentInChildren<Text>().text == "Current reward notice", context + " canceled recovery cannot replace a newer ordinary notice");
                     XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f);
                     hero.GainXp(1); XpRender(.2f); DifficultyXpOwnState013(chosen, 3, true);
-                    hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
+                    hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical"); XpRender(.01f);
                     hero.dead = false; mode = GameMode.Play; XpRender(0f);
                     Check(hero.level == 29 && !hud.ToastPanel.gameObject.activeInHierarchy, context + " another actual defeat cancels queued recovery feedback");
                     // A huge award jumps straight to level 30 in gameplay while the meter walks
@@ -163,14 +163,14 @@ namespace SeltaVik
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(.02f);
                     // A death while the level gain is still animating must drop the queued gain
                     // and its banner. The meter then shows 60 of 80.
-                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
+                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical"); XpRender(.01f);
                     Check(hero.dead && hero.level == 1 && hero.xp == 60, context + " actual Inferno death interrupts a pending level gain");
                     XpRenderedCheck(60 / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " losing XP/level clears gain queue", compact);
                     Check(DifficultyPendingLevelNotices() == 0, context + " actual death discards queued level notices");
                     hero.dead = false; mode = GameMode.Play; XpRender(0f); Check(!hud.root.Find("LevelBanner").gameObject.activeInHierarchy, context + " queued old level cannot reappear after defeat");
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(2f); yield return Frames(1); XpRender(.2f);
                     Check(hud.root.Find("LevelBanner").gameObject.activeInHierarchy, context + " new level presents its legitimate banner");
-                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
+                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical"); XpRender(.01f);
                     hero.dead = false; mode = GameMode.Play; XpRender(0f); XpRenderedCheck(60 / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " active banner loss returns to actual XP", compact);
                     Check(!hud.root.Find("LevelBanner").gameObject.activeInHierarchy && DifficultyPendingLevelNotices() == 0, context + " active old level banner stays cleared after defeat");
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(.02f);

@@ -116,7 +116,7 @@ namespace SeltaVik
             encounter = 0; encounterActive = false; bossDefeated = false; wavesLeft = 0; missionPending = missionDone = false; role = ""; objective = Instruction(0);
             int[] furnished = stage == 0 ? new[]{2,3,6} : stage == 1 ? new[]{5,6,11} : new[]{1,2,3};
             // Chest zones beyond this world's zone count are skipped.
-            foreach (int zone in furnished) if (zone < world.zones.Count) Drop(Iso.World(world.zones[zone].at) + new Vector2(SurgeTarget, -25), "chest", 0, null, null);
+            foreach (int zone in furnished) if (zone < world.zones.Count) Drop(Iso.World(world.zones[zone].at) + new Vector2(100f, -25), "chest", 0, null, null);
             if (stage > 0) Drop(hero.Position + new Vector2(80, -15), "health", 0, null, null);
             SetupCampaignExtras();
             hud.ClearComms();

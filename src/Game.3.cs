@@ -153,7 +153,7 @@ namespace SeltaVik {
             for(int wait=0;wait<180&&!CombatReady;wait++) yield return null;
             Check(InHaven&&HavenSite=="capital"&&mode==GameMode.Play&&CombatReady&&hero!=null,"animation diagnostic regular flow reaches ready capital hub: "+scenario);
             // The check has already logged the failure, so the scenario stops here.
-            if (hero == null || world == null) yield break; hero.level=30; hero.RecalculateEquipment(); hero.resource=SurgeTarget; hero.godMode=true;
+            if (hero == null || world == null) yield break; hero.level=30; hero.RecalculateEquipment(); hero.resource=100f; hero.godMode=true;
             // Setting the tree level to the hero level gives enough points for both core ranks.
             if (scenario=="cyclone_crowded") { Check(kind=="paladin","Cyclone diagnostic is Darius-only"); hero.tree.level=hero.level; hero.tree.sustained=3; Check(hero.tree.UpgradeCore(3)&&hero.tree.UpgradeCore(3),"Cyclone diagnostic buys both ranks from ordinary point budget"); }
             diagOrigin = DiagFloorOrigin();

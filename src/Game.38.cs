@@ -441,7 +441,7 @@ namespace SeltaVik {
                 camera.backgroundColor = UnityEngine.Color.clear;
                 camera.cullingMask = UnknownSlot;
                 camera.nearClipPlane = 0.01f;
-                camera.farClipPlane = SurgeTarget;
+                camera.farClipPlane = 100f;
                 camera.targetTexture = target;
                 rendererObject = new UnityEngine.GameObject("VFX4440 exact Tile7 renderer");
                 // The camera's culling mask must include this layer, or every readback is just the

@@ -152,11 +152,11 @@ namespace SeltaVik
             // Clamped so that clearing the final beat saves the last beat index rather than one
             // past the end.
             Prefs.encounter = Mathf.Min(encounter, beats.Count - 1);
-            // Heals 65 hp (capped at maxHp) and sets the resource to SurgeTarget, except on
+            // Heals 65 hp (capped at maxHp) and sets the resource to 100, except on
             // advance beats and on traverse beats in short_con chapters.
             if (!J.B(chapter, "short_con", false) || J.S(beat, "role", "") != "traverse")
             {
-                if (J.S(beat, "role", "") != "advance") { hero.hp = Mathf.Min(hero.maxHp, hero.hp + 65); hero.resource = SurgeTarget; }
+                if (J.S(beat, "role", "") != "advance") { hero.hp = Mathf.Min(hero.maxHp, hero.hp + 65); hero.resource = 100f; }
             }
             role = "";
             nodesTotal = 0; nodesDone.Clear();

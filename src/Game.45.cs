@@ -107,7 +107,7 @@ namespace SeltaVik
             string itemsBefore = StorageOwned(hero); string accountText = Json.Write(EndgameAccount.Data());
             int pointsBefore = hero.tree.Points();
             mode = GameMode.Play;
-            hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+            hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical");
             Check(hero.dead && hero.level == 10 && hero.xp == 40 && hero.tree.Points() == pointsBefore
                 && StorageOwned(hero) == itemsBefore, "XP013 actual own Hard lethal hit loses no character XP, level, earned points or items");
             Check(DeathExperienceNotice == "No XP lost on Hard." && Json.Write(EndgameAccount.Data()) == accountText,
@@ -129,7 +129,7 @@ namespace SeltaVik
             // kept.
             int penaltyXp = Mathf.CeilToInt(GameData.XpNeeded(10) * 0.20f);
             mode = GameMode.Play;
-            hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+            hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical");
             Check(hero.dead && hero.level == 9 && hero.xp == GameData.XpNeeded(9) - penaltyXp
                 && hero.tree.EarnedLevel == 10 && hero.tree.Points() == inventedPointsBefore
                 && hero.tree.Spent() == spentBefore, "XP013 actual own Inferno death retains the existing 20% rollback and earned budget");

@@ -97,7 +97,7 @@ public partial class Game : MonoBehaviour {
         bool truthful = (bool)ngFinaleThreatens014.Invoke(hazard, new object[]{point});
         if (hazard.IsOneShot022) {
             if (!truthful) return 0f;
-            return SurgeTarget + hazard.OneShotEscape022(point);
+            return 100f + hazard.OneShotEscape022(point);
         }
         Vector2 delta = point - (Vector2)hazard.transform.position;
         float radius = Convert.ToSingle(DiagField(hazard, "radius"));
@@ -119,9 +119,9 @@ public partial class Game : MonoBehaviour {
                 delta.magnitude * Mathf.Sin(Mathf.Min(angleError - 0.72f, Mathf.PI * .5f)) });
             bool active = Convert.ToSingle(DiagField(hazard,"age")) >= Convert.ToSingle(
                 DiagField(hazard,"warning"));
-            // SurgeTarget is added only once the warning time has passed and the threat check
+            // 100 is added only once the warning time has passed and the threat check
             // holds, so a ring that has not yet fired ranks below a live one.
-            return Mathf.Max(0f, escape) + (truthful && active ? SurgeTarget : 0f);
+            return Mathf.Max(0f, escape) + (truthful && active ? 100f : 0f);
         }
         // The remaining shapes count only when the threat check holds. The .1 floor keeps a
         // threatened point above zero even at the shape's edge.

@@ -81,7 +81,7 @@ namespace SeltaVik {
       Check(practiceDamage>0&&target.hp==target.maxHp,player+" range measures damage and replenishes targets");
       ShowPause();float pausedTime=practiceTime;yield return Frames(4);
       Check(practiceTime==pausedTime,player+" practice timer pauses with menus");Resume();
-      hero.resource=SurgeTarget;
+      hero.resource=100f;
       hero.Position=world.NearestWalkable(target.Position+new Vector2(0f,-65f));
       autoAim=target.Position;hero.facing=(target.Position-hero.Position).normalized;
       yield return Frames(4);

@@ -70,7 +70,7 @@ namespace SeltaVik
                 hero.facing = autoAim.HasValue ? (autoAim.Value - hero.Position).normalized : Vector2.right;
                 // Reset every tick so each cast starts from the same resource value, whatever
                 // earlier casts spent.
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 if      (t % 6 == 0) hero.Cast(0);
                 else if (t % 6 == 3) hero.Cast(1);
                 else                 hero.BasicAttack();
@@ -238,7 +238,7 @@ namespace SeltaVik
                     List<Foe> foes = Enemies();
                     if (foes.Count > 0) autoAim = foes[0].Position;
                     hero.facing = autoAim.HasValue ? (autoAim.Value - hero.Position).normalized : Vector2.right;
-                    hero.resource = SurgeTarget;
+                    hero.resource = 100f;
                     // The skill indices differ between "seltavik" and the other heroes. The
                     // third cast is used only by the others.
                     if      (s == 4)  hero.Cast(chosen == "seltavik" ? 1 : 3);
@@ -268,7 +268,7 @@ namespace SeltaVik
                 List<Foe> foes = Enemies();
                 if (foes.Count > 0) autoAim = foes[0].Position;
                 hero.facing = autoAim.HasValue ? (autoAim.Value - hero.Position).normalized : Vector2.right;
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 if      (t == 6)  hero.Cast(1);
                 else if (t == 14) hero.Cast(0);
                 else              hero.BasicAttack();

@@ -154,7 +154,7 @@ public partial class Game : MonoBehaviour
     {
         GearCompare.Result result = GearCompare.Evaluate(hero, item, destination);
         string text = GearCompare.RichItemDetailsSummary(hero, item, destination);
-        string candidate = string.Format("Candidate{4} / Life {0:0} / Armor {1:0.0} / Power {2:0.0}% / CDR {3:0.0}%", item.EffHealth, item.EffArmor, item.EffPower * Game.SurgeTarget, item.EffHaste * Game.SurgeTarget, item.tier > 0 ? " (" + GearTiers.TierName(item.tier) + ")" : "");
+        string candidate = string.Format("Candidate{4} / Life {0:0} / Armor {1:0.0} / Power {2:0.0}% / CDR {3:0.0}%", item.EffHealth, item.EffArmor, item.EffPower * 100f, item.EffHaste * 100f, item.tier > 0 ? " (" + GearTiers.TierName(item.tier) + ")" : "");
         Perk perk = ItemCatalog.PerkOf(item, hero.kind);
         string identity = perk != null ? "Candidate / " + perk.name + ": " + string.Join(" ", perk.lines) : "";
         // The candidate summary and perk identity rows are rebuilt here differently from the rich
@@ -305,9 +305,9 @@ public partial class Game : MonoBehaviour
                 // The Unity RNG state is serialized before the queries, so consuming random
                 // numbers during them shows up as a mismatch.
                 string rng = JsonUtility.ToJson(UnityEngine.Random.state);
-                Check(objective.CanCollectFrom(hero, Game.SurgeTarget) && NearInteractable() == objective, "Unfit close gear cannot starve a reachable " + kind);
+                Check(objective.CanCollectFrom(hero, 100f) && NearInteractable() == objective, "Unfit close gear cannot starve a reachable " + kind);
                 objective.Position = hero.Position + new Vector2(-90f, 0f);
-                Check(objective.CanCollectFrom(hero, Game.SurgeTarget) && NearInteractable() == objective, "Unfit gear cannot starve a reachable " + kind + " beyond the old priority window");
+                Check(objective.CanCollectFrom(hero, 100f) && NearInteractable() == objective, "Unfit gear cannot starve a reachable " + kind + " beyond the old priority window");
                 // Reversing the list catches a choice that depends on which pickup happens to be
                 // visited first.
                 pickups.Reverse(); Check(NearInteractable() == objective, "Full-bag " + kind + " fallback is independent of pickup iteration order");

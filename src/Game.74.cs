@@ -356,9 +356,9 @@ namespace SeltaVik
                 var leg = world.FindForwardRoute(departure, target, visitedOriginals, from, zone);
                 Check(leg.Count > 0, "actual walkable forward path stage=" + chapterIndex + " from=" + from + " to=" + zone + " id=" + J.S(beat, "expansion_id", J.S(beat, "name")));
                 var guide = ForwardObjectiveRoute(departure, target);
-                // An empty guide is accepted only when the start is already within SurgeTarget of
+                // An empty guide is accepted only when the start is already within 100 of
                 // the target.
-                Check(guide.Count > 0 || Vector2.Distance(departure, target) < SurgeTarget, "production mission guide has a forward path at checkpoint " + encounter);
+                Check(guide.Count > 0 || Vector2.Distance(departure, target) < 100f, "production mission guide has a forward path at checkpoint " + encounter);
                 foreach (var walkable in leg) Check(world.Walkable(walkable), "forward path uses actual walkable collision cells");
                 foreach (var nodeValue in J.Arr(beat, "node_cells")) Check(world.Reachable(target, world.NearestWalkable(Iso.World(J.V2(nodeValue)), 0f)), "generated objective node reachable");
 
@@ -381,7 +381,7 @@ namespace SeltaVik
                             connected++;
                             // Production starts at this proven departure boundary and still reaches the mission target.
                             var observed = ForwardObjectiveRoute(edge, target);
-                            Check(observed.Count > 0 || Vector2.Distance(edge, target) < SurgeTarget,
+                            Check(observed.Count > 0 || Vector2.Distance(edge, target) < 100f,
                                 "production guide exits actual departure-room edge stage=" + chapterIndex + " checkpoint=" + encounter + " from=" + Iso.Cell(edge));
                         }
                     }

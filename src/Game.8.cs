@@ -104,7 +104,7 @@ namespace SeltaVik
             hero.Position = Iso.World(40f, 40f);
             hero.Setup(this, "angela");
             hero.level = 30; hero.tree.level = 30; hero.tree.RememberLevel(30); hero.RecalculateEquipment();
-            hero.resource = SurgeTarget;
+            hero.resource = 100f;
             hero.godMode = true;
 
             // A negative Core or Branch leaves the hero's default tree untouched.

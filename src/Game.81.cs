@@ -477,7 +477,7 @@ namespace SeltaVik
             Prefs.gateway["hub_active"] = true;
             Prefs.gateway["hub_return"] = J.Obj(pending, "campaign_return");
             Prefs.gateway.Remove("hub_activity_return");
-            BuildHavenStage(); hero.Restore(gear); hero.hp = hero.maxHp; hero.resource = SurgeTarget;
+            BuildHavenStage(); hero.Restore(gear); hero.hp = hero.maxHp; hero.resource = 100f;
             var position = J.Arr(pending, "position");
             // The position is applied only when exactly two coordinates were saved, and it is
             // snapped to walkable ground.

@@ -401,7 +401,7 @@ public partial class Game
                 new Vector2(-90f, 0f), hero.radius);
             hero.facing = hero.attackFacing = (echo.Position - hero.Position).normalized;
             hero.aimTarget = echo.Position;
-            hero.resource = SurgeTarget;
+            hero.resource = 100f;
             var known = new HashSet<Spark>(sparks);
             bool started = false;
             // A cast can be refused, for example while on cooldown, so it is retried once per

@@ -402,10 +402,10 @@ namespace SeltaVik {
                     var wideShortBanner4448 = Hud.DesktopBounds3162(banner);
                     // The dialogue overhangs the safe area by 50 px on both sides and above, and
                     // starts 4 px over the body top.
-                    FitCard(comms, safe.xMin - 50f, heroBody.yMax + 4f, safe.width + SurgeTarget, safe.yMax + 50f - (heroBody.yMax + 4f), ref scope3705);
+                    FitCard(comms, safe.xMin - 50f, heroBody.yMax + 4f, safe.width + 100f, safe.yMax + 50f - (heroBody.yMax + 4f), ref scope3705);
                     var noticeRoomHeight4448 = (heroBody.yMin + heroBody.yMax - 4f) / 2f - wideShortBanner4448.height;
                     var noticeBottom4448 = Mathf.Min(safe.yMin - 50f, noticeRoomHeight4448 - 50f);
-                    FitCard(toast, safe.xMin - 50f, noticeBottom4448, safe.width + SurgeTarget, noticeRoomHeight4448 - noticeBottom4448, ref scope3705);
+                    FitCard(toast, safe.xMin - 50f, noticeBottom4448, safe.width + 100f, noticeRoomHeight4448 - noticeBottom4448, ref scope3705);
                     var tallPanel4448 = Hud.DesktopBounds3162(comms);
                     var shortPanel4448 = Hud.DesktopBounds3162(toast);
                     // Both panels overhang the inset horizontally, the dialogue above and the

@@ -434,7 +434,7 @@ namespace SeltaVik
         hero.Restore(expectedKit);
         // Restore comes first, so life is filled against the restored max.
         hero.hp = hero.maxHp;
-        hero.resource = SurgeTarget;
+        hero.resource = 100f;
         ChooseModifiers(slam.modifiers, SlamThreat, slam.rng);
         EnterPlay();
         // The round plan must exist before the first wave is spawned from it.

@@ -357,7 +357,7 @@ namespace SeltaVik
             hero.burning = 0f;
             hero.stagger = 0f;
             // A codebreaker's resource is never refilled here.
-            if (hero.kind != "codebreaker") hero.resource = SurgeTarget;
+            if (hero.kind != "codebreaker") hero.resource = 100f;
             SaveLoadout(true);
             sound.Play("loot");
             Toast("RESTORED • Health and potion belt full");

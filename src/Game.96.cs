@@ -325,7 +325,7 @@ namespace SeltaVik {
                 // Without a mechanic, another seed won't help, so retrying stops.
                 if (run.mech == null) break;
                 BuildSideOpStage(run); built = true;
-                hero.Restore(before); hero.hp = hero.maxHp; hero.resource = Game.SurgeTarget;
+                hero.Restore(before); hero.hp = hero.maxHp; hero.resource = 100f;
                 // If Setup fails, the objects could not be placed on reachable floor, and the loop
                 // moves on to the next seed.
                 if (run.mech.Setup()) { BeginSideOp(run); return true; }
@@ -358,7 +358,7 @@ namespace SeltaVik {
             stage = 5; InHaven = false; BuildStage();
             // If the rebuild left a run active or lacks a world or hero, nothing is positioned.
             if (sideOp != null || world == null || hero == null) return;
-            hero.Restore(carried); hero.hp = hero.maxHp; hero.resource = Game.SurgeTarget;
+            hero.Restore(carried); hero.hp = hero.maxHp; hero.resource = 100f;
             // The saved encounter is clamped into the chapter's beat range. It assumes at least
             // one beat.
             encounter = Mathf.Clamp(Prefs.encounter, 0, beats.Count - 1);

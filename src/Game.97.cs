@@ -340,7 +340,7 @@ public partial class Game : MonoBehaviour {
 			run.mech=SideOpMechanic.Create(this,run);if(run.mech==null)break;
 			// The kit is restored and health and resource refilled on every attempt, so a rejected
 			// layout leaves no trace on the hero.
-			InHaven=false;BuildSideOpStage(run);hero.Restore(kit);hero.hp=hero.maxHp;hero.resource=SurgeTarget;
+			InHaven=false;BuildSideOpStage(run);hero.Restore(kit);hero.hp=hero.maxHp;hero.resource=100f;
 			if(run.mech.Setup()) {
 				BeginSideOp(run);
 				return true;

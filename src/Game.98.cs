@@ -48,7 +48,7 @@ namespace SeltaVik
             // inside the callback.
             Pickup done = run.channel; run.channel = null; run.mech.ChannelDone(done);
         }
-        internal string SideOpChannelPercent() => sideOp.channel == null ? "" : (Mathf.FloorToInt(Mathf.Clamp01(sideOp.channelTime / sideOp.channelNeed) * SurgeTarget)) + "%";
+        internal string SideOpChannelPercent() => sideOp.channel == null ? "" : (Mathf.FloorToInt(Mathf.Clamp01(sideOp.channelTime / sideOp.channelNeed) * 100f)) + "%";
         public float SideOpIncoming(Foe foe, float amount, string damageType)
             => sideOp == null || sideOp.mech == null || foe == null ? amount : sideOp.mech.Incoming(foe, amount, damageType, sideOpProvenance);
         public void SideOpLanded(Foe foe, float dealt, string damageType)
@@ -80,7 +80,7 @@ namespace SeltaVik
             if (!foe.fodder && UnityEngine.Random.value < 0.15f) Drop(Scatter(90.0f), "health", 0, null, spot);
             float chance = ItemCatalog.EquipmentChance(run.returnStage) * Density * (foe.fodder ? 0.5f : 1.0f);
             if (UnityEngine.Random.value < chance || elite)
-                Drop(Scatter(SurgeTarget), "equipment", ItemCatalog.RollRarity(elite, false, run.returnStage, hero.level), null, spot);
+                Drop(Scatter(100f), "equipment", ItemCatalog.RollRarity(elite, false, run.returnStage, hero.level), null, spot);
             run.mech.Killed(foe);
         }
         void SideOpDied()
@@ -96,7 +96,7 @@ namespace SeltaVik
             if (run == null || hero == null || world == null) { ShowMenu(); return; }
             run.channel = null; run.mech.Revive();
             hero.Revive(world.NearestWalkable(run.checkpoint, hero.radius), 3.0f);
-            hero.ClearQueue(); hero.resource = SurgeTarget; companion?.Teleport(hero.Position);
+            hero.ClearQueue(); hero.resource = 100f; companion?.Teleport(hero.Position);
             // Hostile zones are cleared so the revived hero does not stand in one at the
             // checkpoint.
             foreach (var z in zones) if (z != null && z.hostile) z.Expire();
@@ -202,7 +202,7 @@ namespace SeltaVik
             InHaven = true; HavenSite = run.site; stage = run.returnStage;
             Prefs.gateway["hub_site"] = run.site; Prefs.gateway["hub_active"] = true;
             BuildHavenStage(); hero.Restore(carried);
-            if (fullHealth) { hero.hp = hero.maxHp; hero.resource = SurgeTarget; }
+            if (fullHealth) { hero.hp = hero.maxHp; hero.resource = 100f; }
             hero.Position = world.NearestWalkable(run.hubPosition, hero.radius); companion?.Teleport(hero.Position);
             SnapCamera(); EnterPlay(); RefreshPreviewHudVisibility();
             SaveLoadout(true);

@@ -16,7 +16,7 @@ namespace SeltaVik {
         mode = GameMode.Play;
         // 1e6 damage is lethal whatever the hero's health, so the real death path runs rather than
         // a stubbed one.
-        hero.TakeDamage(1e6f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+        hero.TakeDamage(1e6f, hero.Position + Vector2.left * 100f, false, "physical");
         Check(mode == GameMode.Dead && hero.dead && hero.level == 10 && hero.xp == 40 && StorageOwned(hero) == owned,
               "Actual Easy/Normal death preserves XP/level/items " + difficulty);
       }
@@ -33,7 +33,7 @@ namespace SeltaVik {
         // rounded up) and leave 799 XP. Inferno would cost 201 and leave 699.
         int penalty = Mathf.CeilToInt(GameData.XpNeeded(10) * (difficulty == 2 ? 0.1f : 0.2f));
         mode = GameMode.Play;
-        hero.TakeDamage(1e6f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+        hero.TakeDamage(1e6f, hero.Position + Vector2.left * 100f, false, "physical");
         Check(mode == GameMode.Dead && hero.level == 9 && hero.xp == GameData.XpNeeded(9) - penalty,
               "Actual death rolls XP into previous level bar " + difficulty);
         Check(hero.tree.EarnedLevel == 10 && hero.tree.Points() == points && hero.tree.Spent() == spent && hero.tree.Rank(0, 3) == 1,
@@ -74,7 +74,7 @@ namespace SeltaVik {
       Prefs.difficulty = 3;
       DifficultyPrepareLevel(1, 0);
       mode = GameMode.Play;
-      hero.TakeDamage(1e6f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+      hero.TakeDamage(1e6f, hero.Position + Vector2.left * 100f, false, "physical");
       // Inferno death at level 1 must stay at level 1 with 0 XP, with no underflow into a lower
       // level or negative points.
       Check(hero.level == 1 && hero.xp == 0 && hero.tree.Points() == 0, "Level-one death floor never creates negative XP or points");
@@ -90,7 +90,7 @@ namespace SeltaVik {
       // as a string difference.
       string account = Json.Write(EndgameAccount.Data());
       mode = GameMode.Play;
-      hero.TakeDamage(1e6f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+      hero.TakeDamage(1e6f, hero.Position + Vector2.left * 100f, false, "physical");
       Check(hero.level == 29 && hero.tree.EarnedLevel == 30 && EndgameAccount.Eligible(hero),
             "Level-30 death can lose level while earned endgame entry remains available");
       Check(Json.Write(EndgameAccount.Data()) == account, "Character XP penalty preserves Overclock rank, XP and allocations");
@@ -160,7 +160,7 @@ namespace SeltaVik {
         menus.Clear();
         DifficultyPrepareLevel(10, 0);
         Prefs.difficulty = 3; mode = GameMode.Play;
-        hero.TakeDamage(1e6f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+        hero.TakeDamage(1e6f, hero.Position + Vector2.left * 100f, false, "physical");
         menus.ShowDeath();
         yield return Frames(3);
         bool reported = false;
@@ -209,7 +209,7 @@ namespace SeltaVik {
       if (saved.Count > 0) hero.Restore(saved); else EquipPreviewKit(hero);
       // Health and resource are topped up after the restore, so a saved loadout never starts the
       // lobby hurt.
-      hero.hp = hero.maxHp; hero.resource = SurgeTarget;
+      hero.hp = hero.maxHp; hero.resource = 100f;
       SaveLoadout(true);
       ShowEndgamePreviewMenu();
       return true;
@@ -287,7 +287,7 @@ namespace SeltaVik {
       // The active Slam marker is dropped so the rebuilt lobby does not resume that run.
       deadnet = null; slam = null; EndgameAccount.Data().Remove("slam_active"); BuildPreviewLobby();
       if (current != null) hero.Restore(current);
-      hero.hp = hero.maxHp; hero.resource = SurgeTarget;
+      hero.hp = hero.maxHp; hero.resource = 100f;
       // Pending account rewards are delivered before saving, so the saved loadout includes them.
       EndgameAccount.Deliver(hero); SaveLoadout(true);
       ShowEndgamePreviewMenu();

@@ -164,7 +164,7 @@ namespace SeltaVik
                 if (branch >= 0) { int r = SkillTree.RowForSlot(slot); if (hero.tree.Rank(branch, r) == 0) hero.tree.Buy(branch, r); hero.tree.Equip(branch, r); }
                 if (core >= 0) hero.tree.sustained = core;
                 if (slot >= 0) hero.cooldowns[slot] = 0f;
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 dummy = SpawnEnemy("bleed_trooper", origin + Vector2.right * 160f, false); dummy.practice = true; dummy.trainingDummy = true; dummy.maxHp = dummy.hp = 1000000;
                 autoAim = dummy.Position;
             }, "1496 " + route + " setup");

@@ -467,9 +467,9 @@ namespace SeltaVik {
             world.BuildHaven(layout);
             GameObject heroObject=new GameObject("Hero"); heroObject.transform.SetParent(actorsRoot,false); hero=heroObject.AddComponent<Hero>();
             // The hero spawns at the room centre, at level 30, with a full Surge resource
-            // (SurgeTarget, 100) and god mode on. Equipment is recalculated after the level is
+            // (100) and god mode on. Equipment is recalculated after the level is
             // set, so derived stats match level 30.
-            hero.Position=Iso.World(40f,40f); hero.Setup(this,chosen); hero.level=30; hero.RecalculateEquipment(); hero.resource=SurgeTarget; hero.godMode=true;
+            hero.Position=Iso.World(40f,40f); hero.Setup(this,chosen); hero.level=30; hero.RecalculateEquipment(); hero.resource=100f; hero.godMode=true;
             // This is kept in step with the spawn point. Travel tracking, reset to zero just
             // above, then does not count the spawn as movement.
             conLastPosition=hero.Position;

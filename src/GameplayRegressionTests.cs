@@ -86,7 +86,7 @@ namespace SeltaVik
                     " rank " + rank);
             // The resource is filled only after upgrades, so CoreRelease measures cost from a
             // known starting value.
-            hero.resource = SurgeTarget;
+            hero.resource = 100f;
             CoreResetAction();
         }
 
@@ -176,13 +176,13 @@ namespace SeltaVik
             GameMode oldMode = mode;
             try
             {
-                // With zero armor, the HP lost is SurgeTarget × DamageMultiplier × DamageScale() ×
+                // With zero armor, the HP lost is 100 × DamageMultiplier × DamageScale() ×
                 // multiplier.
                 hero.armor = 0f; hero.hp = hero.maxHp = 10000f;
                 hero.invincible = 0f; mode = GameMode.Play;
-                hero.TakeDamage(SurgeTarget, hero.Position + Vector2.left * 80f,
+                hero.TakeDamage(100f, hero.Position + Vector2.left * 80f,
                     false, "physical");
-                CoreNear(10000f - hero.hp, SurgeTarget * Prefs.DamageMultiplier *
+                CoreNear(10000f - hero.hp, 100f * Prefs.DamageMultiplier *
                     DamageScale() * multiplier, label + " actually reduces incoming HP damage", 0.05f);
             }
             finally
@@ -228,7 +228,7 @@ namespace SeltaVik
             float expectedCost = Hero.CoreOption(hero.kind, index).cost * (rank > 0 ? 0.9f : 1f);
             CoreNear(release.cost, expectedCost,
                 label + " displayed/configured efficiency price", 0.015f);
-            Check(release.cost > 0f && release.cost < SurgeTarget,
+            Check(release.cost > 0f && release.cost < 100f,
                 label + " bounded positive cost");
             if (rank > 0) Check(hero.CoreDescription(index).Contains("10%"),
                 label + " owned efficiency described");
@@ -310,7 +310,7 @@ namespace SeltaVik
                 case "codebreaker1":
                     for (int i = 0; i < 3; i++) CoreTarget(Vector2.right * (50f + 50f * i));
                     // This is added fourth, which is why it is read back as coreTargets[3].
-                    CoreTarget(Vector2.up * SurgeTarget);
+                    CoreTarget(Vector2.up * 100f);
                     CoreRelease(label, release);
                     Check(CoreHitCount() == (rank == 2 ? 3 : 1),
                         label + " thrust upgrade hits the line while excluding a flank");

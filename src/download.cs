@@ -98,7 +98,7 @@ internal sealed partial class HeistOp : SideOpMechanic {
    alarm=seen?alarm+J.F(P,"alarm_rate",26)*dt
     :Mathf.Max(0,alarm-J.F(P,"alarm_decay",5)*dt);
    // Raise zeroes the alarm, so each fill raises the level exactly once.
-   if(alarm>=SurgeTarget)Raise();}
+   if(alarm>=100f)Raise();}
   else{lockdownClock-=dt;if(lockdownClock<=0){lockdownClock=16;Response();}}}
  public override bool Node(Pickup node){
   if(node==uplink){g.Burst(node.Position+new Vector2(0,40),110,new Color(.45f,.85f,1),.6f,5);g.SideOpComplete();return true;}

@@ -87,7 +87,7 @@ namespace SeltaVik
                     {
                         // The resource is refilled and the hero is left to finish any busy state
                         // before each cast, so neither cost nor animation can cause a reject.
-                        hero.resource = SurgeTarget;
+                        hero.resource = 100f;
                         while (hero.Busy) yield return null;
                         hero.facing = Vector2.right;
                         bool cast = hero.Cast(slot);
@@ -175,7 +175,7 @@ namespace SeltaVik
                         }
                         foreach (int skill in new[] { 0, 1, 3, 2, 4 })
                         {
-                            hero.resource = SurgeTarget;
+                            hero.resource = 100f;
                             // The cooldown is zeroed so earlier casts in this pass cannot block
                             // this one.
                             hero.cooldowns[skill] = 0f;
@@ -190,7 +190,7 @@ namespace SeltaVik
                         }
                         yield return Seconds(1.1f, null);
                         while (hero.Busy) yield return null;
-                        hero.resource = SurgeTarget;
+                        hero.resource = 100f;
                         // Recast the ultimate only if one is active or the hero is transformed.
                         if (hero.ultimate != null || hero.InMech || hero.InProtocol)
                         {
@@ -203,7 +203,7 @@ namespace SeltaVik
                             // Cycles the sustained option through cores 0 to 2. Zeroing
                             // attackTimer lets CoreAttack fire at once.
                             hero.tree.sustained = core;
-                            hero.resource = SurgeTarget;
+                            hero.resource = 100f;
                             hero.attackTimer = 0f;
                             while (hero.Busy) yield return null;
                             Check(hero.CoreAttack(), heroKind + " fires Core " + Hero.CoreOption(heroKind, core).name);
