@@ -254,8 +254,8 @@ namespace SeltaVik
                 // An empty route falls back to 1.6 times the straight-line distance.
                 if (length <= 0f) length = Vector2.Distance(lastSpindle, entrance) * 1.6f;
                 // Never shorter than escape_seconds; for example, a 9000-unit route gives 9000 /
-                // 180 = 50 seconds plus FinaleHudGap786, and the larger of the two wins.
-                limit = Mathf.Max(J.F(P, "escape_seconds", 70f), length / 180f + FinaleHudGap786);
+                // 180 = 50 seconds plus 20, and the larger of the two wins.
+                limit = Mathf.Max(J.F(P, "escape_seconds", 70f), length / 180f + 20f);
                 timer = limit;
                 // The first tremor lands one second after the collapse begins.
                 collapseClock = 1f;

@@ -223,7 +223,7 @@ namespace SeltaVik {
 						game.lastStruck=fbf;
 						// Unscaled time marks the hit as fresh even while the game is paused.
 						game.lastStruckTime = Time.unscaledTime;
-						game.hud.Comms("seltavik", "This queued story line waits until local combat is clear.", FinaleHudGap786);
+						game.hud.Comms("seltavik", "This queued story line waits until local combat is clear.", 20f);
 						game.hud.Refresh();
 						fax = game.Frames(2);
 						faw = 17;
@@ -232,7 +232,7 @@ namespace SeltaVik {
 					case 17: {
 						faw = -1;
 						game.hud.Refresh();
-						game.Check(Mathf.Approximately(game.QueuedCommsDelay(), FinaleHudGap786), faz.context + " tracked combat preserves the complete queued story request");
+						game.Check(Mathf.Approximately(game.QueuedCommsDelay(), 20f), faz.context + " tracked combat preserves the complete queued story request");
 						game.Check(game.TargetFrame() == fbf && !game.hud.TargetPanel.gameObject.activeInHierarchy, faz.context + " normal last-struck enemy uses its slim world cue without a duplicate target card");
 						game.Check(!game.hud.root.Find("TouchTarget/PotionMark0").gameObject.activeInHierarchy, faz.context + " normal enemy has no boss potion markers");
 						game.Check(!game.hud.CommsPanel.gameObject.activeInHierarchy, faz.context + " local normal combat still defers story chatter");
@@ -256,7 +256,7 @@ namespace SeltaVik {
 						faw = -1;
 						game.hud.Refresh();
 						game.Check(game.TargetFrame() == null && !fbf.dead && !game.hud.CommsPanel.gameObject.activeInHierarchy, faz.context + " untracked visible normal enemy still defers queued story after target tracking expires");
-						game.Check(Mathf.Approximately(game.QueuedCommsDelay(), FinaleHudGap786), faz.context + " queued story keeps its complete requested duration during untracked combat");
+						game.Check(Mathf.Approximately(game.QueuedCommsDelay(), 20f), faz.context + " queued story keeps its complete requested duration during untracked combat");
 						fax = game.Shot("touch_untracked_combat_" + faz.context, true, false);
 						faw = 20;
 						return true;
@@ -276,11 +276,11 @@ namespace SeltaVik {
 						float unscaledDeltaTime = Time.unscaledDeltaTime;
 						// If ReadCommsChargeFrame reports the current frame, this frame's delta counts as already
 						// spent and no charge is expected. Otherwise one unscaled delta should
-						// come off the full FinaleHudGap786 duration.
+						// come off the full 20 s duration.
 						float num2 = ((game.ReadCommsChargeFrame(ref faz) != frameCount) ? unscaledDeltaTime : 0f);
 						game.hud.Refresh();
 						game.Check(game.hud.CommsPanel.gameObject.activeInHierarchy, faz.context + " queued story returns after the normal enemy is gone");
-						game.Check(unscaledDeltaTime >= 0f && unscaledDeltaTime < FinaleHudGap786 && Mathf.Approximately(game.hud.CommsRemaining, FinaleHudGap786 - num2), faz.context + " first visible story refresh charges only its unclaimed frame delta");
+						game.Check(unscaledDeltaTime >= 0f && unscaledDeltaTime < 20f && Mathf.Approximately(game.hud.CommsRemaining, 20f - num2), faz.context + " first visible story refresh charges only its unclaimed frame delta");
 						float commsRemaining = game.hud.CommsRemaining;
 						game.hud.Refresh();
 						// A second Refresh in the same frame must leave CommsRemaining unchanged.
@@ -467,7 +467,7 @@ namespace SeltaVik {
 				// way the queued story is measured against the normal layout.
 				game.hero.tree.ResetHudOrder();
 				fba.RefreshLayout();
-				game.hud.Comms("seltavik", "Keep moving forward. Fill the kill meter, then enter the Core and defeat its guardian before the clock expires.", FinaleHudGap786);
+				game.hud.Comms("seltavik", "Keep moving forward. Fill the kill meter, then enter the Core and defeat its guardian before the clock expires.", 20f);
 				game.hud.Refresh();
 				fax = game.Frames(2);
 				faw = 10;

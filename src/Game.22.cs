@@ -223,7 +223,7 @@ namespace SeltaVik {
                         area+=new Vector2(x+.5f,y+.5f)*alpha;mass+=alpha;supportHits++;
                     }
                 Check(supportHits>0&&mass>0,"Enemy015 actual stance-only painted sole renders independently of body/other boot: "+kind+"/"+direction+"/"+frame+'/'+subtick);
-                Vector2 solePoint=mass>0?(Vector2)camera.ScreenToWorldPoint(new Vector3(area.x/mass,area.y/mass,FinaleHudGap786)):Vector2.zero;
+                Vector2 solePoint=mass>0?(Vector2)camera.ScreenToWorldPoint(new Vector3(area.x/mass,area.y/mass,20f)):Vector2.zero;
                 string relative="enemy015_support/"+kind+'/'+direction+'_'+frame.ToString("D2")+"_q"+subtick+".png";
                 string path=Path.Combine(OutDir(),relative); Directory.CreateDirectory(Path.GetDirectoryName(path)); byte[] png=readback.EncodeToPNG(); File.WriteAllBytes(path,png); enemyMotionSupportImages015++;
                 return new Dictionary<string,object>{["support_only_image"]=relative,["support_only_image_sha256"]=EnemyHash015(png),

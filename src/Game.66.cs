@@ -390,7 +390,7 @@ namespace SeltaVik
             yield return Shot("29_lookout_build_simulator", true);
             FinishLookoutPractice(false); LookoutIntel(); yield return Seconds(.3f);
             yield return Shot("30_lookout_intel", true);
-            Resume(); cam.transform.position = new Vector3(Iso.World(52,FinaleHudGap786).x, Iso.World(52,FinaleHudGap786).y + 80, -100); cam.orthographicSize = 1100; captureWide = true; yield return Seconds(.3f);
+            Resume(); cam.transform.position = new Vector3(Iso.World(52,20f).x, Iso.World(52,20f).y + 80, -100); cam.orthographicSize = 1100; captureWide = true; yield return Seconds(.3f);
             yield return Shot("31_expanded_lookout_overview", false);
             captureWide = false;
         }

@@ -138,7 +138,7 @@ namespace SeltaVik
             {
                 RectTransform panel = UI.Place(UI.Rect(canvas.transform, "LifecyclePanel003"),
                     new Vector2(.5f, .5f), Vector2.zero, new Vector2(400, 240), new Vector2(.5f, .5f));
-                RectTransform viewport = UI.Fill(UI.Rect(panel, "LifecycleViewport003"), FinaleHudGap786);
+                RectTransform viewport = UI.Fill(UI.Rect(panel, "LifecycleViewport003"), 20f);
                 viewport.gameObject.AddComponent<RectMask2D>();
                 // Content of 640x520 inside a 400x240 panel overflows on both axes, so both rails
                 // get installed.

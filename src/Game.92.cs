@@ -15,7 +15,7 @@ namespace SeltaVik
             d.bossClock -= dt;
             if (d.modifierClock <= 0)
             {
-                d.modifierClock = FinaleHudGap786;
+                d.modifierClock = 20f;
                 // Hounds only spawn outside the Core and while fewer than 40 enemies are alive,
                 // 450 units to the hero's right.
                 if (!d.inCore && d.modifiers.Contains("hunter") && Enemies().Count < 40)

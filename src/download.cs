@@ -282,7 +282,7 @@ internal sealed class DarknessOp : SideOpMechanic {
    Lights.Attach(b.transform,new Color(.55f,.85f,1),110,.55f);
    beacons.Add(b);}
   // The drawn glow is 1.25 times the damage radius, e.g. 187.5 against 150.
-  Lights.Attach(g.hero.transform,new Color(1,.86f,.62f),HeroLight*1.25f,.85f,new Vector2(0,FinaleHudGap786));
+  Lights.Attach(g.hero.transform,new Color(1,.86f,.62f),HeroLight*1.25f,.85f,new Vector2(0,20f));
   return true;}
  bool InLight(Vector2 at){
   // Once every beacon is lit, all positions count as lit, so the owner can be hurt anywhere.

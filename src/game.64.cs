@@ -236,7 +236,7 @@ namespace SeltaVik
                         Foe foe = SpawnEnemy(foeKind, start + new Vector2(200f, 0f), false);
                         // The first hit only has to lower hp. The 9999999 hit must kill every kind
                         // listed.
-                        foe.TakeDamage(FinaleHudGap786, start, false, "physical");
+                        foe.TakeDamage(20f, start, false, "physical");
                         Check(foe.hp < foe.maxHp, foeKind + " takes damage");
                         foe.TakeDamage(9999999f, start, false, "physical");
                         Check(foe.dead, foeKind + " dies");
