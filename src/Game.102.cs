@@ -27,7 +27,7 @@ namespace SeltaVik
             /// Each relay brought online stretches the gap between blinks linearly, so the sniper
             /// moves less often as the hunt goes on.
             /// </summary>
-            float Interval => J.F(P, "blink_interval", 9f) * (1f + online * GlideWideCluster3311R2);
+            float Interval => J.F(P, "blink_interval", 9f) * (1f + online * 0.35f);
             internal Foe Sniper => sniper;
             internal IReadOnlyList<Pickup> Relays => relays;
             internal int Online => online;
@@ -98,10 +98,10 @@ namespace SeltaVik
                 // Checked at the old perch, so the toast fires when the hero was close enough to
                 // watch it vanish.
                 var visible = Vector2.Distance(sniper.Position, g.hero.Position) < 900f;
-                g.Burst(sniper.Position + new Vector2(0, 40), 75f, V.Hex("d85aff"), GlideWideCluster3311R2, 3);
+                g.Burst(sniper.Position + new Vector2(0, 40), 75f, V.Hex("d85aff"), 0.35f, 3);
                 perch = target;
                 sniper.Position = perches[perch];
-                g.Burst(sniper.Position + new Vector2(0, 40), 75f, V.Hex("d85aff"), GlideWideCluster3311R2, 3);
+                g.Burst(sniper.Position + new Vector2(0, 40), 75f, V.Hex("d85aff"), 0.35f, 3);
                 if (visible) g.Toast(Line("blink"));
             }
 
@@ -277,8 +277,8 @@ namespace SeltaVik
                     // The interval between tremors never drops below 0.4 seconds.
                     collapseClock = Mathf.Max(0.4f, J.F(P, "collapse_interval", 1.1f));
                     // Aims at a random angle around the hero, at a distance between
-                    // GlideMaxStep3311R2 and 180, snapped to a walkable cell.
-                    var cell = g.world.NearestWalkable(g.hero.Position + V.FromAngle((float)run.rng.NextDouble() * Mathf.PI * 2) * Mathf.Lerp(GlideMaxStep3311R2, 180f, (float)run.rng.NextDouble()), 0f);
+                    // 60 and 180, snapped to a walkable cell.
+                    var cell = g.world.NearestWalkable(g.hero.Position + V.FromAngle((float)run.rng.NextDouble() * Mathf.PI * 2) * Mathf.Lerp(60f, 180f, (float)run.rng.NextDouble()), 0f);
                     g.Zone(cell, 85f, 12 + Stage * 3, 1.1f, 0.3f, true, "slam");
                 }
                 if (timer <= 0)

@@ -102,10 +102,10 @@ public partial class Game : MonoBehaviour {
         ProofPublish.Log("proof_visual_4167","sprite_operands",new Dictionary<string,object>{
             ["spark_entity64"]=EntityHex(spark),["private_flag"]=selected,["tile"]=tile,["radius"]=FloatRecord(radius),["life"]=FloatRecord(life),["age"]=FloatRecord(age),
             ["charging"]=charging,["compact"]=compact,["directional"]=directional,
-            ["sprite_comparison_reached"]=selected&&tile==4&&radius==170f&&life==GlideWideCluster3311R2&&age>0f&&age<life&&!charging&&!compact&&!directional,
-            ["sprite_is_ArtTile4"]=(selected&&tile==4&&radius==170f&&life==GlideWideCluster3311R2&&age>0f&&age<life&&!charging&&!compact&&!directional)?(object)(r.sprite==Art.Tile(4)):null,
+            ["sprite_comparison_reached"]=selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional,
+            ["sprite_is_ArtTile4"]=(selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional)?(object)(r.sprite==Art.Tile(4)):null,
             ["sprite_entity64"]=EntityHex(r.sprite),
-            ["protected"]=(selected&&tile==4&&radius==170f&&life==GlideWideCluster3311R2&&age>0f&&age<life&&!charging&&!compact&&!directional&&r.sprite==Art.Tile(4))?(object)FxGuidance3310R4.IsProtected(r):null,
+            ["protected"]=(selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional&&r.sprite==Art.Tile(4))?(object)FxGuidance3310R4.IsProtected(r):null,
             ["operand_qualification"]="Tile/protection getters only re-read if their original short-circuit was reached; otherwise null, no resource warm"});
         ProofPublish.Log("proof_visual_4167","proof_local_observations",new Dictionary<string,object>{
             ["source_sprite_entity64"]=EntityHex(source),["source_texture"]=TextureRecord(sourceTexture),["material_exists"]=material!=null,["material_entity64"]=EntityHex(material),

@@ -50,7 +50,7 @@ namespace SeltaVik {
                     // The visible shot must rise into the bow-hand band and stay clear of the
                     // plain +61px offset above the ground track.
                     Check(lift3057 >= 62 && lift3057 <= ConCellSize3034 &&
-                        side3057 <= GlideMaxStep3311R2 &&
+                        side3057 <= 60f &&
                         Vector2.Distance(visual, release + new Vector2(0, 61f)) > 5f,
                         directionCaption + " visible shot leaves the bow hand, lift " +
                         lift3057.ToString() + " side " + side3057.ToString());

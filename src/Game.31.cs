@@ -157,7 +157,7 @@ namespace SeltaVik
                 camera.nearClipPlane=.01f; camera.farClipPlane=100; camera.targetTexture=target;
                 rendererObject=new GameObject("VFX3793 exact ArtGlow renderer"); rendererObject.layer=31;
                 var renderer=rendererObject.AddComponent<SpriteRenderer>();
-                renderer.color=new Color(.45f,GlideWideCluster3311R2,.25f,.6f);
+                renderer.color=new Color(.45f,.35f,.25f,.6f);
                 // Blend index 1 is additive, matching the shader-name check below.
                 Material[] bases={Art.SpriteMat,Art.AdditiveMat}; string[] names={"sprite","additive"};
                 for(int blend=0;blend<2;blend++){

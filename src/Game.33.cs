@@ -165,7 +165,7 @@ public partial class Game : MonoBehaviour
             camera.targetTexture=target;
             rendererObject=new GameObject("VFX4020 exact ArtTile6 renderer");rendererObject.layer=31;
             SpriteRenderer r=rendererObject.AddComponent<SpriteRenderer>();
-            r.color=new Color(.45f,GlideWideCluster3311R2,.25f,.6f);
+            r.color=new Color(.45f,.35f,.25f,.6f);
             Material[] bases=new[]{Art.SpriteMat,Art.AdditiveMat};string[] names=new[]{"sprite","additive"};
             for(int blend=0;blend<2;blend++){
                 source2=new Material(bases[blend]);r.sharedMaterial=source2;VfxFrame3078(r,camera,source);

@@ -41,7 +41,7 @@ public partial class Game : MonoBehaviour
                 var charging = (bool)chargingField.GetValue(spark);
                 var compact = (bool)compactField.GetValue(spark);
                 var directional = (bool)directionalField.GetValue(spark);
-                if (!selected || tile != 4 || radius != 170f || life != GlideWideCluster3311R2 || !(age > 0f) || !(age < life) || charging || compact || directional || r.sprite != Art.Tile(4) || FxGuidance3310R4.IsProtected(r)) { Reject("SPARK_SELECTION", r, selected); continue; }
+                if (!selected || tile != 4 || radius != 170f || life != 0.35f || !(age > 0f) || !(age < life) || charging || compact || directional || r.sprite != Art.Tile(4) || FxGuidance3310R4.IsProtected(r)) { Reject("SPARK_SELECTION", r, selected); continue; }
                 var source = r.sprite; var sourceTexture = source.texture; var material = r.sharedMaterial;
                 if (sourceTexture == null || sourceTexture.width <= 0 || sourceTexture.height <= 0 || material == null || material.shader == null || material.shader.name != "Inferno/MotionAdditive2400" || material.GetFloat("_VfxPhaseOn2400") != 1f || material.GetTexture("_VfxPhaseTex2400") != phases) { Reject("MATERIAL_SOURCE", r, selected); continue; }
                 var block = new MaterialPropertyBlock(); r.GetPropertyBlock(block);

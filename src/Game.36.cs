@@ -370,7 +370,7 @@ namespace SeltaVik
                 rendererObject = new GameObject("VFX4369 exact HostileSpark renderer")
                 { layer = 31 };
                 var renderer = rendererObject.AddComponent<SpriteRenderer>();
-                renderer.color = new Color(0.45f, GlideWideCluster3311R2, 0.25f, 0.6f);
+                renderer.color = new Color(0.45f, 0.35f, 0.25f, 0.6f);
                 for (int blend = 0; blend < 2; blend++)
                 {
                     // A fresh copy per blend keeps the shared base materials untouched and gives

@@ -96,7 +96,7 @@ namespace SeltaVik {
                         carrier.fx && carrier.additive && !carrier.isLight &&
                         !carrier.keepScale && carrier.delay == 0f &&
                         carrier.age == 0f &&
-                        carrier.life >= GlideWideCluster3311R2 && carrier.life <= 0.65f &&
+                        carrier.life >= 0.35f && carrier.life <= 0.65f &&
                         carrier.stretch &&
                         carrier.stretchSize.Equals(new UnityEngine.Vector2(28f, 7f)) &&
                         carrier.gravity == -1200f && carrier.drag == 1.4f &&
@@ -449,7 +449,7 @@ namespace SeltaVik {
                 rendererObject.layer = 31;
                 UnityEngine.SpriteRenderer renderer = rendererObject.AddComponent
                     <UnityEngine.SpriteRenderer>();
-                renderer.color = new UnityEngine.Color(0.45f, GlideWideCluster3311R2, 0.25f, 0.6f);
+                renderer.color = new UnityEngine.Color(0.45f, 0.35f, 0.25f, 0.6f);
                 UnityEngine.Material[] bases = new UnityEngine.Material[] {
                     Art.SpriteMat, Art.AdditiveMat
                 };

@@ -31,7 +31,7 @@ namespace SeltaVik
             float length = Mathf.Lerp(14f, 3f, phase);
             Vector2 size = new Vector2(length * 2.2f, length);
             Vector3 scale = new Vector3(size.x / 358f, size.y / 333f, 1f);
-            Color tint = V.A(V.Lighten(source, GlideWideCluster3311R2), opacity * 0.75f);
+            Color tint = V.A(V.Lighten(source, 0.35f), opacity * 0.75f);
             float degrees;
             Quaternion roundtrip;
             Quaternion stored = VfxMoteProject4530(reference4530, direction, local, scale, out degrees, out roundtrip);
@@ -203,7 +203,7 @@ namespace SeltaVik
                     {
                         // Control 0 goes through the plain Spark.Create factory rather than
                         // CreateDariusMotes4423.
-                        spark = Spark.Create(this, combatRoot, hero.Position, 170f, gold, GlideWideCluster3311R2, 4, 0f, false, null, default(Vector2), false, true);
+                        spark = Spark.Create(this, combatRoot, hero.Position, 170f, gold, 0.35f, 4, 0f, false, null, default(Vector2), false, true);
                     }
                     else
                     {
@@ -213,7 +213,7 @@ namespace SeltaVik
                         float radius = control == 2 ? 34 : control == 1 ? 55 : CommsLimit;
                         Color color = control == 5 ? new Color(0.1f, 0.2f, 1f) : gold;
                         int tile = control == 2 || control == 4 ? 3 : 4;
-                        spark = Spark.CreateDariusMotes4423(this, combatRoot, hero.Position, radius, color, GlideWideCluster3311R2, tile, 0f, control == 3, null, default(Vector2), false, true, false);
+                        spark = Spark.CreateDariusMotes4423(this, combatRoot, hero.Position, radius, color, 0.35f, tile, 0f, control == 3, null, default(Vector2), false, true, false);
                     }
                     bool untagged = spark != null && !VfxMoteField4440<bool>(spark, "dariusMote4423");
                     Check(untagged, "4440 real default/narrow/small/charging/Tile3/arcane creator remains untagged " + control);
@@ -248,7 +248,7 @@ namespace SeltaVik
             {
                 // Unlike the six controls above, this call passes true for the directional flag.
                 // The check expects directionalStaff3458 set and the Darius tag still clear.
-                directional = Spark.CreateDariusMotes4423(this, combatRoot, hero.Position, 170f, gold, GlideWideCluster3311R2, 4, 0f, false, null, default(Vector2), true, true, false);
+                directional = Spark.CreateDariusMotes4423(this, combatRoot, hero.Position, 170f, gold, 0.35f, 4, 0f, false, null, default(Vector2), true, true, false);
                 bool untagged = directional != null && hero.kind == "angela" && VfxMoteField4440<bool>(directional, "directionalStaff3458") && !VfxMoteField4440<bool>(directional, "dariusMote4423");
                 Check(untagged, "4440 actual nonpaladin directional staff factory cannot acquire Darius tag");
                 rows.Add(new Dictionary<string, object>

@@ -217,7 +217,7 @@ namespace SeltaVik
                     // away diagonally under 170, falling back to either perpendicular if the point
                     // is not walkable, and approach beyond 430.
                     if (hero.stats.melee) { if (distance > 75f + target.HitRadius || (target.IsKitMiniBoss && !target.ArenaLocked)) ngInput002.move = NgCombatPath002(target.Position); }
-                    else if (distance < 170f) { Vector2 away = (-dir + V.Orthogonal(dir) * 0.6f).normalized; if (!world.Walkable(hero.Position + away * GlideMaxStep3311R2)) away = V.Orthogonal(dir); if (!world.Walkable(hero.Position + away * GlideMaxStep3311R2)) away = -V.Orthogonal(dir); ngInput002.move = away; }
+                    else if (distance < 170f) { Vector2 away = (-dir + V.Orthogonal(dir) * 0.6f).normalized; if (!world.Walkable(hero.Position + away * 60f)) away = V.Orthogonal(dir); if (!world.Walkable(hero.Position + away * 60f)) away = -V.Orthogonal(dir); ngInput002.move = away; }
                     else if (distance > 430f) ngInput002.move = NgCombatPath002(target.Position);
                 }
             }

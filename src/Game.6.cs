@@ -123,7 +123,7 @@ namespace SeltaVik
                 // by the schedule no longer adding it.
                 diagBot.pressed.Clear(); diagBot.held.Clear(); diagBot.attack = false; diagBot.move = Vector2.zero;
                 autoAim = hero.Position + Vector2.left * 400f;
-                if (recipe.moving && elapsed < 1.8) diagBot.move = Vector2.left * GlideWideCluster3311R2;
+                if (recipe.moving && elapsed < 1.8) diagBot.move = Vector2.left * 0.35f;
                 if (recipe.combo) diagBot.attack = elapsed >= 0.4 && elapsed < 2.4;
                 if (recipe.core >= 0 && !recipe.guardCyclone && elapsed >= 0.4 && elapsed < 1.6) diagBot.held.Add(Act.Core);
                 if (recipe.guardCyclone)

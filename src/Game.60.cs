@@ -42,8 +42,8 @@ namespace SeltaVik
                     // Kiting backs away with a 0.6 sideways lean, then falls back to either pure
                     // perpendicular if the step isn't walkable.
                     Vector2 step=(-toward+V.Orthogonal(toward)*.6f).normalized;
-                    if(!world.Walkable(h.Position+step*GlideMaxStep3311R2))step=V.Orthogonal(toward);
-                    if(!world.Walkable(h.Position+step*GlideMaxStep3311R2))step=-V.Orthogonal(toward);
+                    if(!world.Walkable(h.Position+step*60f))step=V.Orthogonal(toward);
+                    if(!world.Walkable(h.Position+step*60f))step=-V.Orthogonal(toward);
                     input.move=step;
                 }
                 else if(d>430) input.move=PathDirection(target.Position);

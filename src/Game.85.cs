@@ -308,7 +308,7 @@ namespace SeltaVik
                     }
                     int next = 0; string previous = "";
                     // The row phase has its own deadline, and the overall deadline still applies.
-                    float rowDeadline = Time.realtimeSinceStartup + GlideMaxStep3311R2;
+                    float rowDeadline = Time.realtimeSinceStartup + 60f;
                     while (next < 3 && Time.realtimeSinceStartup < rowDeadline && Time.realtimeSinceStartup < deadline)
                     {
                         // This is read before the yield. The row may already have lost one frame

@@ -36,7 +36,7 @@ namespace SeltaVik
                     int count = d.depth < 50 ? 2 : d.depth < 90 ? 4 : 6;
                     for (int i = 0; i < count; i++)
                         Zone(world.NearestWalkable(hero.Position + V.FromAngle(i * Mathf.PI * 2 / count) * 110, 0),
-                            65, 23, 1.35f, GlideWideCluster3311R2, true, "slam");
+                            65, 23, 1.35f, 0.35f, true, "slam");
                 }
             }
             d.hazardClock -= dt;
@@ -493,7 +493,7 @@ namespace SeltaVik
             var s = slam;
             deadnetReport += BotStep;
             // Status lines are only written during play.
-            if (deadnetReport >= GlideMaxStep3311R2 && mode == GameMode.Play)
+            if (deadnetReport >= 60f && mode == GameMode.Play)
             {
                 deadnetReport = 0;
                 Log($"  t={s.seconds:0}s round {s.round} wave {s.wave} lives {s.lives} life {hero.hp:0}/{hero.maxHp:0} enemies {Enemies().Count} kills {s.kills}");

@@ -34,7 +34,7 @@ namespace SeltaVik
             // at 8 fps over 6 frames gives frame 20 % 6 = 2.
             if (guardianIdle027 != null && guardianIdle027.frames.Length != 0)
                 guardianBody027.sprite = guardianIdle027.frames[(int)(guardianClock027 * Mathf.Max(1f, guardianIdle027.fps)) % guardianIdle027.frames.Length];
-            guardianGlow027.color = V.A(V.Hex("60e2d4", 1f), GlideWideCluster3311R2 + 0.25f * Mathf.Sin(guardianClock027 * 4f));
+            guardianGlow027.color = V.A(V.Hex("60e2d4", 1f), 0.35f + 0.25f * Mathf.Sin(guardianClock027 * 4f));
             // The first burst fires 0.2s after spawn, then one every 1.4s.
             guardianPulse027 -= dt;
             if (guardianPulse027 <= 0f && mode == GameMode.Play)
@@ -76,7 +76,7 @@ namespace SeltaVik
             guardianClock027 = 0f;
             guardianPulse027 = 0.2f;
             guardianLines027 = 0;
-            Burst(guardianAt027 + new Vector2(0f, 40f), GlideMaxStep3311R2, V.Hex("60e2d4", 1f), 0.45f, 4, 0f, false, false);
+            Burst(guardianAt027 + new Vector2(0f, 40f), 60f, V.Hex("60e2d4", 1f), 0.45f, 4, 0f, false, false);
         }
 
         private void LeaveGuardianField027()
@@ -84,7 +84,7 @@ namespace SeltaVik
             // Safe to call repeatedly: nothing happens without a guardian.
             if (guardianRoot027 == null) return;
             // The exit burst is skipped when there is no world to draw it in.
-            if (world != null) Burst(guardianAt027 + new Vector2(0f, 40f), GlideMaxStep3311R2, V.Hex("60e2d4", 1f), 0.45f, 4, 0f, false, false);
+            if (world != null) Burst(guardianAt027 + new Vector2(0f, 40f), 60f, V.Hex("60e2d4", 1f), 0.45f, 4, 0f, false, false);
             Destroy(guardianRoot027);
             guardianRoot027 = null;
         }

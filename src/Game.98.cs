@@ -58,7 +58,7 @@ namespace SeltaVik
             // Shield notices are throttled to one every 2.5 seconds.
             if (sideOp.toastClock > 0) return;
             sideOp.toastClock = 2.5f; Toast(text);
-            Burst(foe.Position + new Vector2(0, 50), GlideMaxStep3311R2, color, 0.3f, 3);
+            Burst(foe.Position + new Vector2(0, 50), 60f, color, 0.3f, 3);
         }
         void SideOpKilled(Foe foe)
         {
@@ -145,7 +145,7 @@ namespace SeltaVik
             Item reward = ItemCatalog.Make(kinds[run.rng.Next(kinds.Length)], rarity, false, chosen, LootLevel(), hero.level);
             bool took = hero.AddItem(reward);
             // With a full inventory the item drops beside the hero, and the summary says so.
-            if (!took) Drop(hero.Position + new Vector2(GlideMaxStep3311R2, -20), "equipment", reward.rarity, reward, hero.Position);
+            if (!took) Drop(hero.Position + new Vector2(60f, -20), "equipment", reward.rarity, reward, hero.Position);
             // clears counts every rewarded run, while done records only the first clear.
             var ledger = SideOpLedger(); var clears = (Dictionary<string, object>)ledger["clears"]; clears[run.id] = J.I(clears, run.id) + 1;
             string look = "";

@@ -27,7 +27,7 @@ public partial class Game:MonoBehaviour
             // sides of the uplink.
             if(run.round==1&&run.wave==1&&i>=count-2 && run.uplink!=null)
             {
-                Vector2 side=V.FromAngle(i%2*Mathf.PI+GlideWideCluster3311R2);
+                Vector2 side=V.FromAngle(i%2*Mathf.PI+0.35f);
                 run.uplink.reserves.Add((openingPack[1+i%2],world.NearestWalkable(run.uplink.Position+side*260,0),i<elites));
             }
             else SpawnSlam(kind,p,i<elites);
@@ -82,7 +82,7 @@ public partial class Game:MonoBehaviour
                 // hostile zones near the hero past seven. With seven or more already nearby, none
                 // are placed.
                 for(int i=Mathf.Min(SlamThreat<50?2:4,7-HostileTelegraphsNear(hero.Position)),k=0;k<i;k++)
-                    Zone(world.NearestWalkable(hero.Position+V.FromAngle(k*Mathf.PI/2)*110,0),65,23,1.35f,GlideWideCluster3311R2,true,"slam");
+                    Zone(world.NearestWalkable(hero.Position+V.FromAngle(k*Mathf.PI/2)*110,0),65,23,1.35f,0.35f,true,"slam");
                 if(SlamThreat>=25&&Enemies().Count<35)SpawnSlamPack(boss.Position,2,new[]{"broadcast_drone","courier"});
             }
         }run.hazardClock-=dt;

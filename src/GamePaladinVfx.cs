@@ -114,7 +114,7 @@ namespace SeltaVik
                 float radius = VfxMoteField4440<float>(source, "radius");
                 // Exact float equality, so any change to the tuned duration, radius or angle fails
                 // this check.
-                Check(duration == GlideWideCluster3311R2 && radius == 170f && VfxMoteField4440<float>(source, "angle") == 0f,
+                Check(duration == 0.35f && radius == 170f && VfxMoteField4440<float>(source, "angle") == 0f,
                     "4440 actual slot0 wide source170/.35/default angle");
 
                 reference = new GameObject("OwnedMoteRotationReference4530");

@@ -65,7 +65,7 @@ internal sealed partial class HeistOp : SideOpMechanic {
    // Fades out from the pivot; the radial edges and the rim get a
    // brighter band.
    float a=(r<=1&&ang<=half)
-    ?Mathf.Pow(1-r,0.6f)*0.8f+((half-ang<0.04f||r>0.96f)?GlideWideCluster3311R2:0)
+    ?Mathf.Pow(1-r,0.6f)*0.8f+((half-ang<0.04f||r>0.96f)?0.35f:0)
     :0;
    px[y*128+x]=new Color(1,1,1,Mathf.Clamp01(a));}
   t.SetPixels32(px);t.Apply();
@@ -197,9 +197,9 @@ internal sealed class PursuitOp : SideOpMechanic {
   huntClock=J.F(P,"hunt_interval",22);
   // The hunt jump only happens when Jules is at least 900 units from the hero.
   if(Vector2.Distance(jules.Position,g.hero.Position)<900||!Ambush(420,600,out Vector2 at))return;
-  g.Burst(jules.Position+new Vector2(0,40),70,V.Hex("ff5a3c",1),GlideWideCluster3311R2,3);
+  g.Burst(jules.Position+new Vector2(0,40),70,V.Hex("ff5a3c",1),0.35f,3);
   jules.Position=at;
-  g.Burst(at+new Vector2(0,40),70,V.Hex("ff5a3c",1),GlideWideCluster3311R2,3);
+  g.Burst(at+new Vector2(0,40),70,V.Hex("ff5a3c",1),0.35f,3);
   g.Toast("JULES IS HUNTING YOU");}
  public override float Incoming(Foe foe,float amount){
   if(foe!=jules)return amount;
@@ -364,7 +364,7 @@ internal sealed partial class EchoesOp : SideOpMechanic {
   g.SideOpMakeRoom(n,ambush);
   List<Foe>local=g.SideOpPack(active.Position,n,kinds.ToArray(),150,260);
   // If the near ring yields no foes, a wider ring is tried once.
-  if(local.Count==0)local=g.SideOpPack(active.Position,n,kinds.ToArray(),GlideMaxStep3311R2,420);
+  if(local.Count==0)local=g.SideOpPack(active.Position,n,kinds.ToArray(),60f,420);
   ambush.AddRange(local);ambushSpawned+=local.Count;
   // A memory that found nothing to spawn into must not secure a free
   // piece: the ambush owns the piece until pressure frees up.

@@ -559,16 +559,16 @@ namespace SeltaVik
             for (int i = 0; i < thresholds.Length; i++)
             {
                 // Damage equals hp minus the threshold amount, plus armor ×
-                // GlideWideCluster3311R2. With maxHp 1000 at full hp, the first gap is 1000 − 740
+                // 0.35. With maxHp 1000 at full hp, the first gap is 1000 − 740
                 // = 260 before the armor term. Max keeps every hit at 1 or more.
-                float damage = finale.hp - finale.maxHp * thresholds[i] + finale.armor * GlideWideCluster3311R2;
+                float damage = finale.hp - finale.maxHp * thresholds[i] + finale.armor * 0.35f;
                 finale.TakeDamage(Mathf.Max(1f, damage), finale.Position, false, "burn");
                 int after = OpenPotions();
                 // Unopened health pickups accumulate, so after threshold i there must be exactly i
                 // + 1 more than at the start.
                 Check(after == before + i + 1, "finale form " + (finale.finaleTier + 1) + " drops one healing potion at threshold " + (i + 1));
                 // A small follow-up hit below the same threshold must not drop a second potion.
-                finale.TakeDamage(1f + finale.armor * GlideWideCluster3311R2, finale.Position, false, "burn");
+                finale.TakeDamage(1f + finale.armor * 0.35f, finale.Position, false, "burn");
                 Check(OpenPotions() == after, "finale form " + (finale.finaleTier + 1) + " does not repeat a consumed healing threshold");
             }
         }
