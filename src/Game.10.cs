@@ -33,7 +33,7 @@ hero.stagger = 0f;
 MotionSet(hero, "poseRecovery", 0f);
 hero.facing = aim;
 hero.BeginAttack(aim, .40f, .12f, false);
-MotionSet(hero, "travelVelocity", aim * (reverse ? -ConCellSize3034 : ConCellSize3034));
+MotionSet(hero, "travelVelocity", aim * (reverse ? -120f : 120f));
 string label = hero.kind + " " + key + (reverse ? " backstep" : " forward");
 for (int i = 0; i < 8; i++)
 {
@@ -191,7 +191,7 @@ MotionSet(hero, "poseRecovery", 0f);
 hero.facing = aim;
 hero.BeginAttack(aim, .40f, .12f, false);
 hero.attackAnim = .26f;
-MotionSet(hero, "travelVelocity", aim * ConCellSize3034);
+MotionSet(hero, "travelVelocity", aim * 120f);
 MotionSet(hero, "stridePhase", .30f);
 hero.UpdateAnimation(0f);
 MotionGuard(MotionCaptureUiRefresh2955,

@@ -212,7 +212,7 @@ public partial class Game : MonoBehaviour {
             // HashSet.Add is true only on a node's first channel, so each node raises at most one
             // pack. If no spawn point is found, the node still counts as pressured and is not
             // retried.
-            if (pressured.Add(node) && g.SideOpSpawnPoint(node.Position, 160f, 280f, out var at)) g.SideOpPack(at, 3, null, 40f, ConCellSize3034);
+            if (pressured.Add(node) && g.SideOpSpawnPoint(node.Position, 160f, 280f, out var at)) g.SideOpPack(at, 3, null, 40f, 120f);
             return false;
         }
         public override void ChannelDone(Pickup node) {

@@ -120,7 +120,7 @@ namespace SeltaVik
 
                 // Interruption: the first sync attempt summons a small party.
                 if (pressured.Add(node) && g.SideOpSpawnPoint(node.Position, 160f, 280f, out var at))
-                    g.SideOpPack(at, 2, null, 40f, ConCellSize3034);
+                    g.SideOpPack(at, 2, null, 40f, 120f);
                 return false;
             }
 
@@ -231,7 +231,7 @@ namespace SeltaVik
                 if (planted < Total)
                 {
                     if (g.SideOpSpawnPoint(lastSpindle, 160f, 280f, out var at))
-                        g.SideOpPack(at, 2, new[] { "patchforge_sentry" }, 40f, ConCellSize3034);
+                        g.SideOpPack(at, 2, new[] { "patchforge_sentry" }, 40f, 120f);
                     return;
                 }
                 StartCollapse();

@@ -147,13 +147,13 @@ IEnumerator<object> CycloneCapture(Vector2 origin)
             yield return Frames(1); SnapCamera();
             var shot = RenderScreenshot(false);
             var screen = cam.WorldToViewportPoint(hero.Position + new Vector2(0, 65));
-            int w = Mathf.Min(W, shot.width), h = Mathf.Min(GlideH3311R2, shot.height);
+            int w = Mathf.Min(W, shot.width), h = Mathf.Min(320, shot.height);
             // The crop is centred 65 units above the hero and clamped inside the shot. With a
             // 1920-wide shot and screen.x .5, x = 960 − 200 = 760.
             int x = Mathf.Clamp(Mathf.RoundToInt(screen.x * shot.width - w / 2f), 0, shot.width - w), y = Mathf.Clamp(Mathf.RoundToInt(screen.y * shot.height - h / 2f), 0, shot.height - h);
             // Texture rows start at the bottom, so row frame/6 is counted down from the top. Frame
             // 7 lands in column 1, row 1.
-            sheet.SetPixels(frame % 6 * W, sheet.height - (frame / 6 + 1) * GlideH3311R2, w, h, shot.GetPixels(x, y, w, h));
+            sheet.SetPixels(frame % 6 * W, sheet.height - (frame / 6 + 1) * 320, w, h, shot.GetPixels(x, y, w, h));
             File.WriteAllBytes(Path.Combine(OutDir(), "core_darius_cyclone_" + frame.ToString("D3") + ".png"), shot.EncodeToPNG()); Destroy(shot);
             Check(hero.WhirlwindChanneling, "Native presentation capture retains the same held channel " + frame); Log("CYCLONE_CAPTURE_TILE " + frame + " sim=" + CoreGet<float>("whirlwindAge", hero).ToString("0.00000") + " resource=" + Hero.CoreCostText(hero.resource) + " " + hero.AnimDebug);
         }

@@ -49,7 +49,7 @@ namespace SeltaVik {
                     float side3057 = Mathf.Abs(visual.x - hero.Position.x);
                     // The visible shot must rise into the bow-hand band and stay clear of the
                     // plain +61px offset above the ground track.
-                    Check(lift3057 >= 62 && lift3057 <= ConCellSize3034 &&
+                    Check(lift3057 >= 62 && lift3057 <= 120f &&
                         side3057 <= 60f &&
                         Vector2.Distance(visual, release + new Vector2(0, 61f)) > 5f,
                         directionCaption + " visible shot leaves the bow hand, lift " +

@@ -211,8 +211,8 @@ public partial class Game : MonoBehaviour {
          private Dictionary<string,object> EnemyWorldVisibility015(EnemyMotionProbeFoe015 actor){
            // The width follows the screen aspect at a fixed height. For example, height 720 on a
            // 1920x1080 screen gives 1280.
-           int width=Mathf.RoundToInt(GlideH3311R2*Screen.width/(float)Screen.height);
-           var target=new RenderTexture(width,GlideH3311R2,24,RenderTextureFormat.ARGB32);
+           int width=Mathf.RoundToInt(320*Screen.width/(float)Screen.height);
+           var target=new RenderTexture(width,320,24,RenderTextureFormat.ARGB32);
            var reference=new GameObject("Enemy015 actual world occlusion camera");
            Texture2D readback=null;
            var oldTexture=RenderTexture.active;
@@ -227,14 +227,14 @@ public partial class Game : MonoBehaviour {
              target.Create();var probe=reference.AddComponent<Camera>();
              // Read uses readback, which must be assigned before the first call.
              Color32[] Read(){
-               probe.Render();RenderTexture.active=target;readback.ReadPixels(new Rect(0,0,width,GlideH3311R2),0,0);readback.Apply();
+               probe.Render();RenderTexture.active=target;readback.ReadPixels(new Rect(0,0,width,320),0,0);readback.Apply();
                return readback.GetPixels32();
              }
              // The probe is disabled, so it renders only when Read calls Render, and it copies the
              // main camera's projection and pose.
              probe.CopyFrom(cam);probe.enabled=false;
              probe.transform.SetPositionAndRotation(cam.transform.position,cam.transform.rotation);probe.targetTexture=target;
-             readback=new Texture2D(width,GlideH3311R2,TextureFormat.RGBA32,false);
+             readback=new Texture2D(width,320,TextureFormat.RGBA32,false);
              var gameplay=Read();
              foreach(var pair in body)pair.Key.enabled=false;
              var hidden=Read();
@@ -244,7 +244,7 @@ public partial class Game : MonoBehaviour {
              foreach(var pair in layers)pair.Key.layer=31;
              probe.cullingMask=1<<31;probe.clearFlags=CameraClearFlags.SolidColor;probe.backgroundColor=Color.clear;
              var alpha=Read();
-             int minRow=GlideH3311R2,maxRow=0,bodyPixels=0,bodyChanged=0;
+             int minRow=320,maxRow=0,bodyPixels=0,bodyChanged=0;
              // Alpha above 24 marks actor pixels. A pixel counts as changed when any RGB channel
              // differs by more than 2 between the gameplay and actor-hidden renders.
              for(int i=0;i<alpha.Length;i++)if(alpha[i].a>24){
@@ -254,7 +254,7 @@ public partial class Game : MonoBehaviour {
              // Texture rows run bottom-up, so minRow is the feet. The boot band is 13% of the mask
              // height, at least 6 rows; a 200-row span gives 26.
              int feetRows=Mathf.Max(6,Mathf.CeilToInt((maxRow-minRow)*.13f)),feetPixels=0,feetChanged=0;
-             for(int row=Mathf.Max(0,minRow);row<=Mathf.Min(GlideH3311R2-1,minRow+feetRows);row++)for(int x=0;x<width;x++){
+             for(int row=Mathf.Max(0,minRow);row<=Mathf.Min(320-1,minRow+feetRows);row++)for(int x=0;x<width;x++){
                int i=row*width+x;if(alpha[i].a>24){
                feetPixels++;if(Mathf.Abs(gameplay[i].r-hidden[i].r)>2||Mathf.Abs(gameplay[i].g-hidden[i].g)>2||Mathf.Abs(gameplay[i].b-hidden[i].b)>2)feetChanged++;
              }}

@@ -137,10 +137,10 @@ public partial class Game : MonoBehaviour {
       var sample=hero.NativeAngelaGearSample005(view,bank,row); Check(sample!=null,"Angela005 actual fixed pose available "+view+"/"+bank+"/"+row); if(sample==null)return null;
       // A destroyed or missing surface converts to false. The size must match the texture
       // allocated below.
-      var ms=hero.NativeAngelaGearSurface005; Check(ms&&ms.width==GlideW3311R2&&ms.height==GlideW3311R2,"Angela005 existing256px surface"); if(!ms)return null;
+      var ms=hero.NativeAngelaGearSurface005; Check(ms&&ms.width==256&&ms.height==256,"Angela005 existing256px surface"); if(!ms)return null;
       string name=LightstormCompleteCatalog029.Views[view]+"_bank"+bank+"_row"+row.ToString("00"),directory=Path.Combine(OutDir(), "angela_roles_gpu005");Directory.CreateDirectory(directory);
       // The active render texture is saved so the finally block can restore it after ReadPixels.
-      var previous=RenderTexture.active;var tex=new Texture2D(GlideW3311R2,GlideW3311R2,TextureFormat.RGBA32,false,false);Color32[] pixels=null;
+      var previous=RenderTexture.active;var tex=new Texture2D(256,256,TextureFormat.RGBA32,false,false);Color32[] pixels=null;
       try{RenderTexture.active=ms;tex.ReadPixels(new Rect(0,0,256,256),0,0);tex.Apply();pixels=tex.GetPixels32();File.WriteAllBytes(Path.Combine(directory, name+"_bits"+bits+".png"),tex.EncodeToPNG());
         var obs=GearRasterObservation005(tex,name,bits);sample["raster005"]=obs;Check(!J.B(obs,"touches_canvas_edge",false),"Angela005 actual whole-staff raster stays within original canvas "+name+" bits"+bits);
         // Only alpha is compared, with a tolerance of 1 for rounding. The baseline is the alpha
@@ -225,8 +225,8 @@ public partial class Game : MonoBehaviour {
       var crescent = (Func<float, float, float, float, float, float>)Delegate.CreateDelegate(typeof(Func<float, float, float, float, float, float>), crescentMethod);
       var smooth = (Func<float, float, float, float>)Delegate.CreateDelegate(typeof(Func<float, float, float, float>), smoothMethod);
       var guides = new List<object>();
-      guides.Add(VfxSourceGuide2093(dir, "hostile_slash", GlideW3311R2, (u, v) => crescent(u, v, .035f, .14f, 1.25f), HostileVfx.Slash));
-      guides.Add(VfxSourceGuide2093(dir, "hostile_slash_core", GlideW3311R2, (u, v) => crescent(u, v, .01f, .035f, 1.6f), HostileVfx.SlashCore));
+      guides.Add(VfxSourceGuide2093(dir, "hostile_slash", 256, (u, v) => crescent(u, v, .035f, .14f, 1.25f), HostileVfx.Slash));
+      guides.Add(VfxSourceGuide2093(dir, "hostile_slash_core", 256, (u, v) => crescent(u, v, .01f, .035f, 1.6f), HostileVfx.SlashCore));
       guides.Add(VfxSourceGuide2093(dir, "hostile_pillar", 128, (u, v) => Mathf.Exp(-u * u * 22) * smooth(1, .55f, Mathf.Abs(v)) * (.75f + .25f * Mathf.PerlinNoise(u * 3, v * 9 + 2)), HostileVfx.Pillar));
       report["source_guides2093"] = new Dictionary<string, object> { ["kind"] = "original native Unity samplers, static8bit source-art references", ["production_hostile_vfx_unchanged"] = true, ["painted_animation_or_gameplay_acceptance"] = false, ["guides"] = guides };
     }

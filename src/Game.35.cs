@@ -47,8 +47,8 @@ namespace SeltaVik
                     Check(HostileVfx.Live == 0, "2411 " + factory + " begins with no pre-existing Runner layers");
                     if (HostileVfx.Live != 0) yield break;
                     var center = hero.Position + Vector2.right * 180f;
-                    if (factory == "slam") HostileVfx.Slam(center, ConCellSize3034, Color.white, 1f, 1f);
-                    else if (factory == "nova") HostileVfx.Nova(center, ConCellSize3034, Color.white, 1f);
+                    if (factory == "slam") HostileVfx.Slam(center, 120f, Color.white, 1f, 1f);
+                    else if (factory == "nova") HostileVfx.Nova(center, 120f, Color.white, 1f);
                     else HostileVfx.Blink(center, Color.white, factory == "blink_arrival");
                     var runner = HostileVfxRunner.Get();
                     var liveField = typeof(HostileVfxRunner).GetField("live", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -66,7 +66,7 @@ namespace SeltaVik {
                 ownedRunner = runner;
                 ownedLive = live;
                 HostileVfx.Slam(hero.Position + UnityEngine.Vector2.right * 180f,
-                    ConCellSize3034, UnityEngine.Color.white, 1f, 1f);
+                    120f, UnityEngine.Color.white, 1f, 1f);
                 System.Collections.Generic.List<HostileVfxRunner.L> carriers =
                     new System.Collections.Generic.List<HostileVfxRunner.L>();
                 int sparkTrail = 0;

@@ -33,7 +33,7 @@ namespace SeltaVik
                 return;
             }
             RenderTexture target = hero.NativeHumanGearSurface005;
-            if (!target || target.width != GlideW3311R2 || target.height != GlideW3311R2)
+            if (!target || target.width != 256 || target.height != 256)
             {
                 Check(false, "HumanGear005 bounded GPU target " + address);
                 return;
@@ -52,7 +52,7 @@ namespace SeltaVik
             Directory.CreateDirectory(root);
             string file = address + "_bits" + bits + ".png";
             RenderTexture previous = RenderTexture.active;
-            Texture2D texture = new Texture2D(GlideW3311R2, GlideW3311R2, TextureFormat.RGBA32, false, false);
+            Texture2D texture = new Texture2D(256, 256, TextureFormat.RGBA32, false, false);
             Dictionary<string, object> raster = null;
             try
             {
@@ -65,7 +65,7 @@ namespace SeltaVik
                 {
                     var pixels = texture.GetPixels32();
                     int maxAlpha = 0;
-                    for (int y = 0; y < GlideW3311R2; y++) maxAlpha = Mathf.Max(maxAlpha, pixels[y * GlideW3311R2 + (GlideW3311R2 - 1)].a);
+                    for (int y = 0; y < 256; y++) maxAlpha = Mathf.Max(maxAlpha, pixels[y * 256 + (256 - 1)].a);
                     raster["registration018_last_column_max_alpha"] = maxAlpha;
                     Check(maxAlpha == 0, "Registration018 actual GPU transparent right sampling column " + address + " bits" + bits);
                 }

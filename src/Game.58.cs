@@ -362,14 +362,14 @@ public partial class Game : MonoBehaviour {
     void PaladinGearCapture005(Sprite source, int bits, string address, List<object> records) {
         if (!hero.NativePaladinGearRender005(source, bits)) { Check(false, "PaladinGear005 registered actual GPU address " + address); return; }
         RenderTexture rt = hero.NativePaladinGearSurface005;
-        // The target must exist and be exactly GlideW3311R2 on each side before it is read back.
-        if (!rt || rt.width != GlideW3311R2 || rt.height != GlideW3311R2) { Check(false, "PaladinGear005 bounded GPU target " + address); return; }
+        // The target must exist and be exactly 256 on each side before it is read back.
+        if (!rt || rt.width != 256 || rt.height != 256) { Check(false, "PaladinGear005 bounded GPU target " + address); return; }
         string dir = Path.Combine(OutDir(), "paladin_gpu005"); Directory.CreateDirectory(dir);
         string file = address + "_bits" + bits + ".png"; RenderTexture old = RenderTexture.active;
-        var texture = new Texture2D(GlideW3311R2, GlideW3311R2, TextureFormat.RGBA32, false, false);
+        var texture = new Texture2D(256, 256, TextureFormat.RGBA32, false, false);
         Dictionary<string, object> raster = null;
         try {
-            RenderTexture.active = rt; texture.ReadPixels(new Rect(0, 0, GlideW3311R2, GlideW3311R2), 0, 0); texture.Apply();
+            RenderTexture.active = rt; texture.ReadPixels(new Rect(0, 0, 256, 256), 0, 0); texture.Apply();
             File.WriteAllBytes(Path.Combine(dir, file), texture.EncodeToPNG()); raster = GearRasterObservation005(texture, address, bits);
         } finally { RenderTexture.active = old; UnityEngine.Object.Destroy(texture); }
         records.Add(new Dictionary<string, object> { ["address"] = address, ["bits"] = bits, ["file"] = "paladin_gpu005/" + file,

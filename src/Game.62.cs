@@ -252,15 +252,15 @@ namespace SeltaVik
             string label, System.Collections.Generic.Dictionary<string, object> snapshot)
         {
             var rt = hero.CompleteStaff029SurfaceForReview;
-            if (rt == null || rt.width != GlideW3311R2 || rt.height != GlideW3311R2)
+            if (rt == null || rt.width != 256 || rt.height != 256)
                 throw new System.InvalidOperationException("015 owned256 full-staff target missing");
             var previous = RenderTexture.active;
-            var image = new Texture2D(GlideW3311R2, GlideW3311R2,
+            var image = new Texture2D(256, 256,
                 TextureFormat.RGBA32, false, false);
             try
             {
                 RenderTexture.active = rt;
-                image.ReadPixels(new Rect(0, 0, GlideW3311R2, GlideW3311R2),
+                image.ReadPixels(new Rect(0, 0, 256, 256),
                     0, 0);
                 image.Apply();
                 var pixels = image.GetPixels32();
@@ -273,14 +273,14 @@ namespace SeltaVik
                     int px = Mathf.RoundToInt(System.Convert.ToSingle(point[1]));
                     int count = 0;
                     for (int yy = Mathf.Max(0, px - radius);
-                         yy <= Mathf.Min(GlideW3311R2 - 1, px + radius); yy++)
+                         yy <= Mathf.Min(256 - 1, px + radius); yy++)
                         for (int xx = Mathf.Max(0, cx - radius);
-                             xx <= Mathf.Min(GlideW3311R2 - 1, cx + radius); xx++)
+                             xx <= Mathf.Min(256 - 1, cx + radius); xx++)
                         {
                             // Snapshot points count rows from the top, but GetPixels32 rows start
                             // at the bottom. On a 256 px target, yy 0 therefore reads row 255.
-                            var c = pixels[(GlideW3311R2 - 1 - yy) *
-                                GlideW3311R2 + xx];
+                            var c = pixels[(256 - 1 - yy) *
+                                256 + xx];
                             if (c.a >= 16 && (!blue || c.b > c.r * 1.1f && c.b > c.g * 1.01f)) count++;
                         }
                     return count;
@@ -308,7 +308,7 @@ namespace SeltaVik
                     { "actual_head_blue_pixels", headBlue },
                     { "actual_lower_cap_pixels", capPixels },
                     { "raster", GearRasterObservation005(image, label, 0) },
-                    { "size", new[] { GlideW3311R2, GlideW3311R2 } },
+                    { "size", new[] { 256, 256 } },
                     { "scope", "Actual GPU target of a forced zero-delta quiet visual state; not damage, genuine combat death or clock progression." } };
             }
             finally

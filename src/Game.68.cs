@@ -41,7 +41,7 @@ namespace SeltaVik {
                 return false;
             }
             RenderTexture surface = hero.NativeGearSurface004;
-            if (!surface || surface.width != GlideW3311R2 || surface.height != GlideW3311R2) {
+            if (!surface || surface.width != 256 || surface.height != 256) {
                 Check(false, "Gear004 whole256 surface " + address);
                 return false;
             }
@@ -58,7 +58,7 @@ namespace SeltaVik {
             string dir = Path.Combine(OutDir(), "gpu");
             Directory.CreateDirectory(dir);
             RenderTexture previous = RenderTexture.active;
-            Texture2D readback = new Texture2D(GlideW3311R2, GlideW3311R2, TextureFormat.RGBA32, false, false);
+            Texture2D readback = new Texture2D(256, 256, TextureFormat.RGBA32, false, false);
             Dictionary<string, object> raster = null;
             try {
                 RenderTexture.active = surface;

@@ -182,7 +182,7 @@ public partial class Game : MonoBehaviour
         top = scroll.verticalNormalizedPosition;
         // A positive wheel y should raise verticalNormalizedPosition toward 1, the top of a Unity
         // ScrollRect.
-        InputSystem.QueueStateEvent(mouse, new MouseState { position = point, scroll = new Vector2(0f, Game.ConCellSize3034) }); yield return Frames(3);
+        InputSystem.QueueStateEvent(mouse, new MouseState { position = point, scroll = new Vector2(0f, 120f) }); yield return Frames(3);
         // The neutral state right after means only one wheel delta is applied.
         InputSystem.QueueStateEvent(mouse, new MouseState { position = point }); yield return Frames(2);
         Check(scroll.verticalNormalizedPosition > top + .001f, context + " actual wheel scrolls toward beginning");

@@ -125,7 +125,7 @@ public partial class Game : MonoBehaviour {
             encounterActive = false; hoveredFoe = lastStruck = null;
             foreach (Foe foe in near) foe.state = FoeState.Idle;
             plateOwner.transform.position = hero.Position + new Vector2(0f, 100f);
-            labels.AddPlate(plateOwner.transform, new Vector2(0f, Game.ConCellSize3034), "VENUE / TRANSFER CONSOLE", UI.Gold, 15);
+            labels.AddPlate(plateOwner.transform, new Vector2(0f, 120f), "VENUE / TRANSFER CONSOLE", UI.Gold, 15);
 
             // The equipped ring has every stat zeroed and the dropped ring has large ones, so the
             // caption must flag UPGRADE.

@@ -464,7 +464,7 @@ namespace SeltaVik
                 Check(Mathf.Abs(op.Timer - op.Limit) < 0.01f, "death during the collapse resets its clock");
                 // the escape-condition timeout: wait for the clock to reset, then check the
                 // hero is back at the last spindle with a fresh clock
-                SideOpStandAt(sideOp.start + new Vector2(0, ConCellSize3034));
+                SideOpStandAt(sideOp.start + new Vector2(0, 120f));
                 float limit3248 = op.Limit, timerStart3248 = op.Timer, prev3248 = op.Timer, lowest3248 = op.Timer, elapsed3248 = 0f;
                 float wall3248 = Time.realtimeSinceStartup; int frames3248 = 0;
                 // cap the wait on the timer's own progress, with a wall-clock guard

@@ -526,7 +526,7 @@ namespace SeltaVik {
             foreach (var leftover in new List<Foe>(Enemies())) { foes.Remove(leftover); UnityEngine.Object.Destroy(leftover.gameObject); }
             foreach (var zone in zones) if (zone != null && zone.hostile) zone.Expire();
             dn.foeRoom.Clear(); dn.nemesisEscape.Clear(); enemyFrame = -1;
-            Burst(hero.Position, ConCellSize3034, V.Hex("9b7bff"), 0.6f, 5);
+            Burst(hero.Position, 120f, V.Hex("9b7bff"), 0.6f, 5);
             hero.Position = world.NearestWalkable(Iso.World(dn.layout.ArenaEntry));
             // Max keeps any longer invincibility that is already running.
             hero.invincible = Mathf.Max(hero.invincible, 1.5f);

@@ -67,7 +67,7 @@ namespace SeltaVik
             shadow.color = new Color(0f, 0f, 0f, 0.65f);
             Art.Fit(shadow, new Vector2(70f, 26f));
             guardianGlow027 = Art.Renderer(guardianRoot027.transform, "RackGlow", Art.Glow, Art.AdditiveMat, -30988);
-            Art.Fit(guardianGlow027, new Vector2(ConCellSize3034, 48f));
+            Art.Fit(guardianGlow027, new Vector2(120f, 48f));
             SpriteSet set = SpriteLibrary.Get("lyra");
             guardianIdle027 = set.Get("idle", Dirs.Names[V.DirIndex(boss.Position - guardianAt027)]);
             Sprite first = guardianIdle027 != null && guardianIdle027.frames != null && guardianIdle027.frames.Length != 0 ? guardianIdle027.frames[0] : null;

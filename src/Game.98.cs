@@ -114,7 +114,7 @@ namespace SeltaVik
             Vector2 exitAt = world.NearestWalkable(hero.Position + new Vector2(-150, 40), hero.radius);
             // If the default exit spot is unreachable, the portal goes on the other side of the
             // hero.
-            if (!SideOpReachable(hero.Position, exitAt)) exitAt = world.NearestWalkable(hero.Position + new Vector2(ConCellSize3034, -40), hero.radius);
+            if (!SideOpReachable(hero.Position, exitAt)) exitAt = world.NearestWalkable(hero.Position + new Vector2(120f, -40), hero.radius);
             run.exit = Drop(exitAt, "portal"); run.exit.key = "sideop";
             sound.Play("portal"); ImpactShake(0.4f);
             Toast((run.story ? "THE MILITARY NET IS DOWN • " : "FIELD REQUEST COMPLETE • ") + run.summary);

@@ -212,8 +212,8 @@ namespace SeltaVik
                     mode = GameMode.Pause;
                     Check(HostileVfx.Live == 0, "3078 " + factory + " carrier " + i + " begins with no Runner layers");
                     var center = hero.Position + Vector2.right * 180f;
-                    if (i == 0) HostileVfx.Slam(center, ConCellSize3034, Color.white, 1f, 1f);
-                    else HostileVfx.Nova(center, ConCellSize3034, Color.white, 1f);
+                    if (i == 0) HostileVfx.Slam(center, 120f, Color.white, 1f, 1f);
+                    else HostileVfx.Nova(center, 120f, Color.white, 1f);
                     mode = GameMode.Play; yield return Frames(2); mode = GameMode.Pause;
                     var runner = HostileVfxRunner.Get();
                     var live = runner != null && liveField != null ? (List<HostileVfxRunner.L>)liveField.GetValue(runner) : null;

@@ -55,7 +55,7 @@ namespace SeltaVik
                     for (int x = Mathf.Max(0, Mathf.RoundToInt(contact.x) - 24); x <= Mathf.Min(read.width - 1, Mathf.RoundToInt(contact.x) + 24); x++)
                         if (colors[y * read.width + x].a > 24) painted++;
                 Check(painted > 2, label + " actual painted support sole is present near its contact target; pixels=" + painted);
-                target = new RenderTexture(GlideW3311R2, GlideH3311R2, 16, RenderTextureFormat.ARGB32);
+                target = new RenderTexture(256, 320, 16, RenderTextureFormat.ARGB32);
                 target.Create();
                 cameraObject = new GameObject("Motion005 actual-body camera");
                 var camera = cameraObject.AddComponent<Camera>();
@@ -135,12 +135,12 @@ namespace SeltaVik
         {
             int changed = 0, faceChanged = 0;
             for (int y = 20; y < 144; y++)
-                for (int x = 0; x < GlideW3311R2; x++)
+                for (int x = 0; x < 256; x++)
                 {
                     // Rows are counted from the top, and GetPixels32 starts at the bottom row, so
                     // the row index is flipped. Both arrays must be at least
-                    // GlideW3311R2×GlideH3311R2, and GlideH3311R2 must be at least 144.
-                    int i = (GlideH3311R2 - 1 - y) * GlideW3311R2 + x;
+                    // 256×320; the rows read stop at 144.
+                    int i = (320 - 1 - y) * 256 + x;
                     Color32 a = first[i], b = second[i];
                     int difference = Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) + Mathf.Abs(a.a - b.a);
                     // A pixel counts only if the summed channel difference exceeds 24 and at least
@@ -255,7 +255,7 @@ namespace SeltaVik
                 // gives -π/2.
                 Vector2 v = V.FromAngle(-Array.IndexOf(Dirs.Names, direction) * Mathf.PI / 4f);
                 hero.attackAnim = 0f; hero.stagger = 0f; MotionSet(hero, "poseRecovery", 0f);
-                MotionSet(hero, "travelVelocity", v * ConCellSize3034);
+                MotionSet(hero, "travelVelocity", v * 120f);
                 hero.facing = v;
                 hero.UpdateAnimation(0f);
                 MotionNear(MotionGet<float>(hero, "stridePhase"), 0.57f, hero.kind + " rapid view change keeps gait phase " + direction, 0.001f);

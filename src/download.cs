@@ -56,9 +56,9 @@ internal sealed partial class HeistOp : SideOpMechanic {
   if(wedges.TryGetValue(key,out sp))return sp;
   // The loops and the pixel array use a 128 by 256 layout, with x running away from the pivot and
   // y across the wedge.
-  Texture2D t=new Texture2D(128,GlideW3311R2,TextureFormat.RGBA32,false){wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear};
+  Texture2D t=new Texture2D(128,256,TextureFormat.RGBA32,false){wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear};
   Color32[] px=new Color32[128*256];
-  for(int y=0;y<GlideW3311R2;y++)for(int x=0;x<128;x++){
+  for(int y=0;y<256;y++)for(int x=0;x<128;x++){
    // u runs 0 to 1 from the pivot outward and v runs -1 to 1 across, so r is the distance in
    // sprite lengths and ang is the angle off the centre axis.
    float u=(x+0.5f)/128,v=((y+0.5f)/256)*2-1,r=Mathf.Sqrt(u*u+v*v),ang=Mathf.Abs(Mathf.Atan2(v,u));
@@ -234,7 +234,7 @@ internal sealed class PursuitOp : SideOpMechanic {
   g.Toast("RAGE NODE "+broken+" OF "+Total+" BROKEN");
   Say(Line("node",broken-1));
   // Each broken node calls a small pack of foes nearby.
-  if(g.SideOpSpawnPoint(node.Position,ConCellSize3034,240,out Vector2 at))g.SideOpPack(at,2,null,40,ConCellSize3034);
+  if(g.SideOpSpawnPoint(node.Position,120f,240,out Vector2 at))g.SideOpPack(at,2,null,40,120f);
   return true;}
  public override void Killed(Foe foe){
   if(foe==jules&&!subdued)Subdue(foe.Position,false);}
@@ -307,7 +307,7 @@ internal sealed class DarknessOp : SideOpMechanic {
   Transform t=new GameObject("SideOpBeacon").transform;t.SetParent(g.SideOpRoot,false);t.position=p;
   Lights.Attach(t,new Color(1,.9f,.62f),BeaconRadius,1.1f);
   run.checkpoint=p;g.sound.Play("portal");
-  g.Burst(p+new Vector2(0,40),ConCellSize3034,new Color(1,.9f,.62f),.7f,5);
+  g.Burst(p+new Vector2(0,40),120f,new Color(1,.9f,.62f),.7f,5);
   g.Toast("BEACON "+lit.Count+" OF "+Total+" LIT");
   Say(Line("beacon",lit.Count-1));
   if(lit.Count>=Total)SpawnOwner();}
