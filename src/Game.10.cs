@@ -599,7 +599,7 @@ yield return new Staff012Recipe
 Branch = 1, Row = 0, Frames = 150 };
 yield return new Staff012Recipe
 { Name = "tempest_crown_expiry", Action = Act.Ultimate,
-Branch = 0, Row = 3, Frames = SceneLimit };
+Branch = 0, Row = 3, Frames = 240 };
 yield return new Staff012Recipe
 { Name = "astral_gravity_well", Action = Act.Skill2,
 Branch = 1, Row = 1, Frames = 150 };
@@ -614,10 +614,10 @@ yield return new Staff012Recipe
 Branch = 2, Row = 2, Frames = 165 };
 yield return new Staff012Recipe
 { Name = "astral_event_horizon_expiry", Action = Act.Ultimate,
-Branch = 1, Row = 3, Frames = SceneLimit };
+Branch = 1, Row = 3, Frames = 240 };
 yield return new Staff012Recipe
 { Name = "winterglass_cathedral_expiry", Action = Act.Ultimate,
-Branch = 2, Row = 3, Frames = SceneLimit };
+Branch = 2, Row = 3, Frames = 240 };
 yield return new Staff012Recipe
 { Name = "tempest_set_proc", Action = Act.Skill1,
 Branch = 0, Row = 0, Proc = true, Frames = 180 };

@@ -83,9 +83,9 @@ public partial class Game : MonoBehaviour {
 
     float ProjectileDamage(Projectile shot, ref bs scope) {
         float before = scope.echo.hp;
-        // This steps at 60 Hz until the shot deactivates or SceneLimit steps pass, so a miss
+        // This steps at 60 Hz until the shot deactivates or 240 steps pass, so a miss
         // reports 0.
-        for (int i = 0; i < SceneLimit && shot.active; i++) shot.Tick(1f / 60f);
+        for (int i = 0; i < 240 && shot.active; i++) shot.Tick(1f / 60f);
         return before - scope.echo.hp; }
 
     float DirectDamage(int slot, [Optional, DefaultParameterValue("physical")] string type, ref bs scope) {

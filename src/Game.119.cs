@@ -202,7 +202,7 @@ namespace SeltaVik {
             if (echoes == null || echoes.Pieces.Count == 0) yield break;
             var node = echoes.Pieces[0];
             hero.Position = world.NearestWalkable(node.Position + new Vector2(40, 0), hero.radius);
-            for (int i = 0; Enemies().Count < 28 && i < ForgeSetCost; i++)
+            for (int i = 0; Enemies().Count < 28 && i < 80; i++)
                 SpawnEnemy("bleed_gamer", world.NearestWalkable(
                     hero.Position + V.FromAngle(i * 0.7f) * 170, 0), false);
             // Spawning stops at 28 foes, the cap this check expects.

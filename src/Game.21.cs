@@ -80,7 +80,7 @@ namespace SeltaVik
                     XpSeed(30, 0, true, 1, 1240); XpRender(0f);
                     XpRenderedCheck(1240f / 1280f, "OC XP 1240 / 1280", "OC 1240/1280", 30, 1, context + " OC1 near full", compact);
                     yield return Shot("xp_oc1_near_" + size.x + "x" + size.y, true);
-                    EndgameAccount.Gain(ForgeSetCost, chosen); Check(EndgameAccount.Rank == 2 && EndgameAccount.Xp == 40, context + " authoritative OC rank/remainder updates immediately");
+                    EndgameAccount.Gain(80, chosen); Check(EndgameAccount.Rank == 2 && EndgameAccount.Xp == 40, context + " authoritative OC rank/remainder updates immediately");
                     XpRender(.2f); XpRenderedCheck(1f, "OC XP 1280 / 1280", "OC 1280/1280", 30, 1, context + " OC1 full", compact);
                     yield return Shot("xp_oc1_full_" + size.x + "x" + size.y, true);
                     XpRender(.2f); XpRenderedCheck(40f / 1360f, "OC XP 40 / 1360", "OC 40/1360", 30, 2, context + " OC2 rolled", compact);
@@ -110,22 +110,22 @@ namespace SeltaVik
                     // (80–81).
                     Check(!hud.ToastPanel.gameObject.activeInHierarchy, context + " recovery toast waits for the displayed level");
                     yield return Shot("xp_recovery_full_" + size.x + "x" + size.y, true);
-                    XpRender(.2f); XpRenderedCheck(PanelLimit / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " recovered30 returns to actual OC progress", compact);
+                    XpRender(.2f); XpRenderedCheck(340 / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " recovered30 returns to actual OC progress", compact);
                     Check(hud.ToastPanel.gameObject.activeInHierarchy && hud.ToastPanel.GetComponentInChildren<Text>().text == "LEVEL 30 RECOVERED • Earned skill points preserved", context + " recovered30 toast agrees with the presented OC transition");
                     // RememberLevel(30) recreates the after-death recovery case without a death.
                     // The next level-up is then a recovery with a deferred toast.
-                    XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f);
+                    XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f);
                     hero.GainXp(1); XpRender(.2f); hud.ClearToast(); yield return Frames(1); XpRender(.2f);
-                    XpRenderedCheck(PanelLimit / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " canceled recovery still presents actual OC", compact);
+                    XpRenderedCheck(340 / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " canceled recovery still presents actual OC", compact);
                     Check(!hud.ToastPanel.gameObject.activeInHierarchy, context + " ClearToast cancels deferred recovery feedback");
-                    XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f); hero.GainXp(1); XpRender(.2f);
+                    XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f); hero.GainXp(1); XpRender(.2f);
                     // An ordinary toast appears at once, and the queued recovery must not
                     // overwrite it on a later frame (90).
                     hud.Toast("Current reward notice"); XpRender(0f);
                     Check(hud.ToastPanel.gameObject.activeInHierarchy && hud.ToastPanel.GetComponentInChildren<Text>().text == "Current reward notice", context + " ordinary reward toast remains immediate during rollover");
                     yield return Frames(1); XpRender(.2f);
                     Check(hud.ToastPanel.gameObject.activeInHierarchy && hud.ToastPanel.GetComponentInChildren<Text>().text == "Current reward notice", context + " canceled recovery cannot replace a newer ordinary notice");
-                    XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f);
+                    XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f);
                     hero.GainXp(1); XpRender(.2f); DifficultyXpOwnState013(chosen, 3, true);
                     hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical"); XpRender(.01f);
                     hero.dead = false; mode = GameMode.Play; XpRender(0f);
@@ -186,11 +186,11 @@ namespace SeltaVik
                     // Profile and hero switching run only at the non-compact size.
                     if (!compact)
                     {
-                        XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f);
+                        XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f);
                         // Switching to another profile file must reset the presentation and drop
                         // feedback queued under the previous file.
                         hero.GainXp(1); XpRender(.2f); string profilePath = Prefs.FilePath; Prefs.UseFile(profilePath + ".other");
-                        XpRender(0f); XpRenderedCheck(PanelLimit / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " profile replacement presents current OC immediately", false);
+                        XpRender(0f); XpRenderedCheck(340 / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " profile replacement presents current OC immediately", false);
                         Check(!hud.ToastPanel.gameObject.activeInHierarchy, context + " recovery feedback belongs to its original profile");
                         Prefs.UseFile(profilePath); XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(0.02f);
                         string fixturePath = Prefs.FilePath; Prefs.UseFile(fixturePath + ".other");

@@ -208,9 +208,9 @@ namespace SeltaVik
                     else
                     {
                         // Control 2 uses radius 34, control 1 uses 55, and controls 3 to 5 use
-                        // CommsLimit. Controls 2 and 4 take tile 3, control 3 passes charging =
+                        // 170. Controls 2 and 4 take tile 3, control 3 passes charging =
                         // true, and control 5 swaps gold for a blue colour.
-                        float radius = control == 2 ? 34 : control == 1 ? 55 : CommsLimit;
+                        float radius = control == 2 ? 34 : control == 1 ? 55 : 170;
                         Color color = control == 5 ? new Color(0.1f, 0.2f, 1f) : gold;
                         int tile = control == 2 || control == 4 ? 3 : 4;
                         spark = Spark.CreateDariusMotes4423(this, combatRoot, hero.Position, radius, color, 0.35f, tile, 0f, control == 3, null, default(Vector2), false, true, false);

@@ -91,8 +91,8 @@ namespace SeltaVik
                 Prefs.endgame = new Dictionary<string, object> { { "rank", 1 }, { "xp", 1240 },
                     { "records", new Dictionary<string, object> { { "keep", "unchanged" } } } };
                 int oldRank = EndgameAccount.Rank;
-                EndgameAccount.Gain(ForgeSetCost, kind);
-                int expectedAccount = Mathf.RoundToInt(ForgeSetCost * Difficulty.ExperienceMultiplier(kind));
+                EndgameAccount.Gain(80, kind);
+                int expectedAccount = Mathf.RoundToInt(80 * Difficulty.ExperienceMultiplier(kind));
                 Check(EndgameAccount.Rank == oldRank + 1
                     && EndgameAccount.Xp == 1240 + expectedAccount - 1280,
                     "XP013 same own rate applies once to Overclock threshold " + difficulty);

@@ -154,7 +154,7 @@ namespace SeltaVik
                     var records = new List<object>();
                     var addresses = hero.NativeHumanGearAddresses005(false);
                     var gaits = hero.NativeHumanGearAddresses005(true);
-                    int statics = kind == "lyra" ? ForgeSetCost : 8 * 4 * 3;
+                    int statics = kind == "lyra" ? 80 : 8 * 4 * 3;
                     Check(addresses != null && addresses.Count == statics && gaits != null && gaits.Count == 8 * 4, "HumanGear005 exact actual selected static and gait addresses");
                     var source = hero.NativeHumanGearSource005;
                     var gaitSnapshot = J.Obj(J.Get(hero.NativeHumanGearSnapshot005(), "lower_gait016"));

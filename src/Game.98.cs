@@ -135,7 +135,7 @@ namespace SeltaVik
             // Replays and repeats pay half, with integer division. With banked 2, a first clear
             // gives 580 xp and a later one gives 290.
             int xp = (300 + banked * 140) / (firstClear ? 1 : 2);
-            int gold = Mathf.RoundToInt((ForgeSetCost + banked * 45) / (firstClear ? 1.0f : 2.0f) * run.mech.GoldBonus());
+            int gold = Mathf.RoundToInt((80 + banked * 45) / (firstClear ? 1.0f : 2.0f) * run.mech.GoldBonus());
             hero.GainXp(xp); hero.gold += gold;
             // Rarity is at least 2, then raised to the stage minimum, then limited to what the
             // hero level allows.

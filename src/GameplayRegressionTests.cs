@@ -148,9 +148,9 @@ namespace SeltaVik
 
         void CoreLine(int count)
         {
-            // Targets start ForgeSetCost along +x and are spaced 90 apart, e.g. three targets at
+            // Targets start 80 along +x and are spaced 90 apart, e.g. three targets at
             // +0, +90 and +180 beyond it.
-            for (int i = 0; i < count; i++) CoreTarget(Vector2.right * (ForgeSetCost + 90f * i));
+            for (int i = 0; i < count; i++) CoreTarget(Vector2.right * (80 + 90f * i));
         }
 
         int CoreHitCount()
