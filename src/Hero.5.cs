@@ -366,9 +366,9 @@ namespace SeltaVik
         {
             if (slot == -1)
             {
-                // The counter only advances with hype_shot unlocked. Every StashRows-th basic shot
+                // The counter only advances with hype_shot unlocked. Every 10th basic shot
                 // adds the coin.
-                if (Sig("hype_shot") && ++hypeCount >= StashRows)
+                if (Sig("hype_shot") && ++hypeCount >= 10)
                 {
                     hypeCount = 0;
                     var coin = game.Shoot(SigMuzzle(aim), aim, ShotPower * 1.8f, false, 1, false, kind);

@@ -147,11 +147,11 @@ namespace SeltaVik
                     }
                     if (Sig("escalation") && cbMove.Length > 0)
                     {
-                        // Strikes within 1 s of the previous one add a stack, up to StashRows.
+                        // Strikes within 1 s of the previous one add a stack, up to 10.
                         // lastStrike updates on every strike. Each stack adds 4%: 5 stacks give
                         // ×1.2.
                         if (sigClock - lastStrike <= 1f && ProcReady("escalation", 0.08f))
-                            escalation = Mathf.Min(StashRows, escalation + 1);
+                            escalation = Mathf.Min(10, escalation + 1);
                         lastStrike = sigClock;
                         amount *= 1f + 0.04f * escalation;
                     }
@@ -166,9 +166,9 @@ namespace SeltaVik
                     if (Sig("input_replay") && foe.frostStun > 0 && cbMove != "snare")
                     {
                         // Each entry holds (stored damage, hit count). Each frozen hit banks 40%
-                        // until StashRows hits are stored; snare hits are not banked.
+                        // until 10 hits are stored; snare hits are not banked.
                         var pile = replay.TryGetValue(foe, out var p) ? p : (0f, 0);
-                        if (pile.Item2 < StashRows) replay[foe] = (pile.Item1 + amount * 0.4f, pile.Item2 + 1);
+                        if (pile.Item2 < 10) replay[foe] = (pile.Item1 + amount * 0.4f, pile.Item2 + 1);
                     }
                     if (Sig("privilege_escalation") && foe.markTime > 0 && privilegeBudget >= 2f)
                     {
@@ -271,7 +271,7 @@ namespace SeltaVik
                 fr.skillTag = "fortress";
             }
             if (Sig("going_viral") && dealt > 0 && ProcReady("viewers_lost", 0.5f))
-                viewers = Mathf.Max(0, viewers - StashRows);
+                viewers = Mathf.Max(0, viewers - 10);
             // This shares the "total_rollback" proc key with SignatureSurvive, so one 30 s
             // cooldown covers both the low-hp and the lethal trigger. hp > 0 leaves the lethal
             // case to SignatureSurvive.
