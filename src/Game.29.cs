@@ -51,7 +51,7 @@ namespace SeltaVik
                 // A transparent clear gives uncovered pixels alpha 0, so only the sprite counts
                 // toward the alpha >= 8 visibility rule.
                 camera.clearFlags = CameraClearFlags.SolidColor; camera.backgroundColor = Color.clear;
-                camera.cullingMask = UnknownSlot; camera.nearClipPlane = .01f; camera.farClipPlane = 100f;
+                camera.cullingMask = 1 << 31; camera.nearClipPlane = .01f; camera.farClipPlane = 100f;
                 camera.targetTexture = target;
                 rendererObject = new GameObject("VFX2408 fixed renderer"); rendererObject.layer = 31;
                 SpriteRenderer r = rendererObject.AddComponent<SpriteRenderer>();

@@ -31,7 +31,7 @@ public partial class Game : MonoBehaviour {
    target=new RenderTexture(128,128,16,RenderTextureFormat.ARGB32); if(!target.Create())throw new InvalidOperationException("3078 render texture creation failed"); pixels=new Texture2D(128,128,TextureFormat.RGBA32,false);
    // The camera stays disabled so it never renders on its own; pixels come only from explicit
    // reads into the fixed 128x128 target.
-   cameraObject=new GameObject("VFX3078 isolated camera"); var camera=cameraObject.AddComponent<Camera>(); camera.enabled=false; camera.orthographic=true; camera.aspect=1f; camera.clearFlags=CameraClearFlags.SolidColor; camera.backgroundColor=Color.clear; camera.cullingMask=UnknownSlot; camera.nearClipPlane=0.01f; camera.farClipPlane=100f; camera.targetTexture=target;
+   cameraObject=new GameObject("VFX3078 isolated camera"); var camera=cameraObject.AddComponent<Camera>(); camera.enabled=false; camera.orthographic=true; camera.aspect=1f; camera.clearFlags=CameraClearFlags.SolidColor; camera.backgroundColor=Color.clear; camera.cullingMask=1<<31; camera.nearClipPlane=0.01f; camera.farClipPlane=100f; camera.targetTexture=target;
    rendererObject=new GameObject("VFX3078 fixed renderer"); rendererObject.layer=31; var renderer=rendererObject.AddComponent<SpriteRenderer>(); renderer.color=new Color(0.45f,0.35f,0.25f,0.6f);
    var materials=new[]{Art.SpriteMat,Art.AdditiveMat}; var shaderNames=new[]{"sprite","additive"};
    for(int i=0;i<3;i++) for(int material=0;material<2;material++){string label=shaderNames[material]+"_"+roles[i]; var original=materials[material];

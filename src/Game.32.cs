@@ -62,7 +62,7 @@ var previous=RenderTexture.active;bool oldSRGB=GL.sRGBWrite;var savedMode=mode;G
 try{
 target=new RenderTexture(128,128,16,RenderTextureFormat.ARGB32);if(!target.Create())throw new InvalidOperationException("3934 render texture creation failed");pixels=new Texture2D(128,128,TextureFormat.RGBA32,false);
 // The camera is disabled so it does not render by itself each frame.
-cameraObject=new GameObject("VFX3934 isolated ArtTile4 camera");var camera=cameraObject.AddComponent<Camera>();camera.enabled=false;camera.orthographic=true;camera.aspect=1f;camera.clearFlags=CameraClearFlags.SolidColor;camera.backgroundColor=Color.clear;camera.cullingMask=UnknownSlot;camera.nearClipPlane=.01f;camera.farClipPlane=100f;camera.targetTexture=target;
+cameraObject=new GameObject("VFX3934 isolated ArtTile4 camera");var camera=cameraObject.AddComponent<Camera>();camera.enabled=false;camera.orthographic=true;camera.aspect=1f;camera.clearFlags=CameraClearFlags.SolidColor;camera.backgroundColor=Color.clear;camera.cullingMask=1<<31;camera.nearClipPlane=.01f;camera.farClipPlane=100f;camera.targetTexture=target;
 rendererObject=new GameObject("VFX3934 exact ArtTile4 renderer");rendererObject.layer=31;var r=rendererObject.AddComponent<SpriteRenderer>();r.color=new Color(.45f,.35f,.25f,.6f);
 var bases=new[]{Art.SpriteMat,Art.AdditiveMat};var names=new[]{"sprite","additive"};
 for(int blend=0;blend<bases.Length;blend++){

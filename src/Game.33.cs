@@ -161,7 +161,7 @@ public partial class Game : MonoBehaviour
             cameraObject=new GameObject("VFX4020 isolated ArtTile6 camera");
             Camera camera=cameraObject.AddComponent<Camera>(); camera.enabled=false;
             camera.orthographic=true;camera.aspect=1;camera.clearFlags=CameraClearFlags.SolidColor;
-            camera.backgroundColor=Color.clear;camera.cullingMask=UnknownSlot;camera.nearClipPlane=.01f;camera.farClipPlane=100f;
+            camera.backgroundColor=Color.clear;camera.cullingMask=1<<31;camera.nearClipPlane=.01f;camera.farClipPlane=100f;
             camera.targetTexture=target;
             rendererObject=new GameObject("VFX4020 exact ArtTile6 renderer");rendererObject.layer=31;
             SpriteRenderer r=rendererObject.AddComponent<SpriteRenderer>();

@@ -365,7 +365,7 @@ namespace SeltaVik
                 // reads.
                 camera.enabled = false;
                 camera.orthographic = true; camera.aspect = 1f; camera.clearFlags = CameraClearFlags.SolidColor;
-                camera.backgroundColor = Color.clear; camera.cullingMask = UnknownSlot;
+                camera.backgroundColor = Color.clear; camera.cullingMask = 1 << 31;
                 camera.nearClipPlane = 0.01f; camera.farClipPlane = 100f; camera.targetTexture = target;
                 rendererObject = new GameObject("VFX4369 exact HostileSpark renderer")
                 { layer = 31 };

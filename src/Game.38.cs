@@ -439,7 +439,7 @@ namespace SeltaVik {
                 // The clear background makes untouched pixels fully transparent, so alpha
                 // comparisons see only the sprite.
                 camera.backgroundColor = UnityEngine.Color.clear;
-                camera.cullingMask = UnknownSlot;
+                camera.cullingMask = 1 << 31;
                 camera.nearClipPlane = 0.01f;
                 camera.farClipPlane = 100f;
                 camera.targetTexture = target;
