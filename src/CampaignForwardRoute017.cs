@@ -244,7 +244,7 @@ namespace SeltaVik
         {
             object raw=J.Get(context,key);
             // A negative int passes here, and the callers' range checks reject it.
-            if(raw is int){int value=(int)raw;return value;}
+            if(raw is int)return (int)raw;
             if(raw is double){double value=(double)raw;if(value>=0&&value<=int.MaxValue&&value==Math.Truncate(value))return (int)value;}
             throw new InvalidOperationException("Invalid original checkpoint "+key);
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 namespace SeltaVik { public static class FennoriaRealmArt022 {
  static List<Texture2D> floor; static Sprite[] glyphs; static Sprite monolith,cube,horizon;
- static Texture2D New(int w,int h,string name){var t=new Texture2D(w,h,TextureFormat.RGBA32,false){wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear,name=name};return t;}
+ static Texture2D New(int w,int h,string name){return new Texture2D(w,h,TextureFormat.RGBA32,false){wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear,name=name};}
  /// <summary>
  /// Nine tiles, each seeded from its index, so every run paints the same ones. The diamond spans
  /// columns 32 to 224 and rows 48 to 144 of the 256×192 texture, and alpha fades over its last

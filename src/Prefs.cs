@@ -881,8 +881,7 @@ namespace SeltaVik
     internal static bool RetryBrowserProtection002(BrowserPreparedSave002 prepared)
     {
         if (!prepared.primaryCommitted || prepared.path != FilePath) return false;
-        bool protectedOk = CampaignCommitmentJournal001.ObservePrimarySaved(prepared.path, prepared.text);
-        return protectedOk;
+        return CampaignCommitmentJournal001.ObservePrimarySaved(prepared.path, prepared.text);
     }
     internal static void RejectBrowserPending002(BrowserPreparedSave002 prepared)
     {
