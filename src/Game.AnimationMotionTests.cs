@@ -33,7 +33,7 @@ hero.stagger = 0f;
 MotionSet(hero, "poseRecovery", 0f);
 hero.facing = aim;
 hero.BeginAttack(aim, .40f, .12f, false);
-MotionSet(hero, "travelVelocity", aim * (reverse ? -ConCellSize3034 : ConCellSize3034));
+MotionSet(hero, "travelVelocity", aim * (reverse ? -120f : 120f));
 string label = hero.kind + " " + key + (reverse ? " backstep" : " forward");
 for (int i = 0; i < 8; i++)
 {
@@ -191,7 +191,7 @@ MotionSet(hero, "poseRecovery", 0f);
 hero.facing = aim;
 hero.BeginAttack(aim, .40f, .12f, false);
 hero.attackAnim = .26f;
-MotionSet(hero, "travelVelocity", aim * ConCellSize3034);
+MotionSet(hero, "travelVelocity", aim * 120f);
 MotionSet(hero, "stridePhase", .30f);
 hero.UpdateAnimation(0f);
 MotionGuard(MotionCaptureUiRefresh2955,
@@ -561,7 +561,7 @@ yield return new Staff012Recipe
 { Name = "core0_storm_conduit_hit", Action = Act.Core, Core = 0 };
 yield return new Staff012Recipe
 { Name = "core0_storm_conduit_miss", Action = Act.Core, Core = 0,
-Miss = true, Frames = TransmuteCost };
+Miss = true, Frames = 60 };
 Staff012Recipe head = new Staff012Recipe
 { Name = "core1_frost_stream", Action = Act.Core, Core = 1 };
 yield return head;
@@ -599,7 +599,7 @@ yield return new Staff012Recipe
 Branch = 1, Row = 0, Frames = 150 };
 yield return new Staff012Recipe
 { Name = "tempest_crown_expiry", Action = Act.Ultimate,
-Branch = 0, Row = 3, Frames = SceneLimit };
+Branch = 0, Row = 3, Frames = 240 };
 yield return new Staff012Recipe
 { Name = "astral_gravity_well", Action = Act.Skill2,
 Branch = 1, Row = 1, Frames = 150 };
@@ -614,10 +614,10 @@ yield return new Staff012Recipe
 Branch = 2, Row = 2, Frames = 165 };
 yield return new Staff012Recipe
 { Name = "astral_event_horizon_expiry", Action = Act.Ultimate,
-Branch = 1, Row = 3, Frames = SceneLimit };
+Branch = 1, Row = 3, Frames = 240 };
 yield return new Staff012Recipe
 { Name = "winterglass_cathedral_expiry", Action = Act.Ultimate,
-Branch = 2, Row = 3, Frames = SceneLimit };
+Branch = 2, Row = 3, Frames = 240 };
 yield return new Staff012Recipe
 { Name = "tempest_set_proc", Action = Act.Skill1,
 Branch = 0, Row = 0, Proc = true, Frames = 180 };

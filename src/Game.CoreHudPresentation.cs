@@ -31,9 +31,9 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
         // Disabling this component keeps its own Update from ticking the game between the proof's
         // manual ticks.
         enabled = false; CoreResetAction(); mode = GameMode.Play;
-        // Starting resource at SurgeTarget gives the cost check after the first press a known
+        // Starting resource at 100 gives the cost check after the first press a known
         // baseline.
-        inputGuard = 0; hero.godMode = true; hero.resource = SurgeTarget;
+        inputGuard = 0; hero.godMode = true; hero.resource = 100f;
         hero.tree.ResetHudOrder();
         autoAim = hero.Position + Vector2.right * 600;
         // Empty PC bindings make the labels come from the default controls, not from saved user
@@ -66,8 +66,8 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
         yield return tile;
         Controls.Bot.held.Add(Act.Core); CoreRapidTick(0f, false);
         Check(hero.WhirlwindChanneling, caption + " paid production channel begins");
-        // Expected value is SurgeTarget minus step 3's configured cost, within .015.
-        CoreNear(hero.resource, SurgeTarget - hero.CoreConfigured(3).cost, caption + " initial contact pays the displayed step", .015f);
+        // Expected value is 100 minus step 3's configured cost, within .015.
+        CoreNear(hero.resource, 100f - hero.CoreConfigured(3).cost, caption + " initial contact pays the displayed step", .015f);
         // The tile switches from HOLD to SPIN only after the channel starts, so the layout is
         // rebuilt before checking.
         TouchHud.Instance.RefreshLayout(); hud.Refresh(); Canvas.ForceUpdateCanvases();
@@ -94,7 +94,7 @@ IEnumerator<object> CoreHudPresentationProof(Vector2Int size)
                 yield return tile;
                 // Reset the attack timer and resource so the X press can start and pay for a fresh
                 // channel.
-                hero.attackTimer = 0; hero.resource = SurgeTarget;
+                hero.attackTimer = 0; hero.resource = 100f;
                 PadState(pad, default(GamepadState).WithButton(GamepadButton.X, true)); CoreRapidTick(0f, false);
                 TouchHud.Instance.RefreshLayout(); hud.Refresh(); Canvas.ForceUpdateCanvases();
                 Check(hero.WhirlwindChanneling, "Cyclone controller " + sizeLabel + " actual X press begins channel");
@@ -147,13 +147,13 @@ IEnumerator<object> CycloneCapture(Vector2 origin)
             yield return Frames(1); SnapCamera();
             var shot = RenderScreenshot(false);
             var screen = cam.WorldToViewportPoint(hero.Position + new Vector2(0, 65));
-            int w = Mathf.Min(W, shot.width), h = Mathf.Min(GlideH3311R2, shot.height);
+            int w = Mathf.Min(W, shot.width), h = Mathf.Min(320, shot.height);
             // The crop is centred 65 units above the hero and clamped inside the shot. With a
             // 1920-wide shot and screen.x .5, x = 960 − 200 = 760.
             int x = Mathf.Clamp(Mathf.RoundToInt(screen.x * shot.width - w / 2f), 0, shot.width - w), y = Mathf.Clamp(Mathf.RoundToInt(screen.y * shot.height - h / 2f), 0, shot.height - h);
             // Texture rows start at the bottom, so row frame/6 is counted down from the top. Frame
             // 7 lands in column 1, row 1.
-            sheet.SetPixels(frame % 6 * W, sheet.height - (frame / 6 + 1) * GlideH3311R2, w, h, shot.GetPixels(x, y, w, h));
+            sheet.SetPixels(frame % 6 * W, sheet.height - (frame / 6 + 1) * 320, w, h, shot.GetPixels(x, y, w, h));
             File.WriteAllBytes(Path.Combine(OutDir(), "core_darius_cyclone_" + frame.ToString("D3") + ".png"), shot.EncodeToPNG()); Destroy(shot);
             Check(hero.WhirlwindChanneling, "Native presentation capture retains the same held channel " + frame); Log("CYCLONE_CAPTURE_TILE " + frame + " sim=" + CoreGet<float>("whirlwindAge", hero).ToString("0.00000") + " resource=" + Hero.CoreCostText(hero.resource) + " " + hero.AnimDebug);
         }

@@ -138,7 +138,7 @@ namespace SeltaVik
             {
                 RectTransform panel = UI.Place(UI.Rect(canvas.transform, "LifecyclePanel003"),
                     new Vector2(.5f, .5f), Vector2.zero, new Vector2(400, 240), new Vector2(.5f, .5f));
-                RectTransform viewport = UI.Fill(UI.Rect(panel, "LifecycleViewport003"), FinaleHudGap786);
+                RectTransform viewport = UI.Fill(UI.Rect(panel, "LifecycleViewport003"), 20f);
                 viewport.gameObject.AddComponent<RectMask2D>();
                 // Content of 640x520 inside a 400x240 panel overflows on both axes, so both rails
                 // get installed.
@@ -257,7 +257,7 @@ namespace SeltaVik
             // the approach without finish_chapter_6 running early". A human run races it.
             bool instant = automated || NarrativeCatalog.Scene(MilitaryNetScene2400, chosen).Count == 0;
             int handoffFrames = 0;
-            while (handoffFrames < TransmuteCost &&
+            while (handoffFrames < 60 &&
                    (instant ? MilitaryNetState2400 == MilitaryNetTitanDown2400 : cutscene == null)) { yield return Frames(1); handoffFrames++; }
             string scene = cutscene != null ? cutscene.SceneId : "none";
             bool sceneTraced = storyTrace.Contains(sceneKey);
@@ -395,7 +395,7 @@ namespace SeltaVik
                 }
                 finally { hoveredFoe = desktopHover; }
 
-                // Phase 1: damage through the regular strike path (the dedup gate from b4a1619 sits
+                // Phase 1: damage through the regular strike path (the dedup gate sits
                 // here) until the middle signatures unlock (40% health).
                 mode = GameMode.Play;
                 // Each strike deals 5% of max health. About 8 strikes bring it to 60% (40% lost)
@@ -426,7 +426,7 @@ namespace SeltaVik
                 // The failure leg: a hero death in the rehearsal restarts cleanly — the hero back in
                 // the net, the overrides kept, the Titan reset at its hangar, the encounter live.
                 hero.godMode = false;
-                for (guard = 0; !hero.dead && guard < TransmuteCost; guard++)
+                for (guard = 0; !hero.dead && guard < 60; guard++)
                 {
                     hero.TakeDamage(hero.maxHp * 50f, titan.Position, false, "physical");
                     yield return null;

@@ -164,7 +164,7 @@ namespace SeltaVik
                 if (branch >= 0) { int r = SkillTree.RowForSlot(slot); if (hero.tree.Rank(branch, r) == 0) hero.tree.Buy(branch, r); hero.tree.Equip(branch, r); }
                 if (core >= 0) hero.tree.sustained = core;
                 if (slot >= 0) hero.cooldowns[slot] = 0f;
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 dummy = SpawnEnemy("bleed_trooper", origin + Vector2.right * 160f, false); dummy.practice = true; dummy.trainingDummy = true; dummy.maxHp = dummy.hp = 1000000;
                 autoAim = dummy.Position;
             }, "1496 " + route + " setup");
@@ -212,8 +212,8 @@ namespace SeltaVik
                     mode = GameMode.Pause;
                     Check(HostileVfx.Live == 0, "3078 " + factory + " carrier " + i + " begins with no Runner layers");
                     var center = hero.Position + Vector2.right * 180f;
-                    if (i == 0) HostileVfx.Slam(center, ConCellSize3034, Color.white, 1f, 1f);
-                    else HostileVfx.Nova(center, ConCellSize3034, Color.white, 1f);
+                    if (i == 0) HostileVfx.Slam(center, 120f, Color.white, 1f, 1f);
+                    else HostileVfx.Nova(center, 120f, Color.white, 1f);
                     mode = GameMode.Play; yield return Frames(2); mode = GameMode.Pause;
                     var runner = HostileVfxRunner.Get();
                     var live = runner != null && liveField != null ? (List<HostileVfxRunner.L>)liveField.GetValue(runner) : null;

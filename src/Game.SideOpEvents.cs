@@ -48,7 +48,7 @@ namespace SeltaVik
             // inside the callback.
             Pickup done = run.channel; run.channel = null; run.mech.ChannelDone(done);
         }
-        internal string SideOpChannelPercent() => sideOp.channel == null ? "" : (Mathf.FloorToInt(Mathf.Clamp01(sideOp.channelTime / sideOp.channelNeed) * SurgeTarget)) + "%";
+        internal string SideOpChannelPercent() => sideOp.channel == null ? "" : (Mathf.FloorToInt(Mathf.Clamp01(sideOp.channelTime / sideOp.channelNeed) * 100f)) + "%";
         public float SideOpIncoming(Foe foe, float amount, string damageType)
             => sideOp == null || sideOp.mech == null || foe == null ? amount : sideOp.mech.Incoming(foe, amount, damageType, sideOpProvenance);
         public void SideOpLanded(Foe foe, float dealt, string damageType)
@@ -58,7 +58,7 @@ namespace SeltaVik
             // Shield notices are throttled to one every 2.5 seconds.
             if (sideOp.toastClock > 0) return;
             sideOp.toastClock = 2.5f; Toast(text);
-            Burst(foe.Position + new Vector2(0, 50), GlideMaxStep3311R2, color, 0.3f, 3);
+            Burst(foe.Position + new Vector2(0, 50), 60f, color, 0.3f, 3);
         }
         void SideOpKilled(Foe foe)
         {
@@ -80,7 +80,7 @@ namespace SeltaVik
             if (!foe.fodder && UnityEngine.Random.value < 0.15f) Drop(Scatter(90.0f), "health", 0, null, spot);
             float chance = ItemCatalog.EquipmentChance(run.returnStage) * Density * (foe.fodder ? 0.5f : 1.0f);
             if (UnityEngine.Random.value < chance || elite)
-                Drop(Scatter(SurgeTarget), "equipment", ItemCatalog.RollRarity(elite, false, run.returnStage, hero.level), null, spot);
+                Drop(Scatter(100f), "equipment", ItemCatalog.RollRarity(elite, false, run.returnStage, hero.level), null, spot);
             run.mech.Killed(foe);
         }
         void SideOpDied()
@@ -96,7 +96,7 @@ namespace SeltaVik
             if (run == null || hero == null || world == null) { ShowMenu(); return; }
             run.channel = null; run.mech.Revive();
             hero.Revive(world.NearestWalkable(run.checkpoint, hero.radius), 3.0f);
-            hero.ClearQueue(); hero.resource = SurgeTarget; companion?.Teleport(hero.Position);
+            hero.ClearQueue(); hero.resource = 100f; companion?.Teleport(hero.Position);
             // Hostile zones are cleared so the revived hero does not stand in one at the
             // checkpoint.
             foreach (var z in zones) if (z != null && z.hostile) z.Expire();
@@ -114,7 +114,7 @@ namespace SeltaVik
             Vector2 exitAt = world.NearestWalkable(hero.Position + new Vector2(-150, 40), hero.radius);
             // If the default exit spot is unreachable, the portal goes on the other side of the
             // hero.
-            if (!SideOpReachable(hero.Position, exitAt)) exitAt = world.NearestWalkable(hero.Position + new Vector2(ConCellSize3034, -40), hero.radius);
+            if (!SideOpReachable(hero.Position, exitAt)) exitAt = world.NearestWalkable(hero.Position + new Vector2(120f, -40), hero.radius);
             run.exit = Drop(exitAt, "portal"); run.exit.key = "sideop";
             sound.Play("portal"); ImpactShake(0.4f);
             Toast((run.story ? "THE MILITARY NET IS DOWN • " : "FIELD REQUEST COMPLETE • ") + run.summary);
@@ -135,7 +135,7 @@ namespace SeltaVik
             // Replays and repeats pay half, with integer division. With banked 2, a first clear
             // gives 580 xp and a later one gives 290.
             int xp = (300 + banked * 140) / (firstClear ? 1 : 2);
-            int gold = Mathf.RoundToInt((ForgeSetCost + banked * 45) / (firstClear ? 1.0f : 2.0f) * run.mech.GoldBonus());
+            int gold = Mathf.RoundToInt((80 + banked * 45) / (firstClear ? 1.0f : 2.0f) * run.mech.GoldBonus());
             hero.GainXp(xp); hero.gold += gold;
             // Rarity is at least 2, then raised to the stage minimum, then limited to what the
             // hero level allows.
@@ -145,7 +145,7 @@ namespace SeltaVik
             Item reward = ItemCatalog.Make(kinds[run.rng.Next(kinds.Length)], rarity, false, chosen, LootLevel(), hero.level);
             bool took = hero.AddItem(reward);
             // With a full inventory the item drops beside the hero, and the summary says so.
-            if (!took) Drop(hero.Position + new Vector2(GlideMaxStep3311R2, -20), "equipment", reward.rarity, reward, hero.Position);
+            if (!took) Drop(hero.Position + new Vector2(60f, -20), "equipment", reward.rarity, reward, hero.Position);
             // clears counts every rewarded run, while done records only the first clear.
             var ledger = SideOpLedger(); var clears = (Dictionary<string, object>)ledger["clears"]; clears[run.id] = J.I(clears, run.id) + 1;
             string look = "";
@@ -202,7 +202,7 @@ namespace SeltaVik
             InHaven = true; HavenSite = run.site; stage = run.returnStage;
             Prefs.gateway["hub_site"] = run.site; Prefs.gateway["hub_active"] = true;
             BuildHavenStage(); hero.Restore(carried);
-            if (fullHealth) { hero.hp = hero.maxHp; hero.resource = SurgeTarget; }
+            if (fullHealth) { hero.hp = hero.maxHp; hero.resource = 100f; }
             hero.Position = world.NearestWalkable(run.hubPosition, hero.radius); companion?.Teleport(hero.Position);
             SnapCamera(); EnterPlay(); RefreshPreviewHudVisibility();
             SaveLoadout(true);

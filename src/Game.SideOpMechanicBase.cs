@@ -212,7 +212,7 @@ public partial class Game : MonoBehaviour {
             // HashSet.Add is true only on a node's first channel, so each node raises at most one
             // pack. If no spawn point is found, the node still counts as pressured and is not
             // retried.
-            if (pressured.Add(node) && g.SideOpSpawnPoint(node.Position, 160f, 280f, out var at)) g.SideOpPack(at, 3, null, 40f, ConCellSize3034);
+            if (pressured.Add(node) && g.SideOpSpawnPoint(node.Position, 160f, 280f, out var at)) g.SideOpPack(at, 3, null, 40f, 120f);
             return false;
         }
         public override void ChannelDone(Pickup node) {
@@ -250,7 +250,7 @@ public partial class Game : MonoBehaviour {
         /// <summary>
         /// Max(1, maxHp) keeps the division finite when maxHp is zero.
         /// </summary>
-        public override string Progress() { if (captured >= Total) return titan != null && !titan.dead ? "Patchwork Titan " + Mathf.CeilToInt(titan.hp / Mathf.Max(1f, titan.maxHp) * SurgeTarget) + "%  •  phase " + titan.phase : "Hangar"; return "Fire control " + captured + "/" + Total; }
+        public override string Progress() { if (captured >= Total) return titan != null && !titan.dead ? "Patchwork Titan " + Mathf.CeilToInt(titan.hp / Mathf.Max(1f, titan.maxHp) * 100f) + "%  •  phase " + titan.phase : "Hangar"; return "Fire control " + captured + "/" + Total; }
         /// <summary>
         /// Opened nodes and nodes no longer in the run are skipped, so this can be null while
         /// captures remain.

@@ -56,16 +56,16 @@ internal sealed partial class HeistOp : SideOpMechanic {
   if(wedges.TryGetValue(key,out sp))return sp;
   // The loops and the pixel array use a 128 by 256 layout, with x running away from the pivot and
   // y across the wedge.
-  Texture2D t=new Texture2D(128,GlideW3311R2,TextureFormat.RGBA32,false){wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear};
+  Texture2D t=new Texture2D(128,256,TextureFormat.RGBA32,false){wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear};
   Color32[] px=new Color32[128*256];
-  for(int y=0;y<GlideW3311R2;y++)for(int x=0;x<128;x++){
+  for(int y=0;y<256;y++)for(int x=0;x<128;x++){
    // u runs 0 to 1 from the pivot outward and v runs -1 to 1 across, so r is the distance in
    // sprite lengths and ang is the angle off the centre axis.
    float u=(x+0.5f)/128,v=((y+0.5f)/256)*2-1,r=Mathf.Sqrt(u*u+v*v),ang=Mathf.Abs(Mathf.Atan2(v,u));
    // Fades out from the pivot; the radial edges and the rim get a
    // brighter band.
    float a=(r<=1&&ang<=half)
-    ?Mathf.Pow(1-r,0.6f)*0.8f+((half-ang<0.04f||r>0.96f)?GlideWideCluster3311R2:0)
+    ?Mathf.Pow(1-r,0.6f)*0.8f+((half-ang<0.04f||r>0.96f)?0.35f:0)
     :0;
    px[y*128+x]=new Color(1,1,1,Mathf.Clamp01(a));}
   t.SetPixels32(px);t.Apply();
@@ -98,7 +98,7 @@ internal sealed partial class HeistOp : SideOpMechanic {
    alarm=seen?alarm+J.F(P,"alarm_rate",26)*dt
     :Mathf.Max(0,alarm-J.F(P,"alarm_decay",5)*dt);
    // Raise zeroes the alarm, so each fill raises the level exactly once.
-   if(alarm>=SurgeTarget)Raise();}
+   if(alarm>=100f)Raise();}
   else{lockdownClock-=dt;if(lockdownClock<=0){lockdownClock=16;Response();}}}
  public override bool Node(Pickup node){
   if(node==uplink){g.Burst(node.Position+new Vector2(0,40),110,new Color(.45f,.85f,1),.6f,5);g.SideOpComplete();return true;}
@@ -197,9 +197,9 @@ internal sealed class PursuitOp : SideOpMechanic {
   huntClock=J.F(P,"hunt_interval",22);
   // The hunt jump only happens when Jules is at least 900 units from the hero.
   if(Vector2.Distance(jules.Position,g.hero.Position)<900||!Ambush(420,600,out Vector2 at))return;
-  g.Burst(jules.Position+new Vector2(0,40),70,V.Hex("ff5a3c",1),GlideWideCluster3311R2,3);
+  g.Burst(jules.Position+new Vector2(0,40),70,V.Hex("ff5a3c",1),0.35f,3);
   jules.Position=at;
-  g.Burst(at+new Vector2(0,40),70,V.Hex("ff5a3c",1),GlideWideCluster3311R2,3);
+  g.Burst(at+new Vector2(0,40),70,V.Hex("ff5a3c",1),0.35f,3);
   g.Toast("JULES IS HUNTING YOU");}
  public override float Incoming(Foe foe,float amount){
   if(foe!=jules)return amount;
@@ -234,7 +234,7 @@ internal sealed class PursuitOp : SideOpMechanic {
   g.Toast("RAGE NODE "+broken+" OF "+Total+" BROKEN");
   Say(Line("node",broken-1));
   // Each broken node calls a small pack of foes nearby.
-  if(g.SideOpSpawnPoint(node.Position,ConCellSize3034,240,out Vector2 at))g.SideOpPack(at,2,null,40,ConCellSize3034);
+  if(g.SideOpSpawnPoint(node.Position,120f,240,out Vector2 at))g.SideOpPack(at,2,null,40,120f);
   return true;}
  public override void Killed(Foe foe){
   if(foe==jules&&!subdued)Subdue(foe.Position,false);}
@@ -282,7 +282,7 @@ internal sealed class DarknessOp : SideOpMechanic {
    Lights.Attach(b.transform,new Color(.55f,.85f,1),110,.55f);
    beacons.Add(b);}
   // The drawn glow is 1.25 times the damage radius, e.g. 187.5 against 150.
-  Lights.Attach(g.hero.transform,new Color(1,.86f,.62f),HeroLight*1.25f,.85f,new Vector2(0,FinaleHudGap786));
+  Lights.Attach(g.hero.transform,new Color(1,.86f,.62f),HeroLight*1.25f,.85f,new Vector2(0,20f));
   return true;}
  bool InLight(Vector2 at){
   // Once every beacon is lit, all positions count as lit, so the owner can be hurt anywhere.
@@ -307,7 +307,7 @@ internal sealed class DarknessOp : SideOpMechanic {
   Transform t=new GameObject("SideOpBeacon").transform;t.SetParent(g.SideOpRoot,false);t.position=p;
   Lights.Attach(t,new Color(1,.9f,.62f),BeaconRadius,1.1f);
   run.checkpoint=p;g.sound.Play("portal");
-  g.Burst(p+new Vector2(0,40),ConCellSize3034,new Color(1,.9f,.62f),.7f,5);
+  g.Burst(p+new Vector2(0,40),120f,new Color(1,.9f,.62f),.7f,5);
   g.Toast("BEACON "+lit.Count+" OF "+Total+" LIT");
   Say(Line("beacon",lit.Count-1));
   if(lit.Count>=Total)SpawnOwner();}
@@ -364,7 +364,7 @@ internal sealed partial class EchoesOp : SideOpMechanic {
   g.SideOpMakeRoom(n,ambush);
   List<Foe>local=g.SideOpPack(active.Position,n,kinds.ToArray(),150,260);
   // If the near ring yields no foes, a wider ring is tried once.
-  if(local.Count==0)local=g.SideOpPack(active.Position,n,kinds.ToArray(),GlideMaxStep3311R2,420);
+  if(local.Count==0)local=g.SideOpPack(active.Position,n,kinds.ToArray(),60f,420);
   ambush.AddRange(local);ambushSpawned+=local.Count;
   // A memory that found nothing to spawn into must not secure a free
   // piece: the ambush owns the piece until pressure frees up.

@@ -124,7 +124,7 @@ namespace SeltaVik {
             hero.cooldowns[0] = 0;
             // A cleared cooldown and this resource value keep Cast from being refused before the
             // check.
-            hero.resource = SurgeTarget;
+            hero.resource = 100f;
             int mintedBefore = SideOpReleasesMinted;
             mode = GameMode.Play;
             bool castStarted = hero.Cast(0);
@@ -139,7 +139,7 @@ namespace SeltaVik {
 
             // A cast cancelled before release mints no release.
             hero.cooldowns[0] = 0;
-            hero.resource = SurgeTarget;
+            hero.resource = 100f;
             mode = GameMode.Play;
             float swingBefore = hero.attackAnim;
             bool cancelStarted = false;
@@ -202,7 +202,7 @@ namespace SeltaVik {
             if (echoes == null || echoes.Pieces.Count == 0) yield break;
             var node = echoes.Pieces[0];
             hero.Position = world.NearestWalkable(node.Position + new Vector2(40, 0), hero.radius);
-            for (int i = 0; Enemies().Count < 28 && i < ForgeSetCost; i++)
+            for (int i = 0; Enemies().Count < 28 && i < 80; i++)
                 SpawnEnemy("bleed_gamer", world.NearestWalkable(
                     hero.Position + V.FromAngle(i * 0.7f) * 170, 0), false);
             // Spawning stops at 28 foes, the cap this check expects.

@@ -87,7 +87,7 @@ namespace SeltaVik
                     {
                         // The resource is refilled and the hero is left to finish any busy state
                         // before each cast, so neither cost nor animation can cause a reject.
-                        hero.resource = SurgeTarget;
+                        hero.resource = 100f;
                         while (hero.Busy) yield return null;
                         hero.facing = Vector2.right;
                         bool cast = hero.Cast(slot);
@@ -175,7 +175,7 @@ namespace SeltaVik
                         }
                         foreach (int skill in new[] { 0, 1, 3, 2, 4 })
                         {
-                            hero.resource = SurgeTarget;
+                            hero.resource = 100f;
                             // The cooldown is zeroed so earlier casts in this pass cannot block
                             // this one.
                             hero.cooldowns[skill] = 0f;
@@ -190,7 +190,7 @@ namespace SeltaVik
                         }
                         yield return Seconds(1.1f, null);
                         while (hero.Busy) yield return null;
-                        hero.resource = SurgeTarget;
+                        hero.resource = 100f;
                         // Recast the ultimate only if one is active or the hero is transformed.
                         if (hero.ultimate != null || hero.InMech || hero.InProtocol)
                         {
@@ -203,7 +203,7 @@ namespace SeltaVik
                             // Cycles the sustained option through cores 0 to 2. Zeroing
                             // attackTimer lets CoreAttack fire at once.
                             hero.tree.sustained = core;
-                            hero.resource = SurgeTarget;
+                            hero.resource = 100f;
                             hero.attackTimer = 0f;
                             while (hero.Busy) yield return null;
                             Check(hero.CoreAttack(), heroKind + " fires Core " + Hero.CoreOption(heroKind, core).name);
@@ -236,7 +236,7 @@ namespace SeltaVik
                         Foe foe = SpawnEnemy(foeKind, start + new Vector2(200f, 0f), false);
                         // The first hit only has to lower hp. The 9999999 hit must kill every kind
                         // listed.
-                        foe.TakeDamage(FinaleHudGap786, start, false, "physical");
+                        foe.TakeDamage(20f, start, false, "physical");
                         Check(foe.hp < foe.maxHp, foeKind + " takes damage");
                         foe.TakeDamage(9999999f, start, false, "physical");
                         Check(foe.dead, foeKind + " dies");
@@ -559,16 +559,16 @@ namespace SeltaVik
             for (int i = 0; i < thresholds.Length; i++)
             {
                 // Damage equals hp minus the threshold amount, plus armor ×
-                // GlideWideCluster3311R2. With maxHp 1000 at full hp, the first gap is 1000 − 740
+                // 0.35. With maxHp 1000 at full hp, the first gap is 1000 − 740
                 // = 260 before the armor term. Max keeps every hit at 1 or more.
-                float damage = finale.hp - finale.maxHp * thresholds[i] + finale.armor * GlideWideCluster3311R2;
+                float damage = finale.hp - finale.maxHp * thresholds[i] + finale.armor * 0.35f;
                 finale.TakeDamage(Mathf.Max(1f, damage), finale.Position, false, "burn");
                 int after = OpenPotions();
                 // Unopened health pickups accumulate, so after threshold i there must be exactly i
                 // + 1 more than at the start.
                 Check(after == before + i + 1, "finale form " + (finale.finaleTier + 1) + " drops one healing potion at threshold " + (i + 1));
                 // A small follow-up hit below the same threshold must not drop a second potion.
-                finale.TakeDamage(1f + finale.armor * GlideWideCluster3311R2, finale.Position, false, "burn");
+                finale.TakeDamage(1f + finale.armor * 0.35f, finale.Position, false, "burn");
                 Check(OpenPotions() == after, "finale form " + (finale.finaleTier + 1) + " does not repeat a consumed healing threshold");
             }
         }

@@ -66,7 +66,7 @@ namespace SeltaVik {
                 ownedRunner = runner;
                 ownedLive = live;
                 HostileVfx.Slam(hero.Position + UnityEngine.Vector2.right * 180f,
-                    ConCellSize3034, UnityEngine.Color.white, 1f, 1f);
+                    120f, UnityEngine.Color.white, 1f, 1f);
                 System.Collections.Generic.List<HostileVfxRunner.L> carriers =
                     new System.Collections.Generic.List<HostileVfxRunner.L>();
                 int sparkTrail = 0;
@@ -96,11 +96,11 @@ namespace SeltaVik {
                         carrier.fx && carrier.additive && !carrier.isLight &&
                         !carrier.keepScale && carrier.delay == 0f &&
                         carrier.age == 0f &&
-                        carrier.life >= GlideWideCluster3311R2 && carrier.life <= 0.65f &&
+                        carrier.life >= 0.35f && carrier.life <= 0.65f &&
                         carrier.stretch &&
                         carrier.stretchSize.Equals(new UnityEngine.Vector2(28f, 7f)) &&
                         carrier.gravity == -1200f && carrier.drag == 1.4f &&
-                        carrier.r.gameObject.layer == 9 &&
+                        carrier.r.gameObject.layer == Presentation.FxLayer &&
                         carrier.r.sortingOrder == 26020 && !carrier.r.enabled;
                 }
                 factory["carrier_identity_exact"] = exactCarrier;
@@ -184,7 +184,7 @@ namespace SeltaVik {
                             block.GetFloat("_VfxFamily2400") == 8f &&
                             block.GetFloat("_VfxStrength2400") == 1f;
                         bound[i] &= sr.sprite == HostileVfx.Spark &&
-                            sr.gameObject.layer == 9 && material != null &&
+                            sr.gameObject.layer == Presentation.FxLayer && material != null &&
                             material.shader != null &&
                             material.shader.name == "Inferno/MotionAdditive2400" &&
                             material.GetFloat("_VfxPhaseOn2400") == 1f &&
@@ -439,9 +439,9 @@ namespace SeltaVik {
                 // The clear background makes untouched pixels fully transparent, so alpha
                 // comparisons see only the sprite.
                 camera.backgroundColor = UnityEngine.Color.clear;
-                camera.cullingMask = UnknownSlot;
+                camera.cullingMask = 1 << 31;
                 camera.nearClipPlane = 0.01f;
-                camera.farClipPlane = SurgeTarget;
+                camera.farClipPlane = 100f;
                 camera.targetTexture = target;
                 rendererObject = new UnityEngine.GameObject("VFX4440 exact Tile7 renderer");
                 // The camera's culling mask must include this layer, or every readback is just the
@@ -449,7 +449,7 @@ namespace SeltaVik {
                 rendererObject.layer = 31;
                 UnityEngine.SpriteRenderer renderer = rendererObject.AddComponent
                     <UnityEngine.SpriteRenderer>();
-                renderer.color = new UnityEngine.Color(0.45f, GlideWideCluster3311R2, 0.25f, 0.6f);
+                renderer.color = new UnityEngine.Color(0.45f, 0.35f, 0.25f, 0.6f);
                 UnityEngine.Material[] bases = new UnityEngine.Material[] {
                     Art.SpriteMat, Art.AdditiveMat
                 };

@@ -47,8 +47,8 @@ namespace SeltaVik
                     Check(HostileVfx.Live == 0, "2411 " + factory + " begins with no pre-existing Runner layers");
                     if (HostileVfx.Live != 0) yield break;
                     var center = hero.Position + Vector2.right * 180f;
-                    if (factory == "slam") HostileVfx.Slam(center, ConCellSize3034, Color.white, 1f, 1f);
-                    else if (factory == "nova") HostileVfx.Nova(center, ConCellSize3034, Color.white, 1f);
+                    if (factory == "slam") HostileVfx.Slam(center, 120f, Color.white, 1f, 1f);
+                    else if (factory == "nova") HostileVfx.Nova(center, 120f, Color.white, 1f);
                     else HostileVfx.Blink(center, Color.white, factory == "blink_arrival");
                     var runner = HostileVfxRunner.Get();
                     var liveField = typeof(HostileVfxRunner).GetField("live", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -189,7 +189,7 @@ namespace SeltaVik
             // Close kinds spawn at 0.65 of their reach, for example reach 100 gives 65. The
             // fixture is valid only if the separation exceeds the sum of the radii and stays below
             // reach, both bodies are clear, and there is sight and a path between them.
-            CoreGuarded(()=>{CoreClearActors();hero.Position=lane;hero.godMode=true;hero.hp=hero.maxHp;hero.invincible=0;hero.facing=Vector2.right;float offset=close2411?GameData.Profile(kind).reach*0.65f:SceneLimit;var position=lane+Vector2.right*offset;foe=SpawnEnemy(kind,position,asBoss);if(GameData.IsMiniBoss(kind))foe.LockArena();if(close2411){float actual=Vector2.Distance(hero.Position,foe.Position);setup2411=actual>hero.radius+foe.radius && actual<foe.profile.reach && world.BodyClear(hero.Position,hero.radius) && world.BodyClear(foe.Position,foe.radius) && world.ClearSight(foe.Position,hero.Position) && world.Reachable(hero.Position,foe.Position);row["fixture_setup2411"]=new Dictionary<string,object>{{"original_offset",SceneLimit},{"requested_offset",offset},{"actual_separation",actual},{"profile_reach",foe.profile.reach},{"profile_role",foe.profile.role},{"hero",new List<object>{hero.Position.x,hero.Position.y}},{"foe",new List<object>{foe.Position.x,foe.Position.y}},{"valid_open_in_reach",setup2411},{"AI_timers_stats_unchanged",true}};Check(setup2411,"2411 "+route+" real body-clear reachable sightline starts strictly inside original reach");}},"1496 "+route+" spawn");
+            CoreGuarded(()=>{CoreClearActors();hero.Position=lane;hero.godMode=true;hero.hp=hero.maxHp;hero.invincible=0;hero.facing=Vector2.right;float offset=close2411?GameData.Profile(kind).reach*0.65f:240;var position=lane+Vector2.right*offset;foe=SpawnEnemy(kind,position,asBoss);if(GameData.IsMiniBoss(kind))foe.LockArena();if(close2411){float actual=Vector2.Distance(hero.Position,foe.Position);setup2411=actual>hero.radius+foe.radius && actual<foe.profile.reach && world.BodyClear(hero.Position,hero.radius) && world.BodyClear(foe.Position,foe.radius) && world.ClearSight(foe.Position,hero.Position) && world.Reachable(hero.Position,foe.Position);row["fixture_setup2411"]=new Dictionary<string,object>{{"original_offset",240},{"requested_offset",offset},{"actual_separation",actual},{"profile_reach",foe.profile.reach},{"profile_role",foe.profile.role},{"hero",new List<object>{hero.Position.x,hero.Position.y}},{"foe",new List<object>{foe.Position.x,foe.Position.y}},{"valid_open_in_reach",setup2411},{"AI_timers_stats_unchanged",true}};Check(setup2411,"2411 "+route+" real body-clear reachable sightline starts strictly inside original reach");}},"1496 "+route+" spawn");
             // A failed spawn or invalid fixture ends the route after its check has been recorded.
             if(foe==null || !setup2411)yield break;
             mode=GameMode.Play;inputGuard=0;yield return Frames(2);

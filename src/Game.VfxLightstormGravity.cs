@@ -161,11 +161,11 @@ public partial class Game : MonoBehaviour
             cameraObject=new GameObject("VFX4020 isolated ArtTile6 camera");
             Camera camera=cameraObject.AddComponent<Camera>(); camera.enabled=false;
             camera.orthographic=true;camera.aspect=1;camera.clearFlags=CameraClearFlags.SolidColor;
-            camera.backgroundColor=Color.clear;camera.cullingMask=UnknownSlot;camera.nearClipPlane=.01f;camera.farClipPlane=SurgeTarget;
+            camera.backgroundColor=Color.clear;camera.cullingMask=1<<31;camera.nearClipPlane=.01f;camera.farClipPlane=100f;
             camera.targetTexture=target;
             rendererObject=new GameObject("VFX4020 exact ArtTile6 renderer");rendererObject.layer=31;
             SpriteRenderer r=rendererObject.AddComponent<SpriteRenderer>();
-            r.color=new Color(.45f,GlideWideCluster3311R2,.25f,.6f);
+            r.color=new Color(.45f,.35f,.25f,.6f);
             Material[] bases=new[]{Art.SpriteMat,Art.AdditiveMat};string[] names=new[]{"sprite","additive"};
             for(int blend=0;blend<2;blend++){
                 source2=new Material(bases[blend]);r.sharedMaterial=source2;VfxFrame3078(r,camera,source);

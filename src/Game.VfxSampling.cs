@@ -71,7 +71,7 @@ namespace SeltaVik
                     {
                         r = r, id = id, route = route, name = r.name, owner = ownerName, cls = cls, detail = detail,
                         shader = r.sharedMaterial != null && r.sharedMaterial.shader != null ? r.sharedMaterial.shader.name : "",
-                        order = r.sortingOrder, fxLayer = r.gameObject.layer == 9,
+                        order = r.sortingOrder, fxLayer = r.gameObject.layer == Presentation.FxLayer,
                         first = t, last = t, samples = 1, color = r.color,
                         rotation = r.transform.eulerAngles.z,
                         aimDelta = Mathf.DeltaAngle(aimDeg, r.transform.eulerAngles.z),
@@ -198,7 +198,7 @@ namespace SeltaVik
             detail = "";
             if (r.sprite == null) { detail = "null_sprite"; return "missing"; }
             string texture = r.sprite.texture != null ? r.sprite.texture.name : "";
-            if (r.gameObject.layer == 8 && r.sprite == Lights.Sprite)
+            if (r.gameObject.layer == Lights.Layer && r.sprite == Lights.Sprite)
             { detail = "light"; return "light"; }
             foreach (string family in HybridFamilies1496)
                 if (texture.StartsWith(family, StringComparison.Ordinal))
@@ -365,12 +365,12 @@ namespace SeltaVik
                 // reads.
                 camera.enabled = false;
                 camera.orthographic = true; camera.aspect = 1f; camera.clearFlags = CameraClearFlags.SolidColor;
-                camera.backgroundColor = Color.clear; camera.cullingMask = UnknownSlot;
+                camera.backgroundColor = Color.clear; camera.cullingMask = 1 << 31;
                 camera.nearClipPlane = 0.01f; camera.farClipPlane = 100f; camera.targetTexture = target;
                 rendererObject = new GameObject("VFX4369 exact HostileSpark renderer")
                 { layer = 31 };
                 var renderer = rendererObject.AddComponent<SpriteRenderer>();
-                renderer.color = new Color(0.45f, GlideWideCluster3311R2, 0.25f, 0.6f);
+                renderer.color = new Color(0.45f, 0.35f, 0.25f, 0.6f);
                 for (int blend = 0; blend < 2; blend++)
                 {
                     // A fresh copy per blend keeps the shared base materials untouched and gives

@@ -42,7 +42,7 @@ namespace SeltaVik
                     // size.
                     Prefs.touchControls = compact ? 1 : 2; TouchHud.Instance.RefreshLayout();
                     string context = "XP " + size;
-                    XpSeed(1, TransmuteCost + 12, false, 1, 0); XpRender(0f);
+                    XpSeed(1, 60 + 12, false, 1, 0); XpRender(0f);
                     // Arguments are the fill, the long and short captions, the displayed level,
                     // the displayed OC rank (null outside OC), and the label.
                     XpRenderedCheck(72f / 80f, "XP 72 / 80", "XP 72/80", 1, null, context + " near full", compact);
@@ -59,7 +59,7 @@ namespace SeltaVik
                     yield return Shot("xp_level1_full_" + size.x + "x" + size.y, true);
                     XpRender(0.02f); XpRenderedCheck(6f / 130f, "XP 6 / 130", "XP 6/130", 2, null, context + " rolled remainder", compact);
                     yield return Shot("xp_level2_rolled_" + size.x + "x" + size.y, true);
-                    XpSeed(1, TransmuteCost + 12, false, 1, 0); XpRender(0f);
+                    XpSeed(1, 60 + 12, false, 1, 0); XpRender(0f);
                     hero.GainXp(10); XpRender(.2f); hero.GainXp(10); XpRender(.2f);
                     Check(hero.level == 2 && hero.xp == 20, context + " another award during full hold remains immediate");
                     // Even a second award can't consume the full frame. Both remainders show only
@@ -80,14 +80,14 @@ namespace SeltaVik
                     XpSeed(30, 0, true, 1, 1240); XpRender(0f);
                     XpRenderedCheck(1240f / 1280f, "OC XP 1240 / 1280", "OC 1240/1280", 30, 1, context + " OC1 near full", compact);
                     yield return Shot("xp_oc1_near_" + size.x + "x" + size.y, true);
-                    EndgameAccount.Gain(ForgeSetCost, chosen); Check(EndgameAccount.Rank == 2 && EndgameAccount.Xp == 40, context + " authoritative OC rank/remainder updates immediately");
+                    EndgameAccount.Gain(80, chosen); Check(EndgameAccount.Rank == 2 && EndgameAccount.Xp == 40, context + " authoritative OC rank/remainder updates immediately");
                     XpRender(.2f); XpRenderedCheck(1f, "OC XP 1280 / 1280", "OC 1280/1280", 30, 1, context + " OC1 full", compact);
                     yield return Shot("xp_oc1_full_" + size.x + "x" + size.y, true);
                     XpRender(.2f); XpRenderedCheck(40f / 1360f, "OC XP 40 / 1360", "OC 40/1360", 30, 2, context + " OC2 rolled", compact);
                     yield return Shot("xp_oc2_rolled_" + size.x + "x" + size.y, true);
                     XpSeed(30, 0, true, 2, 320); XpRender(0f);
                     EndgameAccount.Gain(20, chosen); XpRender(.02f); string confirmedAccount = Json.Write(EndgameAccount.Data());
-                    DifficultyXpOwnState013(chosen, 3, true); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical");
+                    DifficultyXpOwnState013(chosen, 3, true); hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical");
                     // Death lowers the level to 29, but the earned level stays 30 and OC
                     // eligibility is kept.
                     Check(hero.dead && hero.level == 29 && hero.tree.EarnedLevel == 30 && EndgameAccount.Eligible(hero), context + " real Inferno death retains earned endgame eligibility");
@@ -101,7 +101,7 @@ namespace SeltaVik
                     Prefs.loadouts = new Dictionary<string, object>(); Prefs.Load(); hero.Restore(J.Obj(Prefs.loadouts, chosen)); hero.dead = false;
                     mode = GameMode.Pause; XpRender(0f); XpRenderedCheck((float)recovery / (float)needed29, "XP " + recovery + " / " + needed29, "XP " + recovery + "/" + needed29, 29, null, context + " actual disk restore", compact);
                     DifficultyXpOwnState013(chosen, 1, true); mode = GameMode.Play; hero.GainXp(100); XpRender(.2f);
-                    XpRenderedCheck((recovery + SurgeTarget) / (float)needed29, "XP " + (recovery + 100) + " / " + needed29, "XP " + (recovery + 100) + "/" + needed29, 29, null, context + " recovered XP visibly advances", compact);
+                    XpRenderedCheck((recovery + 100f) / (float)needed29, "XP " + (recovery + 100) + " / " + needed29, "XP " + (recovery + 100) + "/" + needed29, 29, null, context + " recovered XP visibly advances", compact);
                     // Setting XP while paused makes the render snap without animating. The single
                     // point of XP after that is the only gain seen.
                     mode = GameMode.Pause; hero.xp = needed29 - 1; XpRender(0f); mode = GameMode.Play; hero.GainXp(1); XpRender(.2f);
@@ -110,24 +110,24 @@ namespace SeltaVik
                     // (80–81).
                     Check(!hud.ToastPanel.gameObject.activeInHierarchy, context + " recovery toast waits for the displayed level");
                     yield return Shot("xp_recovery_full_" + size.x + "x" + size.y, true);
-                    XpRender(.2f); XpRenderedCheck(PanelLimit / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " recovered30 returns to actual OC progress", compact);
+                    XpRender(.2f); XpRenderedCheck(340 / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " recovered30 returns to actual OC progress", compact);
                     Check(hud.ToastPanel.gameObject.activeInHierarchy && hud.ToastPanel.GetComponentInChildren<Text>().text == "LEVEL 30 RECOVERED • Earned skill points preserved", context + " recovered30 toast agrees with the presented OC transition");
                     // RememberLevel(30) recreates the after-death recovery case without a death.
                     // The next level-up is then a recovery with a deferred toast.
-                    XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f);
+                    XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f);
                     hero.GainXp(1); XpRender(.2f); hud.ClearToast(); yield return Frames(1); XpRender(.2f);
-                    XpRenderedCheck(PanelLimit / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " canceled recovery still presents actual OC", compact);
+                    XpRenderedCheck(340 / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " canceled recovery still presents actual OC", compact);
                     Check(!hud.ToastPanel.gameObject.activeInHierarchy, context + " ClearToast cancels deferred recovery feedback");
-                    XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f); hero.GainXp(1); XpRender(.2f);
+                    XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f); hero.GainXp(1); XpRender(.2f);
                     // An ordinary toast appears at once, and the queued recovery must not
                     // overwrite it on a later frame (90).
                     hud.Toast("Current reward notice"); XpRender(0f);
                     Check(hud.ToastPanel.gameObject.activeInHierarchy && hud.ToastPanel.GetComponentInChildren<Text>().text == "Current reward notice", context + " ordinary reward toast remains immediate during rollover");
                     yield return Frames(1); XpRender(.2f);
                     Check(hud.ToastPanel.gameObject.activeInHierarchy && hud.ToastPanel.GetComponentInChildren<Text>().text == "Current reward notice", context + " canceled recovery cannot replace a newer ordinary notice");
-                    XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f);
+                    XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f);
                     hero.GainXp(1); XpRender(.2f); DifficultyXpOwnState013(chosen, 3, true);
-                    hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
+                    hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical"); XpRender(.01f);
                     hero.dead = false; mode = GameMode.Play; XpRender(0f);
                     Check(hero.level == 29 && !hud.ToastPanel.gameObject.activeInHierarchy, context + " another actual defeat cancels queued recovery feedback");
                     // A huge award jumps straight to level 30 in gameplay while the meter walks
@@ -163,15 +163,15 @@ namespace SeltaVik
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(.02f);
                     // A death while the level gain is still animating must drop the queued gain
                     // and its banner. The meter then shows 60 of 80.
-                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
-                    Check(hero.dead && hero.level == 1 && hero.xp == TransmuteCost, context + " actual Inferno death interrupts a pending level gain");
-                    XpRenderedCheck(TransmuteCost / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " losing XP/level clears gain queue", compact);
+                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical"); XpRender(.01f);
+                    Check(hero.dead && hero.level == 1 && hero.xp == 60, context + " actual Inferno death interrupts a pending level gain");
+                    XpRenderedCheck(60 / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " losing XP/level clears gain queue", compact);
                     Check(DifficultyPendingLevelNotices() == 0, context + " actual death discards queued level notices");
                     hero.dead = false; mode = GameMode.Play; XpRender(0f); Check(!hud.root.Find("LevelBanner").gameObject.activeInHierarchy, context + " queued old level cannot reappear after defeat");
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(2f); yield return Frames(1); XpRender(.2f);
                     Check(hud.root.Find("LevelBanner").gameObject.activeInHierarchy, context + " new level presents its legitimate banner");
-                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * SurgeTarget, false, "physical"); XpRender(.01f);
-                    hero.dead = false; mode = GameMode.Play; XpRender(0f); XpRenderedCheck(TransmuteCost / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " active banner loss returns to actual XP", compact);
+                    DifficultyXpOwnState013(chosen, 3, false); hero.TakeDamage(1000000f, hero.Position + Vector2.left * 100f, false, "physical"); XpRender(.01f);
+                    hero.dead = false; mode = GameMode.Play; XpRender(0f); XpRenderedCheck(60 / 80f, "XP 60 / 80", "XP 60/80", 1, null, context + " active banner loss returns to actual XP", compact);
                     Check(!hud.root.Find("LevelBanner").gameObject.activeInHierarchy && DifficultyPendingLevelNotices() == 0, context + " active old level banner stays cleared after defeat");
                     XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(.02f);
                     // Pause snaps the meter to the real state, and the Menu→Play round trip must
@@ -186,11 +186,11 @@ namespace SeltaVik
                     // Profile and hero switching run only at the non-compact size.
                     if (!compact)
                     {
-                        XpSeed(29, needed29 - 1, true, 2, PanelLimit); hero.tree.RememberLevel(30); XpRender(0f);
+                        XpSeed(29, needed29 - 1, true, 2, 340); hero.tree.RememberLevel(30); XpRender(0f);
                         // Switching to another profile file must reset the presentation and drop
                         // feedback queued under the previous file.
                         hero.GainXp(1); XpRender(.2f); string profilePath = Prefs.FilePath; Prefs.UseFile(profilePath + ".other");
-                        XpRender(0f); XpRenderedCheck(PanelLimit / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " profile replacement presents current OC immediately", false);
+                        XpRender(0f); XpRenderedCheck(340 / 1360f, "OC XP 340 / 1360", "OC 340/1360", 30, 2, context + " profile replacement presents current OC immediately", false);
                         Check(!hud.ToastPanel.gameObject.activeInHierarchy, context + " recovery feedback belongs to its original profile");
                         Prefs.UseFile(profilePath); XpSeed(1, 72, false, 1, 0); XpRender(0f); hero.GainXp(10); XpRender(0.02f);
                         string fixturePath = Prefs.FilePath; Prefs.UseFile(fixturePath + ".other");
