@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace SeltaVik
 {
-    // The steps and values of GearAppearanceUiChecks001 (Game.67.cs).
+    // The steps and values of GearAppearanceUiChecks001 (Game.GearAppearanceTest.cs).
     public partial class Game : MonoBehaviour
     {
         List<string> gearAppearanceChannels004 = new List<string>();

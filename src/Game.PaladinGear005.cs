@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 
 namespace SeltaVik {
-// The steps and values of PaladinGearTrialCore005 (Game.58.cs).
+// The steps and values of PaladinGearTrialCore005 (Game.PaladinGearTrial.cs).
 public partial class Game : MonoBehaviour {
     // The paladin gear designs the trials equip and select.
     static readonly string[] PaladinGearManifest005 = {
