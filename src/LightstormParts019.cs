@@ -102,8 +102,8 @@ internal sealed class LightstormParts019:IDisposable
     var t=new Texture2D(256,256,TextureFormat.RGBA32,false,false){name="Lightstorm019:"+name,filterMode=FilterMode.Bilinear,wrapMode=TextureWrapMode.Clamp,hideFlags=HideFlags.HideAndDontSave};result.Textures[i]=t;
     Need(ImageConversion.LoadImage(t,bytes,false) && t.width==256 && t.height==256 && (t.format==TextureFormat.RGBA32 || t.format==TextureFormat.ARGB32) && t.mipmapCount==1,"PNG decode mismatch");
     var p=t.GetPixels32();var logical=new byte[256*256*4];int left=256,top=256,right=-1,bottom=-1;
-    // GetPixels32 starts at the bottom row. Rows are flipped so the hash and bounds use top-down
-    // rows.
+    // GetPixels32 starts at the bottom row. Rows are flipped so the hash uses top-down rows; the
+    // bounds keep bottom-up rows, as the quad and its texture coordinates read them.
     for(int y=0;y<256;y++)for(int x=0;x<256;x++){var c=p[(255-y)*256+x];int at=(y*256+x)*4;logical[at]=c.r;logical[at+1]=c.g;logical[at+2]=c.b;logical[at+3]=c.a;if(c.a>0){left=Math.Min(left,x);right=Math.Max(right,x);top=Math.Min(top,255-y);bottom=Math.Max(bottom,255-y);}}
     Need(Sha(logical)==Text(row["RGBA_sha256"]),"Decoded RGBA changed");
     Need(right>=left && bottom>=top,"Empty part");

@@ -139,7 +139,7 @@ namespace SeltaVik
         readonly List<Caption> captions = new List<Caption>();
         readonly List<Text> zoneTexts = new List<Text>();
         internal Pickup InspectedLoot { get; private set; }
-        internal IEnumerable<(Foe foe, RectTransform bar, bool elite)> VisibleEnemyBars
+        internal IEnumerable<(Foe foe, RectTransform bar, bool levelShown)> VisibleEnemyBars
         {
             get
             {
