@@ -28,7 +28,7 @@ namespace SeltaVik {
                 enabled = false; automated = true;
                 for (int pass = 0; pass < 2; pass++) {
                 NewGame("seltavik"); yield return Frames(2);
-            // 1681: the supported fresh campaign Continue owns actual scene setup and cutscene handoff.
+            // The supported fresh campaign Continue owns actual scene setup and cutscene handoff.
             Check(menus.PendingContinue != null, "story1681 fresh campaign Continue exists");
             if (menus.PendingContinue == null) yield break;
             menus.PendingContinue();

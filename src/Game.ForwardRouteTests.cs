@@ -9,7 +9,7 @@ namespace SeltaVik
 {
     public partial class Game : MonoBehaviour
     {
-        // 017: preflight every original forward chain across isolated saves;
+        // Preflight every original forward chain across isolated saves;
         // this fixture only asserts geometry and production source binding, never victory.
         private System.Collections.IEnumerator ForwardRouteTests017()
         {
