@@ -37,7 +37,7 @@ namespace SeltaVik
                 fx.art.color = color;
             }
             fx.lamp = Lights.Attach(go.transform, color, size * 2.2f, 0.4f, new Vector2(0, height));
-            Lights.SetLayerRecursive(go, 9);
+            Lights.SetLayerRecursive(go, Presentation.FxLayer);
             return fx;
         }
 
@@ -64,7 +64,7 @@ namespace SeltaVik
             }
             fx.art.color = color;
 
-            Lights.SetLayerRecursive(go, 9);
+            Lights.SetLayerRecursive(go, Presentation.FxLayer);
             return fx;
         }
 
