@@ -96,7 +96,7 @@ public partial class Game : MonoBehaviour {
             ["in_sparks"]=sparks.Contains(spark),["spark_parent_is_combatRoot"]=spark!=null?(object)(spark.transform.parent==combatRoot):null,
             ["renderer_parent_is_spark"]=spark!=null?(object)(r.transform.parent==spark.transform):null,
             ["private_art_equals_renderer"]=spark!=null?(object)(((SpriteRenderer)artField.GetValue(spark))==r):null,
-            ["renderer_parent_entity64"]=EntityHex(r.transform.parent),["combat_root_entity64"]=EntityHex(combatRoot)});
+            ["renderer_parent_entity64"]=EntityHex(r!=null?r.transform.parent:null),["combat_root_entity64"]=EntityHex(combatRoot)});
         // The sprite and protection checks repeat the full condition chain. When any term fails
         // they log null, so Art.Tile and IsProtected are never called.
         ProofPublish.Log("proof_visual_4167","sprite_operands",new Dictionary<string,object>{
@@ -104,7 +104,7 @@ public partial class Game : MonoBehaviour {
             ["charging"]=charging,["compact"]=compact,["directional"]=directional,
             ["sprite_comparison_reached"]=selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional,
             ["sprite_is_ArtTile4"]=(selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional)?(object)(r.sprite==Art.Tile(4)):null,
-            ["sprite_entity64"]=EntityHex(r.sprite),
+            ["sprite_entity64"]=EntityHex(r!=null?r.sprite:null),
             ["protected"]=(selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional&&r.sprite==Art.Tile(4))?(object)FxGuidance3310R4.IsProtected(r):null,
             ["operand_qualification"]="Tile/protection getters only re-read if their original short-circuit was reached; otherwise null, no resource warm"});
         ProofPublish.Log("proof_visual_4167","proof_local_observations",new Dictionary<string,object>{
@@ -126,7 +126,7 @@ public partial class Game : MonoBehaviour {
             ["scale"]=new List<object>{FloatRecord(scale.x),FloatRecord(scale.y),FloatRecord(scale.z)},
             ["expected_scale"]=new List<object>{FloatRecord(expectedScale.x),FloatRecord(expectedScale.y),FloatRecord(1f)},
             ["local_position"]=new List<object>{FloatRecord(localPosition.x),FloatRecord(localPosition.y),FloatRecord(localPosition.z)},
-            ["flip_x"]=r.flipX,["flip_y"]=r.flipY,["source_sprite_entity64"]=EntityHex(source),["source_texture_entity64"]=EntityHex(sourceTexture)});
+            ["flip_x"]=r!=null?(object)r.flipX:null,["flip_y"]=r!=null?(object)r.flipY:null,["source_sprite_entity64"]=EntityHex(source),["source_texture_entity64"]=EntityHex(sourceTexture)});
     }
 
     // Existing-scene preset order is dialogue events, dialogue scenes, postgame_scenes,
