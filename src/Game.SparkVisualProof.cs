@@ -104,7 +104,7 @@ public partial class Game : MonoBehaviour {
             ["charging"]=charging,["compact"]=compact,["directional"]=directional,
             ["sprite_comparison_reached"]=selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional,
             ["sprite_is_ArtTile4"]=(selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional)?(object)(r.sprite==Art.Tile(4)):null,
-            ["sprite_entity64"]=EntityHex(r!=null?r.sprite:null),
+            ["sprite_entity64"]=EntityHex(source),
             ["protected"]=(selected&&tile==4&&radius==170f&&life==0.35f&&age>0f&&age<life&&!charging&&!compact&&!directional&&r.sprite==Art.Tile(4))?(object)FxGuidance3310R4.IsProtected(r):null,
             ["operand_qualification"]="Tile/protection getters only re-read if their original short-circuit was reached; otherwise null, no resource warm"});
         ProofPublish.Log("proof_visual_4167","proof_local_observations",new Dictionary<string,object>{
